@@ -1,0 +1,27 @@
+namespace PelneNex.Reading
+{
+    public class ReaderPackage
+    {
+        public readonly long Identifier;
+        public readonly long ContentOffset;
+        public readonly long ContentBytes;
+        public readonly ushort ContentType;
+        /// <summary>
+        /// Content types 1000 through 1999 count as primary.
+        /// </summary>
+        public bool IsPrimary => ContentType >= 1000 && ContentType < 2000;
+        public readonly ReaderPackage Parent;
+        public readonly ReaderPackage[] Children;
+        public readonly ReaderPackage Predecessor;
+        public readonly ReaderPackage Successor;
+
+        /// <summary>
+        /// Example: "[1001] #5(#2)(x3) offset=1,024 content=512b". Parent and child count appear
+        /// only when present.
+        /// </summary>
+        public override string ToString()
+        {
+            return $"[{ContentType}] #{Identifier}{(Parent != null ? $"(#{Parent.Identifier})" : "")}{(Children?.Length > 0 ? $"(x{Children.Length})" : "")} offset={ContentOffset:N0} content={ContentBytes:N0}b";
+        }
+    }
+}
