@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace PostProcessing;
+
+public partial class App : Application
+{
+}
