@@ -401,7 +401,7 @@ namespace ICCDeblurStep.Services.ICCDeblurImageProvider
             Prerequisites = [getSourceImageTask, getGreenFFTTask];
             // The task Id includes objectSize and the downsampling factor, so cached results
             // differ whenever either value changes.
-            Id = new GetICCDeblurImageTaskId(getSourceImageTask.Id, objectSize: objectSize, downsamplingFactor: _downsamplingFactor);
+            Id = new GetICCDeblurImageTaskId(getSourceImageTask.Id, ObjectSize: objectSize, DownsamplingFactor: _downsamplingFactor);
 
             ThreadCount = threadCount;
         }

@@ -92,7 +92,7 @@ public class ICCDeblurImageProvider : IImageProvider
         {
             var contextMargin = GetIdealContextMargin(objectSize, metadata.VoxelXSize, _settings.AutoDownsample);
             var imageSize = ExtendedTileUtils.GetExtendedImageSizeAndCoordinates(metadata.ImageSize, metadata.Coordinates,
-                metadata.VoxelXSize, datasetPosition.TileId, contextMargin).size;
+                metadata.VoxelXSize, datasetPosition.TileId, contextMargin).extendedImageSize;
             return new GetTrimmedTileTask(new GetICCDeblurImageTask(new GetExtendedTileTask(_source, datasetPosition,
                     contextMargin, imageSize), imageSize, metadata.VoxelXSize, objectSize, _settings.AutoDownsample,
                 _threadCount), imageSize, datasetPosition, contextMargin, metadata.ImageSize);
