@@ -1,9 +1,8 @@
 using SoftwareCommon.Models.Math;
-using SoftwareCommon.Types;
 
 namespace ImageIO.Models;
 
-public readonly record struct ImageBoundary(
+public record struct ImageBoundary(
     double XFrom,
     double XTo,
     double YFrom,

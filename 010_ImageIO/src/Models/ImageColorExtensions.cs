@@ -10,7 +10,7 @@ public static class ImageColorExtensions
     /// The lowest byte is dropped before matching, so alpha never affects the result; any other RGB
     /// than the seven listed colours throws.
     /// </summary>
-    public static ImageColor ColorFromValue(int colorValue) => ColorFromHexValue(IntToRgbHex(colorValue));
+    public static ImageColor ColorFromValue(this int colorValue) => ColorFromHexValue(IntToRgbHex(colorValue));
 
     /// <summary>
     /// Matching is exact and case-sensitive on uppercase digits, the same form IntToRgbHex
@@ -28,12 +28,12 @@ public static class ImageColorExtensions
         _ => throw new ArgumentException("Unknown color", nameof(hexColor)),
     };
 
-    public static string ColorToHexValue(ImageColor color) => IntToRgbHex(ColorToValue(color));
+    public static string ColorToHexValue(this ImageColor color) => IntToRgbHex(ColorToValue(color));
 
     /// <summary>
     /// Packed with red in the top byte and an ignored low byte, e.g. Blue 65535 gives "#0000FF".
     /// </summary>
-    public static int ColorToValue(ImageColor color) => color switch
+    public static int ColorToValue(this ImageColor color) => color switch
     {
         ImageColor.Red => -16776961,
         ImageColor.Green => 16711935,
@@ -55,9 +55,9 @@ public static class ImageColorExtensions
         return $"#{r:X2}{g:X2}{b:X2}";
     }
 
-    public static bool IsRed(ImageColor color) => color is ImageColor.Red or ImageColor.Magenta or ImageColor.Yellow or ImageColor.White;
+    public static bool IsRed(this ImageColor color) => color is ImageColor.Red or ImageColor.Magenta or ImageColor.Yellow or ImageColor.White;
 
-    public static bool IsGreen(ImageColor color) => color is ImageColor.Green or ImageColor.Cyan or ImageColor.Yellow or ImageColor.White;
+    public static bool IsGreen(this ImageColor color) => color is ImageColor.Green or ImageColor.Cyan or ImageColor.Yellow or ImageColor.White;
 
-    public static bool IsBlue(ImageColor color) => color is ImageColor.Blue or ImageColor.Cyan or ImageColor.Magenta or ImageColor.White;
+    public static bool IsBlue(this ImageColor color) => color is ImageColor.Blue or ImageColor.Cyan or ImageColor.Magenta or ImageColor.White;
 }

@@ -9,7 +9,7 @@ public static class ImageFormatExtensions
     /// <summary>
     /// None is always present and first; formats without a case below support only None.
     /// </summary>
-    public static IImmutableList<CompressionMethod> GetSupportedCompressionMethods(ImageFormat format)
+    public static IImmutableList<CompressionMethod> GetSupportedCompressionMethods(this ImageFormat format)
     {
         var builder = ImmutableArray.CreateBuilder<CompressionMethod>();
         builder.Add(CompressionMethod.None);

@@ -35,7 +35,7 @@ public static class ImageGeometryUtils
         return new Vector3D(width * voxelXSize, height * voxelYSize, depth * voxelZSize.Value);
     }
 
-    public static Vector3D ComputeImageSize(ImageMetadata metadata)
+    public static Vector3D ComputeImageSize(this ImageMetadata metadata)
     {
         if (metadata == null)
         {
@@ -98,7 +98,7 @@ public static class ImageGeometryUtils
     /// X runs from high to low and Y from low to high around the centre; Z runs in the direction
     /// given by zDirection.
     /// </summary>
-    public static ImageBoundary ComputeImageBoundary(Vector3D position, Vector3D imageSize, int zDirection)
+    public static ImageBoundary ComputeImageBoundary(this Vector3D position, Vector3D imageSize, int zDirection)
     {
         double xFrom = position.X + imageSize.X / 2.0;
         double xTo = position.X - imageSize.X / 2.0;
@@ -169,7 +169,7 @@ public static class ImageGeometryUtils
     /// Takes the union of all boundaries, keeping each axis's orientation; the Z direction of the
     /// first entry applies to all.
     /// </summary>
-    public static ImageBoundary AggregateImageBoundaries(IImmutableList<ImageBoundary> tileBoundaries)
+    public static ImageBoundary AggregateImageBoundaries(this IImmutableList<ImageBoundary> tileBoundaries)
     {
         if (tileBoundaries == null || tileBoundaries.Count == 0)
         {
@@ -204,7 +204,7 @@ public static class ImageGeometryUtils
     /// intersected over all tiles. An empty dictionary makes Min throw.
     /// </summary>
     public static ImageBoundary ComputeMinimalTileBoundaries(
-        IImmutableDictionary<Vector2I, ImageBoundary> tileBoundaries)
+        this IImmutableDictionary<Vector2I, ImageBoundary> tileBoundaries)
     {
         var minTileX = tileBoundaries.Keys.Min(t => t.X);
         var maxTileX = tileBoundaries.Keys.Max(t => t.X);
@@ -246,7 +246,7 @@ public static class ImageGeometryUtils
         return (xFrom, xTo, yFrom, yTo, zFrom, zTo);
     }
 
-    public static (ImageBoundary ImageBoundary, Vector3I ImageSize) RasterizeBoundary(ImageBoundary boundary,
+    public static (ImageBoundary ImageBoundary, Vector3I ImageSize) RasterizeBoundary(this ImageBoundary boundary,
         double voxelXSize, double voxelYSize, double? voxelZSize)
     {
         if (voxelXSize <= 0 || voxelYSize <= 0 || voxelZSize is <= 0)
@@ -337,7 +337,7 @@ public static class ImageGeometryUtils
     /// Intersection of two boundaries, or null when any axis has no overlap; edges that only touch
     /// still count as overlapping.
     /// </summary>
-    public static ImageBoundary? GetOverlapBoundary(ImageBoundary boundary1, ImageBoundary boundary2)
+    public static ImageBoundary? GetOverlapBoundary(this ImageBoundary boundary1, ImageBoundary boundary2)
     {
         // X runs from high to low, so the overlap starts at the lower start and ends at the higher
         // end.
@@ -407,7 +407,7 @@ public static class ImageGeometryUtils
     /// <summary>
     /// Crop counts are in voxels and move each edge inward along its axis's direction.
     /// </summary>
-    public static ImageBoundary CropBoundary(ImageBoundary boundary, int cropSizeXStart, int cropSizeYStart,
+    public static ImageBoundary CropBoundary(this ImageBoundary boundary, int cropSizeXStart, int cropSizeYStart,
         int cropSizeZStart, int cropSizeXEnd, int cropSizeYEnd, int cropSizeZEnd,
         double voxelXSize, double voxelYSize, double? voxelZSize)
     {

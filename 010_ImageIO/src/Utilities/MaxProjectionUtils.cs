@@ -186,14 +186,14 @@ public static class MaxProjectionUtils
     }
 
     /// <summary>
-    /// Maps a stored key to the plane the projection image lies in: X collapse gives ZY... per this
-    /// switch MaxX yields XY, MaxY yields XZ and MaxZ yields ZY; unknown keys throw.
+    /// Maps a stored key to the plane the projection image lies in: collapsing X gives ZY, Y gives
+    /// XZ and Z gives XY; unknown keys throw.
     /// </summary>
     public static ImagePlaneType GetPlaneType(string key) => key switch
     {
-        MaxProjectionXKey => ImagePlaneType.XY,
+        MaxProjectionXKey => ImagePlaneType.ZY,
         MaxProjectionYKey => ImagePlaneType.XZ,
-        MaxProjectionZKey => ImagePlaneType.ZY,
+        MaxProjectionZKey => ImagePlaneType.XY,
         _ => throw new InvalidOperationException("Unsupported maximum projection key: " + key)
     };
 
@@ -301,11 +301,10 @@ public static class MaxProjectionUtils
             ImageSize = GetMaxProjectionImageSize(sourceMetadata.ImageSize, sourceMetadata.HasContiguousTiles, planeType),
             VoxelXSize = valueX,
             VoxelYSize = valueY,
+            // The result is 2D, so the Z voxel size no longer applies.
+            VoxelZSize = null,
+            PlaneType = planeType,
         };
-
-        // The result is 2D, so the Z voxel size no longer applies.
-        newMetadata.VoxelZSize = null;
-        newMetadata.PlaneType = planeType;
 
         return newMetadata;
     }

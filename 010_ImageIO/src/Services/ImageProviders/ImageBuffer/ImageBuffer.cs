@@ -267,7 +267,7 @@ public class ImageBuffer : IImageBuffer
         }
 	}
 
-	public ITask<ImageProviderGetImageResult> GetImage(DatasetPosition datasetPosition)
+	public ITask GetImage(DatasetPosition datasetPosition)
 	{
 		return new GetBufferImageTask(this, datasetPosition);
 	}
@@ -416,7 +416,7 @@ public class ImageBuffer : IImageBuffer
 
 	readonly Dictionary<string, MaxProjImageBuffer> _maxProjImageBuffers = [];
 	Pyramid2DProvider? _imagePyramidProvider;
-	readonly DatasetSize.DatasetSize _discoveredDatasetSize = new(); //available in non-live mode. In Live mode, it's a running accumulation of what have been acquired so far. Reset on new experiment.
+	readonly DatasetSize _discoveredDatasetSize = new(); //available in non-live mode. In Live mode, it's a running accumulation of what have been acquired so far. Reset on new experiment.
 	readonly Dictionary<MetadataKey, ImageMetadata> _metadataCache = [];
 
 	readonly object _objectLock = new();

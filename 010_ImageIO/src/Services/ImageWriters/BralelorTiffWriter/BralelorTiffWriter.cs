@@ -109,7 +109,7 @@ public class BralelorTiffWriter : IImageWriter
         return $"Failed to clean image directory '{imageDirectory}': {ex.Message}";
       }
 
-      string imageOptionalDirectory = Path.Combine(imageDirectory, "_Optional");
+      string imageOptionalDirectory = imageDirectory + ImageWriterUtils.OptionalDataFolderSuffix;
       try
       {
         if (Directory.Exists(imageOptionalDirectory))
@@ -286,17 +286,19 @@ public class BralelorTiffWriter : IImageWriter
       // Get the writer and viewer context for the settings profile and position
       var (writer, viewer) = GetWriter(metadata!);
 
-      if (metadata != null)
+      if (metadata != null && viewer.Viewer.FirstSeries.SeriesAxes![0].Count != metadata.ImageSize.TimePoints)
       {
         // Resize time axis to accommodate more planes
-        foreach (var writerChannel in viewer.Viewer.Channels)
+        var replacement = viewer.Viewer.DeepCopy();
+        foreach (var writerChannel in replacement.Channels)
         {
           foreach (var writerSeries in writerChannel.Levels)
           {
             // Update the time axis to the number of time points in the image metadata.
-            writerSeries.SeriesAxes[0].Count = metadata.ImageSize.TimePoints;
+            writerSeries.SeriesAxes![0].Count = metadata.ImageSize.TimePoints;
           }
         }
+        writer.UpdateViewer(viewer, replacement);
       }
 
       var l = viewer.Viewer.Channels[channel].Levels[level];
@@ -338,7 +340,7 @@ public class BralelorTiffWriter : IImageWriter
     }
 
     string imageName = ImageWriterUtils.GetImageName(metadata);
-    string directory = ImageWriterUtils.GetImageDirectory(metadata, ExperimentDirectory);
+    string directory = ImageWriterUtils.GetImageDirectory(metadata, ExperimentDirectory, null);
     var file = Path.Combine(directory, $"{imageName}.bralelor.tif");
 
     // Ensure the directory exists
@@ -349,7 +351,8 @@ public class BralelorTiffWriter : IImageWriter
 
     var commonType = GetCommonType(metadata.ImageSize.BytesPerPixel);
     var creationGuid = Guid.NewGuid();
-    var creationExtra = WriterTools.FormatCreationHistoryForExtras($"{metadata.CompanyName}, {metadata.SoftwareName}, V{metadata.SoftwareVersion}", creationGuid);
+    var agent = $"{metadata.CompanyName}, {metadata.SoftwareName}, V{metadata.SoftwareVersion}";
+    var creationExtra = WriterTools.FormatCreationHistoryForExtras(agent, creationGuid, 0, []);
 
     var levelTemplate = new WriterViewer
     {
@@ -388,7 +391,7 @@ public class BralelorTiffWriter : IImageWriter
                 Block = ToXyz(_blockSize),
                 SeriesAxes =
                 [
-                    new Axis(AxisCategory.Time, metadata.ImageSize.TimePoints),
+                    new Axis(AxisCategory.T, metadata.ImageSize.TimePoints),
                 ],
                 BinCount = 65536, // Setting the bin count
             };
@@ -401,12 +404,14 @@ public class BralelorTiffWriter : IImageWriter
     {
       VoxelsCompression = CompressionStrategy,
       StatsCompression = CompressionStrategy,
-      CompressionThreads = 1
+      CompressionThreads = 1,
+      // Makes the archive file readable as a TIFF too.
+      TiffSoftwareAscii = agent
     };
     // The archive must be started before the viewer is added.
     newWriter.StartArchive(imageName, [creationExtra]);
 
-    var viewer = newWriter.AddViewer(levelTemplate);
+    var viewer = newWriter.AddViewer(levelTemplate, 0, 0);
     _writers[key] = (newWriter, viewer);
 
     return (newWriter, viewer);

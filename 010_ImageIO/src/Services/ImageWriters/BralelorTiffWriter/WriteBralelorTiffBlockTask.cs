@@ -1,14 +1,13 @@
 using System.Collections.Immutable;
+using System.Runtime.InteropServices;
 using PelneNex;
-using PelneNex.Writing;
+using PelneNex.Common;
 using ImageIO.Models;
-using ImageIO.Services.ImageProviders;
 using ImageIO.Utilities;
-using SoftwareCommon.Extensions;
-using SoftwareCommon.IO.Tasks;
 using SoftwareCommon.Models.Core;
 using SoftwareCommon.Models.Math;
 using SoftwareCommon.Models.Tasks;
+using SoftwareCommon.Services.MemoryManager;
 
 namespace ImageIO.Services.ImageWriters.BralelorTiffWriter;
 
@@ -147,6 +146,89 @@ internal class WriteBralelorTiffBlockTask : ITask
               _hasExecuted = value;
           }
       }
+    }
+
+    /// <summary>
+    /// Builds the block and its stats, writes them through the writer and passes both on to the
+    /// block of the next level. Level 0 stacks the block's planes of its tile; higher levels
+    /// average each block below over the level factor and merge their stats. Blocks are
+    /// zero-padded at the volume edges.
+    /// </summary>
+    public TaskResult Execute(IImmutableList<DetailedTaskResult> prerequisitesResults, int threadCount,
+        MemoryManager memoryManager, CancellationToken cancellationToken)
+    {
+        var blockLength = _blockSize.X * _blockSize.Y * _blockSize.Z * _bytesPerPixel;
+        memoryManager.AllocateData(Id, blockLength);
+        var block = new byte[blockLength];
+        var planeLength = _blockSize.X * _blockSize.Y * _bytesPerPixel;
+        ImageMetadata? metadata = null;
+        BralelorBlockStats stats;
+        if (IsFullResolution)
+        {
+            metadata = _writer.Source.GetImageMetadata(LastPlanePosition)!;
+            var (width, height) = (metadata.ImageSize.Width, metadata.ImageSize.Height);
+            for (var z = 0; z < prerequisitesResults.Count; z++)
+            {
+                ImageUtils.CopyRegion((byte[])prerequisitesResults[z].Data!, block.AsSpan(z * planeLength), 0, 0, 0, 0,
+                    width, height, width * _bytesPerPixel, _blockSize.X * _bytesPerPixel, _bytesPerPixel);
+            }
+
+            stats = GetStats(block, _bytesPerPixel);
+        }
+        else
+        {
+            stats = new BralelorBlockStats(0, double.MaxValue, double.MinValue, 0, 0, 0, 1, new long[65536]);
+            for (var i = 0; i < prerequisitesResults.Count; i++)
+            {
+                var (prereqBlock, prereqStats) = ((byte[], BralelorBlockStats))prerequisitesResults[i].Data!;
+                Downsample(prereqBlock, block, _prereqOffsets[i]);
+                stats = CombineStats(stats, prereqStats);
+            }
+        }
+
+        ReadOnlySpan<byte> voxels = block;
+        var serializedStats = SerializeStats(stats);
+        // The writer stores blocks and stats Zstd-compressed whenever its strategy is not 0.
+        if (_writer.CompressionStrategy != 0)
+        {
+            var compressedVoxels = new byte[Zstd.GetCompressBound(block.Length)];
+            var voxelsLength = Zstd.Compress(block, compressedVoxels, _writer.CompressionStrategy);
+            var compressedStats = new byte[Zstd.GetCompressBound(serializedStats.Length)];
+            var statsLength = Zstd.Compress(serializedStats, compressedStats, _writer.CompressionStrategy);
+            if (Zstd.IsError(voxelsLength) || Zstd.IsError(statsLength))
+                return TaskResult.Failure($"Error during compression to Zstandard, error code: {voxelsLength}, {statsLength}");
+            voxels = compressedVoxels.AsSpan(0, voxelsLength);
+            serializedStats = compressedStats.AsSpan(0, statsLength);
+        }
+
+        var error = _writer.WriteBlock(voxels, serializedStats, Level, BlockId, metadata, _channel);
+        if (error != null)
+            return TaskResult.Failure(error);
+
+        HasExecuted = true;
+        return TaskResult.Success((block, stats));
+    }
+
+    /// <summary>
+    /// Averages a block of the level below over the level factor into its part of this block.
+    /// </summary>
+    private void Downsample(byte[] source, byte[] destination, Vector3I offset)
+    {
+        var (fx, fy, fz) = (_levelFactor.X, _levelFactor.Y, _levelFactor.Z);
+        var destinationVoxels = MemoryMarshal.Cast<byte, ushort>(destination);
+        var sourceVoxels = MemoryMarshal.Cast<byte, ushort>(source);
+        for (var z = 0; z < _prereqBlockSize.Z; z++)
+        for (var y = 0; y < _prereqBlockSize.Y; y++)
+        for (var x = 0; x < _prereqBlockSize.X; x++)
+        {
+            long sum = 0;
+            for (var k = 0; k < fz; k++)
+            for (var j = 0; j < fy; j++)
+            for (var i = 0; i < fx; i++)
+                sum += sourceVoxels[((z * fz + k) * _blockSize.Y + y * fy + j) * _blockSize.X + x * fx + i];
+            destinationVoxels[((offset.Z + z) * _blockSize.Y + offset.Y + y) * _blockSize.X + offset.X + x] =
+                (ushort)((sum + fx * fy * fz / 2) / (fx * fy * fz));
+        }
     }
 
     /// <summary>

@@ -15,8 +15,6 @@ using ImageIO.Services.ImageWriters.OMETiffStackWriter.Utilities;
 using ImageIO.Services.ImageWriters.PyramidTiffStackWriter;
 using ImageIO.Services.ImageWriters.Services;
 using ImageIO.Utilities;
-using ImageIO.Utilities.Histogram;
-using ImageIO.Utilities.HistogramProducer;
 using SoftwareCommon.Models.Math;
 using SoftwareCommon.Models.Tasks;
 using SoftwareCommon.Services.MemoryManager;

@@ -1,7 +1,6 @@
 using System.Collections.Immutable;
 using ImageIO.Models;
 using ImageIO.Services.ImageProviders.HistogramProvider;
-using ImageIO.Services.ImageReaders;
 using ImageIO.Services.ImageWriters.Services;
 using SoftwareCommon.Models.Core;
 using SoftwareCommon.Models.Tasks;

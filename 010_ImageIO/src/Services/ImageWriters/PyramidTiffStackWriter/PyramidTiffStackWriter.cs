@@ -5,7 +5,6 @@ using ImageIO.Services.ImageProviders;
 using ImageIO.Services.ImageProviders.ImageBuffer;
 using ImageIO.Services.ImageProviders.PyramidProvider;
 using ImageIO.Services.ImageWriters.Services;
-using SoftwareCommon.Extensions;
 using SoftwareCommon.Models.Math;
 using SoftwareCommon.Models.Tasks;
 using SoftwareCommon.Services.MemoryManager;
@@ -598,7 +597,7 @@ public class PyramidTiffStackWriter(Func<DatasetPosition, ITask> writeBaseLevelT
             datasetPosition.TimePoint, datasetPosition.TileId, metadata.ImageSize.Tiles, datasetPosition.View,
             metadata.ImageSize.Views, metadata.ChannelNames[datasetPosition.Channel!.Value], datasetPosition.Plane,
             metadata.HasContiguousTiles,
-            suffix: $"{PyramidSuffix}{factor:00}");
+            customSuffix: $"{PyramidSuffix}{factor:00}");
 
         var imageFileName = Path.Combine(imageDirectory, fileName);
 

@@ -2,8 +2,6 @@ using ImageIO.Models;
 using ImageIO.Services.ImageProviders;
 using ImageIO.Services.ImageProviders.PyramidProvider;
 using ImageIO.Utilities;
-using ImageIO.Utilities.Histogram;
-using ImageIO.Utilities.HistogramProducer;
 using SoftwareCommon.Models.Core;
 using SoftwareCommon.Models.Math;
 using SoftwareCommon.Models.Tasks;

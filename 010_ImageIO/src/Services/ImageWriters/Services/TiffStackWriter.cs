@@ -1,4 +1,5 @@
 using PelneNex.Common;
+using Tiff = BitMiracle.LibTiff.Classic.Tiff;
 using BitMiracle.LibTiff.Classic;
 using ImageIO.Models;
 using ImageIO.Utilities.Jetraw;

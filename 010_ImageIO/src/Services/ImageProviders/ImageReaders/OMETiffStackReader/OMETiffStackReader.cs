@@ -521,7 +521,7 @@ public class OMETiffStackReader : IImageReader
 				return "Invalid time increment unit.";
 
 			if (pixelsElement.Attribute("Type")?.Value != "uint16")
-				return "Invalid physical size X unit.";
+				return "Invalid pixel type.";
 
 			if (pixelsElement.Attribute("DimensionOrder")?.Value != "XYZCT")
 				return "Invalid dimension order.";

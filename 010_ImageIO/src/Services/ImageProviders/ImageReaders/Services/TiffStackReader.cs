@@ -7,6 +7,7 @@ using SoftwareCommon.Models.Math;
 using SoftwareCommon.Services.MemoryManager;
 using System.Collections.Immutable;
 using PelneNex.Common;
+using Tiff = BitMiracle.LibTiff.Classic.Tiff;
 using SoftwareCommon.Utilities;
 
 namespace ImageIO.Services.ImageProviders.ImageReaders.Services;
@@ -107,7 +108,7 @@ public class TiffStackReader
 
                     lock (_objectLock)
                     {
-                        if (_imageFileOffsets.TryGetValue(filePath, out var existingImageFileOffsets) && existingImageFileOffsets.Count > 0)
+                        if (!_imageFileOffsets.TryGetValue(filePath, out var existingImageFileOffsets) || existingImageFileOffsets.Count < imageFileOffsets.Count)
                         {
                             _imageFileOffsets[filePath] = imageFileOffsets;
                         }

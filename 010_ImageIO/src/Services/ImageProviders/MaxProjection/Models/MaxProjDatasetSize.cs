@@ -117,7 +117,7 @@ internal class MaxProjDatasetSize : ModifiableObject, IDatasetSize
             if (HasContiguousTiles)
             {
                 // Get 1 dataset image metadata for the first tile
-                var datasetPosition = new DatasetPosition(timePoint: 1, settingsProfile, position, (1, 1), plane: 1, channel: 1);
+                var datasetPosition = new DatasetPosition(1, settingsProfile, position, (1, 1), 1, 1, 0);
                 var imageSize = _sourceProvider.GetImageMetadata(datasetPosition)?.ImageSize;
                 if (imageSize == null)
                 {

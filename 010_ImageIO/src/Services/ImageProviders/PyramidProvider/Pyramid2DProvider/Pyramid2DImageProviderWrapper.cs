@@ -3,14 +3,12 @@ using ImageIO.Models;
 using ImageIO.Models.DatasetSize;
 using ImageIO.Services.ImageProviders.ImageBuffer;
 using ImageIO.Services.ImageProviders.PyramidProvider.Pyramid2DProvider.Models;
-using ImageIO.Services.ImageProviders.PyramidProvider.Pyramid2DProvider.Utilities;
 using ImageIO.Utilities;
 using SoftwareCommon.Models.Core;
 using SoftwareCommon.Models.Math;
 using SoftwareCommon.Models.Tasks;
 using SoftwareCommon.Services.MemoryManager;
 using SoftwareCommon.Utilities;
-using SoftwareCommon.Utilities.Debug;
 
 namespace ImageIO.Services.ImageProviders.PyramidProvider.Pyramid2DProvider;
 

@@ -215,7 +215,7 @@ internal class OMEXmlWriter
 
                 if (metadata.AcquisitionDateTime != null)
                 {
-                    xImage.Add(new XElement("AcquisitionDate", metadata.AcquisitionDateTime.Value.ToString("O")));
+                    xImage.Add(new XElement(XmlNamespace + "AcquisitionDate", metadata.AcquisitionDateTime.Value.ToString("O")));
                 }
 
                 if (metadata.HasContiguousTiles == false && metadata.ImageSize.Tiles != new Vector2I(1, 1))
