@@ -4,8 +4,6 @@ using AlignmentStep.Utility;
 using System.Collections.Immutable;
 using System.Text.Json.Serialization;
 using SoftwareCommon.Models.Core;
-using SoftwareCommon.Models.IO;
-using SoftwareCommon.Models.Settings.Preferences;
 using SoftwareCommon.Models.Settings.UserSettings;
 using SoftwareCommon.Services;
 

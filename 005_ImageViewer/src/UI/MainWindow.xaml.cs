@@ -4,7 +4,6 @@ using ImageIO.Models;
 using ImageViewer.Models;
 using ImageIO.Services.ImageProviders;
 using ImageIO.Services.Enhancers;
-using SoftwareCommon.Extensions;
 using SoftwareCommon.Models.Core;
 using ImageViewer.UI;
 

@@ -5,7 +5,6 @@ using ImageIO.Models.Loaders;
 using ImageIO.Services.Enhancers;
 using ImageIO.Services.ImageProviders;
 using ImageViewer.Models;
-using SoftwareCommon.Extensions;
 using SoftwareCommon.Models.Core;
 using SoftwareCommon.Models.Math;
 

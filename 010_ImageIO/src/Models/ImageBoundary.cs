@@ -1,5 +1,4 @@
 using SoftwareCommon.Models.Math;
-using SoftwareCommon.Types;
 
 namespace ImageIO.Models;
 

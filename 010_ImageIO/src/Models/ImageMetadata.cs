@@ -3,10 +3,7 @@ using System.Collections.Immutable;
 using System.ComponentModel;
 using System.Text.Json.Serialization;
 using Config;
-using SoftwareCommon.Data;
 using SoftwareCommon.Models.Math;
-using SoftwareCommon.Types;
-using SoftwareCommon.Utils;
 
 namespace ImageIO.Models;
 

@@ -5,7 +5,6 @@ using ImageIO.Utilities;
 using SoftwareCommon.Models.Core;
 using SoftwareCommon.Models.Math;
 using SoftwareCommon.Models.Tasks;
-using SoftwareCommon.Optional;
 using SoftwareCommon.Services.MemoryManager;
 using SoftwareCommon.Services.MemoryManager.Models;
 using System.Collections.Immutable;

@@ -5,7 +5,6 @@ using ImageIO.Models.DatasetSize;
 using ImageIO.Services.ImageProviders;
 using ImageIO.Services.ImageProviders.PyramidProvider;
 using PostProcessingCommon.Utilities;
-using SoftwareCommon.Models.Logging;
 using SoftwareCommon.Models.Math;
 using SoftwareCommon.Models.Tasks;
 using System.Collections.Concurrent;

@@ -10,7 +10,6 @@ using ImageIO.Services.ImageProviders.PyramidProvider;
 using ImageIO.Utilities;
 using PostProcessingCommon.Services.RetiledImageProvider.Models;
 using PostProcessingCommon.Utilities;
-using SoftwareCommon.Models.General;
 using SoftwareCommon.Models.Math;
 using SoftwareCommon.Models.Tasks;
 

@@ -5,7 +5,6 @@ using SoftwareCommon.Models.Math;
 using SoftwareCommon.Models.Tasks;
 using SoftwareCommon.Services.MemoryManager;
 using ImageIO.Models;
-using SoftwareCommon.Services.TaskOrchestrator.Models;
 
 namespace ImageIO.Services.ImageProviders.MaxProjection;
 

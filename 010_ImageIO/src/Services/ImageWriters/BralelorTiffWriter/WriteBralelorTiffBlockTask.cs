@@ -4,8 +4,6 @@ using PelneNex.Writing;
 using ImageIO.Models;
 using ImageIO.Services.ImageProviders;
 using ImageIO.Utilities;
-using SoftwareCommon.Extensions;
-using SoftwareCommon.IO.Tasks;
 using SoftwareCommon.Models.Core;
 using SoftwareCommon.Models.Math;
 using SoftwareCommon.Models.Tasks;

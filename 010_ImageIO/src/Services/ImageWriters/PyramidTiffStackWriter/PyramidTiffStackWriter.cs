@@ -5,7 +5,6 @@ using ImageIO.Services.ImageProviders;
 using ImageIO.Services.ImageProviders.ImageBuffer;
 using ImageIO.Services.ImageProviders.PyramidProvider;
 using ImageIO.Services.ImageWriters.Services;
-using SoftwareCommon.Extensions;
 using SoftwareCommon.Models.Math;
 using SoftwareCommon.Models.Tasks;
 using SoftwareCommon.Services.MemoryManager;

@@ -4,7 +4,6 @@ using ImageIO.Models;
 using ImageIO.Services.ImageProviders;
 using ImageIO.Services.ImageProviders.PyramidProvider;
 using ImageIO.Services.ImageWriters.Services;
-using SoftwareCommon.Extensions;
 using SoftwareCommon.Models.Core;
 using SoftwareCommon.Models.Math;
 using SoftwareCommon.Models.Tasks;

@@ -7,7 +7,6 @@ using ImageIO.Models;
 using ImageIO.Models.DatasetSize;
 using ImageIO.Services.ImageProviders;
 using SoftwareCommon.Models.Core;
-using SoftwareCommon.Models.General;
 using SoftwareCommon.Models.Math;
 
 namespace PostProcessingCommon.Services.RetiledImageProvider.Models

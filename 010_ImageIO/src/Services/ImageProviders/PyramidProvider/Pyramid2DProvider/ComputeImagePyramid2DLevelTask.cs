@@ -7,7 +7,6 @@ using SoftwareCommon.Models.Tasks;
 using SoftwareCommon.Services.MemoryManager;
 using SoftwareCommon.Services.MemoryManager.Models;
 using SoftwareCommon.Utilities;
-using SoftwareCommon.Utilities.Debug;
 
 namespace ImageIO.Services.ImageProviders.PyramidProvider.Pyramid2DProvider;
 

@@ -10,7 +10,6 @@ using SoftwareCommon.Models.Math;
 using SoftwareCommon.Models.Tasks;
 using SoftwareCommon.Services.MemoryManager;
 using SoftwareCommon.Utilities;
-using SoftwareCommon.Utilities.Debug;
 
 namespace ImageIO.Services.ImageProviders.PyramidProvider.Pyramid2DProvider;
 

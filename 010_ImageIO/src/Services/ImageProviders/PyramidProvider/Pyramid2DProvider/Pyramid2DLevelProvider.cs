@@ -9,7 +9,6 @@ using SoftwareCommon.Models.Core;
 using SoftwareCommon.Models.Math;
 using SoftwareCommon.Models.Tasks;
 using SoftwareCommon.Utilities;
-using SoftwareCommon.Utilities.Debug;
 
 namespace ImageIO.Services.ImageProviders.PyramidProvider.Pyramid2DProvider;
 

@@ -1,7 +1,6 @@
 using System.Collections.Immutable;
 using ImageIO.Models;
 using ImageIO.Utilities;
-using SoftwareCommon.Extensions;
 using SoftwareCommon.Models.Core;
 using SoftwareCommon.Models.Math;
 

@@ -2,10 +2,8 @@ using System.Collections.Concurrent;
 using System.Collections.Immutable;
 using ImageIO.Models;
 using ImageIO.Models.DatasetSize;
-using SoftwareCommon.Extensions;
 using SoftwareCommon.Models.Core;
 using SoftwareCommon.Models.Math;
-using SoftwareCommon.Utilities.Debug;
 
 namespace ImageIO.Services.ImageProviders.PyramidProvider.Pyramid2DProvider.Models;
 

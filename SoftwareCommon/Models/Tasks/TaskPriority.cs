@@ -1,0 +1,12 @@
+namespace SoftwareCommon.Models.Tasks;
+
+/// <summary>
+/// The order in which the orchestrator runs pending tasks: higher first.
+/// </summary>
+public enum TaskPriority
+{
+    Background,
+    Low,
+    Normal,
+    High,
+}
