@@ -14,9 +14,13 @@ namespace PelneNex
         StoreBinary,
         Archived = 1301,
         Attached,
+        AttachedInline,
         Store = 1401,
         Series,
         Viewer,
+        Group,
+        Tiff = 1501,
+        TiffBinary,
         NodeIndex = 1601,
         ContainerIndex,
     }

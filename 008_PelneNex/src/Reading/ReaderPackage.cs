@@ -16,6 +16,15 @@ namespace PelneNex.Reading
         public readonly ReaderPackage Successor;
 
         /// <summary>
+        /// Room is made for <paramref name="childCount"/> children, which the caller fills in.
+        /// </summary>
+        public ReaderPackage(long identifier = 0, long contentOffset = 0, long contentBytes = 0, ushort contentType = 0, ReaderPackage parent = null, int childCount = 0)
+        {
+            (Identifier, ContentOffset, ContentBytes, ContentType, Parent) = (identifier, contentOffset, contentBytes, contentType, parent);
+            Children = new ReaderPackage[childCount];
+        }
+
+        /// <summary>
         /// Example: "[1001] #5(#2)(x3) offset=1,024 content=512b". Parent and child count appear
         /// only when present.
         /// </summary>

@@ -54,7 +54,7 @@ namespace PelneNex.Reading
 
             if (archiveRecord.IsRecordType(Constants.AIVI) && recordAddress >= 48)
             {
-                stream.Position -= 48;
+                stream.Position = recordAddress - 48;
                 var preRecord = stream.ReadStruct<Record>();
                 if (preRecord.IsRecordType(Constants.IVIA))
                     pairs.Add((recordAddress, preRecord));

@@ -481,12 +481,12 @@ namespace PelneNex.Writing
 
         Stream IWriterToolsCallbacks.GetContentStream() => this.BaseStream;
 
-        (long Voxels, long Stats) IWriterToolsCallbacks.GetOrWriteTiffTables(IWriterViewerContext cx, int channel, int level, long volume)
+        (long, long) IWriterToolsCallbacks.GetOrWriteTiffTables(IWriterViewerContext cx, int channel, int level, long volume)
         {
             // The stats table follows the voxel table by BlockCount × 8 bytes, the same stride
             // used in WriteStoreBinary.
             var blockOffsetBytes = checked(cx.Viewer.Channels[channel].Levels[level].BlockCount * 8);
-            var offset = checked(Series[cx.GetSeriesId(channel, level)].BlockOffset + ((Context)cx).TableOffsets[channel][level] + (volume * blockOffsetBytes * 4));
+            var offset = checked(-((Context)cx).OffsetOrigin + ((Context)cx).TableOffsets[channel][level] + (volume * blockOffsetBytes * 4));
             return (offset, checked(offset + blockOffsetBytes));
         }
 

@@ -468,7 +468,7 @@ public sealed class IncrementalArchiveWriter : IArchiveWriter, IWriterToolsCallb
 		return WriterTools.WriteAttachedNode(this, items, reservedIdOrZero, parent);
 	}
 
-	public IWriterViewerContext AddViewer(WriterViewer viewer, long reservedIdOrZero, long parent)
+	public IWriterViewerContext AddViewer(WriterViewer viewer, long reservedIdOrZero = 0, long parent = 0)
 	{
 		var invalid = Array.FindIndex(viewer.Channels, i => i.Levels.Length == 0 || !i.Levels[0].IsFormatValid);
 		if (invalid != -1) throw new ArgumentException($"Channel {invalid} does not have a valid full resolution series.");
@@ -587,7 +587,7 @@ public sealed class IncrementalArchiveWriter : IArchiveWriter, IWriterToolsCallb
 		PrepStoreWrite(voxels.Length + stats.Length).WriteData(info, block, voxels, stats);
 	}
 
-	public (long, long) GetAddressOfBlock(long seriesId, long block, bool stats)
+	public (long BlockOffset, long BlockBytes) GetAddressOfBlock(long seriesId, long block, bool stats)
 		=> Series[seriesId].FindTableValues(BaseStream, block, stats);
 
 	public bool TryFlush(long expectedBytes = 0)
@@ -616,8 +616,8 @@ public sealed class IncrementalArchiveWriter : IArchiveWriter, IWriterToolsCallb
 		var cx = WriterTools.CheckContext<Context>(context);
 		using (var _1 = Package(PackageType.Viewer, cx.ViewerId, cx.ViewerParentId))
 			WriterTools.WriteViewerJson(BaseStream, cx);
-		var compressVoxels = IsVoxelsCompressed ? Constants.ZSTD : 0u;
-		var compressStats = IsStatsCompressed ? Constants.ZSTD : 0u;
+		var compressVoxels = IsVoxelsCompressed ? Constants.ZSTD : (FourCC)0u;
+		var compressStats = IsStatsCompressed ? Constants.ZSTD : (FourCC)0u;
 		for (var c = 0; c < cx.Viewer.Channels.Length; ++c)
 		{
 			var s1 = cx.Viewer.Channels[c].Levels[0];

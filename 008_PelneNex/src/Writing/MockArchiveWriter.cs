@@ -89,7 +89,7 @@ public class MockArchiveWriter : IArchiveWriter
     public void WriteBlock(long series, long block, ReadOnlySpan<byte> voxels, bool isVoxelsCompressed, ReadOnlySpan<byte> stats, bool isStatsCompressed) { }
 
     /// <inheritdoc/>
-    public (long addressOrNegative, long length) GetAddressOfBlock(long series, long block, bool stats) => (-1, -1);
+    public (long BlockOffset, long BlockBytes) GetAddressOfBlock(long series, long block, bool stats) => (-1, -1);
 
     /// <inheritdoc/>
     public bool TryFlush(long explectedBytes = 0) => true;

@@ -46,7 +46,7 @@ public static void WriteArchiveFinish(Stream stream, long archiveContentStart, l
 		// packages plus the INDX itself that is 4 × 56 = 224 bytes.
 		long indxContentBytes = checked((index.Count + 1) * 56); // +1 for the INDX record itself.
 
-		Record indxRecord = new Record(Constants.PACK, (ushort)989, indexId, 0L, indxContentBytes, default(FourCC), 0L);
+		Record indxRecord = new Record(Constants.PACK, (ushort)PackageType.ContainerIndex, indexId, 0L, indxContentBytes, default(FourCC), 0L);
 		stream.WriteStruct(indxRecord);
 
 		// Write sorted ID index
@@ -299,7 +299,7 @@ public static long WriteAttachedNode(IWriterToolsCallbacks writer, IEnumerable<W
 }
 
 /// Formats the "history" creation event for inclusion in an <c>extras</c> string[] entry. Returns an empty string when <paramref name="agent"/> is null or blank.
-public static string FormatCreationHistoryForExtras(string agent, Guid lineage, long referenceId, string[] historyExtras)
+public static string FormatCreationHistoryForExtras(string agent, Guid lineage, long referenceId = 0, string[] historyExtras = null)
 {
 	if (string.IsNullOrWhiteSpace(agent)) return "";
 
@@ -707,7 +707,7 @@ public static bool IsRange(IList<long> list)
 #region Convenience
 
 public static T CheckContext<T>(IWriterViewerContext context)
-	=> context.IsValid && context is T t ? t : throw new ArgumentException(context.IsValid ? $"Expected {nameof(T)}, not {context.GetType().Name}." : "Invalid context.");
+	=> context.IsValid && context is T t ? t : throw new ArgumentException(context.IsValid ? $"Expected {typeof(T).Name}, not {context.GetType().Name}." : "Invalid context.");
 #endregion
 
 /// <summary>
@@ -730,7 +730,7 @@ public static void WriteTiff(IWriterToolsCallbacks writer, IWriterViewerContext 
 	// Falls back to a T axis covering the whole series length when the first series axis is not a
 	// matching time axis.
 	var time = viewerForTiff.Viewer.FirstSeries.SeriesAxesOrDefault.First();
-	if (time.Category != AxisCategory.T || time.Length != viewerForTiff.Viewer.FirstSeries.Length)
+	if (time.Category != AxisCategory.T || time.Count != viewerForTiff.Viewer.FirstSeries.Length)
 		time = new Axis(AxisCategory.T, viewerForTiff.Viewer.FirstSeries.Length);
 
 	long id       = writer.GetNextId();
