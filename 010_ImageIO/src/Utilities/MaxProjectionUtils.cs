@@ -258,8 +258,8 @@ public static class MaxProjectionUtils
             var (totalWidth, totalHeight, tiles) = planeType switch
             {
                 ImagePlaneType.XY => (imageSize.TotalWidth, imageSize.TotalHeight, imageSize.Tiles),
-                ImagePlaneType.XZ => (imageSize.TotalWidth, imageSize.Planes, (imageSize.Tiles.X, tileDepth)),
-                ImagePlaneType.ZY => (imageSize.Planes, imageSize.TotalHeight, (tileDepth, imageSize.Tiles.Y)),
+                ImagePlaneType.XZ => (imageSize.TotalWidth, imageSize.Planes, (Vector2I)(imageSize.Tiles.X, tileDepth)),
+                ImagePlaneType.ZY => (imageSize.Planes, imageSize.TotalHeight, (Vector2I)(tileDepth, imageSize.Tiles.Y)),
                 _ => throw new InvalidOperationException($"Unsupported plane type: {planeType}")
             };
 

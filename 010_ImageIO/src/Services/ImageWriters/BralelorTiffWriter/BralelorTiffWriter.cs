@@ -386,8 +386,8 @@ public class BralelorTiffWriter : IImageWriter
             {
                 SampleType = commonType,
                 VolumeBounds = ToXyz(_levelSizes[j]),
-                VolumeAxesStart = start, // start should be same across different levels
-                VolumeAxesStep = step,
+                VolumeAxesStart = (start.X, start.Y, start.Z), // start should be same across different levels
+                VolumeAxesStep = (step.X, step.Y, step.Z),
                 Block = ToXyz(_blockSize),
                 SeriesAxes =
                 [

@@ -215,7 +215,7 @@ internal class WriteBralelorTiffBlockTask : ITask
     private void Downsample(byte[] source, byte[] destination, Vector3I offset)
     {
         var (fx, fy, fz) = (_levelFactor.X, _levelFactor.Y, _levelFactor.Z);
-        var destinationVoxels = MemoryMarshal.Cast<byte, ushort>(destination);
+        var destinationVoxels = MemoryMarshal.Cast<byte, ushort>(destination.AsSpan());
         var sourceVoxels = MemoryMarshal.Cast<byte, ushort>(source);
         for (var z = 0; z < _prereqBlockSize.Z; z++)
         for (var y = 0; y < _prereqBlockSize.Y; y++)

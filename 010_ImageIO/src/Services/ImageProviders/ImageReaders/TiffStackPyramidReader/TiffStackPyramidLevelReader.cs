@@ -13,7 +13,7 @@ namespace ImageIO.Services.ImageProviders.ImageReaders.TiffStackPyramidReader
     /// Serves one downsampled level by mapping each dataset position to the TIFF stack file that
     /// holds it; metadata is always taken from the base level provider.
     /// </summary>
-    public class TiffStackPyramidLevelReader : Pyramid2DProvider.Pyramid2DLevelProvider
+    public class TiffStackPyramidLevelReader : PyramidProvider.Pyramid2DProvider.Pyramid2DLevelProvider
     {
         private readonly ILogManager _logManager;
         private readonly TiffStackReader _tiffStackReader = new TiffStackReader();

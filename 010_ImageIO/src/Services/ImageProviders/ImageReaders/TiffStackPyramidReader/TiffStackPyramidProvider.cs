@@ -1,4 +1,5 @@
 using System.Collections.Immutable;
+using ImageIO.Models;
 using ImageIO.Services.ImageProviders.PyramidProvider;
 using ImageIO.Utilities;
 using SoftwareCommon.Models.Math;

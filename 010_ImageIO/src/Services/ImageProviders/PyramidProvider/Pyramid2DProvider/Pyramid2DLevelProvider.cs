@@ -124,7 +124,7 @@ public class Pyramid2DLevelProvider : IImageProvider
             coordinates = new Vector3D(tileBoundary.Center.X, tileBoundary.Center.Y, baseImageMetadata.Coordinates.Z);
         }
 
-        ImageMetadata imageMetadata = baseImageMetadata with
+        imageMetadata = baseImageMetadata with
         {
             TileId = datasetPosition.TileId,
             VoxelXSize = voxelXSize,
