@@ -7,7 +7,11 @@ namespace SoftwareCommon.Models.Tasks;
 /// One unit of work in a dependency graph, identified by value through <see cref="Id"/>: tasks with
 /// equal ids are one task and share one result. The orchestrator runs the
 /// <see cref="Prerequisites"/> first, then <see cref="Execute"/> with their results in the same
-/// order, inside <c>MemoryManager.EnterTask(Id)</c>.
+/// order, inside <c>MemoryManager.EnterTask(Id)</c>. It keeps the result as a
+/// <see cref="DetailedTaskResult"/> with the cache behaviour registered for it
+/// (<c>MemoryManager.TryGetDataInfo(Id, ...)</c>), lets go of it with <c>ReleaseData(Id, Id)</c> when
+/// no owner or dependent needs it any more, and drops it when the memory manager reports it
+/// unloaded (<c>DataUnloaded</c>) or the task failed (<c>RemoveData(Id)</c>).
 /// </summary>
 public interface ITask
 {
@@ -44,7 +48,8 @@ public interface ITask
     bool CanExecute() => true;
 
     /// <summary>
-    /// Called when the task is reset for a rerun, so it can release what it holds.
+    /// Called when the task is reset (before a rerun, or when the orchestrator drops it), so it
+    /// can release the data it reserved.
     /// </summary>
     void OnTaskReset(Services.MemoryManager.MemoryManager memoryManager)
     {

@@ -17,8 +17,9 @@ namespace SoftwareCommon.Services.MemoryManager;
 /// <see cref="CacheBehavior.UnloadFinalResult"/> data is unloaded as soon as its last holder lets go.
 /// </para>
 /// <para>
-/// Buffers: <c>AllocateBuffer</c> hands out a scratch array under a new id, waiting while other
-/// buffers in use fill the limit, and returns false only when cancelled. A buffer is held by the
+/// Buffers: <c>AllocateBuffer</c> hands out a scratch array under a new id, waiting while buffers
+/// of other running tasks fill the limit (it is granted over the limit when no other task could
+/// give one back), and returns false only when cancelled. A buffer is held by the
 /// task that runs when it is allocated (see <see cref="EnterTask"/>), or by itself outside a task.
 /// <see cref="ReleaseBuffer"/> gives it back; a buffer whose holders are all gone (the task's scope
 /// ended, <see cref="ReleaseData"/> by the last holder) is given back too. Given-back arrays are
@@ -126,11 +127,12 @@ public class MemoryManager
             else
                 _entries[id] = entry = new Entry();
 
+            // Held first, so that making room can't unload the entry itself.
+            entry.Holders.Add(id);
             MakeRoom(size, unloaded);
             entry.Size = size;
             entry.Behavior = behavior;
             entry.LastUse = ++_useCounter;
-            entry.Holders.Add(id);
             _usedSize += size;
         }
 
