@@ -399,7 +399,7 @@ public class BralelorTiffWriter : IImageWriter
         }
     }
 
-    var os = File.OpenWrite(file);
+    var os = File.Open(file, FileMode.Create, FileAccess.ReadWrite);
     var newWriter = new IncrementalArchiveWriter(os, true)
     {
       VoxelsCompression = CompressionStrategy,

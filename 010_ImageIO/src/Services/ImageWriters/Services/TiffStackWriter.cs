@@ -461,6 +461,7 @@ namespace ImageIO.Services.ImageWriters.Services
                     offsetSizes.Add(tiff.CurrentDirOffset());
                 }
 
+                Directory.CreateDirectory(Path.GetDirectoryName(offsetPath)!);
                 return Json.TrySaveToJsonFile(offsetPath, offsetSizes);
             }
         }

@@ -1,0 +1,375 @@
+using System.Collections.Immutable;
+using System.Runtime.InteropServices;
+using BitMiracle.LibTiff.Classic;
+using ImageIO.Models;
+using ImageIO.Models.DatasetSize;
+using ImageIO.Services.ImageProviders;
+using ImageIO.Services.ImageProviders.HistogramProvider;
+using ImageIO.Services.ImageProviders.ImageReaders;
+using ImageIO.Services.ImageProviders.MaxProjection;
+using ImageIO.Services.ImageProviders.PyramidProvider;
+using ImageIO.Services.ImageProviders.PyramidProvider.Pyramid2DProvider;
+using ImageIO.Services.ImageWriters;
+using ImageIO.Utilities;
+using PelneNex;
+using PelneNex.Common;
+using PelneNex.Reading;
+using SoftwareCommon.Models.Core;
+using SoftwareCommon.Models.Math;
+using SoftwareCommon.Models.Tasks;
+using SoftwareCommon.Services.LogManager;
+using SoftwareCommon.Services.MemoryManager;
+using Xunit;
+using Tiff = BitMiracle.LibTiff.Classic.Tiff;
+
+namespace PostProcessing.Tests;
+
+public sealed class ImageIOTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("imageio").FullName;
+    private readonly MemoryManager _memoryManager = new(1L << 30);
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    #region Helpers
+
+    private const string Profile = "SP";
+
+    /// <summary>
+    /// Metadata of one tile of an in-memory experiment: 8x6 pixels of 16 bits, 3 planes, channels C1 and C2,
+    /// one view, and two tiles side by side unless other sizes are given.
+    /// </summary>
+    private static ImageMetadata GetMetadata(int timePoint, string position, Vector2I tileId, int timePoints = 2,
+        int width = 8, int height = 6, int planes = 3, Vector2I? tiles = null, int? standardTileSize = null) => new()
+    {
+        TimePoint = timePoint,
+        SettingsProfile = Profile,
+        Position = position,
+        TileId = tileId,
+        AcquisitionDateTime = new DateTime(2026, 1, 2, 3, 4, 5),
+        TimeDelta = timePoint - 1,
+        TimeInterval = 1,
+        VoxelXSize = 0.5,
+        VoxelYSize = 0.5,
+        VoxelZSize = 2,
+        Coordinates = (100.0 * tileId.X, 50.0, 10.0),
+        ZStackDirection = 1,
+        ImageSize = new ImageSize
+        {
+            Width = width, Height = height, TimePoints = timePoints, Planes = planes, Channels = 2, Views = 1,
+            Tiles = tiles ?? (2, 1), BytesPerPixel = 2, StandardTileSize = standardTileSize,
+        },
+        HasContiguousTiles = standardTileSize != null,
+        ChannelNames = ["C1", "C2"],
+        ChannelColors = [ImageColor.Green, ImageColor.Magenta],
+        IsChannelAvailable = [true, true],
+        CompanyName = "Company",
+        SoftwareName = "Tests",
+        SoftwareVersion = new Version(1, 2, 3),
+    };
+
+    /// <summary> Two time points of two positions, each with two tiles. </summary>
+    private static MemoryProvider GetExperiment() => new(
+        from t in new[] { 1, 2 }
+        from position in new[] { "Pos1", "Pos2" }
+        from x in new[] { 1, 2 }
+        select GetMetadata(t, position, (x, 1)));
+
+    /// <summary> Pixels that tell every position apart. </summary>
+    private static ushort[] GetPixels(DatasetPosition p, ImageSize size) =>
+        [.. Enumerable.Range(0, size.Width * size.Height).Select(i => (ushort)(p.TimePoint * 10007 + p.Position.GetHashCode() % 97
+            + p.TileId.X * 3001 + p.TileId.Y * 1511 + p.Plane * 211 + p.Channel!.Value * 5003 + i * 37 % 101))];
+
+    private static DatasetPosition At(int timePoint, string position, Vector2I tile, int plane, int channel) =>
+        new(timePoint, Profile, position, tile, plane, 1, channel);
+
+    /// <summary> An experiment held in memory, the source that the writers and wrappers work on. </summary>
+    private sealed class MemoryProvider : IImageProvider
+    {
+        private readonly IImmutableList<ImageMetadata> _metadata;
+        private readonly DatasetSize _datasetSize = new();
+
+        public MemoryProvider(IEnumerable<ImageMetadata> metadata)
+        {
+            _metadata = [.. metadata];
+            foreach (var m in _metadata)
+                _datasetSize.AddImageMetadata(m);
+        }
+
+        public IDatasetSize DatasetSize => _datasetSize;
+        public ImageMetadata? GetImageMetadata(DatasetPosition p) => _metadata.FirstOrDefault(m => m.IsMetadataForPosition(p));
+        public ITask? GetImage(DatasetPosition p) => HasImage(p) ? new PlaneTask(this, p) : null;
+        public bool HasImage(DatasetPosition p) => GetImageMetadata(p) is { } m && p.Plane >= 1 && p.Plane <= m.ImageSize.Planes && p.Channel is 0 or 1;
+        public object? GetOptionalData(string optionalKey) => null;
+
+        private sealed record PlaneTaskId(DatasetPosition Position) : BaseUniqueId;
+
+        private sealed class PlaneTask(MemoryProvider provider, DatasetPosition position) : ITask
+        {
+            public BaseUniqueId Id { get; } = new PlaneTaskId(position);
+            public IImmutableList<ITask> Prerequisites => [];
+
+            public TaskResult Execute(IImmutableList<DetailedTaskResult> prerequisitesResults, int threadCount,
+                MemoryManager memoryManager, CancellationToken cancellationToken) =>
+                TaskResult.Success(MemoryMarshal.AsBytes(GetPixels(position, provider.GetImageMetadata(position)!.ImageSize).AsSpan()).ToArray());
+        }
+    }
+
+    /// <summary> Runs the tasks and their prerequisites, each once, and returns the results by id. </summary>
+    private Dictionary<BaseUniqueId, DetailedTaskResult> Run(IEnumerable<ITask> tasks)
+    {
+        var results = new Dictionary<BaseUniqueId, DetailedTaskResult>();
+        var pending = new List<ITask>();
+        void Add(ITask task)
+        {
+            if (pending.Any(p => p.Id.Equals(task.Id)))
+                return;
+            foreach (var prerequisite in task.Prerequisites)
+                Add(prerequisite);
+            pending.Add(task);
+        }
+        foreach (var task in tasks)
+            Add(task);
+        while (pending.Count > 0)
+        {
+            var task = pending.First(t => t.Prerequisites.All(p => results.ContainsKey(p.Id)) && t.CanExecute());
+            var result = task.Execute([.. task.Prerequisites.Select(p => results[p.Id])], 1, _memoryManager, default);
+            Assert.True(result.IsSuccessful, result.ErrorMessage);
+            results[task.Id] = new DetailedTaskResult(result);
+            pending.Remove(task);
+        }
+        return results;
+    }
+
+    private ushort[] GetResult(ITask? task) => MemoryMarshal.Cast<byte, ushort>((byte[])Run([task!])[task!.Id].Data!).ToArray();
+
+    /// <summary> Writes time points 1 and 2 of a position through the writer of the format. </summary>
+    private IImageWriter Write(IImageProvider source, ImageFormat format, CompressionMethod compression,
+        string position, params string[] optionalData)
+    {
+        var writer = ImageWriterUtils.GetWriter(format)!;
+        Assert.Null(writer.Initialize(_dir, compression));
+        Assert.Null(writer.Clear(Profile, position, [.. optionalData]));
+        for (var t = 1; t <= 2; t++)
+        {
+            Assert.Null(writer.InitializeWriting(source, t, Profile, position, [0, 1], [.. optionalData]));
+            Run(writer.Tasks);
+        }
+        return writer;
+    }
+
+    private IImageReader Read()
+    {
+        Assert.Null(ImageReaderUtils.FindReaderFor(_dir, out var reader));
+        reader!.InitializeReading(_dir, true, new FileLogManager(Path.Combine(_dir, "log.txt")));
+        return reader;
+    }
+
+    #endregion
+
+    #region Jobs
+
+    [Theory]
+    [InlineData(CompressionMethod.LZW)]
+    [InlineData(CompressionMethod.ZSTD_MEDIUM)]
+    public void OMETiffStack_WrittenExperiment_ReadsBackEqual(CompressionMethod compression)
+    {
+        var source = GetExperiment();
+        Write(source, ImageFormat.OMETiffStack, compression, "Pos1").Dispose();
+
+        var reader = Read();
+        Assert.Equal((ImageFormat.OMETiffStack, compression == CompressionMethod.LZW ? compression : CompressionMethod.ZSTD_MEDIUM),
+            (reader.Format, reader.AssociatedCompression));
+        var size = reader.DatasetSize;
+        Assert.Equal((2, 3, 1), (size.TimePointCount, size.GetPlaneCount("Pos1", Profile), size.GetViewCount(Profile)));
+        Assert.Equal(["Pos1"], size.Positions);
+        Assert.Equal(["C1", "C2"], size.GetChannels(Profile));
+        Assert.Equal([new Vector2I(1, 1), new Vector2I(2, 1)], size.GetTileIds("Pos1", Profile));
+        foreach (var p in from t in new[] { 1, 2 } from x in new[] { 1, 2 } from z in new[] { 1, 3 } from c in new[] { 0, 1 } select At(t, "Pos1", (x, 1), z, c))
+        {
+            var expected = source.GetImageMetadata(p)!;
+            var metadata = reader.GetImageMetadata(p)!;
+            Assert.Equal(expected with { ChannelNames = metadata.ChannelNames, ChannelColors = metadata.ChannelColors, IsChannelAvailable = metadata.IsChannelAvailable },
+                metadata);
+            Assert.Equal(expected.ChannelNames, metadata.ChannelNames);
+            Assert.Equal(expected.ChannelColors, metadata.ChannelColors);
+            Assert.Equal(GetPixels(p, expected.ImageSize), GetResult(reader.GetImage(p)));
+        }
+    }
+
+    [Fact]
+    public void OMETiffStack_OptionalData_PyramidsHistogramsAndOffsetsWrittenBeside_PyramidsReadBack()
+    {
+        var source = GetExperiment();
+        var withPyramids = new Pyramid2DImageProviderWrapper(source, ImmutableDictionary<(string, string), int>.Empty.Add((Profile, "Pos1"), 2));
+        Write(withPyramids, ImageFormat.OMETiffStack, CompressionMethod.None, "Pos1", "Pyramids", "Histograms", "TiffOffsets").Dispose();
+
+        var optional = Path.Combine(_dir, "Pos1_SP_Optional");
+        var p = At(1, "Pos1", (2, 1), 3, 1);
+        var histogram = MemoryMarshal.Cast<byte, long>(File.ReadAllBytes(Path.Combine(optional, "Histograms", "tile002_t0001_C2.bin"))).ToArray();
+        var pixels = Enumerable.Range(1, 3).SelectMany(z => GetPixels(p with { Plane = z }, source.GetImageMetadata(p)!.ImageSize)).ToArray();
+        Assert.Equal(pixels.Length, histogram.Sum());
+        Assert.All(pixels.Distinct(), v => Assert.Equal(pixels.Count(i => i == v), histogram[v]));
+        Assert.Equal(3, File.ReadAllText(Path.Combine(optional, "TiffOffsets", "tile002_t0001_C2.json")).Split(',').Length);
+        Assert.True(File.Exists(Path.Combine(optional, "Pyramids", "TiffOffsets", "tile002_t0001_C2_bin02.json")));
+
+        var reader = Read();
+        Assert.Equal(GetPixels(p, source.GetImageMetadata(p)!.ImageSize), GetResult(reader.GetImage(p)));
+        var pyramid = (IPyramidProvider)reader.GetOptionalData("Pyramids")!;
+        Assert.Equal((2, new Vector3I(2, 2, 1)), (pyramid.GetLevelCount(Profile, "Pos1"), pyramid.GetLevelFactor(1)));
+        var level = pyramid.GetLevelProvider(1)!;
+        Assert.Equal((4, 3, 1.0), (level.GetImageMetadata(p)!.ImageSize.Width, level.GetImageMetadata(p)!.ImageSize.Height, level.GetImageMetadata(p)!.VoxelXSize));
+        Assert.Equal(Downsample2(GetPixels(p, source.GetImageMetadata(p)!.ImageSize), 8, 6), GetResult(level.GetImage(p)));
+    }
+
+    /// <summary> Every second pixel of every second row. </summary>
+    private static ushort[] Downsample2(ushort[] pixels, int width, int height) =>
+        [.. from y in Enumerable.Range(0, height / 2) from x in Enumerable.Range(0, width / 2) select pixels[2 * y * width + 2 * x]];
+
+    [Fact]
+    public void MaxProjections_OnTheFly_EqualTheMaximumOverThePlanes()
+    {
+        var source = GetExperiment();
+        var planes = Enumerable.Range(1, 3).Select(z => GetPixels(At(2, "Pos2", (2, 1), z, 1), source.GetImageMetadata(At(2, "Pos2", (2, 1), z, 1))!.ImageSize)).ToArray();
+        var p = At(2, "Pos2", (2, 1), 1, 1);
+
+        var maxZ = new MaxProjZProvider(source);
+        Assert.Equal(Enumerable.Range(0, 48).Select(i => planes.Max(plane => plane[i])), GetResult(maxZ.GetImage(p)));
+
+        // Collapsing Y leaves a width x planes image, collapsing X a planes x height one.
+        var maxY = new MaxProjXYProvider(source, MaxProjectionUtils.GetPlaneType(MaxProjectionUtils.MaxProjectionYKey));
+        Assert.Equal((ImagePlaneType.XZ, 8, 3, (double?)null), (maxY.GetImageMetadata(p)!.PlaneType, maxY.GetImageMetadata(p)!.ImageSize.Width, maxY.GetImageMetadata(p)!.ImageSize.Height, maxY.GetImageMetadata(p)!.VoxelZSize));
+        Assert.Equal(from z in planes from x in Enumerable.Range(0, 8) select Enumerable.Range(0, 6).Max(y => z[y * 8 + x]), GetResult(maxY.GetImage(p)));
+        var maxX = new MaxProjXYProvider(source, MaxProjectionUtils.GetPlaneType(MaxProjectionUtils.MaxProjectionXKey));
+        Assert.Equal((ImagePlaneType.ZY, 3, 6), (maxX.GetImageMetadata(p)!.PlaneType, maxX.GetImageMetadata(p)!.ImageSize.Width, maxX.GetImageMetadata(p)!.ImageSize.Height));
+        Assert.Equal(from y in Enumerable.Range(0, 6) from z in planes select Enumerable.Range(0, 8).Max(x => z[y * 8 + x]), GetResult(maxX.GetImage(p)));
+        Assert.Equal(ImagePlaneType.XY, MaxProjectionUtils.GetPlaneType(MaxProjectionUtils.MaxProjectionZKey));
+    }
+
+    [Fact]
+    public void HistogramProvider_AndPyramid2D_OfContiguousTiles()
+    {
+        // Two 8x6 tiles of a 16x6 image; level 1 is one 8x3 tile drawn from both.
+        var source = new MemoryProvider(new[] { 1, 2 }.Select(x => GetMetadata(1, "Pos1", (x, 1), 1, standardTileSize: 8) with
+            { ImageSize = GetMetadata(1, "Pos1", (x, 1), 1, standardTileSize: 8).ImageSize with { TotalWidth = 16 } }));
+        var p = At(1, "Pos1", (1, 1), 2, 0);
+        var tiles = new[] { 1, 2 }.Select(x => GetPixels(p with { TileId = (x, 1) }, source.GetImageMetadata(p)!.ImageSize)).ToArray();
+
+        var histogram = (long[])Run([new HistogramProvider(source).GetHistogram(p)]).Values.Last().Data!;
+        Assert.Equal(65536, histogram.Length);
+        Assert.All(tiles[0], v => Assert.Equal(tiles[0].Count(i => i == v), histogram[v]));
+        Assert.Null(new HistogramProvider(source).GetHistogram(p with { Plane = 4 }));
+
+        var pyramid = (IPyramidProvider)new Pyramid2DImageProviderWrapper(source, ImmutableDictionary<(string, string), int>.Empty.Add((Profile, "Pos1"), 2))
+            .GetOptionalData("Pyramids")!;
+        Assert.Equal((2, new Vector3I(2, 2, 1)), (pyramid.GetLevelCount(Profile, "Pos1"), pyramid.GetLevelFactor(1)));
+        var level = pyramid.GetLevelProvider(1)!;
+        Assert.Equal([new Vector2I(1, 1)], level.DatasetSize.GetTileIds("Pos1", Profile));
+        Assert.Equal((8, 3), (level.GetImageMetadata(p)!.ImageSize.Width, level.GetImageMetadata(p)!.ImageSize.Height));
+        var whole = (from y in Enumerable.Range(0, 6) from t in tiles from x in Enumerable.Range(0, 8) select t[y * 8 + x]).ToArray();
+        Assert.Equal(Downsample2(whole, 16, 6), GetResult(level.GetImage(p)));
+    }
+
+    [Fact]
+    public void FilteredImageProvider_HidesFilteredTimePointsPositionsAndChannels()
+    {
+        var source = GetExperiment();
+        var filtered = new FilteredImageProvider(source, (2, 2), ImmutableHashSet.Create(Profile),
+            ImmutableDictionary<string, IImmutableSet<string>>.Empty.Add(Profile, ImmutableHashSet.Create("Pos2")),
+            ImmutableDictionary<string, IImmutableSet<string>>.Empty.Add(Profile, ImmutableHashSet.Create("C2")));
+
+        var size = filtered.DatasetSize;
+        Assert.Equal(1, size.TimePointCount);
+        Assert.Equal(["Pos2"], size.Positions);
+        Assert.Equal(["C2"], size.GetChannels(Profile));
+        var p = At(1, "Pos2", (2, 1), 3, 0);
+        Assert.Equal(["C2"], filtered.GetImageMetadata(p)!.ChannelNames);
+        Assert.Equal((1, 1), (filtered.GetImageMetadata(p)!.ImageSize.Channels, filtered.GetImageMetadata(p)!.ImageSize.TimePoints));
+        Assert.Equal(GetPixels(At(2, "Pos2", (2, 1), 3, 1), source.GetImageMetadata(p)!.ImageSize), GetResult(filtered.GetImage(p)));
+        Assert.False(filtered.HasImage(At(1, "Pos1", (2, 1), 3, 0)));
+        Assert.False(filtered.HasImage(At(2, "Pos2", (2, 1), 3, 0)));
+        Assert.Null(filtered.GetImageMetadata(At(1, "Pos1", (2, 1), 3, 0)));
+        Assert.Empty(new FilteredDatasetSize(source.DatasetSize, null, ImmutableHashSet<string>.Empty,
+            ImmutableDictionary<string, IImmutableSet<string>>.Empty, ImmutableDictionary<string, IImmutableSet<string>>.Empty).Positions);
+    }
+
+    [Fact]
+    public void BralelorTiff_BlocksReadBackThroughArchiveReader_FileOpensAsTiff()
+    {
+        // One 1024x512 tile with 4 planes: two blocks of 2 planes and a pyramid level of 512x256x2. The time
+        // axis grows with the second time point, as during acquisition.
+        var tileSize = ImageWriterUtils.GetWriter(ImageFormat.BralelorTiff)!.GetTileSize((1024, 512, 4), 2, false)!.Value;
+        var source = new MemoryProvider(new[] { 1, 2 }.Select(t =>
+            GetMetadata(t, "Pos1", (1, 1), t, 1024, 512, 4, (1, 1), tileSize)));
+        Directory.CreateDirectory(Path.Combine(_dir, "Pos1_SP_Optional"));
+        Write(source, ImageFormat.BralelorTiff, CompressionMethod.ZSTD_LOW, "Pos1").Dispose();
+        Assert.False(Directory.Exists(Path.Combine(_dir, "Pos1_SP_Optional")));
+
+        var path = Path.Combine(_dir, "Pos1_SP", "Pos1_SP.bralelor.tif");
+        using (var reader = new ArchiveReader(File.OpenRead(path), true))
+        {
+            var viewer = reader.ReadViewer(reader.GetRoot().Children.Single(i => i.ContentType == (ushort)PackageType.Viewer));
+            Assert.Equal(["C1", "C2"], viewer.ChannelNames);
+            var (full, half) = (viewer.Channels[1][0]!, viewer.Channels[1][1]!);
+            Assert.Equal((new Xyz(1024, 512, 4), new Xyz(512, 256, 2), 2L), (full.VolumeBounds, half.VolumeBounds, full.Length));
+            var block = new byte[full.BlockBytes];
+            for (var t = 1; t <= 2; t++)
+            {
+                // The second block of the full level holds planes 3 and 4, each padded to the block's rows.
+                var planes = new[] { 3, 4 }.Select(z => GetPixels(At(t, "Pos1", (1, 1), z, 1), source.GetImageMetadata(At(t, "Pos1", (1, 1), 1, 1))!.ImageSize)).ToArray();
+                reader.ReadBlock(full, (t - 1) * full.BlockCount + 1, block);
+                var voxels = MemoryMarshal.Cast<byte, ushort>(block);
+                Assert.Equal(planes[1][1023], voxels[(int)(full.Block.X * full.Block.Y) + 1023]);
+                Assert.Equal(planes[0], voxels[..(1024 * 512)].ToArray());
+                Assert.Equal(0, voxels[1024 * 512]);
+
+                // The pyramid block averages 2x2x2 voxels; plane 2 of it comes from planes 3 and 4.
+                reader.ReadBlock(half, (t - 1) * half.BlockCount, block);
+                var expected = (planes[0][0] + planes[0][1] + planes[0][1024] + planes[0][1025] + planes[1][0] + planes[1][1] + planes[1][1024] + planes[1][1025] + 4) / 8;
+                Assert.Equal(expected, voxels[(int)(half.Block.X * half.Block.Y)]);
+            }
+            // The stats of a block leave out its zero padding.
+            var first = new[] { 1, 2 }.SelectMany(z => GetPixels(At(1, "Pos1", (1, 1), z, 1), source.GetImageMetadata(At(1, "Pos1", (1, 1), 1, 1))!.ImageSize)).ToArray();
+            var stats = reader.ReadStats(full, 0);
+            Assert.Equal(((double)first.Min(), (double)first.Max(), Math.Round(first.Average(v => v), 3)), (stats.Min, stats.Max, Math.Round(stats.Mean, 3)));
+        }
+
+        using var tiff = Tiff.Open(path, "r");
+        Assert.NotNull(tiff);
+        Assert.Equal("Company, Tests, V1.2.3", tiff.GetField(TiffTag.SOFTWARE)[0].ToString());
+    }
+
+    [Fact]
+    public void FindReaderFor_NoExperiment_ListsFailures_CheckCompatibility_RefusesOtherFormatVersion()
+    {
+        var failures = ImageReaderUtils.FindReaderFor(_dir, out var reader);
+        Assert.Null(reader);
+        Assert.Equal([("Cyvonex OME-TIFF Stack reader", "Experiment directory is empty.")], failures!);
+
+        Write(GetExperiment(), ImageFormat.OMETiffStack, CompressionMethod.None, "Pos1").Dispose();
+        var companion = Path.Combine(_dir, "Pos1_SP", "ome-tiff.companion.ome");
+        File.WriteAllText(companion, File.ReadAllText(companion).Replace(", V1.6.0\"", ", V0.9.0\""));
+        Assert.Equal($"Could not load metadata '{companion}'. Incompatible format version.",
+            ImageReaderUtils.GetReader(ImageFormat.OMETiffStack)!.CheckCompatibility(_dir));
+    }
+
+    #endregion
+
+    #region Rules and error paths
+
+    [Fact]
+    public void DatasetSize_PositionValidity_ChecksEachAxis_NullChannelOnlyWhenAllowed()
+    {
+        var size = GetExperiment().DatasetSize;
+        var p = At(2, "Pos2", (2, 1), 3, 1);
+        Assert.True(size.IsDatasetPositionValid(p, false));
+        Assert.True(size.IsDatasetPositionValid(p with { Channel = null }, true));
+        Assert.False(size.IsDatasetPositionValid(p with { Channel = null }, false));
+        Assert.True(size.IsDatasetPositionValidForMetadata(p with { Plane = 4, Channel = 2 }));
+        foreach (var invalid in new[] { p with { TimePoint = 3 }, p with { Position = "Pos3" }, p with { TileId = (1, 2) },
+                     p with { Plane = 0 }, p with { View = 2 }, p with { Channel = 2 } })
+            Assert.False(size.IsDatasetPositionValid(invalid, true));
+    }
+
+    #endregion
+}
