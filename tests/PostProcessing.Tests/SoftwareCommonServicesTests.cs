@@ -1,0 +1,214 @@
+using System.Collections.Concurrent;
+using System.Collections.Immutable;
+using System.IO;
+using System.Text.Json.Nodes;
+using SoftwareCommon.Models.Core;
+using SoftwareCommon.Models.Tasks;
+using SoftwareCommon.Services;
+using SoftwareCommon.Services.LogManager;
+using SoftwareCommon.Services.MemoryManager;
+using SoftwareCommon.Services.PermissionManager;
+using SoftwareCommon.Services.SettingsConverter;
+using SoftwareCommon.Services.TaskOrchestrator;
+using Xunit;
+
+namespace PostProcessing.Tests;
+
+public class SoftwareCommonServicesTests : IDisposable
+{
+    private record TestTaskId(string Name) : BaseUniqueId;
+
+    /// <summary>
+    /// Records its run, returns what its body gives (by default its name joined to its
+    /// prerequisites' data).
+    /// </summary>
+    private class TestTask(string name, ConcurrentQueue<string> log, params ITask[] prerequisites) : ITask
+    {
+        public Func<CancellationToken, TaskResult>? Body { get; init; }
+        public BaseUniqueId Id { get; } = new TestTaskId(name);
+        public IImmutableList<ITask> Prerequisites { get; } = prerequisites.ToImmutableList();
+
+        public TaskResult Execute(IImmutableList<DetailedTaskResult> prerequisitesResults, int threadCount,
+            MemoryManager memoryManager, CancellationToken cancellationToken)
+        {
+            log.Enqueue(name);
+            return Body?.Invoke(cancellationToken)
+                   ?? TaskResult.Success(string.Concat(prerequisitesResults.Select(r => (string)r.Data!)) + name);
+        }
+    }
+
+    private readonly ConcurrentQueue<string> _log = new();
+    private readonly TaskOrchestrator _orchestrator;
+    private readonly AppServices _services;
+    private readonly string _directory = Directory.CreateTempSubdirectory("SoftwareCommonServicesTests").FullName;
+
+    public SoftwareCommonServicesTests()
+    {
+        var memoryManager = new MemoryManager(1 << 20);
+        _orchestrator = new TaskOrchestrator(memoryManager, threadCount: 2);
+        _services = new AppServices
+        {
+            LogManager = new FileLogManager(Path.Combine(_directory, "log.txt")),
+            PathManager = new PathManager("SoftwareCommonServicesTests"),
+            SettingsManager = new SettingsManager(),
+            PromptService = null!,
+            MemoryManager = memoryManager,
+            TaskOrchestrator = _orchestrator,
+            PermissionManager = new SimplePermissionManager(false),
+        };
+    }
+
+    public void Dispose()
+    {
+        _orchestrator.Dispose();
+        Directory.Delete(_directory, true);
+    }
+
+    private TaskRunner RunToEnd(params ITask[] tasks)
+    {
+        var runner = new TaskRunner("Test", tasks.ToImmutableList(), _services, TaskPriority.Background);
+        runner.Start();
+        Assert.True(runner.WaitForCompletion(5000, CancellationToken.None));
+        return runner;
+    }
+
+    [Fact]
+    public void TaskRunner_RunsPrerequisitesFirstOncePerIdAndCountsTasks()
+    {
+        var read = new TestTask("read", _log);
+        var left = new TestTask("left", _log, read);
+        // A second task object with the same id joins the first one.
+        var right = new TestTask("right", _log, new TestTask("read", _log), left);
+
+        using TaskRunner runner = RunToEnd(left, right);
+
+        Assert.Null(runner.Error);
+        Assert.Equal(2, runner.TaskCount);
+        Assert.Equal(2, runner.CompletedTaskCount);
+        Assert.Equal(["read", "left", "right"], _log);
+    }
+
+    [Fact]
+    public void TaskRunner_ReportsFailureOfTaskOrPrerequisite()
+    {
+        var failing = new TestTask("failing", _log) { Body = _ => TaskResult.Failure("Disk full.") };
+        var dependent = new TestTask("dependent", _log, failing);
+
+        using TaskRunner runner = RunToEnd(dependent);
+
+        Assert.Equal("Disk full.", runner.Error);
+        Assert.DoesNotContain("dependent", _log);
+
+        using TaskRunner throwingRunner = RunToEnd(new TestTask("throwing", _log) { Body = _ => throw new IOException("No file.") });
+        Assert.Equal("No file.", throwingRunner.Error);
+    }
+
+    [Fact]
+    public void TaskRunner_StopsOnCancellation()
+    {
+        using var started = new ManualResetEventSlim();
+        using var ended = new ManualResetEventSlim();
+        bool isCancelled = false;
+        var blocking = new TestTask("blocking", _log)
+        {
+            Body = token =>
+            {
+                started.Set();
+                isCancelled = token.WaitHandle.WaitOne(5000);
+                ended.Set();
+                return TaskResult.Success("blocking");
+            },
+        };
+        var dependent = new TestTask("dependent", _log, blocking);
+        using var cancellation = new CancellationTokenSource();
+        using var runner = new TaskRunner("Cancelled", [dependent], _services, TaskPriority.Background);
+
+        runner.Start();
+        Assert.True(started.Wait(5000));
+        Assert.False(runner.WaitForCompletion(20, cancellation.Token));
+        cancellation.Cancel();
+        Assert.False(runner.WaitForCompletion(1000, cancellation.Token));
+
+        Assert.True(ended.Wait(5000) && isCancelled);
+        Assert.Equal(0, runner.CompletedTaskCount);
+        Thread.Sleep(100);
+        Assert.DoesNotContain("dependent", _log);
+    }
+
+    [Fact]
+    public void TaskOrchestrator_GivesOneResultForTasksWithEqualIds()
+    {
+        var first = new TestTask("tile", _log);
+        var second = new TestTask("tile", _log);
+
+        _orchestrator.AddPendingTask(first, "viewer", TaskPriority.High);
+        _orchestrator.AddPendingTask(second, "histogram", TaskPriority.Low);
+        Assert.True(SpinWait.SpinUntil(() => _orchestrator.GetTaskResult(second.Id) != null, 5000));
+
+        Assert.Same(_orchestrator.GetTaskResult(first.Id), _orchestrator.GetTaskResult(second.Id));
+        Assert.Equal("tile", _orchestrator.GetTaskResult(first.Id)!.Data);
+        Assert.Equal(["tile"], _log);
+
+        // The result stays until its last owner releases it.
+        _orchestrator.ReleaseTask(first.Id, "viewer");
+        Assert.NotNull(_orchestrator.GetTaskResult(first.Id));
+        _orchestrator.ReleaseTask(first.Id, "histogram");
+        Assert.Null(_orchestrator.GetTaskResult(first.Id));
+    }
+
+    private class AddSectionConverter(Version targetVersion, string section) : IUserSettingsConverter
+    {
+        public Version TargetVersion => targetVersion;
+
+        public string? Convert(string jsonSettings, out string? convertedJsonSettings, ILogManager? logManager = null)
+        {
+            JsonObject settings = JsonNode.Parse(jsonSettings)!.AsObject();
+            settings.Add(section, settings.Count);
+            convertedJsonSettings = settings.ToJsonString();
+            return null;
+        }
+
+        public Version? GetVersion(string jsonSettings)
+        {
+            string? version = (string?)JsonNode.Parse(jsonSettings)!["Version"];
+            return version == null ? null : new Version(version);
+        }
+    }
+
+    [Fact]
+    public void UserSettingsConversionManager_ConvertsOldSettingsInVersionOrder()
+    {
+        var manager = new UserSettingsConversionManager(ImmutableList.Create<IUserSettingsConverter>(
+            new AddSectionConverter(new Version(3, 1, 0), "Second"),
+            new AddSectionConverter(new Version(3, 0, 0), "First")));
+        string oldFile = Path.Combine(_directory, "old.json");
+        string currentFile = Path.Combine(_directory, "current.json");
+        File.WriteAllText(oldFile, """{"Input":1}""");
+        File.WriteAllText(currentFile, """{"Version":"3.1.0","Input":1}""");
+
+        Assert.True(manager.NeedConversion(oldFile));
+        Assert.Null(manager.Convert(oldFile, out string converted, null));
+        // "Second" counts the version written after the first step.
+        Assert.Equal("""{"Input":1,"First":1,"Version":"3.1.0","Second":3}""", converted);
+
+        Assert.False(manager.NeedConversion(currentFile));
+        Assert.Null(manager.Convert(currentFile, out string unchanged, null));
+        Assert.Equal(File.ReadAllText(currentFile), unchanged);
+    }
+
+    [Fact]
+    public void SimplePermissionManager_GrantsOnlyPermissionsSet()
+    {
+        var permissions = new SimplePermissionManager(true);
+        int version = permissions.ModifiedVersion;
+
+        permissions.SetPermission("Deblur", true);
+
+        Assert.True(permissions.HasPermission("Deblur"));
+        Assert.False(permissions.HasPermission("Fusion"));
+        Assert.True(permissions.IsService);
+        Assert.NotEqual(version, permissions.ModifiedVersion);
+        permissions.SetPermission("Deblur", false);
+        Assert.False(permissions.HasPermission("Deblur"));
+    }
+}
