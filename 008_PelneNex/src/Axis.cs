@@ -2,7 +2,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using PelneNex.Common;
-using PelneNex.FileFormat;
 using static System.Math;
 using static PelneNex.Constants;
 using static PelneNex.Constraints;

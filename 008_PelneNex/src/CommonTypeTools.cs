@@ -1,6 +1,5 @@
 using System.Linq;
 using PelneNex.Common;
-using PelneNex.FileFormat;
 
 namespace PelneNex;
 

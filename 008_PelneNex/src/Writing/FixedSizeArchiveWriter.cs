@@ -483,7 +483,7 @@ namespace PelneNex.Writing
 
         (long, long) IWriterToolsCallbacks.GetOrWriteTiffTables(IWriterViewerContext cx, int channel, int level, long volume)
         {
-            // The stats table follows the voxel table by BlockCount × 8 bytes, the same stride
+            // The byte counts table follows the offsets table by BlockCount × 8 bytes, the same stride
             // used in WriteStoreBinary.
             var blockOffsetBytes = checked(cx.Viewer.Channels[channel].Levels[level].BlockCount * 8);
             var offset = checked(-((Context)cx).OffsetOrigin + ((Context)cx).TableOffsets[channel][level] + (volume * blockOffsetBytes * 4));
