@@ -2,7 +2,7 @@ using SoftwareCommon.Models.Math;
 
 namespace ImageIO.Models;
 
-public readonly record struct ImageBoundary(
+public record struct ImageBoundary(
     double XFrom,
     double XTo,
     double YFrom,

@@ -2,7 +2,6 @@ using System.Buffers.Binary;
 using System.Collections.Immutable;
 using System.ComponentModel;
 using System.Text.Json.Serialization;
-using Config;
 using SoftwareCommon.Models.Math;
 
 namespace ImageIO.Models;

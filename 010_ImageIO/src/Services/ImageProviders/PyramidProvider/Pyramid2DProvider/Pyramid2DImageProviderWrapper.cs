@@ -3,7 +3,6 @@ using ImageIO.Models;
 using ImageIO.Models.DatasetSize;
 using ImageIO.Services.ImageProviders.ImageBuffer;
 using ImageIO.Services.ImageProviders.PyramidProvider.Pyramid2DProvider.Models;
-using ImageIO.Services.ImageProviders.PyramidProvider.Pyramid2DProvider.Utilities;
 using ImageIO.Utilities;
 using SoftwareCommon.Models.Core;
 using SoftwareCommon.Models.Math;
