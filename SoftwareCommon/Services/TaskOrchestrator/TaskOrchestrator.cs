@@ -113,9 +113,22 @@ public class TaskOrchestrator : IDisposable
     /// </summary>
     public void AddPendingTask(ITask task, string ownerName, TaskPriority priority)
     {
+        AddPendingTasks([task], ownerName, priority);
+    }
+
+    /// <summary>
+    /// Adds the tasks at once, so that a task shared by several of them can't run and be dropped
+    /// before the last of them is added.
+    /// </summary>
+    internal void AddPendingTasks(IEnumerable<ITask> tasks, string ownerName, TaskPriority priority)
+    {
         lock (_lock)
         {
-            AddNode(task, priority).Owners.Add(ownerName);
+            foreach (ITask task in tasks)
+            {
+                AddNode(task, priority).Owners.Add(ownerName);
+            }
+
             Monitor.PulseAll(_lock);
         }
     }

@@ -13,7 +13,7 @@ public class TaskRunner : IDisposable
 {
     #region Constants
 
-    private const int PollIntervalMs = 10;
+    private const int PollIntervalMs = 50;
 
     #endregion
 
@@ -25,6 +25,7 @@ public class TaskRunner : IDisposable
     private readonly IImmutableList<ITask> _tasks;
     private readonly TaskOrchestrator _orchestrator;
     private readonly TaskPriority _priority;
+    private readonly bool[] _isTaskCompleted;
     private bool _isStarted;
     private bool _isReleased;
 
@@ -37,6 +38,7 @@ public class TaskRunner : IDisposable
         _tasks = tasks;
         _orchestrator = services.TaskOrchestrator;
         _priority = priority;
+        _isTaskCompleted = new bool[tasks.Count];
     }
 
     #region Properties
@@ -56,11 +58,7 @@ public class TaskRunner : IDisposable
 
     public void Start()
     {
-        foreach (ITask task in _tasks)
-        {
-            _orchestrator.AddPendingTask(task, _ownerName, _priority);
-        }
-
+        _orchestrator.AddPendingTasks(_tasks, _ownerName, _priority);
         _isStarted = true;
     }
 
@@ -110,21 +108,20 @@ public class TaskRunner : IDisposable
     /// </summary>
     private bool UpdateCompletion()
     {
-        int completedTaskCount = 0;
-        foreach (ITask task in _tasks)
+        for (int i = 0; i < _tasks.Count; i++)
         {
-            DetailedTaskResult? result = _orchestrator.GetTaskResult(task.Id);
+            DetailedTaskResult? result = _isTaskCompleted[i] ? null : _orchestrator.GetTaskResult(_tasks[i].Id);
             if (result == null)
             {
                 continue;
             }
 
-            completedTaskCount++;
+            _isTaskCompleted[i] = true;
+            CompletedTaskCount++;
             Error ??= result.ErrorMessage;
         }
 
-        CompletedTaskCount = completedTaskCount;
-        return Error != null || completedTaskCount == TaskCount;
+        return Error != null || CompletedTaskCount == TaskCount;
     }
 
     private void ReleaseTasks()
