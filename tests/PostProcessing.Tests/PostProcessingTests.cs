@@ -1,0 +1,199 @@
+using System.Collections.Immutable;
+using System.Runtime.InteropServices;
+using System.Text.Json.Nodes;
+using AlignmentStep.Models;
+using ImageIO.Models;
+using ImageIO.Models.DatasetSize;
+using ImageIO.Services.ImageProviders;
+using ImageIO.Services.ImageWriters;
+using ImageViewer.UI;
+using PostProcessing.Services;
+using PostProcessing.Services.SettingsConverter;
+using PostProcessing.UI.Experiments;
+using ProcessingController.UI;
+using SoftwareCommon.Models.Core;
+using SoftwareCommon.Models.Tasks;
+using SoftwareCommon.Services;
+using SoftwareCommon.Services.LogManager;
+using SoftwareCommon.Services.MemoryManager;
+using SoftwareCommon.Services.TaskOrchestrator;
+using Xunit;
+using ProcessingControllerService = ProcessingController.Services.ProcessingController.ProcessingController;
+
+namespace PostProcessing.Tests;
+
+public sealed class PostProcessingTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("start").FullName;
+    private readonly RecordedPrompts _prompts = new();
+    private readonly List<AppServices> _services = [];
+
+    private string SettingsDirectory => Path.Combine(_dir, "AppSettings");
+
+    public void Dispose()
+    {
+        _services.ForEach(services => services.TaskOrchestrator.Dispose());
+        Directory.Delete(_dir, true);
+    }
+
+    #region Helpers
+
+    private sealed class RecordedPrompts : IPromptService
+    {
+        public List<string> Messages { get; } = [];
+        public void ShowError(string message) => Messages.Add(message);
+        public void ShowWarning(string message) => Messages.Add(message);
+        public void ShowInfo(string message) => Messages.Add(message);
+
+        public bool AskYesNoQuestion(string question)
+        {
+            Messages.Add(question);
+            return true;
+        }
+    }
+
+    private JsonObject ReadSettings(string file) => JsonNode.Parse(File.ReadAllText(Path.Combine(SettingsDirectory, file)))!.AsObject();
+
+    /// <summary> The services as the start creates them, over the test's settings folder. </summary>
+    private AppServices CreateServices()
+    {
+        Assert.Null(AppStartup.LoadApplicationSettings(SettingsDirectory, out var applicationSettings));
+        var services = AppStartup.CreateServices(new PathManager(SettingsDirectory), new FileLogManager(Path.Combine(_dir, "log.txt")),
+            _prompts, applicationSettings);
+        _services.Add(services);
+        return services;
+    }
+
+    /// <summary> One tile of 8x6 pixels, 2 planes and one channel, as an acquisition leaves it. </summary>
+    private sealed class Acquisition : IImageProvider
+    {
+        private static readonly ImageMetadata Metadata = new()
+        {
+            TimePoint = 1, SettingsProfile = "SP", Position = "Pos1", TileId = (1, 1), TimeInterval = 1,
+            VoxelXSize = 1, VoxelYSize = 1, VoxelZSize = 2, Coordinates = (0.0, 0.0, 0.0), ZStackDirection = 1,
+            ImageSize = new ImageSize { Width = 8, Height = 6, TimePoints = 1, Planes = 2, Channels = 1, Views = 1, Tiles = (1, 1), BytesPerPixel = 2 },
+            ChannelNames = ["C1"], ChannelColors = [ImageColor.Green], IsChannelAvailable = [true],
+            CompanyName = "Company", SoftwareName = "Tests", SoftwareVersion = new Version(1, 0, 0),
+        };
+
+        private readonly DatasetSize _datasetSize = new();
+
+        public Acquisition() => _datasetSize.AddImageMetadata(Metadata);
+
+        public IDatasetSize DatasetSize => _datasetSize;
+        public ImageMetadata? GetImageMetadata(DatasetPosition p) => Metadata.IsMetadataForPosition(p) ? Metadata : null;
+        public ITask? GetImage(DatasetPosition p) => HasImage(p) ? new PlaneTask(p) : null;
+        public bool HasImage(DatasetPosition p) => GetImageMetadata(p) != null && p.Plane is 1 or 2 && p.Channel == 0;
+        public object? GetOptionalData(string optionalKey) => null;
+
+        private sealed record PlaneTaskId(DatasetPosition Position) : BaseUniqueId;
+
+        private sealed class PlaneTask(DatasetPosition p) : ITask
+        {
+            public BaseUniqueId Id { get; } = new PlaneTaskId(p);
+            public IImmutableList<ITask> Prerequisites => [];
+
+            public TaskResult Execute(IImmutableList<DetailedTaskResult> prerequisitesResults, int threadCount, MemoryManager memoryManager,
+                CancellationToken cancellationToken) =>
+                TaskResult.Success(MemoryMarshal.AsBytes(Enumerable.Range(0, 48).Select(i => (ushort)(i * p.Plane)).ToArray().AsSpan()).ToArray());
+        }
+    }
+
+    /// <summary> An experiment folder written by ImageIO's OME-TIFF writer, with the Settings folder an acquisition leaves. </summary>
+    private string WriteExperiment(AppServices services)
+    {
+        var directory = Path.Combine(_dir, "Experiment");
+        using (var writer = ImageWriterUtils.GetWriter(ImageFormat.OMETiffStack)!)
+        {
+            Assert.Null(writer.Initialize(directory, CompressionMethod.None));
+            Assert.Null(writer.InitializeWriting(new Acquisition(), 1, "SP", "Pos1", [0], []));
+            using var runner = new TaskRunner("Acquisition", writer.Tasks, services, TaskPriority.High);
+            runner.Start();
+            Assert.True(runner.WaitForCompletion(60000, CancellationToken.None));
+            Assert.Null(runner.Error);
+        }
+
+        Directory.CreateDirectory(Path.Combine(directory, ImageWriterUtils.SettingsDirectory));
+        return directory;
+    }
+
+    #endregion
+
+    #region Jobs
+
+    [Fact]
+    public void FirstStart_CreatesSettingsFolder_TheServicesAndControllerLoadIt()
+    {
+        Assert.Null(AppStartup.UpgradeSettingsDirectory(SettingsDirectory));
+
+        JsonObject application = ReadSettings("ApplicationSettings.json");
+        Assert.Equal("3.1.0", (string?)application["Version"]);
+        Assert.Equal("3.1.0", (string?)ReadSettings("ProcessingSettings.json")["Version"]);
+        AppServices services = CreateServices();
+        Assert.True(services.MemoryManager.MaxSize > 0);
+        Assert.Equal((long)application["MaxCacheSize"]!, services.MemoryManager.MaxSize);
+
+        using var controller = new ProcessingControllerService(new ImageViewer.Models.ImageViewer());
+        Assert.Null(controller.Initialize(services));
+        Assert.False(controller.DefaultProcessingSettings.InputMaxProjection.Enabled);
+    }
+
+    [Fact]
+    public void Version3_0_0Folder_IsUpgraded_ACurrentOneIsLeftAlone_AFailedConversionIsReturned()
+    {
+        Assert.Null(new SettingsConverter_V3_0_0().Convert(SettingsDirectory));
+        JsonObject application = ReadSettings("ApplicationSettings.json");
+        application["MaxCacheSize"] = 123456789;
+        File.WriteAllText(Path.Combine(SettingsDirectory, "ApplicationSettings.json"), application.ToJsonString());
+        Assert.False(ReadSettings("ProcessingSettings.json").ContainsKey("InputMaxProjection"));
+
+        Assert.Null(AppStartup.UpgradeSettingsDirectory(SettingsDirectory));
+        Assert.Equal("3.1.0", (string?)ReadSettings("ApplicationSettings.json")["Version"]);
+        Assert.Equal(123456789, (long)ReadSettings("ApplicationSettings.json")["MaxCacheSize"]!);
+        Assert.True(ReadSettings("ProcessingSettings.json").ContainsKey("InputMaxProjection"));
+
+        string[] files = [.. Directory.GetFiles(SettingsDirectory).Select(File.ReadAllText)];
+        Assert.Null(AppStartup.UpgradeSettingsDirectory(SettingsDirectory));
+        Assert.Equal(files, Directory.GetFiles(SettingsDirectory).Select(File.ReadAllText));
+
+        // A settings folder that cannot be created (a file is in its place).
+        string blocked = Path.Combine(_dir, "Blocked");
+        File.WriteAllText(blocked, "");
+        Assert.NotNull(AppStartup.UpgradeSettingsDirectory(blocked));
+    }
+
+    [Fact]
+    public void RegisteringAnExperimentFolder_ListsItAndRegistersItInTheController_AFolderWithoutOne_ShowsTheFailures()
+    {
+        Assert.Null(AppStartup.UpgradeSettingsDirectory(SettingsDirectory));
+        AppServices services = CreateServices();
+        var viewer = new ImageViewer.Models.ImageViewer();
+        using var controller = new ProcessingControllerService(viewer);
+        Assert.Null(controller.Initialize(services));
+        var imageViewer = new ImageViewerViewModel(viewer, services);
+        var experiments = new ExperimentsViewModel(new ProcessingControllerViewModel(controller, imageViewer, services), imageViewer, services);
+        string directory = WriteExperiment(services);
+
+        // A folder inside the experiment finds the experiment.
+        ExperimentViewModel? experiment = AppStartup.RegisterExperimentFolder(experiments,
+            ImageWriterUtils.GetImageDirectory("SP", "Pos1", directory, null), services);
+        Assert.NotNull(experiment);
+        Assert.Same(experiment, Assert.Single(experiments.Experiments));
+        Assert.Equal(directory, experiment.ExperimentDirectory);
+        Assert.IsType<AlignmentResultsProvider>(experiment.ImageReader.GetOptionalData("AlignmentResults"));
+        Assert.Throws<InvalidOperationException>(() => controller.RegisterExperiment(experiment.ImageReader, experiment.ProcessingSettings.Model));
+        Assert.Empty(_prompts.Messages);
+
+        // No experiment at all, then an experiment's folders with no images in them.
+        Assert.Null(AppStartup.RegisterExperimentFolder(experiments, _dir, services));
+        string empty = Path.Combine(_dir, "Empty");
+        Directory.CreateDirectory(Path.Combine(empty, "SP_Pos1"));
+        Directory.CreateDirectory(Path.Combine(empty, ImageWriterUtils.SettingsDirectory));
+        Assert.Null(AppStartup.RegisterExperimentFolder(experiments, empty, services));
+        Assert.Equal(2, _prompts.Messages.Count);
+        Assert.Contains("OME-TIFF Stack reader", _prompts.Messages[1]);
+        Assert.Single(experiments.Experiments);
+    }
+
+    #endregion
+}
