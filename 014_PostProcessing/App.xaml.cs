@@ -54,14 +54,14 @@ public partial class App : Application
         string? error = AppStartup.UpgradeSettingsDirectory(pathManager.AppSettingsDirectory, logManager);
         if (error != null)
         {
-            Exit(promptService, error);
+            ShowErrorAndShutdown(promptService, error);
             return;
         }
 
         error = AppStartup.LoadApplicationSettings(pathManager.AppSettingsDirectory, out ApplicationSettings applicationSettings);
         if (error != null)
         {
-            Exit(promptService, error);
+            ShowErrorAndShutdown(promptService, error);
             return;
         }
 
@@ -72,7 +72,7 @@ public partial class App : Application
         error = _processingController.Initialize(services);
         if (error != null)
         {
-            Exit(promptService, error);
+            ShowErrorAndShutdown(promptService, error);
             return;
         }
 
@@ -103,7 +103,7 @@ public partial class App : Application
         mainWindow.Show();
     }
 
-    private void Exit(IPromptService promptService, string error)
+    private void ShowErrorAndShutdown(IPromptService promptService, string error)
     {
         promptService.ShowError(error);
         Shutdown();

@@ -1,7 +1,7 @@
 using System.Collections.Immutable;
 using System.Runtime.InteropServices;
 using System.Text.Json.Nodes;
-using AlignmentStep.Models;
+using AlignmentStep.Services.AlignedImageProvider;
 using ImageIO.Models;
 using ImageIO.Models.DatasetSize;
 using ImageIO.Services.ImageProviders;
@@ -69,8 +69,8 @@ public sealed class PostProcessingTests : IDisposable
     {
         private static readonly ImageMetadata Metadata = new()
         {
-            TimePoint = 1, SettingsProfile = "SP", Position = "Pos1", TileId = (1, 1), TimeInterval = 1,
-            VoxelXSize = 1, VoxelYSize = 1, VoxelZSize = 2, Coordinates = (0.0, 0.0, 0.0), ZStackDirection = 1,
+            TimePoint = 1, SettingsProfile = "SP", Position = "Pos1", TileId = (1, 1), TimeDelta = 0, TimeInterval = 1,
+            VoxelXSize = 1, VoxelYSize = 1, VoxelZSize = 2, Coordinates = (0.0, 0.0, 0.0), ZStackDirection = 1, HasContiguousTiles = false,
             ImageSize = new ImageSize { Width = 8, Height = 6, TimePoints = 1, Planes = 2, Channels = 1, Views = 1, Tiles = (1, 1), BytesPerPixel = 2 },
             ChannelNames = ["C1"], ChannelColors = [ImageColor.Green], IsChannelAvailable = [true],
             CompanyName = "Company", SoftwareName = "Tests", SoftwareVersion = new Version(1, 0, 0),
