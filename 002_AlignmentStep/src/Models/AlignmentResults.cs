@@ -1,11 +1,7 @@
-using AlignmentStep.Models.CLI;
 using AlignmentStep.Models.Settings;
-using AlignmentStep.Utility;
 using System.Collections.Immutable;
 using System.Text.Json.Serialization;
 using SoftwareCommon.Models.Core;
-using SoftwareCommon.Models.IO;
-using SoftwareCommon.Models.Settings.Preferences;
 using SoftwareCommon.Models.Settings.UserSettings;
 using SoftwareCommon.Services;
 

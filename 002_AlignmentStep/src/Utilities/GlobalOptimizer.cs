@@ -228,7 +228,7 @@ public static class GlobalOptimizer
                 Vector3D imageShift;
                 // A shift is stored only in the direction it was measured, so the reverse
                 // direction uses the negated shift.
-                if (pairwiseShifts.TryGetValue((tile1, tile2), out ImageShift? ims))
+                if (pairwiseShifts.TryGetValue((tile1, tile2), out ImageShift ims))
                 {
                     imageShift = ims.Shift;
                 }

@@ -1,7 +1,5 @@
 using System.Text.Json.Serialization;
-using System.Windows.Controls;
 using PostProcessingCommon.Models.Settings;
-using SoftwareCommon.Models.Settings.Preferences;
 using System.Collections.Immutable;
 using SoftwareCommon.Models.Core;
 

@@ -1,5 +1,4 @@
 using SoftwareCommon.Models.Core;
-using SoftwareCommon.Models.Settings.Preferences;
 using System.Text.Json.Serialization;
 
 namespace AlignmentStep.Models.Settings;

@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using SoftwareCommon.Models.Core;
-using SoftwareCommon.Models.Settings.Preferences;
 using System.Text.Json.Serialization;
 
 namespace AlignmentStep.Models.Settings;

@@ -60,7 +60,7 @@ public class AlignedImageProvider : IImageProvider
 
     public ImageMetadata GetImageMetadata(DatasetPosition datasetPosition) => _source.GetImageMetadata(datasetPosition);
 
-    public ITask<IImage?> GetImage(DatasetPosition datasetPosition) => _source.GetImage(datasetPosition);
+    public ITask? GetImage(DatasetPosition datasetPosition) => _source.GetImage(datasetPosition);
 
     public bool HasImage(DatasetPosition datasetPosition) => _source.HasImage(datasetPosition);
 

@@ -5,7 +5,6 @@ using ImageIO.Utilities;
 using SoftwareCommon.Models.Core;
 using SoftwareCommon.Models.Math;
 using SoftwareCommon.Models.Tasks;
-using SoftwareCommon.Optional;
 using SoftwareCommon.Services.MemoryManager;
 using SoftwareCommon.Services.MemoryManager.Models;
 using System.Collections.Immutable;
@@ -35,7 +34,7 @@ public abstract class BaseShiftPreviewImageProvider : IImageProvider
     }
 
     public abstract ImageMetadata GetImageMetadata(DatasetPosition datasetPosition);
-    public abstract ITask<byte[]> GetImage(DatasetPosition datasetPosition);
+    public abstract ITask? GetImage(DatasetPosition datasetPosition);
     public abstract bool HasImage(DatasetPosition datasetPosition);
 }
 

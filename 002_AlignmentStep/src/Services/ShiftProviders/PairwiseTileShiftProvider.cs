@@ -22,7 +22,7 @@ public class PairwiseTileShiftProvider : ITaskProvider
     private const int PlaneRadius = 10;
     private readonly IImageProvider _imageProvider;
     private readonly AlignmentResult _alignmentResult;
-    private readonly int _taskCountPerView;
+    private readonly Dictionary<int, int> _taskCountPerView = new();
     /// <summary>
     /// One builder per view, keyed by the ordered tile pair (first tile, neighbour).
     /// </summary>
@@ -38,6 +38,7 @@ public class PairwiseTileShiftProvider : ITaskProvider
         for (var view = 1; view <= viewCount; view++)
         {
             _pairwiseShifts[view] = ImmutableDictionary.CreateBuilder<(Vector2I, Vector2I), ImageShift>();
+            _taskCountPerView[view] = 0;
         }
         // Sorting by Y then X fixes the order in which tasks are created.
         var tileIds = imageProvider.DatasetSize.GetTileIds(position, settingsProfile).OrderBy(t => t.Y).ThenBy(t => t.X).ToImmutableList();
@@ -79,13 +80,13 @@ public class PairwiseTileShiftProvider : ITaskProvider
                         var task = new ComputeImageShiftTask(imageProvider, datasetPosition1, datasetPosition2, planeRange, tileAlignmentSettings.DownsamplingFactorXY, tileAlignmentSettings.DownsamplingFactorZ,
                             tileAlignmentSettings.InterpolateCorrelation, overlapInfo.Value, OnShiftComputed, debugDirectory);
                         tasks.Add(task);
+                        _taskCountPerView[view]++;
                     }
                 }
             }
         }
-        // Assumes every view yields the same number of tasks; the per-view completion check relies
-        // on this count.
-        _taskCountPerView = tasks.Count / viewCount;
+        // The two views search different plane ranges, so each view has its own task count; the
+        // per-view completion check relies on it.
         for (var view = 1; view <= viewCount; view++)
         {
             _completedTaskCountPerView[view] = 0;
@@ -159,7 +160,7 @@ public class PairwiseTileShiftProvider : ITaskProvider
             if (!(shifts.TryGetValue((datasetPosition1.TileId, datasetPosition2.TileId), out var existingShift) && existingShift.Confidence > shift.Confidence))
                 shifts[(datasetPosition1.TileId, datasetPosition2.TileId)] = shift;
             // Results are published once, when the last task of this view has reported.
-            if (_completedTaskCountPerView[datasetPosition1.View] == _taskCountPerView)
+            if (_completedTaskCountPerView[datasetPosition1.View] == _taskCountPerView[datasetPosition1.View])
             {
                 _alignmentResult.AddPairwiseTileShifts(datasetPosition1.TimePoint, datasetPosition1.View, shifts.ToImmutable());
             }
