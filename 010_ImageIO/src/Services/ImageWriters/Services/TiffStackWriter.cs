@@ -1,4 +1,5 @@
 using PelneNex.Common;
+using Tiff = BitMiracle.LibTiff.Classic.Tiff;
 using BitMiracle.LibTiff.Classic;
 using ImageIO.Models;
 using ImageIO.Utilities.Jetraw;
@@ -460,6 +461,7 @@ namespace ImageIO.Services.ImageWriters.Services
                     offsetSizes.Add(tiff.CurrentDirOffset());
                 }
 
+                Directory.CreateDirectory(Path.GetDirectoryName(offsetPath)!);
                 return Json.TrySaveToJsonFile(offsetPath, offsetSizes);
             }
         }
