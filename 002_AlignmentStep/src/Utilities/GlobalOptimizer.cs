@@ -183,7 +183,7 @@ public static class GlobalOptimizer
         {
             foreach (var tile in tileSet)
             {
-                DatasetPosition imageData = new(timePoint, settingsProfile, position, new Vector2I(tile.tx, tile.ty), 1, tile.v);
+                DatasetPosition imageData = new(timePoint, settingsProfile, position, new Vector2I(tile.tx, tile.ty), 1, tile.v, null);
                 // Every tile needs metadata coordinates. A missing entry stops the whole
                 // optimization.
                 ImageMetadata? metadata = imageProvider.GetImageMetadata(imageData) ?? throw new Exception($"No metadata found for tile {tile}.");
@@ -534,7 +534,7 @@ public static class GlobalOptimizer
 
                 // The metadata is always read for view 1 of the tile, so the voxel size and stack
                 // direction come from that view.
-                ImageMetadata metadata = imageProvider.GetImageMetadata(new DatasetPosition(timePoint, settingsProfile, position, new Vector2I(tx, ty), 1, 1))!;
+                ImageMetadata metadata = imageProvider.GetImageMetadata(new DatasetPosition(timePoint, settingsProfile, position, new Vector2I(tx, ty), 1, 1, null))!;
 
                 // Converts the z offset between the views into planes. If the voxel size is
                 // missing, 1.0 is used. The stack direction sets the sign. Example: an offset of 4

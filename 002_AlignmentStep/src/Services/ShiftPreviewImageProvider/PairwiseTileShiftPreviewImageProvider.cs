@@ -23,7 +23,7 @@ public class PairwiseTileShiftPreviewImageProvider : BaseShiftPreviewImageProvid
     /// <summary>
     /// Only the first two colors are used, since the preview always has two channels.
     /// </summary>
-    private static readonly IImmutableList<ImageColor> DefaultChannelColors = ImmutableList.Create(ImageColor.R, ImageColor.G, ImageColor.B, ImageColor.A);
+    private static readonly IImmutableList<ImageColor> DefaultChannelColors = ImmutableList.Create(ImageColor.Red, ImageColor.Green, ImageColor.Blue, ImageColor.White);
 
     private readonly IImageProvider _imageProvider;
     private readonly AlignmentResult _alignmentResult;
@@ -62,7 +62,7 @@ public class PairwiseTileShiftPreviewImageProvider : BaseShiftPreviewImageProvid
         TileId2 = tileId2;
 
         // We only use the first time point as a reference
-        var datasetPosition = new DatasetPosition(1, settingsProfile, position, tileId1, 1, 1);
+        var datasetPosition = new DatasetPosition(1, settingsProfile, position, tileId1, 1, 1, null);
         var tile1Metadata = imageProvider.GetImageMetadata(datasetPosition);
         var tile2Metadata = imageProvider.GetImageMetadata(datasetPosition with { TileId = tileId2 });
         ComputeImageSizeAndRelTile1Position(imageProvider, alignmentResult, tile1Metadata, tile2Metadata);
@@ -95,7 +95,7 @@ public class PairwiseTileShiftPreviewImageProvider : BaseShiftPreviewImageProvid
             )
             return null;
 
-        var tile1Metadata = _imageProvider.GetImageMetadata(new DatasetPosition(datasetPosition.TimePoint, datasetPosition.SettingsProfile, datasetPosition.Position, TileId1, 1, 1));
+        var tile1Metadata = _imageProvider.GetImageMetadata(new DatasetPosition(datasetPosition.TimePoint, datasetPosition.SettingsProfile, datasetPosition.Position, TileId1, 1, 1, null));
         // This moves the centre from tile 1 to the centre of the union box, so the coordinates
         // match the enlarged raster.
         var coordinates = tile1Metadata.Coordinates + _tile1ShiftFromCenter;

@@ -23,7 +23,7 @@ public class ViewsShiftPreviewImageProvider : BaseShiftPreviewImageProvider
     /// <summary>
     /// Only the first two colors are used, since the preview always has two channels.
     /// </summary>
-    private static readonly IImmutableList<ImageColor> DefaultChannelColors = ImmutableList.Create(ImageColor.R, ImageColor.G, ImageColor.B, ImageColor.A);
+    private static readonly IImmutableList<ImageColor> DefaultChannelColors = ImmutableList.Create(ImageColor.Red, ImageColor.Green, ImageColor.Blue, ImageColor.White);
 
     private readonly IImageProvider _imageProvider;
     private readonly AlignmentResult _alignmentResult;
@@ -60,7 +60,7 @@ public class ViewsShiftPreviewImageProvider : BaseShiftPreviewImageProvider
 
         // We only use the first time point as a reference
         var tileIds = imageProvider.DatasetSize.GetTileIds(position, settingsProfile);
-        var datasetPosition = new DatasetPosition(1, settingsProfile, position, tileIds.First(), 1, 1);
+        var datasetPosition = new DatasetPosition(1, settingsProfile, position, tileIds.First(), 1, 1, null);
         var view1Metadata = imageProvider.GetImageMetadata(datasetPosition);
         var view2Metadata = imageProvider.GetImageMetadata(datasetPosition with { View = 2 });
         ComputeImageSizeAndRelTile1Position(imageProvider, alignmentResult, view1Metadata, view2Metadata);
