@@ -1,4 +1,19 @@
+using System.Collections.Immutable;
+using ImageIO.Models;
+using ImageIO.Models.DatasetSize;
+using ImageIO.Services.ImageProviders;
+using PostProcessingCommon.Models.Settings;
+using PostProcessingCommon.Services.ExtendedTileImageProvider;
+using PostProcessingCommon.Services.ExtendedTileImageProvider.Utilities;
+using PostProcessingCommon.Services.RetiledImageProvider;
+using PostProcessingCommon.Services.TrimmedTileImageProvider;
+using PostProcessingCommon.UI.ProcessingSteps;
 using PostProcessingCommon.Utilities;
+using SoftwareCommon.Models.Core;
+using SoftwareCommon.Models.Math;
+using SoftwareCommon.Models.Tasks;
+using SoftwareCommon.Services.MemoryManager;
+using SoftwareCommon.UI.Core;
 using Xunit;
 
 namespace PostProcessing.Tests;
@@ -54,4 +69,196 @@ public class PostProcessingCommonTests
     }
 
     #endregion
+
+    #region Retiling, extend and trim
+
+    private const int TileSize = 6, TotalWidth = 10, TotalHeight = 9, Margin = 2;
+
+    /// <summary>
+    /// Pixel value of the test dataset at (x, y): different everywhere and readable when it fails.
+    /// </summary>
+    private static byte[] Pixels(int x0, int y0, int width, int height)
+    {
+        var data = new byte[width * height * 2];
+        for (var y = 0; y < height; y++)
+            for (var x = 0; x < width; x++)
+                BitConverter.TryWriteBytes(data.AsSpan((y * width + x) * 2), (ushort)(1 + x0 + x + 100 * (y0 + y)));
+        return data;
+    }
+
+    private static DatasetPosition Tile(int x, int y) => new(1, "Profile", "Position", (x, y), 1, 1, 0);
+
+    [Fact]
+    public void RetiledImageProvider_RegridsContiguousTilesAndKeepsEveryPixel()
+    {
+        var source = new ContiguousTiles();
+        var retiled = new RetiledImageProvider(source, 4);
+
+        Assert.True(retiled.DatasetSize.HasContiguousTiles);
+        Assert.Equal(new Vector2I(3, 3), retiled.DatasetSize.GetTileCount("Position", "Profile"));
+        foreach (var tileId in retiled.DatasetSize.GetTileIds("Position", "Profile"))
+        {
+            var size = retiled.GetImageMetadata(Tile(tileId.X, tileId.Y))!.ImageSize;
+            Assert.Equal((4, 10, 9), (size.StandardTileSize, size.TotalWidth, size.TotalHeight));
+            var x0 = (tileId.X - 1) * 4;
+            var y0 = (tileId.Y - 1) * 4;
+            Assert.Equal((Math.Min(4, 10 - x0), Math.Min(4, 9 - y0)), (size.Width, size.Height));
+            Assert.Equal(Pixels(x0, y0, size.Width, size.Height), Run(retiled.GetImage(Tile(tileId.X, tileId.Y))!));
+        }
+
+        // The source's own tile size passes its tiles through.
+        Assert.Same(source.GetImage(Tile(2, 2)), new RetiledImageProvider(source, TileSize).GetImage(Tile(2, 2)));
+    }
+
+    [Fact]
+    public void ExtendedThenTrimmedTile_HasTheNeighboursInTheMarginAndGivesTheTileBack()
+    {
+        var source = new ContiguousTiles();
+        foreach (var tileId in source.DatasetSize.GetTileIds("Position", "Profile"))
+        {
+            var position = Tile(tileId.X, tileId.Y);
+            var metadata = source.GetImageMetadata(position)!;
+            var (extendedSize, _) = ExtendedTileUtils.GetExtendedImageSizeAndCoordinates(metadata.ImageSize,
+                metadata.Coordinates, metadata.VoxelXSize, tileId, Margin);
+            var extended = new GetExtendedTileTask(source, position, Margin, extendedSize);
+            var trimmed = new GetTrimmedTileTask(extended, extendedSize, position, Margin, metadata.ImageSize);
+
+            // The extended tile is the dataset's region from the margin before the tile to the
+            // margin after it, clipped at the dataset's edges.
+            var x0 = (tileId.X - 1) * TileSize - (tileId.X > 1 ? Margin : 0);
+            var y0 = (tileId.Y - 1) * TileSize - (tileId.Y > 1 ? Margin : 0);
+            Assert.Equal((Math.Min(TotalWidth, tileId.X * TileSize + Margin) - x0, Math.Min(TotalHeight, tileId.Y * TileSize + Margin) - y0),
+                (extendedSize.Width, extendedSize.Height));
+            Assert.Equal(Pixels(x0, y0, extendedSize.Width, extendedSize.Height), Run(extended));
+            Assert.Equal(Run(source.GetImage(position)!), Run(trimmed));
+        }
+    }
+
+    /// <summary>
+    /// A contiguous 2x2-tile, 16-bit dataset of 10x9 pixels in tiles of 6, held in memory.
+    /// </summary>
+    private sealed class ContiguousTiles : IImageProvider
+    {
+        private readonly DatasetSize _datasetSize = new();
+        private readonly Dictionary<Vector2I, ImageMetadata> _metadata = [];
+        private readonly Dictionary<Vector2I, ITask> _tasks = [];
+
+        public ContiguousTiles()
+        {
+            for (var y = 1; y <= 2; y++)
+                for (var x = 1; x <= 2; x++)
+                {
+                    var width = x == 1 ? TileSize : TotalWidth - TileSize;
+                    var height = y == 1 ? TileSize : TotalHeight - TileSize;
+                    var metadata = new ImageMetadata
+                    {
+                        TimePoint = 1, SettingsProfile = "Profile", Position = "Position", TileId = (x, y),
+                        TimeDelta = 0, TimeInterval = null, VoxelXSize = 0.5, VoxelYSize = 0.5, VoxelZSize = 1,
+                        Coordinates = new Vector3D(0, 0, 0), ZStackDirection = 1, HasContiguousTiles = true,
+                        ImageSize = new ImageSize
+                        {
+                            Width = width, Height = height, TotalWidth = TotalWidth, TotalHeight = TotalHeight,
+                            StandardTileSize = TileSize, Tiles = (2, 2), TimePoints = 1, Planes = 1, Channels = 1,
+                            Views = 1, BytesPerPixel = 2
+                        },
+                        ChannelNames = ["C"], ChannelColors = [], IsChannelAvailable = [true],
+                        CompanyName = "", SoftwareName = "", SoftwareVersion = new Version(1, 0)
+                    };
+                    _metadata[(x, y)] = metadata;
+                    _tasks[(x, y)] = new TileTask(Tile(x, y), (x - 1) * TileSize, (y - 1) * TileSize, width, height);
+                    _datasetSize.AddImageMetadata(metadata);
+                }
+        }
+
+        public IDatasetSize DatasetSize => _datasetSize;
+        public ImageMetadata? GetImageMetadata(DatasetPosition datasetPosition) => _metadata.GetValueOrDefault(datasetPosition.TileId);
+        public ITask? GetImage(DatasetPosition datasetPosition) => _tasks.GetValueOrDefault(datasetPosition.TileId);
+        public bool HasImage(DatasetPosition datasetPosition) => _metadata.ContainsKey(datasetPosition.TileId);
+        public object? GetOptionalData(string optionalKey) => null;
+    }
+
+    private sealed record TileTaskId(DatasetPosition Position) : BaseUniqueId;
+
+    private sealed class TileTask(DatasetPosition position, int x0, int y0, int width, int height) : ITask
+    {
+        public BaseUniqueId Id { get; } = new TileTaskId(position);
+        public IImmutableList<ITask> Prerequisites => [];
+
+        public TaskResult Execute(IImmutableList<DetailedTaskResult> prerequisitesResults, int threadCount,
+            MemoryManager memoryManager, CancellationToken cancellationToken) =>
+            TaskResult.Success(Pixels(x0, y0, width, height));
+    }
+
+    #endregion
+
+    #region Step settings editor
+
+    [Fact]
+    public void ProcessingStepSettingsViewModel_EditsEnabledSavesAndCancels()
+    {
+        var model = new StepSettings { Enabled = true };
+        var viewModel = new StepViewModel(model, new BaseEditionViewModel());
+        viewModel.Update();
+        Assert.True(viewModel.EnabledEdit);
+
+        viewModel.EnabledEdit = false;
+        Assert.True(viewModel.IsDirty);
+        Assert.True(model.Enabled);
+        viewModel.Save();
+        Assert.False(model.Enabled);
+        Assert.False(viewModel.IsDirty);
+
+        viewModel.EnabledEdit = true;
+        viewModel.Cancel();
+        Assert.False(viewModel.EnabledEdit);
+        Assert.False(viewModel.IsDirty);
+        Assert.False(model.Enabled);
+    }
+
+    [Fact]
+    public void ProcessingStepSettingsViewModel_DisabledStepIgnoresItsChildEditorsErrors()
+    {
+        var viewModel = new StepViewModel(new StepSettings { Enabled = true }, new FailingEditor());
+        viewModel.Update();
+        Assert.True(viewModel.HasErrors);
+
+        viewModel.EnabledEdit = false;
+        Assert.False(viewModel.HasErrors);
+    }
+
+    private sealed class StepSettings : ProcessingStepSettings
+    {
+        public override object Clone() => new StepSettings { Enabled = Enabled };
+    }
+
+    /// <summary>
+    /// A step editor with one child editor shown under "Child", registered as the steps do.
+    /// </summary>
+    private sealed class StepViewModel : ProcessingStepSettingsViewModel<StepSettings>
+    {
+        public StepViewModel(StepSettings model, BaseEditionViewModel child)
+            : base(model)
+        {
+            RegisterProperty(nameof(EnabledEdit), inputs: ["Child"]);
+            RegisterChildEditor(child, "Child", "The child has errors.");
+        }
+    }
+
+    private sealed class FailingEditor : BaseEditionViewModel
+    {
+        public FailingEditor()
+        {
+            RegisterProperty("Value", () => "Always wrong.");
+            ValidateProperty("Value");
+        }
+    }
+
+    #endregion
+
+    /// <summary>
+    /// Runs a task after its prerequisites, as the orchestrator does, and gives its data.
+    /// </summary>
+    private static byte[] Run(ITask task) => (byte[])task.Execute(
+        task.Prerequisites.Select(p => new DetailedTaskResult(TaskResult.Success(Run(p)))).ToImmutableList(),
+        1, new MemoryManager(1 << 20), CancellationToken.None).Data!;
 }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Immutable;
 using System.Linq;
-using ImageIO.Factories.Tasks.ImageProviderTasks;
 using ImageIO.Models;
 using ImageIO.Models.DatasetSize;
 using ImageIO.Services.ImageProviders;
@@ -400,7 +399,8 @@ namespace PostProcessingCommon.Services.RetiledImageProvider
                     position,
                     firstTile.Value,
                     1,
-                    1));
+                    1,
+                    null));
                 if (md == null)
                 {
                     return false;

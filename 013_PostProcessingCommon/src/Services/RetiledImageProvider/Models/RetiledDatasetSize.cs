@@ -99,7 +99,8 @@ namespace PostProcessingCommon.Services.RetiledImageProvider.Models
                 position,
                 originalTileIds.First(),
                 1,
-                1));
+                1,
+                null));
 
             // Calculate number of tiles with new size
             int tileCountX = (int)Math.Ceiling((double)firstMetadata.ImageSize.TotalWidth / _tileSize);
