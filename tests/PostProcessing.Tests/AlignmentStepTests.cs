@@ -1,0 +1,382 @@
+using System.Collections.Immutable;
+using System.Runtime.InteropServices;
+using AlignmentStep.Models;
+using AlignmentStep.Models.Settings;
+using AlignmentStep.Services.AlignedImageProvider;
+using AlignmentStep.Services.ShiftPreviewImageProvider;
+using AlignmentStep.Services.ShiftProviders;
+using AlignmentStep.Services.ViewSharpnessProvider;
+using AlignmentStep.UI;
+using AlignmentStep.Utilities;
+using ImageIO.Models;
+using ImageIO.Models.DatasetSize;
+using ImageIO.Services.ImageProviders;
+using ImageIO.Services.ImageProviders.ImageReaders;
+using ImageIO.Services.ImageWriters;
+using SoftwareCommon.Models.Core;
+using SoftwareCommon.Models.Math;
+using SoftwareCommon.Models.Tasks;
+using SoftwareCommon.Services;
+using SoftwareCommon.Services.LogManager;
+using SoftwareCommon.Services.MemoryManager;
+using SoftwareCommon.Services.PermissionManager;
+using SoftwareCommon.Services.TaskOrchestrator;
+using Xunit;
+
+namespace PostProcessing.Tests;
+
+public sealed class AlignmentStepTests : IDisposable
+{
+    private const string Profile = "SP";
+    private const string Position = "Pos1";
+    private const int Width = 128, Height = 96, Planes = 16, Overlap = 64;
+    private const double VoxelXY = 0.5, VoxelZ = 1;
+
+    /// <summary> Content offsets of the 2x1 two-view experiment: tile 2 against tile 1, view 2 against view 1. </summary>
+    private static readonly Vector3I TileOffset = (4, -2, 1), ViewOffset = (2, -3, 1);
+
+    private readonly string _dir = Directory.CreateTempSubdirectory("alignment").FullName;
+    private readonly TaskOrchestrator _orchestrator;
+    private readonly AppServices _services;
+
+    public AlignmentStepTests()
+    {
+        var memoryManager = new MemoryManager(1L << 30);
+        _orchestrator = new TaskOrchestrator(memoryManager, threadCount: 4);
+        _services = new AppServices
+        {
+            LogManager = new FileLogManager(Path.Combine(_dir, "log.txt")),
+            PathManager = new PathManager("AlignmentStepTests"),
+            SettingsManager = new SettingsManager(),
+            PromptService = null!,
+            MemoryManager = memoryManager,
+            TaskOrchestrator = _orchestrator,
+            PermissionManager = new SimplePermissionManager(false),
+        };
+    }
+
+    public void Dispose()
+    {
+        _orchestrator.Dispose();
+        Directory.Delete(_dir, true);
+    }
+
+    #region Helpers
+
+    /// <summary> Noise over a world voxel grid, never 0 so that the previews' empty canvas stands apart. </summary>
+    private static ushort World(int x, int y, int z)
+    {
+        var h = (uint)(x * 73856093 ^ y * 19349663 ^ z * 83492791);
+        h ^= h >> 13;
+        h *= 0x5bd1e995;
+        h ^= h >> 15;
+        return (ushort)(1 + h % 4000);
+    }
+
+    /// <summary> Where a tile starts in the world grid by its metadata: tiles overlap by Overlap voxels in x. </summary>
+    private static Vector3I Nominal(Vector2I tileId) => ((tileId.X - 1) * (Width - Overlap), 0, 0);
+
+    /// <summary>
+    /// The stage shift that a content offset in voxels stands for: image x runs against the stage X, planes against Z.
+    /// </summary>
+    private static Vector3D ToStage(Vector3I offset) => (-offset.X * VoxelXY, offset.Y * VoxelXY, -offset.Z * VoxelZ);
+
+    private static void AssertShift(Vector3D expected, ImageShift shift, double tolerance)
+    {
+        Assert.InRange(shift.X, expected.X - tolerance, expected.X + tolerance);
+        Assert.InRange(shift.Y, expected.Y - tolerance, expected.Y + tolerance);
+        Assert.InRange(shift.Z, expected.Z - tolerance, expected.Z + tolerance);
+    }
+
+    /// <summary>
+    /// An experiment in memory (one time point, 16 bits, one channel); each tile and view shows the world from its
+    /// nominal start moved by the given content offset.
+    /// </summary>
+    private sealed class Source : IImageProvider
+    {
+        private readonly DatasetSize _datasetSize = new();
+        private readonly List<ImageMetadata> _metadata = [];
+        private readonly Func<Vector2I, int, Vector3I> _offset;
+
+        public Source(Vector2I tiles, int views, Func<Vector2I, int, Vector3I> offset)
+        {
+            _offset = offset;
+            for (var x = 1; x <= tiles.X; x++)
+                _metadata.Add(GetMetadata((x, 1), tiles, views));
+            _metadata.ForEach(_datasetSize.AddImageMetadata);
+        }
+
+        public IDatasetSize DatasetSize => _datasetSize;
+        public ImageMetadata? GetImageMetadata(DatasetPosition p) => _metadata.FirstOrDefault(m => m.IsMetadataForPosition(p));
+        public ITask? GetImage(DatasetPosition p) => new PlaneTask(this, p);
+        public bool HasImage(DatasetPosition p) => GetImageMetadata(p) != null;
+        public object? GetOptionalData(string optionalKey) => null;
+
+        private static ImageMetadata GetMetadata(Vector2I tileId, Vector2I tiles, int views)
+        {
+            var start = Nominal(tileId);
+            return new ImageMetadata
+            {
+                TimePoint = 1, SettingsProfile = Profile, Position = Position, TileId = tileId,
+                AcquisitionDateTime = new DateTime(2026, 1, 2), TimeDelta = 0, TimeInterval = 1,
+                VoxelXSize = VoxelXY, VoxelYSize = VoxelXY, VoxelZSize = VoxelZ, ZStackDirection = 1,
+                // The boundary starts at the stage point of voxel 0 (see ToStage).
+                Coordinates = (-(start.X + Width / 2.0) * VoxelXY, (start.Y + Height / 2.0) * VoxelXY, -(start.Z + Planes / 2.0) * VoxelZ),
+                ImageSize = new ImageSize
+                {
+                    Width = Width, Height = Height, TimePoints = 1, Planes = Planes, Channels = 1, Views = views,
+                    Tiles = tiles, BytesPerPixel = 2,
+                },
+                HasContiguousTiles = false,
+                ChannelNames = ["C1"],
+                ChannelColors = [ImageColor.Green],
+                IsChannelAvailable = [true],
+                CompanyName = "Company",
+                SoftwareName = "Tests",
+                SoftwareVersion = new Version(1, 0),
+            };
+        }
+
+        private sealed record PlaneTaskId(DatasetPosition Position) : BaseUniqueId;
+
+        private sealed class PlaneTask(Source source, DatasetPosition p) : ITask
+        {
+            public BaseUniqueId Id { get; } = new PlaneTaskId(p);
+            public IImmutableList<ITask> Prerequisites => [];
+
+            public TaskResult Execute(IImmutableList<DetailedTaskResult> prerequisitesResults, int threadCount,
+                MemoryManager memoryManager, CancellationToken cancellationToken)
+            {
+                var start = Nominal(p.TileId) + source._offset(p.TileId, p.View);
+                var pixels = new ushort[Width * Height];
+                for (var y = 0; y < Height; y++)
+                    for (var x = 0; x < Width; x++)
+                        pixels[y * Width + x] = World(start.X + x, start.Y + y, start.Z + p.Plane - 1);
+                return TaskResult.Success(MemoryMarshal.AsBytes(pixels.AsSpan()).ToArray());
+            }
+        }
+    }
+
+    /// <summary> Runs the tasks through a TaskRunner as the processing controller does. </summary>
+    private void Run(IImmutableList<ITask> tasks)
+    {
+        using var runner = new TaskRunner("Test", tasks, _services, TaskPriority.Background);
+        runner.Start();
+        while (!runner.WaitForCompletion(200, CancellationToken.None))
+        {
+        }
+        Assert.Null(runner.Error);
+    }
+
+    /// <summary> The plane a task computes, polled from the orchestrator as the image viewer does. </summary>
+    private ushort[] GetPlane(ITask task)
+    {
+        _orchestrator.AddPendingTask(task, "Preview", TaskPriority.High);
+        DetailedTaskResult? result;
+        while ((result = _orchestrator.GetTaskResult(task.Id)) == null)
+            Thread.Sleep(10);
+        _orchestrator.ReleaseTask(task.Id, "Preview");
+        Assert.True(result.IsSuccessful, result.ErrorMessage);
+        return MemoryMarshal.Cast<byte, ushort>((byte[])result.Data!).ToArray();
+    }
+
+    /// <summary> Writes the experiment with the OME-TIFF writer and opens it through an AlignedImageReader. </summary>
+    private AlignedImageReader Write(Vector2I tiles, int views, Func<Vector2I, int, Vector3I> offset)
+    {
+        using (var writer = ImageWriterUtils.GetWriter(ImageFormat.OMETiffStack)!)
+        {
+            Assert.Null(writer.Initialize(_dir, CompressionMethod.None));
+            Assert.Null(writer.Clear(Profile, Position, []));
+            Assert.Null(writer.InitializeWriting(new Source(tiles, views, offset), 1, Profile, Position, [0], []));
+            Run(writer.Tasks);
+        }
+        return Read();
+    }
+
+    private AlignedImageReader Read()
+    {
+        Assert.Null(ImageReaderUtils.FindReaderFor(_dir, out var reader));
+        reader!.InitializeReading(_dir, true, _services.LogManager);
+        return new AlignedImageReader(reader, _services);
+    }
+
+    /// <summary> The 2x1 experiment with two views, each moved by its content offset. </summary>
+    private AlignedImageReader WriteTwoTilesTwoViews() => Write((2, 1), 2,
+        (tile, view) => (tile.X == 2 ? TileOffset : (0, 0, 0)) + (view == 2 ? ViewOffset : (0, 0, 0)));
+
+    private static AlignmentStepSettings GetSettings() => new()
+    {
+        Enabled = true,
+        AlignmentName = "Alignment",
+        SettingsProfiles = [new AlignmentSettingsProfile(Profile, 0)],
+        ViewAlignment = new ViewAlignmentSettings { DownsamplingFactorXY = 1, DownsamplingFactorZ = 1, SharpnessMaxFeatureSize = 100 },
+        TileAlignment = new TileAlignmentSettings { DownsamplingFactorXY = 2, DownsamplingFactorZ = 1, InterpolateCorrelation = true },
+        GlobalOptimization = new GlobalOptimizationSettings { MinViewCorrelation = 0.3, MinTileCorrelation = 0.7 },
+    };
+
+    /// <summary> Aligns time point 1 as the processing controller does, into a new result of the reader's results. </summary>
+    private AlignmentResult Align(IImageReader reader, AlignmentStepSettings settings, out AlignmentResults results)
+    {
+        var provider = Assert.IsType<AlignmentResultsProvider>(reader.GetOptionalData("AlignmentResults"));
+        Assert.Null(provider.GetAlignmentResults(Profile, Position, out var loaded));
+        results = loaded!;
+        results.CreateNewResult(settings.AlignmentName);
+        var result = results.GetResult(settings.AlignmentName)!;
+        if (reader.DatasetSize.GetViewCount(Profile) > 1)
+        {
+            Run(new ViewSharpnessProvider(reader, result, 1, Profile, Position, 0, settings.ViewAlignment.SharpnessMaxFeatureSize).Tasks);
+            Run(new ViewShiftProvider(reader, result, settings.ViewAlignment, 1, Profile, Position, 0, null).Tasks);
+        }
+        if (reader.DatasetSize.GetTileCount(Position, Profile) != (1, 1))
+            Run(new PairwiseTileShiftProvider(reader, result, settings.TileAlignment, 1, Profile, Position, 0, null).Tasks);
+        return result;
+    }
+
+    #endregion
+
+    #region Jobs
+
+    [Fact]
+    public void ViewAlignment_StoresTheViewShiftWithHighConfidence()
+    {
+        var reader = Write((1, 1), 2, (_, view) => view == 2 ? ViewOffset : (0, 0, 0));
+
+        var result = Align(reader, GetSettings(), out _);
+
+        Assert.Equal(Planes, result.GetViewSharpness(1, 2)![(1, 1)].Length);
+        var shift = result.GetViewShift(1, (1, 1))!.Value;
+        AssertShift(ToStage(ViewOffset), shift, 0.1);
+        Assert.True(shift.Confidence > 0.9, $"Confidence {shift.Confidence}");
+    }
+
+    [Fact]
+    public void PairwiseTileAlignment_FindsTheShiftInEachView()
+    {
+        var result = Align(WriteTwoTilesTwoViews(), GetSettings(), out _);
+
+        foreach (var view in new[] { 1, 2 })
+        {
+            var shift = result.GetPairwiseTileShift(1, view, (1, 1), (2, 1))!.Value;
+            AssertShift(ToStage(TileOffset), shift, VoxelXY);
+            Assert.True(shift.Confidence > 0.7, $"Confidence {shift.Confidence}");
+        }
+    }
+
+    [Fact]
+    public void GlobalOptimization_PlacesTilesAndViewsSkipsWeakShiftsAndWritesBigStitcherFile()
+    {
+        var reader = WriteTwoTilesTwoViews();
+        var settings = GetSettings();
+        var result = Align(reader, settings, out _);
+        var nominal1 = reader.GetImageMetadata(new DatasetPosition(1, Profile, Position, (1, 1), 1, 1, null))!.Coordinates;
+        var nominal2 = reader.GetImageMetadata(new DatasetPosition(1, Profile, Position, (2, 1), 1, 1, null))!.Coordinates;
+
+        GlobalOptimizer.Optimize(settings.GlobalOptimization, reader, result, Profile, Position);
+
+        var view1 = result.GetTilePositions(1, 1)!;
+        var view2 = result.GetTilePositions(1, 2)!;
+        var tileStep = view1[(2, 1)] - view1[(1, 1)] - (nominal2 - nominal1);
+        AssertShift(ToStage(TileOffset), new ImageShift(tileStep.X, tileStep.Y, tileStep.Z, 1), VoxelXY);
+        var viewStep = view2[(1, 1)] - view1[(1, 1)];
+        AssertShift(ToStage(ViewOffset), new ImageShift(viewStep.X, viewStep.Y, viewStep.Z, 1), 0.1);
+        // The switch lies within the stack of the tile.
+        Assert.InRange(result.GetViewSwitchZ(1)![(1, 1)], nominal1.Z - Planes * VoxelZ / 2, nominal1.Z + Planes * VoxelZ / 2);
+
+        var directory = AlignmentResultsUtils.GetAlignmentDirectory(_dir, Profile, Position);
+        Directory.CreateDirectory(directory);
+        Assert.Null(BigStitcherUtils.WriteBigStitcherTilePositions(result, "Alignment", 1, 2, (2, 1), 1, directory));
+        var p = view1[(2, 1)];
+        var lines = File.ReadAllLines(Path.Combine(directory, "bigStitcher_tilePos_Alignment_view1.txt"));
+        Assert.Equal("dim=3", lines[0]);
+        Assert.Equal([$"0;0;({view1[(1, 1)].X}, {view1[(1, 1)].Y}, {view1[(1, 1)].Z})", $"1;0;({p.X}, {p.Y}, {p.Z})"], lines.Skip(1).Order());
+
+        // No shift reaches the minimum tile correlation: each tile stays at its stage position.
+        settings.GlobalOptimization.MinTileCorrelation = 1.01;
+        GlobalOptimizer.Optimize(settings.GlobalOptimization, reader, result, Profile, Position);
+        var unlinked = result.GetTilePositions(1, 1)!;
+        var unlinkedStep = unlinked[(2, 1)] - unlinked[(1, 1)] - (nominal2 - nominal1);
+        AssertShift((0, 0, 0), new ImageShift(unlinkedStep.X, unlinkedStep.Y, unlinkedStep.Z, 1), 1e-9);
+    }
+
+    [Fact]
+    public void AlignmentResults_SavedAndReadBackThroughAlignedImageReader()
+    {
+        var settings = GetSettings();
+        var result = Align(WriteTwoTilesTwoViews(), settings, out var results);
+        Assert.Null(AlignmentResultsUtils.SaveAlignmentResults(_services, _dir, Profile, Position, results));
+
+        var provider = Assert.IsType<AlignmentResultsProvider>(Read().GetOptionalData("AlignmentResults"));
+        Assert.Null(provider.GetAlignmentResults(Profile, Position, out var loaded));
+
+        var loadedResult = loaded!.GetResult("Alignment")!;
+        Assert.Equal(["Alignment"], loaded.ResultNames);
+        Assert.Equal(result.GetViewShifts(1), loadedResult.GetViewShifts(1));
+        Assert.Equal(result.GetPairwiseTileShifts(1, 2), loadedResult.GetPairwiseTileShifts(1, 2));
+        Assert.Equal(result.GetViewSharpness(1, 1)![(2, 1)], loadedResult.GetViewSharpness(1, 1)![(2, 1)]);
+        // Everything else round-trips too: saving the loaded results writes the same file.
+        var file = Path.Combine(AlignmentResultsUtils.GetAlignmentDirectory(_dir, Profile, Position), AlignmentResultsUtils.AlignmentResultsFileName);
+        var copy = Path.Combine(_dir, "copy.json");
+        Assert.Null(_services.SettingsManager.SaveSettings(copy, loaded));
+        Assert.Equal(File.ReadAllText(file), File.ReadAllText(copy));
+    }
+
+    [Fact]
+    public void Previews_OverlayTheStoredShiftsSoBothChannelsMatch()
+    {
+        var reader = WriteTwoTilesTwoViews();
+        var result = new AlignmentResult { ReferenceChannel = 0 };
+        result.AddViewShifts(1, ImmutableDictionary<Vector2I, ImageShift>.Empty
+            .Add((1, 1), new ImageShift(ToStage(ViewOffset).X, ToStage(ViewOffset).Y, ToStage(ViewOffset).Z, 1)));
+        result.AddPairwiseTileShifts(1, 1, ImmutableDictionary<(Vector2I, Vector2I), ImageShift>.Empty
+            .Add(((1, 1), (2, 1)), new ImageShift(ToStage(TileOffset).X, ToStage(TileOffset).Y, ToStage(TileOffset).Z, 1)));
+
+        IImageProvider[] previews =
+        [
+            new ViewsShiftPreviewImageProvider(reader, result, Profile, Position, 0),
+            new PairwiseTileShiftPreviewImageProvider(reader, result, Profile, Position, (1, 1), (2, 1), 0),
+        ];
+        foreach (var preview in previews)
+        {
+            var plane = preview.DatasetSize.GetPlaneCount(Position, Profile) / 2;
+            var at = new DatasetPosition(1, Profile, Position, (1, 1), plane, 1, 0);
+            Assert.True(preview.HasImage(at));
+            var first = GetPlane(preview.GetImage(at)!);
+            var second = GetPlane(preview.GetImage(at with { Channel = 1 })!);
+
+            var both = Enumerable.Range(0, first.Length).Where(i => first[i] != 0 && second[i] != 0).ToList();
+            Assert.True(both.Count > Width * 8, $"Only {both.Count} pixels overlap");
+            Assert.All(both, i => Assert.Equal(first[i], second[i]));
+        }
+    }
+
+    [Fact]
+    public void SettingsViewModel_RefusesEmptyNameAndSavesEdits()
+    {
+        var settings = GetSettings();
+        var viewModel = new AlignmentStepSettingsViewModel(settings);
+        viewModel.UpdateDatasetSize(new Source((2, 1), 2, (_, _) => (0, 0, 0)).DatasetSize);
+        viewModel.Update();
+        Assert.False(viewModel.HasErrors);
+
+        viewModel.AlignmentNameEdit = " ";
+        Assert.Equal(["Alignment name cannot be empty."], viewModel.GetErrors(nameof(viewModel.AlignmentNameEdit)).Cast<string>());
+
+        viewModel.AlignmentNameEdit = "Second";
+        viewModel.SettingsProfiles.Single().ReferenceChannelEdit = "C1";
+        viewModel.ViewAlignment.DownsamplingFactorXYEdit = "4x";
+        viewModel.GlobalOptimization.MinTileCorrelationEdit = "0.5";
+        Assert.False(viewModel.HasErrors);
+        viewModel.Save();
+        Assert.Equal(("Second", 4, 0.5), (settings.AlignmentName, settings.ViewAlignment.DownsamplingFactorXY, settings.GlobalOptimization.MinTileCorrelation));
+        Assert.Equal([new AlignmentSettingsProfile(Profile, 0)], settings.SettingsProfiles);
+
+        // A single tile with a single view leaves nothing to align: the step is switched off.
+        var single = GetSettings();
+        var singleViewModel = new AlignmentStepSettingsViewModel(single);
+        singleViewModel.UpdateDatasetSize(new Source((1, 1), 1, (_, _) => (0, 0, 0)).DatasetSize);
+        Assert.False(singleViewModel.CanAlign);
+        Assert.False(single.Enabled);
+    }
+
+    #endregion
+}
