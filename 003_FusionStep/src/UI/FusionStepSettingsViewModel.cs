@@ -66,11 +66,10 @@ public class FusionStepSettingsViewModel : ProcessingStepSettingsViewModel<Fusio
         {
             if (_sourceAlignmentEdit == value)
                 return;
-            // The field is set before UpdateOutputDatasetSize so the output size is built from the
-            // new alignment. SetEditionProperty then gets the same value.
-            _sourceAlignmentEdit = value;
-            UpdateOutputDatasetSize();
+            // SetEditionProperty sets the field, so the output size below is built from the new
+            // alignment.
             SetEditionProperty(nameof(SourceAlignmentEdit), ref _sourceAlignmentEdit, value);
+            UpdateOutputDatasetSize();
             // Remembers whether the choice follows the alignment step's name, so a rename in that
             // step carries over to this choice.
             _isSourceAlignmentFromStep = value == _alignmentStep.AlignmentNameEdit;

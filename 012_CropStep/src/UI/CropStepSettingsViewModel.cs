@@ -1,5 +1,4 @@
 using CropStep.Models.Settings;
-using CropStep.Services.Common;
 using System.Collections.Immutable;
 using System.Collections.ObjectModel;
 using System.Linq;
@@ -205,12 +204,12 @@ public class CropStepSettingsViewModel : ProcessingStepSettingsViewModel<CropSte
                 if (p.EnabledEdit)
                 {
                     positions[(SettingsProfile: settingsProfile.Name, Position: p.Name)] =
-                        new PositionCropSettings(centerX: Number.ParseIntArithmetic(p.CenterXEdit),
-                            centerY: Number.ParseIntArithmetic(p.CenterYEdit),
-                            startPlane: Number.ParseIntArithmetic(p.StartPlaneEdit),
-                            width: Number.ParseIntArithmetic(p.WidthEdit),
-                            height: Number.ParseIntArithmetic(p.HeightEdit),
-                            planeCount: Number.ParseIntArithmetic(p.PlaneCountEdit));
+                        new PositionCropSettings(CenterX: Number.ParseIntArithmetic(p.CenterXEdit),
+                            CenterY: Number.ParseIntArithmetic(p.CenterYEdit),
+                            StartPlane: Number.ParseIntArithmetic(p.StartPlaneEdit),
+                            Width: Number.ParseIntArithmetic(p.WidthEdit),
+                            Height: Number.ParseIntArithmetic(p.HeightEdit),
+                            PlaneCount: Number.ParseIntArithmetic(p.PlaneCountEdit));
                 }
             }
         }
@@ -284,9 +283,9 @@ public class CropStepSettingsViewModel : ProcessingStepSettingsViewModel<CropSte
                 return false;
             }
 
-            // Tile positions must exist at pyramid level 1 and Z downsampling 1 for the position
-            // to count as aligned.
-            if (sourceResult.GetTilePositions(alignmentPyramidLevel: 1, downsamplingLevelZ: 1) == null)
+            // Tile positions must exist at time point 1 and view 1 for the position to count as
+            // aligned.
+            if (sourceResult.GetTilePositions(timePoint: 1, view: 1) == null)
             {
                 return false;
             }
@@ -315,7 +314,7 @@ public class CropStepSettingsViewModel : ProcessingStepSettingsViewModel<CropSte
                 // First throws when a position has no tiles.
                 var firstTile = _datasetSize!.GetTileIds(position, settingsProfile).First();
                 var datasetPosition = new ImageIO.Models.DatasetPosition(Channel: 1, SettingsProfile: settingsProfile,
-                    Position: position, TileId: firstTile, Plane: 1, TimePoint: 1);
+                    Position: position, TileId: firstTile, Plane: 1, View: 1, TimePoint: 1);
                 imageSize = _imageInput.GetImageMetadata(datasetPosition).ImageSize.TotalVolume;
             }
 

@@ -66,7 +66,7 @@ public class ShadingCorrectedImageProvider : IImageProvider
 		// Factors are cleared in the output metadata because the images it describes are already
 		// corrected, so a later step must not apply them again.
 		metadata = originalMetadata with { ShadingCorrectionFactors = null };
-		metadata = metadata.UpdateSoftwareMetadata();
+		metadata = MetadataUtils.UpdateSoftwareMetadata(metadata);
 
 		_cachedMetadata[datasetPosition] = metadata;
 

@@ -2,11 +2,15 @@ using CropStep.Models.Settings;
 using System;
 using System.Collections.Immutable;
 using System.Linq;
+using System.Threading;
 using ImageIO.Models;
 using ImageIO.Services.ImageProviders;
+using ImageIO.Utilities;
 using SoftwareCommon.Models.Core;
 using SoftwareCommon.Models.Math;
 using SoftwareCommon.Models.Tasks;
+using SoftwareCommon.Services.MemoryManager;
+using SoftwareCommon.Utilities.Tasks;
 
 namespace CropStep.Services.CroppedImageProvider;
 
@@ -144,4 +148,34 @@ public class CropImageTask : ITask
     public IImmutableList<ITask> Prerequisites { get; }
 
     public IImmutableList<DatasetPosition> SourceDatasetPositions { get; }
+
+    /// <summary>
+    /// Copies each precomputed region of its source tile into the crop; prerequisite i belongs to
+    /// region i.
+    /// </summary>
+    public TaskResult Execute(IImmutableList<DetailedTaskResult> prerequisitesResults, int threadCount,
+        MemoryManager memoryManager, CancellationToken cancellationToken)
+    {
+        var dataLength = _cropSize.X * _cropSize.Y * _bytesPerPixel;
+        memoryManager.AllocateData(Id, dataLength, TaskResultsUtils.GetMaxCacheBehavior(prerequisitesResults));
+        var croppedImage = new byte[dataLength];
+
+        for (var i = 0; i < _croppedRegions.Count; i++)
+        {
+            if (cancellationToken.IsCancellationRequested)
+                return TaskResult.Failure("Task was cancelled.");
+
+            var (start, destination, size, sourceWidth) = _croppedRegions[i];
+            ImageUtils.CopyRegion(
+                (byte[])prerequisitesResults[i].Data!, croppedImage,
+                start.X, start.Y,
+                destination.X, destination.Y,
+                size.X, size.Y,
+                sourceWidth * _bytesPerPixel,
+                _cropSize.X * _bytesPerPixel,
+                _bytesPerPixel);
+        }
+
+        return TaskResult.Success(croppedImage);
+    }
 }

@@ -150,9 +150,9 @@ public class FusedDatasetSize(
             // First() throws when the source has no tiles for this position and profile. Plane 1,
             // view 1 of the first tile is taken as representative for voxel size, Z direction and
             // view count.
-            var sourcePosition = new DatasetPosition(TimePointIndex: 1, settingsProfile, position,
+            var sourcePosition = new DatasetPosition(TimePoint: 1, settingsProfile, position,
                 tileIds.First(),
-                PlaneIndex: 1, ViewIndex: 1);
+                Plane: 1, View: 1);
             var sourceMetadata = _sourceProvider.GetImageMetadata(sourcePosition);
 
             // Get image size
@@ -175,16 +175,9 @@ public class FusedDatasetSize(
                     sourceMetadata, _sourceAlignment, ti, settingsProfile, position);
                 if (_isMaxProjZ)
                 {
-                    // ImageBoundary is changed on a copy and returned. This only works because the
-                    // lambda edits its local v, not the stored value.
+                    // Each boundary is flattened to Z = 0 on a copy.
                     sourceTileBoundaries = sourceTileBoundaries.ToImmutableDictionary(kvp => kvp.Key,
-                        kvp =>
-                        {
-                            var v = kvp.Value;
-                            v.ZFrom = 0;
-                            v.ZTo = 0;
-                            return v;
-                        });
+                        kvp => kvp.Value with { ZFrom = 0, ZTo = 0 });
                 }
 
                 var imageBoundary = MergeTileBoundariesViews(sourceTileBoundaries)
@@ -390,9 +383,7 @@ public class FusedDatasetSize(
                     throw new Exception("The tile boundaries of different views do not overlap.");
                 var bounds = new[] { imageBoundary1, imageBoundary2 }.ToImmutableList()
                     .AggregateImageBoundaries();
-                overlap.ZFrom = bounds.ZFrom;
-                overlap.ZTo = bounds.ZTo;
-                builder.Add((tileId.TileX, tileId.TileY), overlap);
+                builder.Add((tileId.TileX, tileId.TileY), overlap with { ZFrom = bounds.ZFrom, ZTo = bounds.ZTo });
             }
             else
                 builder.Add((tileId.TileX, tileId.TileY), imageBoundary1);
@@ -409,9 +400,9 @@ public class FusedDatasetSize(
     {
         // Get metadata for the first file to determine the image size
         var tileIds = sourceProvider.DatasetSize.GetTileIds(position, settingsProfile);
-        var sourcePosition = new DatasetPosition(TimePointIndex: 1, settingsProfile, position,
+        var sourcePosition = new DatasetPosition(TimePoint: 1, settingsProfile, position,
             tileIds.First(),
-            PlaneIndex: 1, ViewIndex: 1);
+            Plane: 1, View: 1);
         var sourceMetadata = sourceProvider.GetImageMetadata(sourcePosition);
 
         // Iterate over all timepoints
@@ -423,13 +414,7 @@ public class FusedDatasetSize(
                 sourceAlignment, timePoint, settingsProfile, position);
             if (isMaxProjZ)
             {
-                tileBoundaries = tileBoundaries.ToImmutableDictionary(x => x.Key, x =>
-                {
-                    var v = x.Value;
-                    v.ZFrom = 0;
-                    v.ZTo = 0;
-                    return v;
-                });
+                tileBoundaries = tileBoundaries.ToImmutableDictionary(x => x.Key, x => x.Value with { ZFrom = 0, ZTo = 0 });
             }
             var imageBoundary = MergeTileBoundariesViews(tileBoundaries)
                 .ComputeMinimalTileBoundaries();
@@ -438,8 +423,8 @@ public class FusedDatasetSize(
             var rasterized = imageBoundary.RasterizeBoundary(sourceMetadata.VoxelXSize,
                 sourceMetadata.VoxelYSize, sourceMetadata.VoxelZSize);
 
-            imageBoundary = rasterized.Boundary;
-            var upsize = rasterized.Size;
+            imageBoundary = rasterized.ImageBoundary;
+            var upsize = rasterized.ImageSize;
 
             // Remove 1 voxel on each side to allow margin at edges
             var zadd = upsize.Z > 2 ? 1 : 0;
