@@ -1,16 +1,12 @@
 using ImageIO.Models;
 using ImageIO.Models.DatasetSize;
 using ImageIO.Services.ImageProviders;
-using SoftwareCommon.Mathematics;
-using SoftwareCommon.Models;
 using SoftwareCommon.Models.Core;
 using SoftwareCommon.Models.Math;
 using SoftwareCommon.Models.Tasks;
 using SoftwareCommon.Services;
 using SoftwareCommon.Services.MemoryManager;
 using SoftwareCommon.Services.MemoryManager.Models;
-using SoftwareCommon.Services.Pipe;
-using SoftwareCommon.UI.Core;
 using SoftwareCommon.Utilities.Tasks;
 using System;
 using System.Collections.Concurrent;
