@@ -15,19 +15,16 @@ using ImageIO.Services.ImageWriters.OMETiffStackWriter.Utilities;
 using ImageIO.Services.ImageWriters.PyramidTiffStackWriter;
 using ImageIO.Services.ImageWriters.Services;
 using ImageIO.Utilities;
-using ImageIO.Utilities.Histogram;
-using ImageIO.Utilities.HistogramProducer;
 using SoftwareCommon.Models.Math;
 using SoftwareCommon.Models.Tasks;
 using SoftwareCommon.Services.MemoryManager;
-using SoftwareCommon.Services.TaskOrchestrator;
 
 namespace ImageIO.Services.ImageWriters.OMETiffStackWriter;
 
 /// <summary>
 /// Provides functionality to write images to OME-TIFF stack format.
 /// </summary>
-public class OMETiffStackWriter : IImageWriter, ITaskProvider
+public class OMETiffStackWriter : IImageWriter
 {
     private bool _isInitialized = false;
     private bool _isWritingInitialized = false;

@@ -9,7 +9,6 @@ using SoftwareCommon.Models.Core;
 using SoftwareCommon.Models.Math;
 using SoftwareCommon.Models.Tasks;
 using SoftwareCommon.Utilities;
-using SoftwareCommon.Utilities.Debug;
 
 namespace ImageIO.Services.ImageProviders.PyramidProvider.Pyramid2DProvider;
 
@@ -125,7 +124,7 @@ public class Pyramid2DLevelProvider : IImageProvider
             coordinates = new Vector3D(tileBoundary.Center.X, tileBoundary.Center.Y, baseImageMetadata.Coordinates.Z);
         }
 
-        ImageMetadata imageMetadata = baseImageMetadata with
+        imageMetadata = baseImageMetadata with
         {
             TileId = datasetPosition.TileId,
             VoxelXSize = voxelXSize,
