@@ -249,7 +249,7 @@ public class ShadingCorrectionStepSettingsViewModel : ProcessingStepSettingsView
             var ids = _imageInput.DatasetSize.GetTileIds(position, profile)[0];
 
             // Uses 1 as the first constructor argument when building the position to check.
-            var datasetPosition = new ImageIO.Models.DatasetPosition(1, profile, position, ids);
+            var datasetPosition = new ImageIO.Models.DatasetPosition(1, profile, position, ids, 1, 1, null);
             var metadata = _imageInput.GetImageMetadata(datasetPosition);
             if (metadata?.ShadingCorrectionFactors == null)
             {

@@ -47,14 +47,8 @@ public partial class ComputeFusedImageTask
             dstBoundaries[sourcePosition] = [-offsetX - 0.5, _sourceImageSize.Width - 0.5 - offsetX,
                                              -offsetY - 0.5, _sourceImageSize.Height - 0.5 - offsetY];
             srcBoundaries[sourcePosition] = [(int)Math.Floor(offsetX + xMin), (int)Math.Floor(offsetY + yMin)];
-
-            var fx = offsetX - Math.Floor(offsetX);
-            var fy = offsetY - Math.Floor(offsetY);
-            var fz = _sourcePlanes[sourcePosition] - Math.Truncate(_sourcePlanes[sourcePosition]);
-            var w = new double[8];
-            for (var i = 0; i < 8; i++)
-                w[i] = (i % 2 == 1 ? fx : 1 - fx) * (i / 2 % 2 == 1 ? fy : 1 - fy) * (i / 4 == 1 ? fz : 1 - fz);
-            interpWeights[sourcePosition] = w;
+            interpWeights[sourcePosition] =
+                ImageUtils.CalculateInterpolationWeights(offsetX, offsetY, _sourcePlanes[sourcePosition]);
         }
     }
 

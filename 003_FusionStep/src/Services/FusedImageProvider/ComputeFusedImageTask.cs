@@ -120,6 +120,8 @@ public partial class ComputeFusedImageTask : ITask
         if (!memoryManager.AllocateBuffer(_tileMetadata.ImageSize.Width * _tileMetadata.ImageSize.Height,
                                           ref buf, ref bufId, cancellationToken))
             return TaskResult.Failure("Task was cancelled.");
+        // The sources are added up into the buffer, which may be a reused one.
+        buf.Clear();
         foreach (var sourcePosition in _sourceToPrerequisiteIndex.Keys)
         {
             var positionIndex = _sourceToPrerequisiteIndex[sourcePosition].first;

@@ -127,7 +127,7 @@ public class FusedImageProvider : IImageProvider
         // Only shared metadata such as voxel size comes from the source's first tile, so the
         // source must have at least one tile here or First() throws.
         var dummyPosition = new DatasetPosition(datasetPosition.TimePoint, datasetPosition.SettingsProfile,
-            datasetPosition.Position, sourceTiles.First());
+            datasetPosition.Position, sourceTiles.First(), 1, 1, null);
         var metadata = _source.GetImageMetadata(dummyPosition);
 
         //Get fused image size.

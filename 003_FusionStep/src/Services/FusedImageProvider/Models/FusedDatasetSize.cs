@@ -152,7 +152,7 @@ public class FusedDatasetSize(
             // view count.
             var sourcePosition = new DatasetPosition(TimePoint: 1, settingsProfile, position,
                 tileIds.First(),
-                Plane: 1, View: 1);
+                Plane: 1, View: 1, Channel: null);
             var sourceMetadata = _sourceProvider.GetImageMetadata(sourcePosition);
 
             // Get image size
@@ -258,7 +258,7 @@ public class FusedDatasetSize(
                 // tile. Only plane 1 metadata is read to get each tile's position.
                 for (var vi = 1; vi <= sourceMetadata.ImageSize.Views; vi++)
                 {
-                    var sPosition = new DatasetPosition(timePoint, settingsProfile, position, tileId, 1, vi);
+                    var sPosition = new DatasetPosition(timePoint, settingsProfile, position, tileId, 1, vi, null);
                     var sMetadata = sourceProvider.GetImageMetadata(sPosition);
                     var imageBoundary =
                         sMetadata.Coordinates.ComputeImageBoundary(fileImageSize, sourceMetadata.ZStackDirection);
@@ -402,7 +402,7 @@ public class FusedDatasetSize(
         var tileIds = sourceProvider.DatasetSize.GetTileIds(position, settingsProfile);
         var sourcePosition = new DatasetPosition(TimePoint: 1, settingsProfile, position,
             tileIds.First(),
-            Plane: 1, View: 1);
+            Plane: 1, View: 1, Channel: null);
         var sourceMetadata = sourceProvider.GetImageMetadata(sourcePosition);
 
         // Iterate over all timepoints

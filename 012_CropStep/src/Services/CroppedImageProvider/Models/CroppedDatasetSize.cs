@@ -135,7 +135,7 @@ namespace CropStep.Services.CroppedImageProvider.Models
                     var firstSourceTileId = _sourceProvider.DatasetSize.GetTileIds(position, settingsProfile).First();
                     // Tile size is read from time point 1 and the first tile, on the assumption
                     // that it is the same for all time points and tiles.
-                    var metadata = _sourceProvider.GetImageMetadata(new DatasetPosition(1, settingsProfile, position, firstSourceTileId));
+                    var metadata = _sourceProvider.GetImageMetadata(new DatasetPosition(1, settingsProfile, position, firstSourceTileId, 1, 1, null));
 
                     var tileCountX = 1;
                     var tileCountY = 1;

@@ -1,0 +1,138 @@
+using System.Collections.Immutable;
+using System.IO;
+using AlignmentStep.Models;
+using AlignmentStep.Services.AlignedImageProvider;
+using AlignmentStep.Utilities;
+using FusionStep.Models.Settings;
+using FusionStep.Services.FusedImageProvider;
+using SoftwareCommon.Models.Math;
+using SoftwareCommon.Services;
+using SoftwareCommon.Services.LogManager;
+using Xunit;
+
+namespace PostProcessing.Tests;
+
+public class FusionStepTests : IDisposable
+{
+    private readonly string _directory = Directory.CreateTempSubdirectory("FusionStepTests").FullName;
+
+    public void Dispose() => Directory.Delete(_directory, true);
+
+    private static FusionStepSettings Settings(string? sourceAlignment, int blendingDiameterZ = 0) => new()
+    {
+        Enabled = true,
+        SourceAlignment = sourceAlignment,
+        BlendingDiameterXY = 10,
+        BlendingDiameterZ = blendingDiameterZ,
+        InterpolateXY = false,
+        InterpolateZ = false,
+    };
+
+    /// <summary>
+    /// One scene in the pixels of tile 1 (20 x 8 x 5, voxel 0.5 x 0.5 x 2); tile 2 sees it shifted
+    /// by (dx, dy) pixels and 10000 brighter, so each pixel tells which tile it came from.
+    /// </summary>
+    private static int Scene(int x, int y, int plane) => 10 * x + 100 * y + 1000 * plane;
+
+    private static MemoryImageProvider TwoTiles(int dx, int dy, Vector3D tile2Stage, object? alignmentResults = null) =>
+        new MemoryImageProvider(alignmentResults)
+            .Add(StepTests.Metadata(20, 8, 5, tileId: (1, 1), tiles: (2, 1)), Scene)
+            .Add(StepTests.Metadata(20, 8, 5, tileId: (2, 1), tiles: (2, 1), coordinates: tile2Stage),
+                (x, y, z) => Scene(x + dx, y + dy, z) + 10000);
+
+    private AlignmentResultsProvider StoredAlignment(IImmutableDictionary<Vector2I, Vector3D> tilePositions)
+    {
+        var results = new AlignmentResults();
+        results.CreateNewResult("Alignment");
+        results.GetResult("Alignment")!.AddTilePositions(1, 1, tilePositions);
+        var services = new AppServices
+        {
+            LogManager = new FileLogManager(Path.Combine(_directory, "log.txt")),
+            PathManager = null!,
+            SettingsManager = new SettingsManager(),
+            PromptService = null!,
+            MemoryManager = null!,
+            TaskOrchestrator = null!,
+            PermissionManager = null!,
+        };
+        Assert.Null(AlignmentResultsUtils.SaveAlignmentResults(services, _directory, "S", "P", results));
+        return new AlignmentResultsProvider(_directory, services);
+    }
+
+    [Fact]
+    public void Fusion_WithStoredAlignment_PlacesTilesThereAndBlendsTheOverlap()
+    {
+        // The alignment puts tile 2 16 pixels right of and 1 pixel below tile 1 (stage: 15 and 0).
+        var alignment = StoredAlignment(ImmutableDictionary<Vector2I, Vector3D>.Empty
+            .Add((1, 1), (0, 0, 0)).Add((2, 1), (-8, 0.5, 0)));
+        var source = TwoTiles(16, 1, (-7.5, 0, 0), alignment);
+
+        var provider = new FusedImageProvider(Settings("Alignment"), source, 512);
+
+        // Tiles cover x 0..35 and the rows both share, y 1..7, less a margin of 1: fused pixel
+        // (i, j, plane) is scene pixel (i + 1, j + 2, plane + 1).
+        var metadata = provider.GetImageMetadata(StepTests.Position())!;
+        var size = (metadata.ImageSize.Width, metadata.ImageSize.Height, metadata.ImageSize.Planes);
+        Assert.Equal((34, 5, 3), size);
+        Assert.Equal(FusedImageProvider.GetImageSize(source, "Alignment", "S", "P"), new Vector3I(size.Item1, size.Item2, size.Item3));
+
+        var plane = StepTests.RunPlane(provider, StepTests.Position(2));
+        for (var j = 0; j < 5; j++)
+        {
+            for (var i = 0; i < 34; i++)
+            {
+                var (x, scene) = (i + 1, Scene(i + 1, j + 2, 3));
+                var value = plane[j * 34 + i];
+                if (x < 16)
+                    Assert.Equal(scene, value);
+                else if (x > 19)
+                    Assert.Equal(scene + 10000, value);
+                else if (x < 19)
+                    Assert.InRange(value, scene + 1, scene + 9999);
+            }
+        }
+    }
+
+    [Fact]
+    public void Fusion_FromInitialPosition_PlacesTilesByStageCoordinates()
+    {
+        var source = TwoTiles(15, 0, (-7.5, 0, 0));
+
+        var provider = new FusedImageProvider(Settings(null), source, 512);
+
+        var metadata = provider.GetImageMetadata(StepTests.Position())!;
+        Assert.Equal((33, 6), (metadata.ImageSize.Width, metadata.ImageSize.Height));
+        var plane = StepTests.RunPlane(provider, StepTests.Position(1));
+        Assert.Equal(Scene(1, 1, 2), plane[0]);
+        Assert.Equal(Scene(33, 6, 2) + 10000, plane[^1]);
+    }
+
+    [Fact]
+    public void Fusion_OfTwoViews_SwitchesViewAtTheViewSwitchPlane()
+    {
+        var source = new MemoryImageProvider()
+            .Add(StepTests.Metadata(6, 6, 5, views: 2), (_, _, z) => 1000 + z)
+            .Add(StepTests.Metadata(6, 6, 5, views: 2), (_, _, z) => 3000 + z, view: 2);
+
+        var provider = new FusedImageProvider(Settings(null), source, 512);
+
+        // Fused planes 1 to 3 are source planes 2 to 4; the views switch at the middle one, plane
+        // 3, which view 1 still takes; view 1 lies above it, view 2 below.
+        Assert.All(StepTests.RunPlane(provider, StepTests.Position(1)), v => Assert.Equal(1002, v));
+        Assert.All(StepTests.RunPlane(provider, StepTests.Position(2)), v => Assert.Equal(1003, v));
+        Assert.All(StepTests.RunPlane(provider, StepTests.Position(3)), v => Assert.Equal(3004, v));
+    }
+
+    [Fact]
+    public void Fusion_FromAlignmentThatDoesNotExist_IsRefused()
+    {
+        var alignment = StoredAlignment(ImmutableDictionary<Vector2I, Vector3D>.Empty.Add((1, 1), (0, 0, 0)));
+
+        var missing = new FusedImageProvider(Settings("Missing"), TwoTiles(15, 0, (-7.5, 0, 0), alignment), 512);
+        var withoutResults = new FusedImageProvider(Settings("Alignment"), TwoTiles(15, 0, (-7.5, 0, 0)), 512);
+
+        Assert.Contains("'Missing' not found",
+            Assert.Throws<InvalidOperationException>(() => missing.GetImageMetadata(StepTests.Position())).Message);
+        Assert.Throws<InvalidOperationException>(() => withoutResults.GetImageMetadata(StepTests.Position()));
+    }
+}
