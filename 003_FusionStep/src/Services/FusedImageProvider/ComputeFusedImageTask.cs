@@ -95,7 +95,9 @@ public partial class ComputeFusedImageTask : ITask
                                          new ImmutableEquatableDictionary<DatasetPosition, ImageBoundary>(
                                              sourceBoundaries),
                                          new ImmutableEquatableDictionary<DatasetPosition, double>(sourcePlanes),
-                                         new ImmutableEquatableDictionary<Vector2I, double>(viewSwitchZ),
+                                         // A single view has no view switch (null).
+                                         new ImmutableEquatableDictionary<Vector2I, double>(
+                                             viewSwitchZ ?? ImmutableDictionary<Vector2I, double>.Empty),
                                          settings.BlendingDiameterXY,
                                          settings.BlendingDiameterZ, settings.InterpolateXY, settings.InterpolateZ,
                                          prerequisitesList.FirstOrDefault());

@@ -1,6 +1,5 @@
 using System.Collections.Immutable;
 using AlignmentStep.Services.AlignedImageProvider;
-using ImageIO.Exceptions;
 using ImageIO.Models;
 using ImageIO.Models.DatasetSize;
 using ImageIO.Services.ImageProviders;
