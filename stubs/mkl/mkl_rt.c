@@ -107,7 +107,6 @@ void cblas_sscal(int n, float a, float *x, int incX)
     for (int i = 0; i < n; i++) x[(long)i * incX] *= a;
 }
 
-
 /* DFTI */
 
 /* lengths: an array of dimension values, as MKLUtils passes it for every rank. */
@@ -131,7 +130,8 @@ int DftiCreateDescriptor(Descriptor **handle, int precision, int domain, int dim
     return DFTI_NO_ERROR;
 }
 
-/* value holds an int, or for the stride parameters a pointer to rank + 1 ints. */
+/* value holds an int, or for the stride parameters a pointer to rank + 1 ints. MKLUtils' float
+   overload (a scale, never called) is answered as unimplemented. */
 int DftiSetValue(Descriptor *d, int param, intptr_t value)
 {
     if (d == NULL) return DFTI_BAD_DESCRIPTOR;
