@@ -38,7 +38,7 @@ public static class ImageColorLUTExtensions{
 		};
 	}
 
-	public static ImageColor ToColor(ImageColorLUT colorLUT) {
+	public static ImageColor ToColor(this ImageColorLUT colorLUT) {
 		return colorLUT switch {
 			ImageColorLUT.Red => ImageColor.Red,
 			ImageColorLUT.Green => ImageColor.Green,

@@ -12,13 +12,13 @@ namespace ImageViewer.Models {
 	/// </summary>
 	public class ImageDisplay : ModifiableObject {
 		public static readonly DatasetPosition DefaultDatasetPosition = new DatasetPosition(
-			fileNo: 1,
-			manualWidth: null,
-			manualHeight: null,
-			manualPixelSize: (1,1),
-			timepoint: 1,
-			z: 1,
-			maxNoOfTiles: null
+			TimePoint: 1,
+			SettingsProfile: "",
+			Position: "",
+			TileId: (1,1),
+			Plane: 1,
+			View: 1,
+			Channel: null
 		) {
 		};
 

@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using ImageIO.Models.Loaders;
 using ImageIO.Services.ImageProviders;
 using ImageViewer.Models;
 using SoftwareCommon.Models.Core;

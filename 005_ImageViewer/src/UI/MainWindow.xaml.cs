@@ -3,7 +3,6 @@ using System.Windows.Controls.Primitives;
 using ImageIO.Models;
 using ImageViewer.Models;
 using ImageIO.Services.ImageProviders;
-using ImageIO.Services.Enhancers;
 using SoftwareCommon.Models.Core;
 using ImageViewer.UI;
 

@@ -1,8 +1,6 @@
 using System.Collections.Immutable;
 using System.Windows;
 using ImageIO.Models;
-using ImageIO.Models.Loaders;
-using ImageIO.Services.Enhancers;
 using ImageIO.Services.ImageProviders;
 using ImageViewer.Models;
 using SoftwareCommon.Models.Core;

@@ -2,7 +2,8 @@ namespace ImageIO.Models;
 
 /// <summary>
 /// Plane an image lies in. XY (the default) is a plane of the stack; XZ and ZY are side
-/// projections. Line and BScan are the plane types of line-scan and B-scan data.
+/// projections. Line and BScan are the plane types of line-scan and B-scan data. A sagittal plane
+/// has no X axis and a coronal plane no Y axis: the missing in-plane axis stands for depth.
 /// </summary>
 public enum ImagePlaneType
 {
@@ -11,4 +12,6 @@ public enum ImagePlaneType
     ZY,
     Line,
     BScan,
+    Coronal,
+    Sagittal,
 }

@@ -4,7 +4,7 @@ namespace SoftwareCommon.Models.Math;
 /// A 2-D real vector (screen and image coordinates, zoom, overlaps, voxel sizes). Arithmetic is
 /// component-wise; converts from a <c>(double, double)</c> tuple.
 /// </summary>
-public readonly record struct Vector2D(double X, double Y)
+public record struct Vector2D(double X, double Y)
 {
     #region Methods
 

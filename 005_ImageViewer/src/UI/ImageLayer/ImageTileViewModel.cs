@@ -7,6 +7,7 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using ImageIO.Models;
+using ImageMetadata = ImageIO.Models.ImageMetadata;
 using ImageIO.Services.ImageProviders;
 using ImageIO.Services.ImageProviders.PyramidProvider;
 using ImageViewer.Models;
@@ -204,7 +205,7 @@ public class ImageTileViewModel : BaseViewModel, IDisposable
     
     public void UpdateTilePosition(Vector2D tileOverlap)
     {
-        if (_displayMode == DisplayModes.SingleImage)
+        if (_displayMode == DisplayModes.SingleTile)
         {
             Position = new Vector2D();
             ImageTranslation = new Vector2D();

@@ -1,4 +1,5 @@
 using ImageIO.Models;
+using ImageMetadata = ImageIO.Models.ImageMetadata;
 using SoftwareCommon.Models.Math;
 using SoftwareCommon.Resources.Converters;
 using System.Collections.Immutable;
@@ -95,6 +96,15 @@ public partial class TileMiniMapControl
     public TileMiniMapControl()
     {
         InitializeComponent();
+    }
+
+    /// <summary>
+    /// The grid lives in the template, so it is built once the template is applied.
+    /// </summary>
+    public override void OnApplyTemplate()
+    {
+        base.OnApplyTemplate();
+        OnTileCountChanged(this, default);
     }
 
     /// <summary>
