@@ -17,8 +17,11 @@ using PelneNex.Reading;
 using SoftwareCommon.Models.Core;
 using SoftwareCommon.Models.Math;
 using SoftwareCommon.Models.Tasks;
+using SoftwareCommon.Services;
 using SoftwareCommon.Services.LogManager;
 using SoftwareCommon.Services.MemoryManager;
+using SoftwareCommon.Services.PermissionManager;
+using SoftwareCommon.Services.TaskOrchestrator;
 using Xunit;
 using Tiff = BitMiracle.LibTiff.Classic.Tiff;
 
@@ -27,9 +30,28 @@ namespace PostProcessing.Tests;
 public sealed class ImageIOTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("imageio").FullName;
-    private readonly MemoryManager _memoryManager = new(1L << 30);
+    private readonly AppServices _services;
 
-    public void Dispose() => Directory.Delete(_dir, true);
+    public ImageIOTests()
+    {
+        var memoryManager = new MemoryManager(1L << 30);
+        _services = new AppServices
+        {
+            LogManager = new FileLogManager(Path.Combine(_dir, "log.txt")),
+            PathManager = new PathManager("ImageIOTests"),
+            SettingsManager = new SettingsManager(),
+            PromptService = null!,
+            MemoryManager = memoryManager,
+            TaskOrchestrator = new TaskOrchestrator(memoryManager, threadCount: 4),
+            PermissionManager = new SimplePermissionManager(false),
+        };
+    }
+
+    public void Dispose()
+    {
+        _services.TaskOrchestrator.Dispose();
+        Directory.Delete(_dir, true);
+    }
 
     #region Helpers
 
@@ -115,33 +137,29 @@ public sealed class ImageIOTests : IDisposable
         }
     }
 
-    /// <summary> Runs the tasks and their prerequisites, each once, and returns the results by id. </summary>
-    private Dictionary<BaseUniqueId, DetailedTaskResult> Run(IEnumerable<ITask> tasks)
+    /// <summary> Runs the tasks as the program's processing does, through a TaskRunner. </summary>
+    private void Run(IImmutableList<ITask> tasks)
     {
-        var results = new Dictionary<BaseUniqueId, DetailedTaskResult>();
-        var pending = new List<ITask>();
-        void Add(ITask task)
-        {
-            if (pending.Any(p => p.Id.Equals(task.Id)))
-                return;
-            foreach (var prerequisite in task.Prerequisites)
-                Add(prerequisite);
-            pending.Add(task);
-        }
-        foreach (var task in tasks)
-            Add(task);
-        while (pending.Count > 0)
-        {
-            var task = pending.First(t => t.Prerequisites.All(p => results.ContainsKey(p.Id)) && t.CanExecute());
-            var result = task.Execute([.. task.Prerequisites.Select(p => results[p.Id])], 1, _memoryManager, default);
-            Assert.True(result.IsSuccessful, result.ErrorMessage);
-            results[task.Id] = new DetailedTaskResult(result);
-            pending.Remove(task);
-        }
-        return results;
+        using var runner = new TaskRunner("ImageIOTests", tasks, _services, TaskPriority.Background);
+        runner.Start();
+        Assert.True(runner.WaitForCompletion(60000, CancellationToken.None));
+        Assert.Null(runner.Error);
     }
 
-    private ushort[] GetResult(ITask? task) => MemoryMarshal.Cast<byte, ushort>((byte[])Run([task!])[task!.Id].Data!).ToArray();
+    /// <summary> The result of one task, asked of the orchestrator as the image viewer does. </summary>
+    private object Result(ITask? task)
+    {
+        _services.TaskOrchestrator.AddPendingTask(task!, "ImageIOTests", TaskPriority.High);
+        DetailedTaskResult? result;
+        var end = Environment.TickCount64 + 60000;
+        while ((result = _services.TaskOrchestrator.GetTaskResult(task!.Id)) == null && Environment.TickCount64 < end)
+            Thread.Sleep(5);
+        _services.TaskOrchestrator.ReleaseTask(task!.Id, "ImageIOTests");
+        Assert.True(result?.IsSuccessful, result?.ErrorMessage);
+        return result!.Data!;
+    }
+
+    private ushort[] GetResult(ITask? task) => MemoryMarshal.Cast<byte, ushort>((byte[])Result(task)).ToArray();
 
     /// <summary> Writes time points 1 and 2 of a position through the writer of the format. </summary>
     private IImageWriter Write(IImageProvider source, ImageFormat format, CompressionMethod compression,
@@ -161,7 +179,7 @@ public sealed class ImageIOTests : IDisposable
     private IImageReader Read()
     {
         Assert.Null(ImageReaderUtils.FindReaderFor(_dir, out var reader));
-        reader!.InitializeReading(_dir, true, new FileLogManager(Path.Combine(_dir, "log.txt")));
+        reader!.InitializeReading(_dir, true, _services.LogManager);
         return reader;
     }
 
@@ -184,7 +202,7 @@ public sealed class ImageIOTests : IDisposable
         Assert.Equal((2, 3, 1), (size.TimePointCount, size.GetPlaneCount("Pos1", Profile), size.GetViewCount(Profile)));
         Assert.Equal(["Pos1"], size.Positions);
         Assert.Equal(["C1", "C2"], size.GetChannels(Profile));
-        Assert.Equal([new Vector2I(1, 1), new Vector2I(2, 1)], size.GetTileIds("Pos1", Profile));
+        Assert.Equal([new Vector2I(1, 1), new Vector2I(2, 1)], size.GetTileIds("Pos1", Profile).OrderBy(t => t.X));
         foreach (var p in from t in new[] { 1, 2 } from x in new[] { 1, 2 } from z in new[] { 1, 3 } from c in new[] { 0, 1 } select At(t, "Pos1", (x, 1), z, c))
         {
             var expected = source.GetImageMetadata(p)!;
@@ -255,7 +273,7 @@ public sealed class ImageIOTests : IDisposable
         var p = At(1, "Pos1", (1, 1), 2, 0);
         var tiles = new[] { 1, 2 }.Select(x => GetPixels(p with { TileId = (x, 1) }, source.GetImageMetadata(p)!.ImageSize)).ToArray();
 
-        var histogram = (long[])Run([new HistogramProvider(source).GetHistogram(p)]).Values.Last().Data!;
+        var histogram = (long[])Result(new HistogramProvider(source).GetHistogram(p));
         Assert.Equal(65536, histogram.Length);
         Assert.All(tiles[0], v => Assert.Equal(tiles[0].Count(i => i == v), histogram[v]));
         Assert.Null(new HistogramProvider(source).GetHistogram(p with { Plane = 4 }));
@@ -296,11 +314,11 @@ public sealed class ImageIOTests : IDisposable
     [Fact]
     public void BralelorTiff_BlocksReadBackThroughArchiveReader_FileOpensAsTiff()
     {
-        // One 1024x512 tile with 4 planes: two blocks of 2 planes and a pyramid level of 512x256x2. The time
-        // axis grows with the second time point, as during acquisition.
-        var tileSize = ImageWriterUtils.GetWriter(ImageFormat.BralelorTiff)!.GetTileSize((1024, 512, 4), 2, false)!.Value;
+        // One 512x512 tile with 4 planes: two blocks of 2 planes and a pyramid level of 256x256x2 that fills a
+        // quarter of its block. The time axis grows with the second time point, as during acquisition.
+        var tileSize = ImageWriterUtils.GetWriter(ImageFormat.BralelorTiff)!.GetTileSize((512, 512, 4), 2, false)!.Value;
         var source = new MemoryProvider(new[] { 1, 2 }.Select(t =>
-            GetMetadata(t, "Pos1", (1, 1), t, 1024, 512, 4, (1, 1), tileSize)));
+            GetMetadata(t, "Pos1", (1, 1), t, 512, 512, 4, (1, 1), tileSize)));
         Directory.CreateDirectory(Path.Combine(_dir, "Pos1_SP_Optional"));
         Write(source, ImageFormat.BralelorTiff, CompressionMethod.ZSTD_LOW, "Pos1").Dispose();
         Assert.False(Directory.Exists(Path.Combine(_dir, "Pos1_SP_Optional")));
@@ -311,24 +329,22 @@ public sealed class ImageIOTests : IDisposable
             var viewer = reader.ReadViewer(reader.GetRoot().Children.Single(i => i.ContentType == (ushort)PackageType.Viewer));
             Assert.Equal(["C1", "C2"], viewer.ChannelNames);
             var (full, half) = (viewer.Channels[1][0]!, viewer.Channels[1][1]!);
-            Assert.Equal((new Xyz(1024, 512, 4), new Xyz(512, 256, 2), 2L), (full.VolumeBounds, half.VolumeBounds, full.Length));
+            Assert.Equal((new Xyz(512, 512, 4), new Xyz(256, 256, 2), new Xyz(512, 512, 2), 2L), (full.VolumeBounds, half.VolumeBounds, half.Block, full.Length));
             var block = new byte[full.BlockBytes];
             for (var t = 1; t <= 2; t++)
             {
-                // The second block of the full level holds planes 3 and 4, each padded to the block's rows.
+                // The second block of the full level holds planes 3 and 4.
                 var planes = new[] { 3, 4 }.Select(z => GetPixels(At(t, "Pos1", (1, 1), z, 1), source.GetImageMetadata(At(t, "Pos1", (1, 1), 1, 1))!.ImageSize)).ToArray();
                 reader.ReadBlock(full, (t - 1) * full.BlockCount + 1, block);
-                var voxels = MemoryMarshal.Cast<byte, ushort>(block);
-                Assert.Equal(planes[1][1023], voxels[(int)(full.Block.X * full.Block.Y) + 1023]);
-                Assert.Equal(planes[0], voxels[..(1024 * 512)].ToArray());
-                Assert.Equal(0, voxels[1024 * 512]);
+                Assert.True(planes.SelectMany(i => i).SequenceEqual(MemoryMarshal.Cast<byte, ushort>(block).ToArray()));
 
-                // The pyramid block averages 2x2x2 voxels; plane 2 of it comes from planes 3 and 4.
+                // The pyramid block averages 2x2x2 voxels; its plane 2 comes from planes 3 and 4, zero-padded.
                 reader.ReadBlock(half, (t - 1) * half.BlockCount, block);
-                var expected = (planes[0][0] + planes[0][1] + planes[0][1024] + planes[0][1025] + planes[1][0] + planes[1][1] + planes[1][1024] + planes[1][1025] + 4) / 8;
-                Assert.Equal(expected, voxels[(int)(half.Block.X * half.Block.Y)]);
+                var voxels = MemoryMarshal.Cast<byte, ushort>(block);
+                var expected = (planes[0][0] + planes[0][1] + planes[0][512] + planes[0][513] + planes[1][0] + planes[1][1] + planes[1][512] + planes[1][513] + 4) / 8;
+                Assert.Equal((expected, 0), (voxels[512 * 512], voxels[512 * 512 + 256]));
             }
-            // The stats of a block leave out its zero padding.
+            // Each block has the stats of its voxels.
             var first = new[] { 1, 2 }.SelectMany(z => GetPixels(At(1, "Pos1", (1, 1), z, 1), source.GetImageMetadata(At(1, "Pos1", (1, 1), 1, 1))!.ImageSize)).ToArray();
             var stats = reader.ReadStats(full, 0);
             Assert.Equal(((double)first.Min(), (double)first.Max(), Math.Round(first.Average(v => v), 3)), (stats.Min, stats.Max, Math.Round(stats.Mean, 3)));

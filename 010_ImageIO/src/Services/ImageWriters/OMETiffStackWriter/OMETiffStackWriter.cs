@@ -18,13 +18,14 @@ using ImageIO.Utilities;
 using SoftwareCommon.Models.Math;
 using SoftwareCommon.Models.Tasks;
 using SoftwareCommon.Services.MemoryManager;
+using SoftwareCommon.Services.TaskOrchestrator;
 
 namespace ImageIO.Services.ImageWriters.OMETiffStackWriter;
 
 /// <summary>
 /// Provides functionality to write images to OME-TIFF stack format.
 /// </summary>
-public class OMETiffStackWriter : IImageWriter
+public class OMETiffStackWriter : IImageWriter, ITaskProvider
 {
     private bool _isInitialized = false;
     private bool _isWritingInitialized = false;

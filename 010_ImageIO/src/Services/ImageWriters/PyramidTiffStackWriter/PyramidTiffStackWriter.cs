@@ -8,6 +8,7 @@ using ImageIO.Services.ImageWriters.Services;
 using SoftwareCommon.Models.Math;
 using SoftwareCommon.Models.Tasks;
 using SoftwareCommon.Services.MemoryManager;
+using SoftwareCommon.Services.TaskOrchestrator;
 
 namespace ImageIO.Services.ImageWriters.PyramidTiffStackWriter;
 
@@ -15,7 +16,7 @@ namespace ImageIO.Services.ImageWriters.PyramidTiffStackWriter;
 /// An image writer that handles writing pyramid data to TIFF stack images on disk.
 /// </summary>
 public class PyramidTiffStackWriter(Func<DatasetPosition, ITask> writeBaseLevelTaskFactory)
-    : IImageWriter, IDisposable
+    : IImageWriter, ITaskProvider, IDisposable
 {
     /// <summary>
     /// Builds the task for a level-0 image. Every higher level is built here as a
