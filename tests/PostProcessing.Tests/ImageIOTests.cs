@@ -11,6 +11,7 @@ using ImageIO.Services.ImageProviders.PyramidProvider;
 using ImageIO.Services.ImageProviders.PyramidProvider.Pyramid2DProvider;
 using ImageIO.Services.ImageWriters;
 using ImageIO.Utilities;
+using ImageIO.Utilities.Jetraw;
 using PelneNex;
 using PelneNex.Common;
 using PelneNex.Reading;
@@ -385,6 +386,14 @@ public sealed class ImageIOTests : IDisposable
         foreach (var invalid in new[] { p with { TimePoint = 3 }, p with { Position = "Pos3" }, p with { TileId = (1, 2) },
                      p with { Plane = 0 }, p with { View = 2 }, p with { Channel = 2 } })
             Assert.False(size.IsDatasetPositionValid(invalid, true));
+    }
+
+    [Fact]
+    public void Jetraw_NotInstalled_LibraryAndLicenceChecksSayNo()
+    {
+        Assert.False(Jetraw.CheckLicense());
+        Assert.False(Jetraw.IsLibraryInstalled());
+        Assert.False(DPCore.IsLibraryInstalled());
     }
 
     #endregion
