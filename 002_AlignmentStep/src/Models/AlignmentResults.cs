@@ -1,6 +1,4 @@
-using AlignmentStep.Models.CLI;
 using AlignmentStep.Models.Settings;
-using AlignmentStep.Utility;
 using System.Collections.Immutable;
 using System.Text.Json.Serialization;
 using SoftwareCommon.Models.Core;
