@@ -13,7 +13,6 @@ using AlignmentStep.Services.ViewSharpnessProvider;
 using AlignmentStep.Utilities;
 using ImageIO.Models;
 using ImageIO.Models.DatasetSize;
-using ImageIO.Services.ImageIOLogging;
 using ImageIO.Services.ImageProviders;
 using ImageIO.Services.ImageProviders.ImageReaders;
 using ImageIO.Services.ImageProviders.MaxProjection;
@@ -635,7 +634,7 @@ namespace ProcessingController.Services.ProcessingController
                     imageProvider = new ICCDeblurImageProvider(imageProvider, settings.ICCDeblur, 0);
                 }
 
-                if (previewMode == PreviewMode.Deblur)
+                if (previewMode == PreviewMode.ICCDeblur)
                     return null;
 
                 // No rescaling steps in preview.
@@ -961,6 +960,8 @@ namespace ProcessingController.Services.ProcessingController
             {
                 _imageWriter?.Dispose();
                 _imageWriter = null;
+                _imageInputWriter?.Dispose();
+                _imageInputWriter = null;
 
                 // The experiment is recorded as completed in the finally block, so the
                 // remaining-size calculation treats it as done once this method returns.
@@ -974,6 +975,17 @@ namespace ProcessingController.Services.ProcessingController
         }
 
         private const string LogShift = "    ";
+
+        /// <summary>
+        /// The share of the experiment's local progress (0 to 100) of one position and settings
+        /// profile, split as ProcessPositions splits the progress range. For example, 2 positions
+        /// of 2 profiles give 25 each.
+        /// </summary>
+        private double GetLocalProgressRange(string position)
+        {
+            IDatasetSize datasetSize = _currentFilteredImageInput!.DatasetSize;
+            return 100.0 / datasetSize.Positions.Count / datasetSize.GetSettingsProfiles(position).Count;
+        }
 
         /// <summary>
         /// Runs the action once per time point, from 1 to TimePointCount, with each time point
@@ -1334,9 +1346,11 @@ namespace ProcessingController.Services.ProcessingController
             int timePointCount = _currentImageInput!.DatasetSize.TimePointCount;
 
             double progressRangeForTimePoints = progressRange / timePointCount;
-            // Local progress for the input drive runs from 0 to 100 within this position and
-            // profile and is split over time points. For example, 4 time points get 25 each.
-            double localProgressRangeForTimePoint = 100.0 / timePointCount;
+            // Local progress for the input drive runs from 0 to 100 over the experiment; this
+            // position and profile's share is split over time points. For example, one position
+            // and profile with 4 time points gives 25 each.
+            double localProgressBase = _currentInputOptionalWritingProgress;
+            double localProgressRangeForTimePoint = GetLocalProgressRange(position) / timePointCount;
 
             // Each time point's share is split by step count. For example, with 3 projection steps
             // out of 4 and 25 per time point, projections get 18.75 and other optional data 6.25.
@@ -1376,7 +1390,7 @@ namespace ProcessingController.Services.ProcessingController
                     }
                 }
                 Progress = timePointProgress + progressRangeForTimePoints;
-                _currentInputOptionalWritingProgress = (double)timePoint / timePointCount * localProgressRangeForTimePoint;
+                _currentInputOptionalWritingProgress = localProgressBase + timePoint * localProgressRangeForTimePoint;
                 double timePointTime = (double)(Stopwatch.GetTimestamp() - timePointStartTimestamp) / Stopwatch.Frequency;
                 ReplaceProcessingLogLine(timePointLogIndex, $"{LogShift}{LogShift}{LogShift}{LogShift}Processed time point {timePoint} in {Time.FormatDuration(timePointTime)}.");
             }
@@ -1524,7 +1538,7 @@ namespace ProcessingController.Services.ProcessingController
             // which can be fewer than the input's because of the time point filter. For example,
             // 12 over 3 time points gives 4 each.
             double progressRangeForTimePoints = progressRange / imageProviderForWriting.DatasetSize.TimePointCount;
-            double localProgressRangeForTimePoints = 100.0 / imageProviderForWriting.DatasetSize.TimePointCount;
+            double localProgressRangeForTimePoints = GetLocalProgressRange(position) / imageProviderForWriting.DatasetSize.TimePointCount;
             for (int t2 = 1; t2 <= imageProviderForWriting.DatasetSize.TimePointCount; t2++)
             {
                 double timePointProgress = Progress;
@@ -1573,8 +1587,8 @@ namespace ProcessingController.Services.ProcessingController
                     }
 
                     Progress = timePointProgress + progressRangeForTimePoints;
-                    // Local output progress reaches 100 after the last time point of this profile
-                    // and position, which the remaining-size calculation scales against.
+                    // Local output progress reaches 100 after the last time point of the last
+                    // profile and position, which the remaining-size calculation scales against.
                     _currentWritingProgress = localTimePointProgress + localProgressRangeForTimePoints;
                     double timePointTime = (double)(Stopwatch.GetTimestamp() - timePointStartTimestamp) / Stopwatch.Frequency;
                     ReplaceProcessingLogLine(timePointLogIndex, $"{LogShift}{LogShift}{LogShift}{LogShift}Processed time point {t2} in {Time.FormatDuration(timePointTime)}.");
@@ -1896,7 +1910,7 @@ namespace ProcessingController.Services.ProcessingController
             // The first tile's metadata stands for all tiles of this profile and position. The
             // position must have at least one tile.
             Vector2I firstTile = imageInput.DatasetSize.GetTileIds(position, settingsProfile)[0];
-            DatasetPosition filePosition = new(timePoint, settingsProfile, position, firstTile, 1, 1);
+            DatasetPosition filePosition = new(timePoint, settingsProfile, position, firstTile, 1, 1, null);
             ImageMetadata firstTileMetadata = imageInput.GetImageMetadata(filePosition);
             ImmutableArray<int>.Builder availableChannelsBuilder = ImmutableArray.CreateBuilder<int>();
             // Channel indices are zero-based and only available channels are passed to the writer.
@@ -2033,7 +2047,7 @@ namespace ProcessingController.Services.ProcessingController
             // Time point 1 is the default; the first tile of the position stands for the whole
             // profile. At least one tile is required.
             Vector2I firstTile = provider.DatasetSize.GetTileIds(position, settingsProfile)[0];
-            return provider.GetImageMetadata(new DatasetPosition(timePoint, settingsProfile, position, firstTile, 1, 1));
+            return provider.GetImageMetadata(new DatasetPosition(timePoint, settingsProfile, position, firstTile, 1, 1, null));
         }
 
         private void WaitForAllTimePoints()
@@ -2078,10 +2092,9 @@ namespace ProcessingController.Services.ProcessingController
             {
                 PreviewMode.ShadingCorrection or
                 PreviewMode.Fusion or
-                PreviewMode.Deblur or
+                PreviewMode.ICCDeblur or
                 PreviewMode.Crop or
-                PreviewMode.Downsample or
-                PreviewMode.Align => true,
+                PreviewMode.Downsample => true,
                 _ => false,
             };
         }

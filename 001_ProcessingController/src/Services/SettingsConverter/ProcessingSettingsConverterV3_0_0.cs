@@ -3,9 +3,7 @@ using SoftwareCommon.Services.LogManager;
 using SoftwareCommon.Services.SettingsConverter;
 using SoftwareCommon.Utilities;
 using System.Collections.Immutable;
-using System.IO;
 using System.Text.Json.Nodes;
-using System.Runtime.CompilerServices;
 
 namespace ProcessingController.Services.SettingsConverter
 {

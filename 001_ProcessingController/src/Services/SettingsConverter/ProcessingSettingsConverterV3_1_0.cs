@@ -1,9 +1,6 @@
-using CropStep.Models.Settings;
 using SoftwareCommon.Services.LogManager;
 using SoftwareCommon.Services.SettingsConverter;
 using SoftwareCommon.Utilities;
-using System.Collections.Immutable;
-using System.IO;
 using System.Text.Json.Nodes;
 
 namespace ProcessingController.Services.SettingsConverter
@@ -59,15 +56,13 @@ namespace ProcessingController.Services.SettingsConverter
         }
 
         /// <summary>
-        /// Both new input sections start disabled with no profiles, so upgraded files keep their
-        /// earlier behaviour.
+        /// Both new input sections start disabled, so upgraded files keep their earlier behaviour.
         /// </summary>
         JsonNode GetInputMaxProjectionSettings()
         {
             return JsonValue.Create(new Dictionary<string, object>()
             {
-                        { "Enabled", false },
-                        { "SettingsProfiles", new List<object>() }
+                        { "Enabled", false }
             })!;
         }
 
@@ -75,8 +70,7 @@ namespace ProcessingController.Services.SettingsConverter
         {
             return JsonValue.Create(new Dictionary<string, object>()
             {
-                        { "Enabled", false },
-                        { "SettingsProfiles", new List<object>() }
+                        { "Enabled", false }
             })!;
         }
 

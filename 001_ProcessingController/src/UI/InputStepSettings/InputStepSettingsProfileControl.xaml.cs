@@ -1,3 +1,4 @@
+using System.Collections;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -20,6 +21,27 @@ namespace ProcessingController.UI.InputStepSettings
         {
             get => (InputStepSettingsProfileViewModel)GetValue(ViewModelProperty);
             set => SetValue(ViewModelProperty, value);
+        }
+
+        /// <summary>
+        /// A list box's selected items cannot be bound, so each item is a check box whose click
+        /// hands the new selection, in the list's order, to the view model.
+        /// </summary>
+        private static IList GetToggledSelection(IEnumerable<string> items, IList selection, object sender)
+        {
+            var checkBox = (CheckBox)sender;
+            var toggledItem = (string)checkBox.DataContext;
+            return items.Where(item => item == toggledItem ? checkBox.IsChecked == true : selection.Contains(item)).ToList();
+        }
+
+        private void PositionCheckBox_OnClick(object sender, RoutedEventArgs e)
+        {
+            ViewModel.PositionsEdit = GetToggledSelection(ViewModel.PositionList, ViewModel.PositionsEdit, sender);
+        }
+
+        private void ChannelCheckBox_OnClick(object sender, RoutedEventArgs e)
+        {
+            ViewModel.ChannelsEdit = GetToggledSelection(ViewModel.ChannelList, ViewModel.ChannelsEdit, sender);
         }
     }
 }

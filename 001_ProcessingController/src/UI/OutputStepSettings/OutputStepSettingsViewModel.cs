@@ -1,4 +1,5 @@
 using ImageIO.Models;
+using ImageIO.Utilities.Jetraw;
 using PostProcessingCommon.UI.ProcessingSteps;
 using ProcessingController.Models.Settings;
 using SoftwareCommon.Utilities;
@@ -15,8 +16,8 @@ namespace ProcessingController.UI.OutputStepSettings
     public class OutputStepSettingsViewModel : ProcessingStepSettingsViewModel<Models.Settings.OutputStepSettings>
     {
         /// <summary>
-        /// Never assigned in the code shown, so it keeps its default of false and Jetraw16 is
-        /// always filtered out and rejected.
+        /// Follows the Jetraw licence, checked once when the editor is created; without it Jetraw
+        /// is filtered out and rejected.
         /// </summary>
         private readonly bool _canUseJetrawCompression;
 
@@ -30,6 +31,7 @@ namespace ProcessingController.UI.OutputStepSettings
 
         public OutputStepSettingsViewModel(Models.Settings.OutputStepSettings model) : base(model)
         {
+            _canUseJetrawCompression = Jetraw.CheckLicense();
             // Enabling or disabling the step re-runs validation of path, suffix and compression,
             // since each of them passes when the step is disabled.
             RegisterProperty(
@@ -147,7 +149,7 @@ namespace ProcessingController.UI.OutputStepSettings
             // Is JETRAW exception
             if (!_canUseJetrawCompression)
             {
-                supportedCompressionMethods = [.. supportedCompressionMethods.Where(c => c != CompressionMethod.Jetraw16)];
+                supportedCompressionMethods = [.. supportedCompressionMethods.Where(c => c != CompressionMethod.Jetraw)];
             }
             CompressionMethods = supportedCompressionMethods;
             // Update current compression
@@ -161,9 +163,9 @@ namespace ProcessingController.UI.OutputStepSettings
 
         private void UpdateCanEditPyramid()
         {
-            // Pyramidal TIFF always holds a pyramid, so the option is forced on and locked; other
-            // formats unlock it but keep the current value.
-            if (FormatEdit == ImageFormat.PyramidalTiff)
+            // The Bralelor TIFF archive always holds a pyramid, so the option is forced on and
+            // locked; other formats unlock it but keep the current value.
+            if (FormatEdit == ImageFormat.BralelorTiff)
             {
                 CanEditPyramid = false;
                 SavePyramidEdit = true;
@@ -201,7 +203,7 @@ namespace ProcessingController.UI.OutputStepSettings
                 return null;
             if (CompressionEdit == null)
                 return "Compression method is not selected.";
-            if (CompressionEdit == CompressionMethod.Jetraw16 && !_canUseJetrawCompression)
+            if (CompressionEdit == CompressionMethod.Jetraw && !_canUseJetrawCompression)
                 return "Jetraw compression is not available.";
             return null;
         }
