@@ -1,0 +1,484 @@
+using System.Collections.Immutable;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Text.Json.Nodes;
+using AlignmentStep.Models;
+using AlignmentStep.Models.Settings;
+using AlignmentStep.Services.AlignedImageProvider;
+using CropStep.Services.CroppedImageProvider;
+using DownsampleStep.Services.DownsampledImageProvider;
+using FusionStep.Services.FusedImageProvider;
+using ICCDeblurStep.Services.ICCDeblurImageProvider;
+using ImageIO.Models;
+using ImageIO.Models.DatasetSize;
+using ImageIO.Services.ImageProviders;
+using ImageIO.Services.ImageProviders.ImageReaders;
+using ImageIO.Services.ImageProviders.PyramidProvider;
+using ImageIO.Services.ImageWriters;
+using PostProcessingImageViewer.Models;
+using ProcessingController.Models.Settings;
+using ProcessingController.Services.ProcessingController.Models;
+using ProcessingController.Services.SettingsConverter;
+using ShadingCorrectionStep.Services.ShadingCorrectedImageProvider;
+using SoftwareCommon.Models.Core;
+using SoftwareCommon.Models.Math;
+using SoftwareCommon.Models.Tasks;
+using SoftwareCommon.Services;
+using SoftwareCommon.Services.LogManager;
+using SoftwareCommon.Services.MemoryManager;
+using SoftwareCommon.Services.PermissionManager;
+using SoftwareCommon.Services.SettingsConverter;
+using SoftwareCommon.Services.TaskOrchestrator;
+using SoftwareCommon.Utilities;
+using Xunit;
+using ProcessingControllerService = ProcessingController.Services.ProcessingController.ProcessingController;
+
+namespace PostProcessing.Tests;
+
+public sealed class ProcessingControllerTests : IDisposable
+{
+    private const string Profile = "SP";
+
+    /// <summary> The loader of settings files, as the settings editor builds it. </summary>
+    private static readonly UserSettingsConversionManager Conversion =
+        new([new ProcessingSettingsConverterV3_0_0(), new ProcessingSettingsConverterV3_1_0()]);
+
+    private readonly string _dir = Directory.CreateTempSubdirectory("controller").FullName;
+    private readonly ScriptedPrompts _prompts = new();
+    private readonly SimplePermissionManager _permissions = new(false);
+    private readonly AppServices _services;
+    private readonly ImageViewer.Models.ImageViewer _viewer = new();
+    private readonly ProcessingControllerService _controller;
+
+    public ProcessingControllerTests()
+    {
+        var memoryManager = new MemoryManager(1L << 30);
+        _services = new AppServices
+        {
+            LogManager = new FileLogManager(Path.Combine(_dir, "log.txt")),
+            PathManager = new PathManager(Path.Combine(_dir, "AppSettings")),
+            SettingsManager = new SettingsManager(),
+            PromptService = _prompts,
+            MemoryManager = memoryManager,
+            TaskOrchestrator = new TaskOrchestrator(memoryManager, threadCount: 2),
+            PermissionManager = _permissions,
+        };
+        // The default processing settings, as the settings folder's converters write them at the first start.
+        var settingsPath = Path.Combine(_services.PathManager.AppSettingsDirectory, "ProcessingSettings.json");
+        Directory.CreateDirectory(_services.PathManager.AppSettingsDirectory);
+        File.WriteAllText(settingsPath, "{}");
+        Assert.Null(Conversion.Convert(settingsPath, out var json, null));
+        File.WriteAllText(settingsPath, json);
+
+        _controller = new ProcessingControllerService(_viewer);
+        Assert.Null(_controller.Initialize(_services));
+    }
+
+    public void Dispose()
+    {
+        _controller.Dispose();
+        _services.TaskOrchestrator.Dispose();
+        Directory.Delete(_dir, true);
+    }
+
+    #region Helpers
+
+    /// <summary> Stands in for the user: records what is shown and answers each question through Answer (yes by default). </summary>
+    private sealed class ScriptedPrompts : IPromptService
+    {
+        public List<string> Messages { get; } = [];
+        public Func<string, bool> Answer { get; set; } = _ => true;
+        public void ShowError(string message) => Messages.Add(message);
+        public void ShowWarning(string message) => Messages.Add(message);
+        public void ShowInfo(string message) => Messages.Add(message);
+
+        public bool AskYesNoQuestion(string question)
+        {
+            Messages.Add(question);
+            return Answer(question);
+        }
+    }
+
+    /// <summary> A texture over the stage, so that overlapping tiles show the same pixels. </summary>
+    private static ushort Pixel(int x, int y, int z, int channel) => (ushort)(1000 * (channel + 1) + (x * 7 + y * 13 + z * 29) % 97 * 20 + x % 5 * y % 7);
+
+    private static ImageMetadata GetMetadata(int timePoint, string position, Vector2I tileId, int timePoints, Vector2I tiles,
+        int width, int height, int planes) => new()
+    {
+        TimePoint = timePoint,
+        SettingsProfile = Profile,
+        Position = position,
+        TileId = tileId,
+        TimeDelta = timePoint - 1,
+        TimeInterval = 1,
+        VoxelXSize = 1,
+        VoxelYSize = 1,
+        VoxelZSize = 2,
+        Coordinates = ((tileId.X - 1) * width * 3 / 4.0, 0.0, 0.0),
+        ZStackDirection = 1,
+        ImageSize = new ImageSize
+        {
+            Width = width, Height = height, TimePoints = timePoints, Planes = planes, Channels = 2, Views = 1, Tiles = tiles, BytesPerPixel = 2,
+        },
+        HasContiguousTiles = false,
+        ChannelNames = ["C1", "C2"],
+        ChannelColors = [ImageColor.Green, ImageColor.Magenta],
+        IsChannelAvailable = [true, true],
+        CompanyName = "Company",
+        SoftwareName = "Tests",
+        SoftwareVersion = new Version(1, 0, 0),
+    };
+
+    /// <summary> An acquisition held in memory, the source that ImageIO's writer turns into an experiment folder. </summary>
+    private sealed class MemoryProvider(IEnumerable<ImageMetadata> metadata) : IImageProvider
+    {
+        private readonly IImmutableList<ImageMetadata> _metadata = [.. metadata];
+        private DatasetSize? _datasetSize;
+
+        public IDatasetSize DatasetSize => _datasetSize ??= _metadata.Aggregate(new DatasetSize(), (size, m) => { size.AddImageMetadata(m); return size; });
+        public ImageMetadata? GetImageMetadata(DatasetPosition p) => _metadata.FirstOrDefault(m => m.IsMetadataForPosition(p));
+        public ITask? GetImage(DatasetPosition p) => HasImage(p) ? new PlaneTask(GetImageMetadata(p)!, p) : null;
+        public bool HasImage(DatasetPosition p) => GetImageMetadata(p) is { } m && p.Plane >= 1 && p.Plane <= m.ImageSize.Planes && p.Channel is 0 or 1;
+        public object? GetOptionalData(string optionalKey) => null;
+
+        private sealed record PlaneTaskId(DatasetPosition Position) : BaseUniqueId;
+
+        private sealed class PlaneTask(ImageMetadata metadata, DatasetPosition p) : ITask
+        {
+            public BaseUniqueId Id { get; } = new PlaneTaskId(p);
+            public IImmutableList<ITask> Prerequisites => [];
+
+            public TaskResult Execute(IImmutableList<DetailedTaskResult> prerequisitesResults, int threadCount, MemoryManager memoryManager,
+                CancellationToken cancellationToken)
+            {
+                var size = metadata.ImageSize;
+                var offset = (int)metadata.Coordinates.X;
+                ushort[] pixels = [.. from y in Enumerable.Range(0, size.Height) from x in Enumerable.Range(0, size.Width) select Pixel(x + offset, y, p.Plane, p.Channel!.Value)];
+                return TaskResult.Success(MemoryMarshal.AsBytes(pixels.AsSpan()).ToArray());
+            }
+        }
+    }
+
+    private void RunTasks(string name, IImmutableList<ITask> tasks)
+    {
+        using var runner = new TaskRunner(name, tasks, _services, TaskPriority.High);
+        runner.Start();
+        Assert.True(runner.WaitForCompletion(60000, CancellationToken.None));
+        Assert.Null(runner.Error);
+    }
+
+    /// <summary>
+    /// Writes an experiment of 2x1 overlapping tiles (or one tile), 2 channels, through ImageIO's OME-TIFF writer, and opens
+    /// it as the program does: the reader that ImageReaderUtils finds, wrapped in AlignedImageReader.
+    /// </summary>
+    private IImageReader CreateExperiment(string name, int timePoints = 1, string[]? positions = null, int tilesX = 2,
+        int width = 96, int height = 64, int planes = 4)
+    {
+        var directory = Path.Combine(_dir, name);
+        positions ??= ["Pos1"];
+        var source = new MemoryProvider(from t in Enumerable.Range(1, timePoints) from position in positions from x in Enumerable.Range(1, tilesX)
+            select GetMetadata(t, position, (x, 1), timePoints, (tilesX, 1), width, height, planes));
+        using (var writer = ImageWriterUtils.GetWriter(ImageFormat.OMETiffStack)!)
+        {
+            Assert.Null(writer.Initialize(directory, CompressionMethod.None));
+            foreach (var position in positions)
+            {
+                for (var t = 1; t <= timePoints; t++)
+                {
+                    Assert.Null(writer.InitializeWriting(source, t, Profile, position, [0, 1], []));
+                    RunTasks("Acquisition", writer.Tasks);
+                }
+            }
+        }
+        return Open(directory);
+    }
+
+    private IImageReader Open(string directory)
+    {
+        Assert.Null(ImageReaderUtils.FindReaderFor(directory, out var reader));
+        reader!.InitializeReading(directory, true, _services.LogManager);
+        return new AlignedImageReader(reader, _services);
+    }
+
+    /// <summary>
+    /// Registers the experiment with a clone of the default settings, as the experiments list does, narrowed to a test's
+    /// needs: the input takes the profile, the output goes to the test folder, only the steps named stay enabled.
+    /// </summary>
+    private ProcessingUserSettings Register(IImageReader experiment, bool alignment = false, bool fusion = false, bool output = true)
+    {
+        var settings = (ProcessingUserSettings)_controller.DefaultProcessingSettings.Clone();
+        settings.Input.SettingsProfiles = [new InputStepSettingsProfile(Profile, null)];
+        settings.Alignment.Enabled = alignment;
+        settings.Alignment.SettingsProfiles = [new AlignmentSettingsProfile(Profile, 0)];
+        settings.ShadingCorrection.Enabled = false;
+        settings.Fusion.Enabled = fusion;
+        settings.ICCDeblur.Enabled = false;
+        settings.Output.Enabled = output;
+        settings.Output.Path = Path.Combine(_dir, "out");
+        Directory.CreateDirectory(settings.Output.Path);
+        _controller.RegisterExperiment(experiment, settings);
+        return settings;
+    }
+
+    /// <summary> Starts a run, as the Start button does, and waits for its worker thread to end. </summary>
+    private void Run(bool isBatch = false)
+    {
+        _controller.StartProcessing(isBatch);
+        var thread = (Thread)typeof(ProcessingControllerService).GetField("_processingThread", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .GetValue(_controller)!;
+        Assert.True(thread.Join(TimeSpan.FromMinutes(3)));
+    }
+
+    private void Show(IImageReader experiment) => _viewer.SelectedDisplay.ImageProvider = experiment;
+
+    private static ushort[] ReadPlane(IImageProvider provider, DatasetPosition position, AppServices services)
+    {
+        var task = provider.GetImage(position)!;
+        using var runner = new TaskRunner("Read", [task], services, TaskPriority.High);
+        runner.Start();
+        Assert.True(runner.WaitForCompletion(60000, CancellationToken.None));
+        Assert.Null(runner.Error);
+        return MemoryMarshal.Cast<byte, ushort>((byte[])services.TaskOrchestrator.GetTaskResult(task.Id)!.Data!).ToArray();
+    }
+
+    #endregion
+
+    #region Jobs
+
+    [Fact]
+    public void Experiments_RegisteredMarkedOrderedAndUnregistered()
+    {
+        var a = CreateExperiment("A", tilesX: 1, width: 8, height: 8, planes: 1);
+        var b = CreateExperiment("B", tilesX: 1, width: 8, height: 8, planes: 1);
+        Register(a);
+        var settingsB = Register(b);
+        Assert.Throws<InvalidOperationException>(() => _controller.RegisterExperiment(a, settingsB));
+
+        _controller.SetExperimentProcessingStatus(a, true);
+        _controller.SetExperimentProcessingStatus(b, true);
+        _controller.SetExperimentProcessingStatus(b, false);
+        Assert.Equal([a], _controller.ExperimentsToProcess);
+
+        // Unregistering also unmarks it; it may then be registered again.
+        _controller.UnregisterExperiment(a);
+        Assert.Empty(_controller.ExperimentsToProcess);
+        Register(a);
+    }
+
+    [Fact]
+    public void Process_AlignsFusesAndWritesOMETiff_SettingsBesideOutput_ResultsBesideInput()
+    {
+        var experiment = CreateExperiment("Exp");
+        Register(experiment, alignment: true, fusion: true);
+        Show(experiment);
+
+        Run();
+
+        Assert.Equal((ProcessingControllerStatus.Ready, null), (_controller.State.Status, _controller.State.ErrorMessage));
+        var outputDirectory = Path.Combine(_dir, "out", "Exp_processed");
+        Assert.True(File.Exists(Path.Combine(outputDirectory, "Settings", "ProcessingSettings.json")));
+        var output = Open(outputDirectory);
+        var metadata = output.GetImageMetadata(new DatasetPosition(1, Profile, "Pos1", (1, 1), 1, 1, null));
+        // The two 96-pixel tiles overlap by a quarter: one fused image 168 pixels wide.
+        Assert.Equal((new Vector2I(1, 1), 168, 64, 2), (metadata.ImageSize.Tiles, metadata.ImageSize.TotalWidth, metadata.ImageSize.TotalHeight, metadata.ImageSize.Channels));
+
+        // The alignment is stored in the input experiment, where a newly opened reader finds it.
+        var provider = (AlignmentResultsProvider)Open(Path.Combine(_dir, "Exp")).GetOptionalData("AlignmentResults")!;
+        Assert.Null(provider.GetAlignmentResults(Profile, "Pos1", out var results));
+        Assert.NotNull(results!.GetResult("Alignment")!.GetTilePositions(1, 1));
+    }
+
+    [Fact]
+    public void BatchProcessing_ProcessesTheMarkedExperimentsInTheirOrder()
+    {
+        var a = CreateExperiment("A", tilesX: 1, width: 8, height: 8, planes: 1);
+        var b = CreateExperiment("B", tilesX: 1, width: 8, height: 8, planes: 1);
+        var c = CreateExperiment("C", tilesX: 1, width: 8, height: 8, planes: 1);
+        Register(a);
+        Register(b);
+        Register(c);
+        _controller.SetExperimentProcessingStatus(a, true);
+        _controller.SetExperimentProcessingStatus(b, true);
+        _controller.UpdateExperimentOrder(ImmutableDictionary<IImageReader, int>.Empty.Add(b, 0).Add(a, 1).Add(c, 2));
+
+        Run(isBatch: true);
+
+        Assert.Equal(ProcessingControllerStatus.Ready, _controller.State.Status);
+        Assert.Equal(["B", "A"], _controller.ProcessingLog.Where(line => line.StartsWith("Processed experiment")).Select(line => line.Split('\'')[1]));
+        Assert.Equal(["A_processed", "B_processed"], Directory.GetDirectories(Path.Combine(_dir, "out")).Select(Path.GetFileName).Order());
+    }
+
+    [Fact]
+    public void OptionalData_MaxProjectionsAndPyramidsWrittenIntoTheInput_ReadBackByItsReader()
+    {
+        // Wider than 512 pixels, so that the pyramid has a second level.
+        var experiment = CreateExperiment("Exp", tilesX: 1, width: 640, height: 16, planes: 2);
+        var settings = Register(experiment, output: false);
+        settings.InputMaxProjection.Enabled = true;
+        settings.InputOptionalData.Enabled = true;
+        settings.InputOptionalData.Pyramids = true;
+        Show(experiment);
+
+        Run();
+
+        Assert.Equal(ProcessingControllerStatus.Ready, _controller.State.Status);
+        var position = new DatasetPosition(1, Profile, "Pos1", (1, 1), 1, 1, 1);
+        var maxZ = (IImageProvider)experiment.GetOptionalData("MaxZ")!;
+        Assert.Equal(Enumerable.Range(0, 640).Select(x => Math.Max(Pixel(x, 3, 1, 1), Pixel(x, 3, 2, 1))),
+            ReadPlane(maxZ, position, _services).Skip(3 * 640).Take(640));
+        var maxY = ((IImageProvider)experiment.GetOptionalData("MaxY")!).GetImageMetadata(position)!.ImageSize;
+        Assert.Equal((640, 2), (maxY.Width, maxY.Height));
+        Assert.Equal(2, ((IPyramidProvider)experiment.GetOptionalData("Pyramids")!).GetLevelCount(Profile, "Pos1"));
+    }
+
+    [Fact]
+    public void AbortDuringARun_StopsWithProcessingWasAborted()
+    {
+        var experiment = CreateExperiment("Exp", tilesX: 1, width: 8, height: 8, planes: 1);
+        var settings = Register(experiment, output: false);
+        settings.InputMaxProjection.Enabled = true;
+        settings.Crop.Enabled = true;
+        Show(experiment);
+        // The user aborts while the run asks whether to go on without output.
+        _prompts.Answer = _ =>
+        {
+            _controller.AbortProcessing();
+            return true;
+        };
+
+        Run();
+
+        Assert.Single(_prompts.Messages);
+        Assert.Equal((ProcessingControllerStatus.Error, "Processing was aborted."), (_controller.State.Status, _controller.State.ErrorMessage));
+        Assert.Equal("Processing failed: Processing was aborted.", _controller.ProcessingLog[^1]);
+        Assert.False(_controller.PendingAbort);
+        Assert.False(Directory.Exists(Path.Combine(_dir, "Exp", "Pos1_SP_Optional", "MaxZ")));
+    }
+
+    [Fact]
+    public void Previews_OneProviderPerProcessingPreviewMode()
+    {
+        var experiment = CreateExperiment("Exp");
+        var settings = Register(experiment, fusion: true);
+        settings.ShadingCorrection.Enabled = true;
+        settings.Fusion.SourceAlignment = null;
+        settings.Crop.Enabled = true;
+        settings.Downsample.Enabled = true;
+        Show(experiment);
+
+        var expected = new Dictionary<PreviewMode, Type>
+        {
+            [PreviewMode.ShadingCorrection] = typeof(ShadingCorrectedImageProvider),
+            [PreviewMode.Fusion] = typeof(FusedImageProvider),
+            // Without the deblur licence the deblur preview ends with fusion.
+            [PreviewMode.ICCDeblur] = typeof(FusedImageProvider),
+            [PreviewMode.Crop] = typeof(CroppedImageProvider),
+            [PreviewMode.Downsample] = typeof(DownsampledImageProvider),
+        };
+        foreach (var mode in Enum.GetValues<PreviewMode>())
+        {
+            Assert.Equal(expected.ContainsKey(mode), ProcessingControllerService.IsProcessingPreviewMode(mode));
+            if (!expected.ContainsKey(mode))
+            {
+                Assert.Throws<ArgumentException>(() => _controller.ComputePreviewImageProvider(mode, out _));
+                continue;
+            }
+            Assert.Null(_controller.ComputePreviewImageProvider(mode, out var provider));
+            Assert.IsType(expected[mode], provider);
+        }
+    }
+
+    [Fact]
+    public void CheckSettings_RefusesNoOutput_NoSettingsProfile_MissingSourceAlignment()
+    {
+        var experiment = CreateExperiment("Exp", tilesX: 1, width: 8, height: 8, planes: 1);
+        var settings = Register(experiment, output: false);
+        Show(experiment);
+        Run();
+        Assert.Equal("The selected steps do not produce any output.", _controller.State.ErrorMessage);
+
+        settings.Output.Enabled = true;
+        settings.Input.SettingsProfiles = [];
+        Run();
+        Assert.Equal("No settings profiles are defined in the input step settings.", _controller.State.ErrorMessage);
+
+        settings.Input.SettingsProfiles = [new InputStepSettingsProfile(Profile, null)];
+        settings.Fusion.Enabled = true;
+        settings.Fusion.SourceAlignment = "Missing";
+        Run();
+        Assert.StartsWith("The fusion source alignment 'Missing' does not exist", _controller.State.ErrorMessage);
+        Assert.Empty(Directory.GetDirectories(Path.Combine(_dir, "out")));
+    }
+
+    [Fact]
+    public void SizeEstimation_OutputOfTheSelectedAndMarkedExperiments_RemainingSizePerDrive()
+    {
+        var a = CreateExperiment("A", positions: ["Pos1", "Pos2"]);
+        var b = CreateExperiment("B");
+        Register(a);
+        Register(b);
+        var rawSize = ImageWriterUtils.GetWriter(ImageFormat.OMETiffStack)!.EstimateRawSize(96, 64, 4, 2, 2, 1, 2, true);
+
+        Show(a);
+        Assert.Equal(2 * rawSize, _controller.ProcessingSizeEstimation);
+        Assert.Equal(0, _controller.ProcessingBatchSizeEstimation);
+        _controller.SetExperimentProcessingStatus(a, true);
+        _controller.SetExperimentProcessingStatus(b, true);
+        Assert.Equal(3 * rawSize, _controller.ProcessingBatchSizeEstimation);
+
+        // Input and output share the drive of the temporary folder.
+        var drive = Path.GetPathRoot(_dir)!;
+        Assert.Equal(new Dictionary<string, long> { [drive] = 2 * rawSize }, _controller.GetRemainingProcessingSize(false));
+        Assert.Equal(new Dictionary<string, long> { [drive] = 3 * rawSize }, _controller.GetRemainingProcessingSize(true));
+    }
+
+    [Fact]
+    public void Settings_LoadedFromA3_0_0File_AndSaved()
+    {
+        var file = Path.Combine(_dir, "Old.json");
+        Assert.Null(new ProcessingSettingsConverterV3_0_0().Convert("{}", out var json));
+        var old = JsonNode.Parse(json!)!;
+        old["Version"] = "3.0.0";
+        old["Output"]!["ExperimentSuffix"] = "_old";
+        File.WriteAllText(file, old.ToJsonString());
+
+        Assert.True(Conversion.NeedConversion(file));
+        Assert.Null(Conversion.Convert(file, out var converted, _services.LogManager));
+        // 3.1.0 adds the max projection and optional data steps, which have no settings profiles.
+        Assert.Equal("""{"Enabled":false}""", JsonNode.Parse(converted)!["InputMaxProjection"]!.ToJsonString());
+        Assert.Null(Json.TryLoadFromJsonString(converted, out ProcessingUserSettings loaded));
+        var settings = (ProcessingUserSettings)_controller.DefaultProcessingSettings.Clone();
+        settings.CopyFrom(loaded);
+        Assert.Equal(("_old", false, false), (settings.Output.ExperimentSuffix, settings.InputMaxProjection.Enabled, settings.InputOptionalData.Enabled));
+
+        var saved = Path.Combine(_dir, "Saved.json");
+        Assert.Null(Json.TrySaveToJsonFile(saved, settings));
+        Assert.Null(Json.TryLoadFromJsonFile(saved, out ProcessingUserSettings again));
+        Assert.Equal("_old", again.Output.ExperimentSuffix);
+    }
+
+    [Fact]
+    public void WithoutDeblurLicence_OutputChainLeavesDeblurOut()
+    {
+        var experiment = CreateExperiment("Exp", tilesX: 1, width: 16, height: 8, planes: 2);
+        var settings = Register(experiment);
+        settings.ICCDeblur.Enabled = true;
+        settings.Output.SavePyramid = false;
+        Show(experiment);
+
+        Run();
+
+        Assert.Equal(ProcessingControllerStatus.Ready, _controller.State.Status);
+        var output = Open(Path.Combine(_dir, "out", "Exp_processed"));
+        var position = new DatasetPosition(1, Profile, "Pos1", (1, 1), 2, 1, 1);
+        Assert.Equal(ReadPlane(experiment, position, _services), ReadPlane(output, position, _services));
+        Assert.Null(_controller.ComputePreviewImageProvider(PreviewMode.ICCDeblur, out var preview));
+        Assert.IsNotType<ICCDeblurImageProvider>(preview);
+
+        _permissions.SetPermission("Deblur", true);
+        Assert.Null(_controller.ComputePreviewImageProvider(PreviewMode.ICCDeblur, out preview));
+        Assert.IsType<ICCDeblurImageProvider>(preview);
+    }
+
+    #endregion
+}
