@@ -2026,7 +2026,7 @@ namespace ProcessingController.Services.ProcessingController
             {
                 IImageProvider imageProvider = key switch
                 {
-                    "MaxX" => new MaxProjXYProvider(imageInput, ImagePlaneType.YZ),
+                    "MaxX" => new MaxProjXYProvider(imageInput, ImagePlaneType.ZY),
                     "MaxY" => new MaxProjXYProvider(imageInput, ImagePlaneType.XZ),
                     "MaxZ" => new MaxProjZProvider(imageInput),
                     _ => throw new Exception("Invalid maximum intensity projection key: " + key),
