@@ -99,8 +99,8 @@ public sealed class ProcessingControllerTests : IDisposable
         }
     }
 
-    /// <summary> A texture over the stage, so that overlapping tiles show the same pixels. </summary>
-    private static ushort Pixel(int x, int y, int z, int channel) => (ushort)(1000 * (channel + 1) + (x * 7 + y * 13 + z * 29) % 97 * 20 + x % 5 * y % 7);
+    /// <summary> Noise over the stage, so that overlapping tiles show the same pixels and align at one shift only. </summary>
+    private static ushort Pixel(int x, int y, int z, int channel) => (ushort)(1000 * (channel + 1) + ((x * 73856093) ^ (y * 19349663) ^ (z * 83492791)) % 1000);
 
     private static ImageMetadata GetMetadata(int timePoint, string position, Vector2I tileId, int timePoints, Vector2I tiles,
         int width, int height, int planes) => new()
@@ -114,7 +114,8 @@ public sealed class ProcessingControllerTests : IDisposable
         VoxelXSize = 1,
         VoxelYSize = 1,
         VoxelZSize = 2,
-        Coordinates = ((tileId.X - 1) * width * 3 / 4.0, 0.0, 0.0),
+        // The stage X axis runs against the pixel X axis: the tile on the right has the smaller X.
+        Coordinates = (-(tileId.X - 1) * width * 3 / 4.0, 0.0, 0.0),
         ZStackDirection = 1,
         ImageSize = new ImageSize
         {
@@ -152,7 +153,7 @@ public sealed class ProcessingControllerTests : IDisposable
                 CancellationToken cancellationToken)
             {
                 var size = metadata.ImageSize;
-                var offset = (int)metadata.Coordinates.X;
+                var offset = -(int)metadata.Coordinates.X;
                 ushort[] pixels = [.. from y in Enumerable.Range(0, size.Height) from x in Enumerable.Range(0, size.Width) select Pixel(x + offset, y, p.Plane, p.Channel!.Value)];
                 return TaskResult.Success(MemoryMarshal.AsBytes(pixels.AsSpan()).ToArray());
             }
@@ -231,14 +232,14 @@ public sealed class ProcessingControllerTests : IDisposable
 
     private void Show(IImageReader experiment) => _viewer.SelectedDisplay.ImageProvider = experiment;
 
-    private static ushort[] ReadPlane(IImageProvider provider, DatasetPosition position, AppServices services)
+    private ushort[] ReadPlane(IImageProvider provider, DatasetPosition position)
     {
         var task = provider.GetImage(position)!;
-        using var runner = new TaskRunner("Read", [task], services, TaskPriority.High);
-        runner.Start();
-        Assert.True(runner.WaitForCompletion(60000, CancellationToken.None));
-        Assert.Null(runner.Error);
-        return MemoryMarshal.Cast<byte, ushort>((byte[])services.TaskOrchestrator.GetTaskResult(task.Id)!.Data!).ToArray();
+        _services.TaskOrchestrator.AddPendingTask(task, "Test", TaskPriority.High);
+        DetailedTaskResult? result = null;
+        Assert.True(SpinWait.SpinUntil(() => (result = _services.TaskOrchestrator.GetTaskResult(task.Id)) != null, 60000));
+        _services.TaskOrchestrator.ReleaseTask(task.Id, "Test");
+        return MemoryMarshal.Cast<byte, ushort>((byte[])result!.Data!).ToArray();
     }
 
     #endregion
@@ -279,13 +280,16 @@ public sealed class ProcessingControllerTests : IDisposable
         Assert.True(File.Exists(Path.Combine(outputDirectory, "Settings", "ProcessingSettings.json")));
         var output = Open(outputDirectory);
         var metadata = output.GetImageMetadata(new DatasetPosition(1, Profile, "Pos1", (1, 1), 1, 1, null));
-        // The two 96-pixel tiles overlap by a quarter: one fused image 168 pixels wide.
-        Assert.Equal((new Vector2I(1, 1), 168, 64, 2), (metadata.ImageSize.Tiles, metadata.ImageSize.TotalWidth, metadata.ImageSize.TotalHeight, metadata.ImageSize.Channels));
+        // The two 96-pixel tiles overlap by a quarter: one fused image 168 pixels wide, less a margin on each side.
+        Assert.Equal((new Vector2I(1, 1), 2), (metadata.ImageSize.Tiles, metadata.ImageSize.Channels));
+        Assert.InRange(metadata.ImageSize.TotalWidth, 165, 166);
+        Assert.InRange(metadata.ImageSize.TotalHeight, 61, 62);
 
         // The alignment is stored in the input experiment, where a newly opened reader finds it.
         var provider = (AlignmentResultsProvider)Open(Path.Combine(_dir, "Exp")).GetOptionalData("AlignmentResults")!;
         Assert.Null(provider.GetAlignmentResults(Profile, "Pos1", out var results));
-        Assert.NotNull(results!.GetResult("Alignment")!.GetTilePositions(1, 1));
+        var tilePositions = results!.GetResult("Alignment")!.GetTilePositions(1, 1)!;
+        Assert.Equal((0, -72), (Math.Round(tilePositions[(1, 1)].X), Math.Round(tilePositions[(2, 1)].X)));
     }
 
     [Fact]
@@ -325,7 +329,7 @@ public sealed class ProcessingControllerTests : IDisposable
         var position = new DatasetPosition(1, Profile, "Pos1", (1, 1), 1, 1, 1);
         var maxZ = (IImageProvider)experiment.GetOptionalData("MaxZ")!;
         Assert.Equal(Enumerable.Range(0, 640).Select(x => Math.Max(Pixel(x, 3, 1, 1), Pixel(x, 3, 2, 1))),
-            ReadPlane(maxZ, position, _services).Skip(3 * 640).Take(640));
+            ReadPlane(maxZ, position).Skip(3 * 640).Take(640));
         var maxY = ((IImageProvider)experiment.GetOptionalData("MaxY")!).GetImageMetadata(position)!.ImageSize;
         Assert.Equal((640, 2), (maxY.Width, maxY.Height));
         Assert.Equal(2, ((IPyramidProvider)experiment.GetOptionalData("Pyramids")!).GetLevelCount(Profile, "Pos1"));
@@ -339,9 +343,13 @@ public sealed class ProcessingControllerTests : IDisposable
         settings.InputMaxProjection.Enabled = true;
         settings.Crop.Enabled = true;
         Show(experiment);
-        // The user aborts while the run asks whether to go on without output.
+        // The user edits the settings and aborts while the run asks whether to go on without output; the run goes on
+        // with the settings frozen at its start.
+        var hadPendingChanges = false;
         _prompts.Answer = _ =>
         {
+            settings.Output.ExperimentSuffix = "_edited";
+            hadPendingChanges = _controller.HasPendingChanges;
             _controller.AbortProcessing();
             return true;
         };
@@ -349,6 +357,8 @@ public sealed class ProcessingControllerTests : IDisposable
         Run();
 
         Assert.Single(_prompts.Messages);
+        Assert.True(hadPendingChanges);
+        Assert.Contains("Processing experiment 'Exp'...", _controller.ProcessingLog);
         Assert.Equal((ProcessingControllerStatus.Error, "Processing was aborted."), (_controller.State.Status, _controller.State.ErrorMessage));
         Assert.Equal("Processing failed: Processing was aborted.", _controller.ProcessingLog[^1]);
         Assert.False(_controller.PendingAbort);
@@ -465,13 +475,15 @@ public sealed class ProcessingControllerTests : IDisposable
         settings.ICCDeblur.Enabled = true;
         settings.Output.SavePyramid = false;
         Show(experiment);
+        // An earlier result is never written into: the new one is numbered.
+        Directory.CreateDirectory(Path.Combine(_dir, "out", "Exp_processed"));
 
         Run();
 
         Assert.Equal(ProcessingControllerStatus.Ready, _controller.State.Status);
-        var output = Open(Path.Combine(_dir, "out", "Exp_processed"));
+        var output = Open(Path.Combine(_dir, "out", "Exp_processed 2"));
         var position = new DatasetPosition(1, Profile, "Pos1", (1, 1), 2, 1, 1);
-        Assert.Equal(ReadPlane(experiment, position, _services), ReadPlane(output, position, _services));
+        Assert.Equal(ReadPlane(experiment, position), ReadPlane(output, position));
         Assert.Null(_controller.ComputePreviewImageProvider(PreviewMode.ICCDeblur, out var preview));
         Assert.IsNotType<ICCDeblurImageProvider>(preview);
 
