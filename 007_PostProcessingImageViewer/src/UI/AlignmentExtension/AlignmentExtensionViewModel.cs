@@ -8,7 +8,6 @@ using AlignmentStep.Services.AlignedImageProvider;
 using AlignmentStep.Services.ShiftPreviewImageProvider;
 using ImageViewer.Models;
 using ImageViewer.UI;
-using ImageViewer.UI.MainMenu;
 using PostProcessingImageViewer.Models;
 using SoftwareCommon.Models.Math;
 using SoftwareCommon.Services;
@@ -239,7 +238,7 @@ public class AlignmentExtensionViewModel : BaseViewModel
             return;
         }
 
-        if (targetImage.GetProvider((p) => p as AlignmentResultsProvider) is not { } alignmentResultsProvider)
+        if (targetImage.GetOptionalData("AlignmentResults") is not AlignmentResultsProvider alignmentResultsProvider)
         {
             _alignmentResults = null;
             return;

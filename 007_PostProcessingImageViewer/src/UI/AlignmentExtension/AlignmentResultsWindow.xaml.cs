@@ -47,12 +47,11 @@ public partial class AlignmentResultsWindow : Window
    
    private void TilePairsListBox_OnSelectionChanged(object sender, SelectionChangedEventArgs e)
    {
-      // Acts only when the selected item is a Vector2I; any other item type is treated as no
-      // selection.
-      var selectedTileShiftResult = (sender as ListBox)?.SelectedItem as Vector2I?;
-      if (selectedTileShiftResult.HasValue)
+      // The items are the selected tile's pairs; the displayed tile moves to the pair's other tile.
+      var selectedTileShiftResult = (sender as ListBox)?.SelectedItem as PairwiseTileShiftResult;
+      if (selectedTileShiftResult?.TileId2 is { } selectedTileId)
       {
-         ViewModel?.SetDisplayedTile(selectedTileShiftResult.Value);
+         ViewModel?.SetDisplayedTile(selectedTileId);
       }
    }
    
