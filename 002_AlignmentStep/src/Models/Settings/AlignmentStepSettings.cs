@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using System.Windows.Controls;
 using PostProcessingCommon.Models.Settings;
 using System.Collections.Immutable;
 using SoftwareCommon.Models.Core;

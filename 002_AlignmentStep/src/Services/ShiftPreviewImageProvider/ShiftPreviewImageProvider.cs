@@ -34,7 +34,7 @@ public abstract class BaseShiftPreviewImageProvider : IImageProvider
     }
 
     public abstract ImageMetadata GetImageMetadata(DatasetPosition datasetPosition);
-    public abstract ITask<byte[]> GetImage(DatasetPosition datasetPosition);
+    public abstract ITask? GetImage(DatasetPosition datasetPosition);
     public abstract bool HasImage(DatasetPosition datasetPosition);
 }
 
