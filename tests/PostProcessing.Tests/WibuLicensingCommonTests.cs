@@ -1,4 +1,7 @@
+using ICCDeblurStep.Models.Settings;
+using ICCDeblurStep.UI;
 using PostProcessingCommon.Utilities;
+using SoftwareCommon.Services;
 using WibuLicensingCommon.Services.PermissionManager;
 using Xunit;
 
@@ -32,5 +35,22 @@ public class WibuLicensingCommonTests
         Assert.Equal(1, manager.ModifiedVersion);
         manager.SetPermission("Export", false);
         Assert.False(manager.HasPermission("Export"));
+    }
+
+    [Fact]
+    public void DeblurStepEditor_WithoutLicence_CannotDeblurAndLoadsTheStepSwitchedOff()
+    {
+        var settings = new ICCDeblurStepSettings { Enabled = true, SettingsProfiles = [] };
+        var services = new AppServices
+        {
+            LogManager = null!, PathManager = null!, SettingsManager = null!, PromptService = null!, MemoryManager = null!,
+            TaskOrchestrator = null!, PermissionManager = new WibuPermissionManager(false, LicenseUtils.WibuProductCodes),
+        };
+        var viewModel = new ICCDeblurStepSettingsViewModel(settings, services);
+
+        viewModel.Update();
+
+        Assert.False(viewModel.CanDeblur);
+        Assert.False(viewModel.EnabledEdit);
     }
 }
