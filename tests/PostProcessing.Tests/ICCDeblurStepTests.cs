@@ -50,7 +50,7 @@ public sealed class ICCDeblurStepTests : IDisposable
                 ImageSize = new ImageSize
                 {
                     Width = Size, Height = Size, TimePoints = 1, Planes = 1, Channels = 2, Views = 1, Tiles = (tileCount, 1),
-                    BytesPerPixel = 2, StandardTileSize = tileCount > 1 ? Size : null,
+                    BytesPerPixel = 2, StandardTileSize = tileCount > 1 ? Size : null, TotalWidth = Size * tileCount,
                 },
                 HasContiguousTiles = tileCount > 1, ChannelNames = ["C1", "C2"], ChannelColors = [ImageColor.Green, ImageColor.Red],
                 IsChannelAvailable = [true, true], CompanyName = "Company", SoftwareName = "Tests", SoftwareVersion = new Version(1, 0),
