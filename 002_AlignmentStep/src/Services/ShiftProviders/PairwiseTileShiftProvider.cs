@@ -22,6 +22,10 @@ public class PairwiseTileShiftProvider : ITaskProvider
     private const int PlaneRadius = 10;
     private readonly IImageProvider _imageProvider;
     private readonly AlignmentResult _alignmentResult;
+    /// <summary>
+    /// The two views search different plane ranges, so each view counts its own tasks; the per-view
+    /// completion check relies on this count.
+    /// </summary>
     private readonly Dictionary<int, int> _taskCountPerView = new();
     /// <summary>
     /// One builder per view, keyed by the ordered tile pair (first tile, neighbour).
@@ -85,8 +89,6 @@ public class PairwiseTileShiftProvider : ITaskProvider
                 }
             }
         }
-        // The two views search different plane ranges, so each view has its own task count; the
-        // per-view completion check relies on it.
         for (var view = 1; view <= viewCount; view++)
         {
             _completedTaskCountPerView[view] = 0;
