@@ -260,22 +260,22 @@ namespace ImageViewer.UI
 
 		public string PixelLabel => ShowCoordinates ? "Coordinates" : "Voxel size";
 		/// <summary>
-		/// Sagittal planes have no X axis and coronal planes have no Y axis. For those planes,
+		/// ZY planes have no X axis and XZ planes have no Y axis. For those planes,
 		/// PixelZ shows the in-plane axis that stands for depth.
 		/// </summary>
-		public string PixelX => ShowCoordinates ? (Metadata?.PlaneType == ImagePlaneType.Sagittal ? "N/A" : MouseCoordinates.X.ToString()) :
-			Metadata == null ? "N/A" : Metadata.PlaneType == ImagePlaneType.Sagittal ? "N/A" : $"{Metadata.VoxelXSize:N3}μm";
-		public string PixelY => ShowCoordinates ? (Metadata?.PlaneType == ImagePlaneType.Coronal ? "N/A" : MouseCoordinates.Y.ToString()) :
-			Metadata == null ? "N/A" : Metadata.PlaneType == ImagePlaneType.Coronal ? "N/A" : $"{Metadata.VoxelYSize:N3}μm";
+		public string PixelX => ShowCoordinates ? (Metadata?.PlaneType == ImagePlaneType.ZY ? "N/A" : MouseCoordinates.X.ToString()) :
+			Metadata == null ? "N/A" : Metadata.PlaneType == ImagePlaneType.ZY ? "N/A" : $"{Metadata.VoxelXSize:N3}μm";
+		public string PixelY => ShowCoordinates ? (Metadata?.PlaneType == ImagePlaneType.XZ ? "N/A" : MouseCoordinates.Y.ToString()) :
+			Metadata == null ? "N/A" : Metadata.PlaneType == ImagePlaneType.XZ ? "N/A" : $"{Metadata.VoxelYSize:N3}μm";
 		public string PixelZ => ShowCoordinates
-			? ((Metadata?.PlaneType == ImagePlaneType.Coronal)
+			? ((Metadata?.PlaneType == ImagePlaneType.XZ)
 				? MouseCoordinates.Y.ToString()
-				: (Metadata?.PlaneType == ImagePlaneType.Sagittal)
+				: (Metadata?.PlaneType == ImagePlaneType.ZY)
 					? MouseCoordinates.X.ToString()
 					: PlaneCount == 1 ? "N/A" : Plane.ToString())
-			: (Metadata?.PlaneType == ImagePlaneType.Coronal)
+			: (Metadata?.PlaneType == ImagePlaneType.XZ)
 				? $"{Metadata.VoxelYSize:N3}μm"
-				: Metadata?.PlaneType == ImagePlaneType.Sagittal
+				: Metadata?.PlaneType == ImagePlaneType.ZY
 					? $"{Metadata.VoxelXSize:N3}μm"
 					: Metadata?.VoxelZSize == null ? "N/A" : $"{Metadata.VoxelZSize:N3}μm";
 

@@ -2,8 +2,8 @@ namespace ImageIO.Models;
 
 /// <summary>
 /// Plane an image lies in. XY (the default) is a plane of the stack; XZ and ZY are side
-/// projections. Line and BScan are the plane types of line-scan and B-scan data. A sagittal plane
-/// has no X axis and a coronal plane no Y axis: the missing in-plane axis stands for depth.
+/// projections whose second in-plane axis stands for depth. Line and BScan are the plane types of
+/// line-scan and B-scan data.
 /// </summary>
 public enum ImagePlaneType
 {
@@ -12,6 +12,4 @@ public enum ImagePlaneType
     ZY,
     Line,
     BScan,
-    Coronal,
-    Sagittal,
 }
