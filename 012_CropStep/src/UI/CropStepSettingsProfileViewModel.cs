@@ -83,8 +83,7 @@ public class CropStepSettingsProfileViewModel
         for (var i = 0; i < positions.Count; i++)
         {
             var position = positions[i];
-            // A position that already exists keeps its old volume; only new editors get the volume
-            // passed here.
+            // An existing editor keeps its edits and is checked against the new volume.
             var imageVolume =
                 imageVolumes[i];
             var sp = Positions
@@ -98,6 +97,7 @@ public class CropStepSettingsProfileViewModel
                 // index i or later and moving it into i keeps that true.
                 if (index != i)
                     Positions.Move(index, i);
+                sp.UpdateImageVolume(imageVolume);
             }
             else
             {
