@@ -95,7 +95,9 @@ public partial class ComputeFusedImageTask : ITask
                                          new ImmutableEquatableDictionary<DatasetPosition, ImageBoundary>(
                                              sourceBoundaries),
                                          new ImmutableEquatableDictionary<DatasetPosition, double>(sourcePlanes),
-                                         new ImmutableEquatableDictionary<Vector2I, double>(viewSwitchZ),
+                                         // A single view has no view switch (null).
+                                         new ImmutableEquatableDictionary<Vector2I, double>(
+                                             viewSwitchZ ?? ImmutableDictionary<Vector2I, double>.Empty),
                                          settings.BlendingDiameterXY,
                                          settings.BlendingDiameterZ, settings.InterpolateXY, settings.InterpolateZ,
                                          prerequisitesList.FirstOrDefault());
@@ -120,6 +122,8 @@ public partial class ComputeFusedImageTask : ITask
         if (!memoryManager.AllocateBuffer(_tileMetadata.ImageSize.Width * _tileMetadata.ImageSize.Height,
                                           ref buf, ref bufId, cancellationToken))
             return TaskResult.Failure("Task was cancelled.");
+        // The sources are added up into the buffer, which may be a reused one.
+        buf.Clear();
         foreach (var sourcePosition in _sourceToPrerequisiteIndex.Keys)
         {
             var positionIndex = _sourceToPrerequisiteIndex[sourcePosition].first;
