@@ -351,10 +351,10 @@ public class ProcessingSettingsViewModel : BaseEditionViewModel<ProcessingUserSe
 
 			// Copy the settings to the edited model.
 			Model.CopyFrom(processingSettings);
-		}
 
-		// Cancel the edition to load the new settings in the editors.
-		Cancel();
+			// Cancel the edition to load the new settings in the editors.
+			Cancel();
+		}
 	}
 
 	/// <summary>
