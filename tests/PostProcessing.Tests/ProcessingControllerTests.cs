@@ -221,13 +221,47 @@ public sealed class ProcessingControllerTests : IDisposable
         return settings;
     }
 
-    /// <summary> Starts a run, as the Start button does, and waits for its worker thread to end. </summary>
+    /// <summary> The experiment's reader, calling a probe whenever a plane of it is asked for. </summary>
+    private sealed class ProbedReader(IImageReader reader, Action probe) : IImageReader
+    {
+        public string? Name => reader.Name;
+        public string? ExperimentDirectory => reader.ExperimentDirectory;
+        public ImageFormat Format => reader.Format;
+        public CompressionMethod AssociatedCompression => reader.AssociatedCompression;
+        public IDatasetSize DatasetSize => reader.DatasetSize;
+        public string? CheckCompatibility(string experimentDirectory) => reader.CheckCompatibility(experimentDirectory);
+
+        public void InitializeReading(string experimentDirectory, bool discoverSize, ILogManager logManager, string? optionalModifier = null,
+            IImageProvider? masterProvider = null) => reader.InitializeReading(experimentDirectory, discoverSize, logManager, optionalModifier, masterProvider);
+
+        public ImageMetadata? GetImageMetadata(DatasetPosition p) => reader.GetImageMetadata(p);
+        public bool HasImage(DatasetPosition p) => reader.HasImage(p);
+        public object? GetOptionalData(string optionalKey) => reader.GetOptionalData(optionalKey);
+
+        public ITask? GetImage(DatasetPosition p)
+        {
+            probe();
+            return reader.GetImage(p);
+        }
+    }
+
+    /// <summary>
+    /// Starts a run, as the Start button does, and waits for its worker thread to end. A run takes a lock for the whole
+    /// system; one refused because another process holds it (tests running elsewhere on the machine) is started again.
+    /// </summary>
     private void Run(bool isBatch = false)
     {
-        _controller.StartProcessing(isBatch);
-        var thread = (Thread)typeof(ProcessingControllerService).GetField("_processingThread", BindingFlags.NonPublic | BindingFlags.Instance)!
-            .GetValue(_controller)!;
-        Assert.True(thread.Join(TimeSpan.FromMinutes(3)));
+        const string busy = "A processing is already running in another instance of the application. Please wait for it to finish before starting a new processing.";
+        for (var attempt = 0; ; attempt++)
+        {
+            _controller.StartProcessing(isBatch);
+            var thread = (Thread)typeof(ProcessingControllerService).GetField("_processingThread", BindingFlags.NonPublic | BindingFlags.Instance)!
+                .GetValue(_controller)!;
+            Assert.True(thread.Join(TimeSpan.FromMinutes(3)));
+            if (!_prompts.Messages.Remove(busy) || attempt == 600)
+                return;
+            Thread.Sleep(100);
+        }
     }
 
     private void Show(IImageReader experiment) => _viewer.SelectedDisplay.ImageProvider = experiment;
@@ -440,6 +474,32 @@ public sealed class ProcessingControllerTests : IDisposable
         var drive = Path.GetPathRoot(_dir)!;
         Assert.Equal(new Dictionary<string, long> { [drive] = 2 * rawSize }, _controller.GetRemainingProcessingSize(false));
         Assert.Equal(new Dictionary<string, long> { [drive] = 3 * rawSize }, _controller.GetRemainingProcessingSize(true));
+    }
+
+    [Fact]
+    public void RemainingSize_ShrinksDuringARunOverSeveralPositionsAndTimePoints_NeverBelowZero()
+    {
+        List<(ProcessingControllerStatus Status, long Size)> remaining = [];
+        var experiment = new ProbedReader(CreateExperiment("Exp", timePoints: 2, positions: ["Pos1", "Pos2"], tilesX: 1, width: 8, height: 8, planes: 1),
+            () =>
+            {
+                lock (remaining)
+                    remaining.Add((_controller.State.Status, _controller.GetRemainingProcessingSize(false).Values.Single()));
+            });
+        var settings = Register(experiment);
+        Show(experiment);
+        var output = _controller.ProcessingSizeEstimation;
+        settings.InputMaxProjection.Enabled = true;
+        var total = _controller.ProcessingSizeEstimation;
+
+        Run();
+
+        Assert.Equal(ProcessingControllerStatus.Ready, _controller.State.Status);
+        Assert.All(remaining, r => Assert.InRange(r.Size, 0, total));
+        // Once the max projections are written into the input, only the output remains, and it shrinks as it is written.
+        var writing = remaining.Where(r => r.Status == ProcessingControllerStatus.Writing).Select(r => r.Size).ToList();
+        Assert.All(writing, size => Assert.InRange(size, 0, output));
+        Assert.Contains(writing, size => size < output);
     }
 
     [Fact]
