@@ -281,7 +281,7 @@ public sealed class ProcessingControllerTests : IDisposable
     #region Jobs
 
     [Fact]
-    public void Experiments_RegisteredMarkedOrderedAndUnregistered()
+    public void Experiments_RegisteredOnceMarkedAndUnregistered()
     {
         var a = CreateExperiment("A", tilesX: 1, width: 8, height: 8, planes: 1);
         var b = CreateExperiment("B", tilesX: 1, width: 8, height: 8, planes: 1);
