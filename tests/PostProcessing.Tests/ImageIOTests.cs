@@ -6,6 +6,7 @@ using ImageIO.Models.DatasetSize;
 using ImageIO.Services.ImageProviders;
 using ImageIO.Services.ImageProviders.HistogramProvider;
 using ImageIO.Services.ImageProviders.ImageReaders;
+using ImageIO.Services.ImageProviders.ImageReaders.OMETiffStackReader;
 using ImageIO.Services.ImageProviders.MaxProjection;
 using ImageIO.Services.ImageProviders.PyramidProvider;
 using ImageIO.Services.ImageProviders.PyramidProvider.Pyramid2DProvider;
@@ -361,7 +362,7 @@ public sealed class ImageIOTests : IDisposable
     {
         var failures = ImageReaderUtils.FindReaderFor(_dir, out var reader);
         Assert.Null(reader);
-        Assert.Equal([("Cyvonex OME-TIFF Stack reader", "Experiment directory is empty.")], failures!);
+        Assert.Equal([(new OMETiffStackReader().Name, "Experiment directory is empty.")], failures!);
 
         Write(GetExperiment(), ImageFormat.OMETiffStack, CompressionMethod.None, "Pos1").Dispose();
         var companion = Path.Combine(_dir, "Pos1_SP", "ome-tiff.companion.ome");

@@ -521,9 +521,12 @@ public sealed class ProcessingControllerTests : IDisposable
         settings.CopyFrom(loaded);
         Assert.Equal(("_old", false, false), (settings.Output.ExperimentSuffix, settings.InputMaxProjection.Enabled, settings.InputOptionalData.Enabled));
 
+        // A saved file keeps its version, so loading it back converts nothing.
         var saved = Path.Combine(_dir, "Saved.json");
         Assert.Null(Json.TrySaveToJsonFile(saved, settings));
-        Assert.Null(Json.TryLoadFromJsonFile(saved, out ProcessingUserSettings again));
+        Assert.False(Conversion.NeedConversion(saved));
+        Assert.Null(Conversion.Convert(saved, out var savedJson, null));
+        Assert.Null(Json.TryLoadFromJsonString(savedJson, out ProcessingUserSettings again));
         Assert.Equal("_old", again.Output.ExperimentSuffix);
     }
 

@@ -149,6 +149,7 @@ public class ProcessingUserSettings : BaseUserSettings
             Crop = (CropStepSettings)Crop.Clone(),
             Downsample = (DownsampleStepSettings)Downsample.Clone(),
             Output = (OutputStepSettings)Output.Clone(),
+            Version = Version,
             ModifiedVersion = ModifiedVersion
         };
     }
@@ -169,5 +170,6 @@ public class ProcessingUserSettings : BaseUserSettings
         Crop.CopyFrom(other.Crop);
         Downsample.CopyFrom(other.Downsample);
         Output.CopyFrom(other.Output);
+        Version = other.Version;
     }
 }

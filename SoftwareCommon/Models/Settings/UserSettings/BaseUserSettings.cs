@@ -8,5 +8,11 @@ namespace SoftwareCommon.Models.Settings.UserSettings;
 /// </summary>
 public abstract class BaseUserSettings : ModifiableObject, ICloneable
 {
+    /// <summary>
+    /// The format version the settings were read with ("Version" in the file, stamped by the
+    /// converters); saved back with them, so that a saved file is not converted again on load.
+    /// </summary>
+    public string? Version { get; set; }
+
     public abstract object Clone();
 }
