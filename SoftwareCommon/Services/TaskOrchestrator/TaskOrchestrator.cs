@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Collections.Immutable;
 using SoftwareCommon.Models.Core;
 using SoftwareCommon.Models.Tasks;
@@ -83,7 +84,11 @@ public class TaskOrchestrator : IDisposable
     private readonly Dictionary<BaseUniqueId, Node> _nodes = [];
     private readonly List<Node> _readyNodes = [];
     private readonly Dictionary<BaseUniqueId, Sequence> _sequences = [];
-    private readonly Dictionary<BaseUniqueId, DetailedTaskResult> _cachedResults = [];
+    /// <summary>
+    /// Outside the lock: the memory manager reports unloads from task threads, which may hold a
+    /// lock that a task's CanExecute takes under ours.
+    /// </summary>
+    private readonly ConcurrentDictionary<BaseUniqueId, DetailedTaskResult> _cachedResults = new();
     private int _usedThreadCount;
     private long _nextOrder;
     private bool _isDisposed;
@@ -188,7 +193,7 @@ public class TaskOrchestrator : IDisposable
 
         node = new Node(task, priority, _nextOrder++);
         _nodes[task.Id] = node;
-        if (_cachedResults.Remove(task.Id, out DetailedTaskResult? cachedResult) && _memoryManager.ReserveData(task.Id, task.Id))
+        if (_cachedResults.TryRemove(task.Id, out DetailedTaskResult? cachedResult) && _memoryManager.ReserveData(task.Id, task.Id))
         {
             node.State = NodeState.Done;
             node.Result = cachedResult;
@@ -441,12 +446,13 @@ public class TaskOrchestrator : IDisposable
                 ReleasePrerequisites(node);
                 break;
             case NodeState.Done when node.Result!.IsSuccessful:
-                _memoryManager.ReleaseData(node.Id, node.Id);
+                // Cached while its data is still held, so that an unload reported later drops it.
                 if (_memoryManager.TryGetDataInfo(node.Id, out _, out _))
                 {
                     _cachedResults[node.Id] = node.Result;
                 }
 
+                _memoryManager.ReleaseData(node.Id, node.Id);
                 break;
         }
 
@@ -478,10 +484,7 @@ public class TaskOrchestrator : IDisposable
     /// </summary>
     private void OnDataUnloaded(BaseUniqueId id)
     {
-        lock (_lock)
-        {
-            _cachedResults.Remove(id);
-        }
+        _cachedResults.TryRemove(id, out _);
     }
 
     #endregion
