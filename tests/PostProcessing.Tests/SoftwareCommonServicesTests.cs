@@ -108,15 +108,19 @@ public class SoftwareCommonServicesTests : IDisposable
     {
         using var started = new ManualResetEventSlim();
         using var ended = new ManualResetEventSlim();
+        using var resume = new ManualResetEventSlim();
         bool isCancelled = false;
         var blocking = new TestTask("blocking", _log)
         {
             Body = token =>
             {
+                if (started.IsSet)
+                    return TaskResult.Success("blocking");
                 started.Set();
                 isCancelled = token.WaitHandle.WaitOne(5000);
                 ended.Set();
-                return TaskResult.Success("blocking");
+                resume.Wait(5000);
+                return TaskResult.Failure("Cancelled.");
             },
         };
         var dependent = new TestTask("dependent", _log, blocking);
@@ -130,6 +134,13 @@ public class SoftwareCommonServicesTests : IDisposable
         Assert.False(runner.WaitForCompletion(1000, cancellation.Token));
 
         Assert.True(ended.Wait(5000) && isCancelled);
+
+        // Added again before its cancelled run ends, the task runs again for its new owner.
+        using var again = new TaskRunner("Again", [blocking], _services, TaskPriority.Background);
+        again.Start();
+        resume.Set();
+        Assert.True(again.WaitForCompletion(5000, CancellationToken.None));
+        Assert.Null(again.Error);
         Assert.Equal(0, runner.CompletedTaskCount);
         Thread.Sleep(100);
         Assert.DoesNotContain("dependent", _log);

@@ -15,7 +15,7 @@ namespace SoftwareCommon.Services.TaskOrchestrator;
 /// tasks (prerequisites done, <see cref="ITask.CanExecute"/>, first of their sequence, threads
 /// free) by priority, then in the order they were added. A failed prerequisite fails its
 /// dependents with its message. A task that nothing needs any more is dropped, and cancelled if it
-/// is running.
+/// is running (and run again if it is added again before it ends).
 /// </para>
 /// <para>
 /// Results: a task registers its result data in the <see cref="MemoryManager"/> under its id. The
@@ -42,7 +42,7 @@ public class TaskOrchestrator : IDisposable
         public readonly List<Node> Prerequisites = [];
         public readonly List<Node> Dependents = [];
         public readonly List<string> Owners = [];
-        public readonly CancellationTokenSource Cancellation = new();
+        public CancellationTokenSource Cancellation = new();
         public TaskPriority Priority = priority;
         public NodeState State;
         public int PendingPrerequisiteCount;
@@ -378,7 +378,20 @@ public class TaskOrchestrator : IDisposable
                 _sequences[sequenceId].IsRunning = false;
             }
 
-            Complete(node, result, !result.IsSuccessful && node.Cancellation.IsCancellationRequested);
+            bool isCancelled = !result.IsSuccessful && node.Cancellation.IsCancellationRequested;
+            if (isCancelled && node.IsNeeded && !_isDisposed)
+            {
+                // Released while it ran and added again since: it runs again for its new owners.
+                _memoryManager.RemoveData(node.Id);
+                node.Cancellation = new CancellationTokenSource();
+                node.State = NodeState.Pending;
+                _readyNodes.Add(node);
+            }
+            else
+            {
+                Complete(node, result, isCancelled);
+            }
+
             Monitor.PulseAll(_lock);
         }
     }
