@@ -125,11 +125,16 @@ public class BaseEditionViewModel : BaseViewModel
     }
 
     /// <summary>
-    /// Sets an edit property: the editor becomes dirty, and the property and those it affects are
-    /// validated.
+    /// Sets an edit property to a new value: the editor becomes dirty, and the property and those
+    /// it affects are validated. The same value again is no edit.
     /// </summary>
     protected void SetEditionProperty<T>(string propertyName, ref T field, T value)
     {
+        if (EqualityComparer<T>.Default.Equals(field, value))
+        {
+            return;
+        }
+
         field = value;
         if (!_isLoading)
         {
