@@ -48,8 +48,8 @@ public interface ITask
     bool CanExecute() => true;
 
     /// <summary>
-    /// Called when the task is reset (before a rerun, or when the orchestrator drops it), so it
-    /// can release the data it reserved.
+    /// Called when the task has ended, or when the orchestrator drops it before it runs, so it can
+    /// release the data it reserved (a later run starts afresh).
     /// </summary>
     void OnTaskReset(Services.MemoryManager.MemoryManager memoryManager)
     {
