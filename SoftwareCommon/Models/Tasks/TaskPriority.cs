@@ -7,6 +7,5 @@ public enum TaskPriority
 {
     Background,
     Low,
-    Normal,
     High,
 }
