@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using System.Runtime.InteropServices;
 using AlignmentStep.Models;
 using AlignmentStep.Models.Settings;
 using AlignmentStep.Services.AlignedImageProvider;
@@ -9,23 +8,16 @@ using AlignmentStep.Services.ViewSharpnessProvider;
 using AlignmentStep.UI;
 using AlignmentStep.Utilities;
 using ImageIO.Models;
-using ImageIO.Models.DatasetSize;
 using ImageIO.Services.ImageProviders;
 using ImageIO.Services.ImageProviders.ImageReaders;
 using ImageIO.Services.ImageWriters;
-using SoftwareCommon.Models.Core;
 using SoftwareCommon.Models.Math;
 using SoftwareCommon.Models.Tasks;
-using SoftwareCommon.Services;
-using SoftwareCommon.Services.LogManager;
-using SoftwareCommon.Services.MemoryManager;
-using SoftwareCommon.Services.PermissionManager;
-using SoftwareCommon.Services.TaskOrchestrator;
 using Xunit;
 
 namespace PostProcessing.Tests;
 
-public sealed class AlignmentStepTests : IDisposable
+public sealed class AlignmentStepTests : ServicesTest
 {
     private const string Profile = "SP";
     private const string Position = "Pos1";
@@ -34,32 +26,6 @@ public sealed class AlignmentStepTests : IDisposable
 
     /// <summary> Content offsets of the 2x1 two-view experiment: tile 2 against tile 1, view 2 against view 1. </summary>
     private static readonly Vector3I TileOffset = (4, -2, 1), ViewOffset = (2, -3, 1);
-
-    private readonly string _dir = Directory.CreateTempSubdirectory("alignment").FullName;
-    private readonly TaskOrchestrator _orchestrator;
-    private readonly AppServices _services;
-
-    public AlignmentStepTests()
-    {
-        var memoryManager = new MemoryManager(1L << 30);
-        _orchestrator = new TaskOrchestrator(memoryManager, threadCount: 4);
-        _services = new AppServices
-        {
-            LogManager = new FileLogManager(Path.Combine(_dir, "log.txt")),
-            PathManager = new PathManager("AlignmentStepTests"),
-            SettingsManager = new SettingsManager(),
-            PromptService = null!,
-            MemoryManager = memoryManager,
-            TaskOrchestrator = _orchestrator,
-            PermissionManager = new SimplePermissionManager(false),
-        };
-    }
-
-    public void Dispose()
-    {
-        _orchestrator.Dispose();
-        Directory.Delete(_dir, true);
-    }
 
     #region Helpers
 
@@ -92,93 +58,27 @@ public sealed class AlignmentStepTests : IDisposable
     /// An experiment in memory (one time point, 16 bits, one channel); each tile and view shows the world from its
     /// nominal start moved by the given content offset.
     /// </summary>
-    private sealed class Source : IImageProvider
+    private static MemoryImageProvider Source(Vector2I tiles, int views, Func<Vector2I, int, Vector3I> offset) => new(
+        from x in Enumerable.Range(1, tiles.X) select GetMetadata((x, 1), tiles, views),
+        (p, m) =>
+        {
+            var start = Nominal(p.TileId) + offset(p.TileId, p.View);
+            return TestSupport.Plane(m.ImageSize, (x, y) => World(start.X + x, start.Y + y, start.Z + p.Plane - 1));
+        });
+
+    private static ImageMetadata GetMetadata(Vector2I tileId, Vector2I tiles, int views)
     {
-        private readonly DatasetSize _datasetSize = new();
-        private readonly List<ImageMetadata> _metadata = [];
-        private readonly Func<Vector2I, int, Vector3I> _offset;
-
-        public Source(Vector2I tiles, int views, Func<Vector2I, int, Vector3I> offset)
+        var start = Nominal(tileId);
+        return TestSupport.Metadata(Width, Height, Planes, 1, tileId, tiles, views) with
         {
-            _offset = offset;
-            for (var x = 1; x <= tiles.X; x++)
-                _metadata.Add(GetMetadata((x, 1), tiles, views));
-            _metadata.ForEach(_datasetSize.AddImageMetadata);
-        }
-
-        public IDatasetSize DatasetSize => _datasetSize;
-        public ImageMetadata? GetImageMetadata(DatasetPosition p) => _metadata.FirstOrDefault(m => m.IsMetadataForPosition(p));
-        public ITask? GetImage(DatasetPosition p) => new PlaneTask(this, p);
-        public bool HasImage(DatasetPosition p) => GetImageMetadata(p) != null;
-        public object? GetOptionalData(string optionalKey) => null;
-
-        private static ImageMetadata GetMetadata(Vector2I tileId, Vector2I tiles, int views)
-        {
-            var start = Nominal(tileId);
-            return new ImageMetadata
-            {
-                TimePoint = 1, SettingsProfile = Profile, Position = Position, TileId = tileId,
-                AcquisitionDateTime = new DateTime(2026, 1, 2), TimeDelta = 0, TimeInterval = 1,
-                VoxelXSize = VoxelXY, VoxelYSize = VoxelXY, VoxelZSize = VoxelZ, ZStackDirection = 1,
-                // The boundary starts at the stage point of voxel 0 (see ToStage).
-                Coordinates = (-(start.X + Width / 2.0) * VoxelXY, (start.Y + Height / 2.0) * VoxelXY, -(start.Z + Planes / 2.0) * VoxelZ),
-                ImageSize = new ImageSize
-                {
-                    Width = Width, Height = Height, TimePoints = 1, Planes = Planes, Channels = 1, Views = views,
-                    Tiles = tiles, BytesPerPixel = 2,
-                },
-                HasContiguousTiles = false,
-                ChannelNames = ["C1"],
-                ChannelColors = [ImageColor.Green],
-                IsChannelAvailable = [true],
-                CompanyName = "Company",
-                SoftwareName = "Tests",
-                SoftwareVersion = new Version(1, 0),
-            };
-        }
-
-        private sealed record PlaneTaskId(DatasetPosition Position) : BaseUniqueId;
-
-        private sealed class PlaneTask(Source source, DatasetPosition p) : ITask
-        {
-            public BaseUniqueId Id { get; } = new PlaneTaskId(p);
-            public IImmutableList<ITask> Prerequisites => [];
-
-            public TaskResult Execute(IImmutableList<DetailedTaskResult> prerequisitesResults, int threadCount,
-                MemoryManager memoryManager, CancellationToken cancellationToken)
-            {
-                var start = Nominal(p.TileId) + source._offset(p.TileId, p.View);
-                var pixels = new ushort[Width * Height];
-                for (var y = 0; y < Height; y++)
-                    for (var x = 0; x < Width; x++)
-                        pixels[y * Width + x] = World(start.X + x, start.Y + y, start.Z + p.Plane - 1);
-                return TaskResult.Success(MemoryMarshal.AsBytes(pixels.AsSpan()).ToArray());
-            }
-        }
-    }
-
-    /// <summary> Runs the tasks through a TaskRunner as the processing controller does. </summary>
-    private void Run(IImmutableList<ITask> tasks)
-    {
-        using var runner = new TaskRunner("Test", tasks, _services, TaskPriority.Background);
-        runner.Start();
-        while (!runner.WaitForCompletion(200, CancellationToken.None))
-        {
-        }
-        Assert.Null(runner.Error);
+            VoxelZSize = VoxelZ,
+            // The boundary starts at the stage point of voxel 0 (see ToStage).
+            Coordinates = (-(start.X + Width / 2.0) * VoxelXY, (start.Y + Height / 2.0) * VoxelXY, -(start.Z + Planes / 2.0) * VoxelZ),
+        };
     }
 
     /// <summary> The plane a task computes, polled from the orchestrator as the image viewer does. </summary>
-    private ushort[] GetPlane(ITask task)
-    {
-        _orchestrator.AddPendingTask(task, "Preview", TaskPriority.High);
-        DetailedTaskResult? result;
-        while ((result = _orchestrator.GetTaskResult(task.Id)) == null)
-            Thread.Sleep(10);
-        _orchestrator.ReleaseTask(task.Id, "Preview");
-        Assert.True(result.IsSuccessful, result.ErrorMessage);
-        return MemoryMarshal.Cast<byte, ushort>((byte[])result.Data!).ToArray();
-    }
+    private ushort[] GetPlane(ITask task) => TestSupport.Plane(task, _services.TaskOrchestrator);
 
     /// <summary> Writes the experiment with the OME-TIFF writer and opens it through an AlignedImageReader. </summary>
     private AlignedImageReader Write(Vector2I tiles, int views, Func<Vector2I, int, Vector3I> offset)
@@ -187,8 +87,8 @@ public sealed class AlignmentStepTests : IDisposable
         {
             Assert.Null(writer.Initialize(_dir, CompressionMethod.None));
             Assert.Null(writer.Clear(Profile, Position, []));
-            Assert.Null(writer.InitializeWriting(new Source(tiles, views, offset), 1, Profile, Position, [0], []));
-            Run(writer.Tasks);
+            Assert.Null(writer.InitializeWriting(Source(tiles, views, offset), 1, Profile, Position, [0], []));
+            RunTasks(writer.Tasks);
         }
         return Read();
     }
@@ -224,11 +124,11 @@ public sealed class AlignmentStepTests : IDisposable
         var result = results.GetResult(settings.AlignmentName)!;
         if (reader.DatasetSize.GetViewCount(Profile) > 1)
         {
-            Run(new ViewSharpnessProvider(reader, result, 1, Profile, Position, 0, settings.ViewAlignment.SharpnessMaxFeatureSize).Tasks);
-            Run(new ViewShiftProvider(reader, result, settings.ViewAlignment, 1, Profile, Position, 0, null).Tasks);
+            RunTasks(new ViewSharpnessProvider(reader, result, 1, Profile, Position, 0, settings.ViewAlignment.SharpnessMaxFeatureSize).Tasks);
+            RunTasks(new ViewShiftProvider(reader, result, settings.ViewAlignment, 1, Profile, Position, 0, null).Tasks);
         }
         if (reader.DatasetSize.GetTileCount(Position, Profile) != (1, 1))
-            Run(new PairwiseTileShiftProvider(reader, result, settings.TileAlignment, 1, Profile, Position, 0, null).Tasks);
+            RunTasks(new PairwiseTileShiftProvider(reader, result, settings.TileAlignment, 1, Profile, Position, 0, null).Tasks);
         return result;
     }
 
@@ -354,7 +254,7 @@ public sealed class AlignmentStepTests : IDisposable
     {
         var settings = GetSettings();
         var viewModel = new AlignmentStepSettingsViewModel(settings);
-        viewModel.UpdateDatasetSize(new Source((2, 1), 2, (_, _) => (0, 0, 0)).DatasetSize);
+        viewModel.UpdateDatasetSize(Source((2, 1), 2, (_, _) => (0, 0, 0)).DatasetSize);
         viewModel.Update();
         Assert.False(viewModel.HasErrors);
 
@@ -373,7 +273,7 @@ public sealed class AlignmentStepTests : IDisposable
         // A single tile with a single view leaves nothing to align: the step is switched off.
         var single = GetSettings();
         var singleViewModel = new AlignmentStepSettingsViewModel(single);
-        singleViewModel.UpdateDatasetSize(new Source((1, 1), 1, (_, _) => (0, 0, 0)).DatasetSize);
+        singleViewModel.UpdateDatasetSize(Source((1, 1), 1, (_, _) => (0, 0, 0)).DatasetSize);
         Assert.False(singleViewModel.CanAlign);
         Assert.False(single.Enabled);
     }

@@ -10,7 +10,7 @@ public class CropStepTests
     private static CropStepSettings Settings(params PositionCropSettings[] crop) => new()
     {
         Enabled = true,
-        Positions = crop.ToImmutableDictionary(_ => ("S", "P"), c => c),
+        Positions = crop.ToImmutableDictionary(_ => ("SP", "Pos1"), c => c),
     };
 
     private static int Pixel(int x, int y, int plane) => x + 100 * y + 1000 * plane;
@@ -18,38 +18,38 @@ public class CropStepTests
     [Fact]
     public void Crop_GivesTheBoxAndPlaneRangeOfTheSource()
     {
-        var source = new MemoryImageProvider().Add(StepTests.Metadata(10, 8, 6), Pixel);
+        var source = TestSupport.Stack(TestSupport.Metadata(10, 8, 6, 1), Pixel);
 
         // Centre (5, 4), 4 x 3 pixels, planes 2 to 4: x 3..6, y 3..5.
         var provider = new CroppedImageProvider(source, Settings(new PositionCropSettings(5, 4, 2, 4, 3, 3)));
 
-        var metadata = provider.GetImageMetadata(StepTests.Position())!;
+        var metadata = provider.GetImageMetadata(TestSupport.Position())!;
         Assert.Equal((4, 3, 3), (metadata.ImageSize.Width, metadata.ImageSize.Height, metadata.ImageSize.Planes));
-        Assert.Equal(3, provider.DatasetSize.GetPlaneCount("P", "S"));
-        var plane = StepTests.RunPlane(provider, StepTests.Position(2));
+        Assert.Equal(3, provider.DatasetSize.GetPlaneCount("Pos1", "SP"));
+        var plane = TestSupport.Plane(provider.GetImage(TestSupport.Position(2)));
         Assert.Equal(Enumerable.Range(0, 12).Select(i => Pixel(3 + i % 4, 3 + i / 4, 3)), plane.Select(v => (int)v));
     }
 
     [Fact]
     public void Crop_AcrossContiguousTiles_JoinsTheirRegions()
     {
-        var source = StepTests.TwoContiguousTiles(Pixel);
+        var source = TestSupport.TwoContiguousTiles(Pixel);
 
         // x 2..5 takes two columns of each tile.
         var provider = new CroppedImageProvider(source, Settings(new PositionCropSettings(4, 2, 1, 4, 2, 1)));
 
-        var plane = StepTests.RunPlane(provider, StepTests.Position());
+        var plane = TestSupport.Plane(provider.GetImage(TestSupport.Position()));
         Assert.Equal(Enumerable.Range(0, 8).Select(i => Pixel(2 + i % 4, 1 + i / 4, 1)), plane.Select(v => (int)v));
     }
 
     [Fact]
     public void Crop_PositionWithoutCropSettings_PassesThrough()
     {
-        var source = new MemoryImageProvider().Add(StepTests.Metadata(10, 8, 6), Pixel);
+        var source = TestSupport.Stack(TestSupport.Metadata(10, 8, 6, 1), Pixel);
 
         var provider = new CroppedImageProvider(source, Settings());
 
-        Assert.Same(source.GetImageMetadata(StepTests.Position()), provider.GetImageMetadata(StepTests.Position()));
-        Assert.Equal(source.GetImage(StepTests.Position(3))!.Id, provider.GetImage(StepTests.Position(3))!.Id);
+        Assert.Same(source.GetImageMetadata(TestSupport.Position()), provider.GetImageMetadata(TestSupport.Position()));
+        Assert.Equal(source.GetImage(TestSupport.Position(3))!.Id, provider.GetImage(TestSupport.Position(3))!.Id);
     }
 }

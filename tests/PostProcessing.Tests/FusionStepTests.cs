@@ -1,23 +1,16 @@
 using System.Collections.Immutable;
-using System.IO;
 using AlignmentStep.Models;
 using AlignmentStep.Services.AlignedImageProvider;
 using AlignmentStep.Utilities;
 using FusionStep.Models.Settings;
 using FusionStep.Services.FusedImageProvider;
 using SoftwareCommon.Models.Math;
-using SoftwareCommon.Services;
-using SoftwareCommon.Services.LogManager;
 using Xunit;
 
 namespace PostProcessing.Tests;
 
-public class FusionStepTests : IDisposable
+public class FusionStepTests : ServicesTest
 {
-    private readonly string _directory = Directory.CreateTempSubdirectory("FusionStepTests").FullName;
-
-    public void Dispose() => Directory.Delete(_directory, true);
-
     private static FusionStepSettings Settings(string? sourceAlignment, int blendingDiameterZ = 0) => new()
     {
         Enabled = true,
@@ -34,29 +27,23 @@ public class FusionStepTests : IDisposable
     /// </summary>
     private static int Scene(int x, int y, int plane) => 10 * x + 100 * y + 1000 * plane;
 
-    private static MemoryImageProvider TwoTiles(int dx, int dy, Vector3D tile2Stage, object? alignmentResults = null) =>
-        new MemoryImageProvider(alignmentResults)
-            .Add(StepTests.Metadata(20, 8, 5, tileId: (1, 1), tiles: (2, 1)), Scene)
-            .Add(StepTests.Metadata(20, 8, 5, tileId: (2, 1), tiles: (2, 1), coordinates: tile2Stage),
-                (x, y, z) => Scene(x + dx, y + dy, z) + 10000);
+    private static MemoryImageProvider TwoTiles(int dx, int dy, Vector3D tile2Stage, object? alignmentResults = null)
+    {
+        var source = new MemoryImageProvider(
+            [TestSupport.Metadata(20, 8, 5, 1, (1, 1), (2, 1)), TestSupport.Metadata(20, 8, 5, 1, (2, 1), (2, 1)) with { Coordinates = tile2Stage }],
+            (p, m) => TestSupport.Plane(m.ImageSize, (x, y) => p.TileId.X == 1 ? Scene(x, y, p.Plane) : Scene(x + dx, y + dy, p.Plane) + 10000));
+        if (alignmentResults != null)
+            source.OptionalData["AlignmentResults"] = alignmentResults;
+        return source;
+    }
 
     private AlignmentResultsProvider StoredAlignment(IImmutableDictionary<Vector2I, Vector3D> tilePositions)
     {
         var results = new AlignmentResults();
         results.CreateNewResult("Alignment");
         results.GetResult("Alignment")!.AddTilePositions(1, 1, tilePositions);
-        var services = new AppServices
-        {
-            LogManager = new FileLogManager(Path.Combine(_directory, "log.txt")),
-            PathManager = null!,
-            SettingsManager = new SettingsManager(),
-            PromptService = null!,
-            MemoryManager = null!,
-            TaskOrchestrator = null!,
-            PermissionManager = null!,
-        };
-        Assert.Null(AlignmentResultsUtils.SaveAlignmentResults(services, _directory, "S", "P", results));
-        return new AlignmentResultsProvider(_directory, services);
+        Assert.Null(AlignmentResultsUtils.SaveAlignmentResults(_services, _dir, "SP", "Pos1", results));
+        return new AlignmentResultsProvider(_dir, _services);
     }
 
     [Fact]
@@ -71,12 +58,12 @@ public class FusionStepTests : IDisposable
 
         // Tiles cover x 0..35 and the rows both share, y 1..7, less a margin of 1: fused pixel
         // (i, j, plane) is scene pixel (i + 1, j + 2, plane + 1).
-        var metadata = provider.GetImageMetadata(StepTests.Position())!;
+        var metadata = provider.GetImageMetadata(TestSupport.Position())!;
         var size = (metadata.ImageSize.Width, metadata.ImageSize.Height, metadata.ImageSize.Planes);
         Assert.Equal((34, 5, 3), size);
-        Assert.Equal(FusedImageProvider.GetImageSize(source, "Alignment", "S", "P"), new Vector3I(size.Item1, size.Item2, size.Item3));
+        Assert.Equal(FusedImageProvider.GetImageSize(source, "Alignment", "SP", "Pos1"), new Vector3I(size.Item1, size.Item2, size.Item3));
 
-        var plane = StepTests.RunPlane(provider, StepTests.Position(2));
+        var plane = TestSupport.Plane(provider.GetImage(TestSupport.Position(2)));
         for (var j = 0; j < 5; j++)
         {
             for (var i = 0; i < 34; i++)
@@ -100,9 +87,9 @@ public class FusionStepTests : IDisposable
 
         var provider = new FusedImageProvider(Settings(null), source, 512);
 
-        var metadata = provider.GetImageMetadata(StepTests.Position())!;
+        var metadata = provider.GetImageMetadata(TestSupport.Position())!;
         Assert.Equal((33, 6), (metadata.ImageSize.Width, metadata.ImageSize.Height));
-        var plane = StepTests.RunPlane(provider, StepTests.Position(1));
+        var plane = TestSupport.Plane(provider.GetImage(TestSupport.Position(1)));
         Assert.Equal(Scene(1, 1, 2), plane[0]);
         Assert.Equal(Scene(33, 6, 2) + 10000, plane[^1]);
     }
@@ -110,17 +97,16 @@ public class FusionStepTests : IDisposable
     [Fact]
     public void Fusion_OfTwoViews_SwitchesViewAtTheViewSwitchPlane()
     {
-        var source = new MemoryImageProvider()
-            .Add(StepTests.Metadata(6, 6, 5, views: 2), (_, _, z) => 1000 + z)
-            .Add(StepTests.Metadata(6, 6, 5, views: 2), (_, _, z) => 3000 + z, view: 2);
+        var source = new MemoryImageProvider([TestSupport.Metadata(6, 6, 5, 1, views: 2)],
+            (p, m) => TestSupport.Plane(m.ImageSize, (_, _) => (p.View == 1 ? 1000 : 3000) + p.Plane));
 
         var provider = new FusedImageProvider(Settings(null), source, 512);
 
         // Fused planes 1 to 3 are source planes 2 to 4; the views switch at the middle one, plane
         // 3, which view 1 still takes; view 1 lies above it, view 2 below.
-        Assert.All(StepTests.RunPlane(provider, StepTests.Position(1)), v => Assert.Equal(1002, v));
-        Assert.All(StepTests.RunPlane(provider, StepTests.Position(2)), v => Assert.Equal(1003, v));
-        Assert.All(StepTests.RunPlane(provider, StepTests.Position(3)), v => Assert.Equal(3004, v));
+        Assert.All(TestSupport.Plane(provider.GetImage(TestSupport.Position(1))), v => Assert.Equal(1002, v));
+        Assert.All(TestSupport.Plane(provider.GetImage(TestSupport.Position(2))), v => Assert.Equal(1003, v));
+        Assert.All(TestSupport.Plane(provider.GetImage(TestSupport.Position(3))), v => Assert.Equal(3004, v));
     }
 
     [Fact]
@@ -132,7 +118,7 @@ public class FusionStepTests : IDisposable
         var withoutResults = new FusedImageProvider(Settings("Alignment"), TwoTiles(15, 0, (-7.5, 0, 0)), 512);
 
         Assert.Contains("'Missing' not found",
-            Assert.Throws<InvalidOperationException>(() => missing.GetImageMetadata(StepTests.Position())).Message);
-        Assert.Throws<InvalidOperationException>(() => withoutResults.GetImageMetadata(StepTests.Position()));
+            Assert.Throws<InvalidOperationException>(() => missing.GetImageMetadata(TestSupport.Position())).Message);
+        Assert.Throws<InvalidOperationException>(() => withoutResults.GetImageMetadata(TestSupport.Position()));
     }
 }

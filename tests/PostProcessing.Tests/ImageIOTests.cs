@@ -16,45 +16,15 @@ using ImageIO.Utilities.Jetraw;
 using PelneNex;
 using PelneNex.Common;
 using PelneNex.Reading;
-using SoftwareCommon.Models.Core;
 using SoftwareCommon.Models.Math;
 using SoftwareCommon.Models.Tasks;
-using SoftwareCommon.Services;
-using SoftwareCommon.Services.LogManager;
-using SoftwareCommon.Services.MemoryManager;
-using SoftwareCommon.Services.PermissionManager;
-using SoftwareCommon.Services.TaskOrchestrator;
 using Xunit;
 using Tiff = BitMiracle.LibTiff.Classic.Tiff;
 
 namespace PostProcessing.Tests;
 
-public sealed class ImageIOTests : IDisposable
+public sealed class ImageIOTests : ServicesTest
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("imageio").FullName;
-    private readonly AppServices _services;
-
-    public ImageIOTests()
-    {
-        var memoryManager = new MemoryManager(1L << 30);
-        _services = new AppServices
-        {
-            LogManager = new FileLogManager(Path.Combine(_dir, "log.txt")),
-            PathManager = new PathManager("ImageIOTests"),
-            SettingsManager = new SettingsManager(),
-            PromptService = null!,
-            MemoryManager = memoryManager,
-            TaskOrchestrator = new TaskOrchestrator(memoryManager, threadCount: 4),
-            PermissionManager = new SimplePermissionManager(false),
-        };
-    }
-
-    public void Dispose()
-    {
-        _services.TaskOrchestrator.Dispose();
-        Directory.Delete(_dir, true);
-    }
-
     #region Helpers
 
     private const string Profile = "SP";
@@ -64,36 +34,25 @@ public sealed class ImageIOTests : IDisposable
     /// one view, and two tiles side by side unless other sizes are given.
     /// </summary>
     private static ImageMetadata GetMetadata(int timePoint, string position, Vector2I tileId, int timePoints = 2,
-        int width = 8, int height = 6, int planes = 3, Vector2I? tiles = null, int? standardTileSize = null) => new()
+        int width = 8, int height = 6, int planes = 3, Vector2I? tiles = null, int? standardTileSize = null)
     {
-        TimePoint = timePoint,
-        SettingsProfile = Profile,
-        Position = position,
-        TileId = tileId,
-        AcquisitionDateTime = new DateTime(2026, 1, 2, 3, 4, 5),
-        TimeDelta = timePoint - 1,
-        TimeInterval = 1,
-        VoxelXSize = 0.5,
-        VoxelYSize = 0.5,
-        VoxelZSize = 2,
-        Coordinates = (100.0 * tileId.X, 50.0, 10.0),
-        ZStackDirection = 1,
-        ImageSize = new ImageSize
+        var metadata = TestSupport.Metadata(width, height, planes, tileId: tileId, tiles: tiles ?? (2, 1));
+        return metadata with
         {
-            Width = width, Height = height, TimePoints = timePoints, Planes = planes, Channels = 2, Views = 1,
-            Tiles = tiles ?? (2, 1), BytesPerPixel = 2, StandardTileSize = standardTileSize,
-        },
-        HasContiguousTiles = standardTileSize != null,
-        ChannelNames = ["C1", "C2"],
-        ChannelColors = [ImageColor.Green, ImageColor.Magenta],
-        IsChannelAvailable = [true, true],
-        CompanyName = "Company",
-        SoftwareName = "Tests",
-        SoftwareVersion = new Version(1, 2, 3),
-    };
+            TimePoint = timePoint,
+            Position = position,
+            TimeDelta = timePoint - 1,
+            Coordinates = (100.0 * tileId.X, 50.0, 10.0),
+            ImageSize = metadata.ImageSize with { TimePoints = timePoints, StandardTileSize = standardTileSize },
+            HasContiguousTiles = standardTileSize != null,
+        };
+    }
+
+    /// <summary> An experiment held in memory, the source that the writers and wrappers work on. </summary>
+    private static MemoryImageProvider Source(IEnumerable<ImageMetadata> metadata) => new(metadata, (p, m) => GetPixels(p, m.ImageSize));
 
     /// <summary> Two time points of two positions, each with two tiles. </summary>
-    private static MemoryProvider GetExperiment() => new(
+    private static MemoryImageProvider GetExperiment() => Source(
         from t in new[] { 1, 2 }
         from position in new[] { "Pos1", "Pos2" }
         from x in new[] { 1, 2 }
@@ -107,61 +66,9 @@ public sealed class ImageIOTests : IDisposable
     private static DatasetPosition At(int timePoint, string position, Vector2I tile, int plane, int channel) =>
         new(timePoint, Profile, position, tile, plane, 1, channel);
 
-    /// <summary> An experiment held in memory, the source that the writers and wrappers work on. </summary>
-    private sealed class MemoryProvider : IImageProvider
-    {
-        private readonly IImmutableList<ImageMetadata> _metadata;
-        private readonly DatasetSize _datasetSize = new();
+    private object Result(ITask? task) => TestSupport.Data(task, _services.TaskOrchestrator);
 
-        public MemoryProvider(IEnumerable<ImageMetadata> metadata)
-        {
-            _metadata = [.. metadata];
-            foreach (var m in _metadata)
-                _datasetSize.AddImageMetadata(m);
-        }
-
-        public IDatasetSize DatasetSize => _datasetSize;
-        public ImageMetadata? GetImageMetadata(DatasetPosition p) => _metadata.FirstOrDefault(m => m.IsMetadataForPosition(p));
-        public ITask? GetImage(DatasetPosition p) => HasImage(p) ? new PlaneTask(this, p) : null;
-        public bool HasImage(DatasetPosition p) => GetImageMetadata(p) is { } m && p.Plane >= 1 && p.Plane <= m.ImageSize.Planes && p.Channel is 0 or 1;
-        public object? GetOptionalData(string optionalKey) => null;
-
-        private sealed record PlaneTaskId(DatasetPosition Position) : BaseUniqueId;
-
-        private sealed class PlaneTask(MemoryProvider provider, DatasetPosition position) : ITask
-        {
-            public BaseUniqueId Id { get; } = new PlaneTaskId(position);
-            public IImmutableList<ITask> Prerequisites => [];
-
-            public TaskResult Execute(IImmutableList<DetailedTaskResult> prerequisitesResults, int threadCount,
-                MemoryManager memoryManager, CancellationToken cancellationToken) =>
-                TaskResult.Success(MemoryMarshal.AsBytes(GetPixels(position, provider.GetImageMetadata(position)!.ImageSize).AsSpan()).ToArray());
-        }
-    }
-
-    /// <summary> Runs the tasks as the program's processing does, through a TaskRunner. </summary>
-    private void Run(IImmutableList<ITask> tasks)
-    {
-        using var runner = new TaskRunner("ImageIOTests", tasks, _services, TaskPriority.Background);
-        runner.Start();
-        Assert.True(runner.WaitForCompletion(60000, CancellationToken.None));
-        Assert.Null(runner.Error);
-    }
-
-    /// <summary> The result of one task, asked of the orchestrator as the image viewer does. </summary>
-    private object Result(ITask? task)
-    {
-        _services.TaskOrchestrator.AddPendingTask(task!, "ImageIOTests", TaskPriority.High);
-        DetailedTaskResult? result;
-        var end = Environment.TickCount64 + 60000;
-        while ((result = _services.TaskOrchestrator.GetTaskResult(task!.Id)) == null && Environment.TickCount64 < end)
-            Thread.Sleep(5);
-        _services.TaskOrchestrator.ReleaseTask(task!.Id, "ImageIOTests");
-        Assert.True(result?.IsSuccessful, result?.ErrorMessage);
-        return result!.Data!;
-    }
-
-    private ushort[] GetResult(ITask? task) => MemoryMarshal.Cast<byte, ushort>((byte[])Result(task)).ToArray();
+    private ushort[] GetResult(ITask? task) => TestSupport.Plane(task, _services.TaskOrchestrator);
 
     /// <summary> Writes time points 1 and 2 of a position through the writer of the format. </summary>
     private IImageWriter Write(IImageProvider source, ImageFormat format, CompressionMethod compression,
@@ -173,7 +80,7 @@ public sealed class ImageIOTests : IDisposable
         for (var t = 1; t <= 2; t++)
         {
             Assert.Null(writer.InitializeWriting(source, t, Profile, position, [0, 1], [.. optionalData]));
-            Run(writer.Tasks);
+            RunTasks(writer.Tasks);
         }
         return writer;
     }
@@ -270,7 +177,7 @@ public sealed class ImageIOTests : IDisposable
     public void HistogramProvider_AndPyramid2D_OfContiguousTiles()
     {
         // Two 8x6 tiles of a 16x6 image; level 1 is one 8x3 tile drawn from both.
-        var source = new MemoryProvider(new[] { 1, 2 }.Select(x => GetMetadata(1, "Pos1", (x, 1), 1, standardTileSize: 8) with
+        var source = Source(new[] { 1, 2 }.Select(x => GetMetadata(1, "Pos1", (x, 1), 1, standardTileSize: 8) with
             { ImageSize = GetMetadata(1, "Pos1", (x, 1), 1, standardTileSize: 8).ImageSize with { TotalWidth = 16 } }));
         var p = At(1, "Pos1", (1, 1), 2, 0);
         var tiles = new[] { 1, 2 }.Select(x => GetPixels(p with { TileId = (x, 1) }, source.GetImageMetadata(p)!.ImageSize)).ToArray();
@@ -319,7 +226,7 @@ public sealed class ImageIOTests : IDisposable
         // One 512x512 tile with 4 planes: two blocks of 2 planes and a pyramid level of 256x256x2 that fills a
         // quarter of its block. The time axis grows with the second time point, as during acquisition.
         var tileSize = ImageWriterUtils.GetWriter(ImageFormat.BralelorTiff)!.GetTileSize((512, 512, 4), 2, false)!.Value;
-        var source = new MemoryProvider(new[] { 1, 2 }.Select(t =>
+        var source = Source(new[] { 1, 2 }.Select(t =>
             GetMetadata(t, "Pos1", (1, 1), t, 512, 512, 4, (1, 1), tileSize)));
         Directory.CreateDirectory(Path.Combine(_dir, "Pos1_SP_Optional"));
         Write(source, ImageFormat.BralelorTiff, CompressionMethod.ZSTD_LOW, "Pos1").Dispose();

@@ -1,50 +1,16 @@
-using System.Collections.Immutable;
 using System.Runtime.InteropServices;
 using ImageIO.Models;
-using ImageIO.Models.DatasetSize;
-using ImageIO.Services.ImageProviders;
 using ImageIO.Services.ImageProviders.MaxProjection;
 using ImageViewer.Models;
 using ImageViewer.UI;
 using ImageViewer.UI.Extensions.MaxProjExtension;
 using ImageViewer.UI.ImageLayer;
-using SoftwareCommon.Models.Core;
-using SoftwareCommon.Models.Tasks;
-using SoftwareCommon.Services;
-using SoftwareCommon.Services.LogManager;
-using SoftwareCommon.Services.MemoryManager;
-using SoftwareCommon.Services.PermissionManager;
-using SoftwareCommon.Services.TaskOrchestrator;
 using Xunit;
 
 namespace PostProcessing.Tests;
 
-public sealed class ImageViewerTests : IDisposable
+public sealed class ImageViewerTests : ServicesTest
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("imageviewer").FullName;
-    private readonly AppServices _services;
-
-    public ImageViewerTests()
-    {
-        var memoryManager = new MemoryManager(1L << 28);
-        _services = new AppServices
-        {
-            LogManager = new FileLogManager(Path.Combine(_dir, "log.txt")),
-            PathManager = new PathManager("ImageViewerTests"),
-            SettingsManager = new SettingsManager(),
-            PromptService = null!,
-            MemoryManager = memoryManager,
-            TaskOrchestrator = new TaskOrchestrator(memoryManager, threadCount: 2),
-            PermissionManager = new SimplePermissionManager(false),
-        };
-    }
-
-    public void Dispose()
-    {
-        _services.TaskOrchestrator.Dispose();
-        Directory.Delete(_dir, true);
-    }
-
     #region Helpers
 
     private static readonly DatasetPosition Plane1 = new(1, "SP", "Pos1", (1, 1), 1, 1, null);
@@ -53,60 +19,11 @@ public sealed class ImageViewerTests : IDisposable
     /// One 4x2 tile of 16 bits with 2 planes and channels C1 (green) and C2 (magenta); pixel i of
     /// plane p in channel c is 100 * (c + 1) + 10 * i + p.
     /// </summary>
-    internal sealed class MemoryProvider : IImageProvider
-    {
-        private readonly DatasetSize _datasetSize = new();
-
-        public MemoryProvider()
-        {
-            Metadata = new ImageMetadata
-            {
-                TimePoint = 1, SettingsProfile = "SP", Position = "Pos1", TileId = (1, 1),
-                AcquisitionDateTime = new DateTime(2026, 1, 2), TimeDelta = 0, TimeInterval = 1,
-                VoxelXSize = 0.5, VoxelYSize = 0.5, VoxelZSize = 2, Coordinates = (0.0, 0.0, 0.0), ZStackDirection = 1, HasContiguousTiles = false,
-                ImageSize = new ImageSize { Width = 4, Height = 2, TimePoints = 1, Planes = 2, Channels = 2, Views = 1, Tiles = (1, 1), BytesPerPixel = 2 },
-                ChannelNames = ["C1", "C2"], ChannelColors = [ImageColor.Green, ImageColor.Magenta], IsChannelAvailable = [true, true],
-                CompanyName = "Company", SoftwareName = "Tests", SoftwareVersion = new Version(1, 0),
-            };
-            _datasetSize.AddImageMetadata(Metadata);
-        }
-
-        public ImageMetadata Metadata { get; }
-        public Dictionary<string, object> OptionalData { get; } = [];
-        public IDatasetSize DatasetSize => _datasetSize;
-        public ImageMetadata? GetImageMetadata(DatasetPosition p) => Metadata.IsMetadataForPosition(p) ? Metadata : null;
-        public ITask? GetImage(DatasetPosition p) => HasImage(p) ? new PlaneTask(p) : null;
-        public bool HasImage(DatasetPosition p) => Metadata.IsMetadataForPosition(p) && p.Plane is 1 or 2 && p.Channel is 0 or 1;
-        public object? GetOptionalData(string optionalKey) => OptionalData.GetValueOrDefault(optionalKey);
-
-        private sealed record PlaneTaskId(DatasetPosition Position) : BaseUniqueId;
-
-        private sealed class PlaneTask(DatasetPosition p) : ITask
-        {
-            public BaseUniqueId Id { get; } = new PlaneTaskId(p);
-            public IImmutableList<ITask> Prerequisites => [];
-
-            public TaskResult Execute(IImmutableList<DetailedTaskResult> prerequisitesResults, int threadCount,
-                MemoryManager memoryManager, CancellationToken cancellationToken) =>
-                TaskResult.Success(Pixels(Enumerable.Range(0, 8).Select(i => 100 * (p.Channel!.Value + 1) + 10 * i + p.Plane)));
-        }
-    }
+    private static MemoryImageProvider Source() => new([TestSupport.Metadata(4, 2, 2)],
+        (p, _) => [.. Enumerable.Range(0, 8).Select(i => (ushort)(100 * (p.Channel!.Value + 1) + 10 * i + p.Plane))]);
 
     private static byte[] Pixels(IEnumerable<int> values) =>
         MemoryMarshal.AsBytes(values.Select(v => (ushort)v).ToArray().AsSpan()).ToArray();
-
-    /// <summary> The result of one task, asked of the orchestrator as the image viewer does. </summary>
-    private object Result(ITask task)
-    {
-        _services.TaskOrchestrator.AddPendingTask(task, "ImageViewerTests", TaskPriority.High);
-        DetailedTaskResult? result;
-        var end = Environment.TickCount64 + 30000;
-        while ((result = _services.TaskOrchestrator.GetTaskResult(task.Id)) == null && Environment.TickCount64 < end)
-            Thread.Sleep(5);
-        _services.TaskOrchestrator.ReleaseTask(task.Id, "ImageViewerTests");
-        Assert.True(result?.IsSuccessful, result?.ErrorMessage);
-        return result!.Data!;
-    }
 
     #endregion
 
@@ -114,14 +31,14 @@ public sealed class ImageViewerTests : IDisposable
     public void ImageDisplay_ShowsAProviderAndStacksReplacesAndRemovesAlternatives()
     {
         var display = new ImageViewer.Models.ImageViewer().SelectedDisplay;
-        var source = new MemoryProvider();
+        var source = Source();
         display.ImageProvider = source;
         display.DatasetPosition = Plane1 with { Plane = 2 };
         Assert.Same(source, display.SourceImageProvider);
         Assert.Equal(2, display.DatasetPosition.Plane);
 
         // A preview on the source, then a function-built layer on top of it.
-        var preview = new MemoryProvider();
+        var preview = Source();
         display.SetAlternativeProvider(preview, "Fusion");
         display.AppendAlternativeProvider("MaxZ", below => new MaxProjZProvider(below));
         Assert.Equal(["Fusion", "MaxZ"], display.AlternativeProviderIdentifiers);
@@ -129,7 +46,7 @@ public sealed class ImageViewerTests : IDisposable
         Assert.IsType<MaxProjZProvider>(display.ImageProvider);
 
         // Replacing the preview rebuilds the layer above it on the new one.
-        var newPreview = new MemoryProvider();
+        var newPreview = Source();
         var oldTop = display.ImageProvider;
         display.ReplaceAlternativeProvider(newPreview, "Fusion");
         Assert.Equal([source, newPreview], display.ImageProvidersHierarchy.Take(2));
@@ -147,7 +64,7 @@ public sealed class ImageViewerTests : IDisposable
 
         // A layer without a function above the replaced one can't be rebuilt and is dropped.
         display.AppendAlternativeProvider(preview, "Fusion");
-        display.AppendAlternativeProvider(new MemoryProvider(), "Crop");
+        display.AppendAlternativeProvider(Source(), "Crop");
         display.ReplaceAlternativeProvider(newPreview, "Fusion");
         Assert.Equal([source, newPreview], display.ImageProvidersHierarchy);
 
@@ -176,7 +93,7 @@ public sealed class ImageViewerTests : IDisposable
     public void MaxProjExtension_PutsTheProjectionOnTheDisplayAndTakesItOff()
     {
         var viewer = new ImageViewer.Models.ImageViewer();
-        var source = new MemoryProvider();
+        var source = Source();
         source.OptionalData["MaxZ"] = new MaxProjZProvider(source);
         viewer.SelectedDisplay.ImageProvider = source;
         viewer.SelectedDisplay.DatasetPosition = Plane1;
@@ -202,10 +119,11 @@ public sealed class ImageViewerTests : IDisposable
     public void ChannelInfo_HistogramAutoscaleMinMaxAndLUTAreKeptPerChannel()
     {
         var display = new ImageViewer.Models.ImageViewer().SelectedDisplay;
-        var source = new MemoryProvider();
+        var source = Source();
         display.ImageProvider = source;
         var position = Plane1 with { Plane = 2 };
-        var channel = new ChannelInfoViewModel(1, display, source.Metadata, _services);
+        var metadata = source.GetImageMetadata(position)!;
+        var channel = new ChannelInfoViewModel(1, display, metadata, _services);
         Assert.Equal(ImageColorLUT.Magenta, channel.ColorLUT);
         Assert.True(channel.Autoscale);
         Assert.Equal(65535, channel.Max);
@@ -214,7 +132,7 @@ public sealed class ImageViewerTests : IDisposable
         var end = Environment.TickCount64 + 30000;
         do
         {
-            channel.Update(position, source.Metadata, DisplayModes.SingleTile);
+            channel.Update(position, metadata, DisplayModes.SingleTile);
             Thread.Sleep(5);
         } while (channel.Histogram == null && Environment.TickCount64 < end);
         Assert.Equal(1, channel.Histogram![272]);
@@ -233,7 +151,7 @@ public sealed class ImageViewerTests : IDisposable
         channel.ColorLUT = ImageColorLUT.Cyan;
 
         // The settings live in the display's cache, so a new view of the channel gets them back.
-        var again = new ChannelInfoViewModel(1, display, source.Metadata, _services);
+        var again = new ChannelInfoViewModel(1, display, metadata, _services);
         Assert.Equal((ImageColorLUT.Cyan, false, 1000), (again.ColorLUT, again.Autoscale, again.Max));
         channel.Dispose();
         again.Dispose();

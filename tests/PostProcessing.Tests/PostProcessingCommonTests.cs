@@ -1,7 +1,6 @@
 using System.Collections.Immutable;
+using System.Runtime.InteropServices;
 using ImageIO.Models;
-using ImageIO.Models.DatasetSize;
-using ImageIO.Services.ImageProviders;
 using PostProcessingCommon.Models.Settings;
 using PostProcessingCommon.Services.ExtendedTileImageProvider;
 using PostProcessingCommon.Services.ExtendedTileImageProvider.Utilities;
@@ -9,7 +8,6 @@ using PostProcessingCommon.Services.RetiledImageProvider;
 using PostProcessingCommon.Services.TrimmedTileImageProvider;
 using PostProcessingCommon.UI.ProcessingSteps;
 using PostProcessingCommon.Utilities;
-using SoftwareCommon.Models.Core;
 using SoftwareCommon.Models.Math;
 using SoftwareCommon.Models.Tasks;
 using SoftwareCommon.Services.MemoryManager;
@@ -86,17 +84,17 @@ public class PostProcessingCommonTests
         return data;
     }
 
-    private static DatasetPosition Tile(int x, int y) => new(1, "Profile", "Position", (x, y), 1, 1, 0);
+    private static DatasetPosition Tile(int x, int y) => new(1, "SP", "Pos1", (x, y), 1, 1, 0);
 
     [Fact]
     public void RetiledImageProvider_RegridsContiguousTilesAndKeepsEveryPixel()
     {
-        var source = new ContiguousTiles();
+        var source = ContiguousTiles();
         var retiled = new RetiledImageProvider(source, 4);
 
         Assert.True(retiled.DatasetSize.HasContiguousTiles);
-        Assert.Equal(new Vector2I(3, 3), retiled.DatasetSize.GetTileCount("Position", "Profile"));
-        foreach (var tileId in retiled.DatasetSize.GetTileIds("Position", "Profile"))
+        Assert.Equal(new Vector2I(3, 3), retiled.DatasetSize.GetTileCount("Pos1", "SP"));
+        foreach (var tileId in retiled.DatasetSize.GetTileIds("Pos1", "SP"))
         {
             var size = retiled.GetImageMetadata(Tile(tileId.X, tileId.Y))!.ImageSize;
             Assert.Equal((4, 10, 9), (size.StandardTileSize, size.TotalWidth, size.TotalHeight));
@@ -107,14 +105,14 @@ public class PostProcessingCommonTests
         }
 
         // The source's own tile size passes its tiles through.
-        Assert.Same(source.GetImage(Tile(2, 2)), new RetiledImageProvider(source, TileSize).GetImage(Tile(2, 2)));
+        Assert.Equal(source.GetImage(Tile(2, 2))!.Id, new RetiledImageProvider(source, TileSize).GetImage(Tile(2, 2))!.Id);
     }
 
     [Fact]
     public void ExtendedThenTrimmedTile_HasTheNeighboursInTheMarginAndGivesTheTileBack()
     {
-        var source = new ContiguousTiles();
-        foreach (var tileId in source.DatasetSize.GetTileIds("Position", "Profile"))
+        var source = ContiguousTiles();
+        foreach (var tileId in source.DatasetSize.GetTileIds("Pos1", "SP"))
         {
             var position = Tile(tileId.X, tileId.Y);
             var metadata = source.GetImageMetadata(position)!;
@@ -137,57 +135,12 @@ public class PostProcessingCommonTests
     /// <summary>
     /// A contiguous 2x2-tile, 16-bit dataset of 10x9 pixels in tiles of 6, held in memory.
     /// </summary>
-    private sealed class ContiguousTiles : IImageProvider
-    {
-        private readonly DatasetSize _datasetSize = new();
-        private readonly Dictionary<Vector2I, ImageMetadata> _metadata = [];
-        private readonly Dictionary<Vector2I, ITask> _tasks = [];
-
-        public ContiguousTiles()
-        {
-            for (var y = 1; y <= 2; y++)
-                for (var x = 1; x <= 2; x++)
-                {
-                    var width = x == 1 ? TileSize : TotalWidth - TileSize;
-                    var height = y == 1 ? TileSize : TotalHeight - TileSize;
-                    var metadata = new ImageMetadata
-                    {
-                        TimePoint = 1, SettingsProfile = "Profile", Position = "Position", TileId = (x, y),
-                        TimeDelta = 0, TimeInterval = null, VoxelXSize = 0.5, VoxelYSize = 0.5, VoxelZSize = 1,
-                        Coordinates = new Vector3D(0, 0, 0), ZStackDirection = 1, HasContiguousTiles = true,
-                        ImageSize = new ImageSize
-                        {
-                            Width = width, Height = height, TotalWidth = TotalWidth, TotalHeight = TotalHeight,
-                            StandardTileSize = TileSize, Tiles = (2, 2), TimePoints = 1, Planes = 1, Channels = 1,
-                            Views = 1, BytesPerPixel = 2
-                        },
-                        ChannelNames = ["C"], ChannelColors = [], IsChannelAvailable = [true],
-                        CompanyName = "", SoftwareName = "", SoftwareVersion = new Version(1, 0)
-                    };
-                    _metadata[(x, y)] = metadata;
-                    _tasks[(x, y)] = new TileTask(Tile(x, y), (x - 1) * TileSize, (y - 1) * TileSize, width, height);
-                    _datasetSize.AddImageMetadata(metadata);
-                }
-        }
-
-        public IDatasetSize DatasetSize => _datasetSize;
-        public ImageMetadata? GetImageMetadata(DatasetPosition datasetPosition) => _metadata.GetValueOrDefault(datasetPosition.TileId);
-        public ITask? GetImage(DatasetPosition datasetPosition) => _tasks.GetValueOrDefault(datasetPosition.TileId);
-        public bool HasImage(DatasetPosition datasetPosition) => _metadata.ContainsKey(datasetPosition.TileId);
-        public object? GetOptionalData(string optionalKey) => null;
-    }
-
-    private sealed record TileTaskId(DatasetPosition Position) : BaseUniqueId;
-
-    private sealed class TileTask(DatasetPosition position, int x0, int y0, int width, int height) : ITask
-    {
-        public BaseUniqueId Id { get; } = new TileTaskId(position);
-        public IImmutableList<ITask> Prerequisites => [];
-
-        public TaskResult Execute(IImmutableList<DetailedTaskResult> prerequisitesResults, int threadCount,
-            MemoryManager memoryManager, CancellationToken cancellationToken) =>
-            TaskResult.Success(Pixels(x0, y0, width, height));
-    }
+    private static MemoryImageProvider ContiguousTiles() => new(
+        from y in new[] { 1, 2 }
+        from x in new[] { 1, 2 }
+        let metadata = TestSupport.Metadata(x == 1 ? TileSize : TotalWidth - TileSize, y == 1 ? TileSize : TotalHeight - TileSize, 1, 1, (x, y), (2, 2), contiguous: true)
+        select metadata with { ImageSize = metadata.ImageSize with { StandardTileSize = TileSize, TotalWidth = TotalWidth, TotalHeight = TotalHeight } },
+        (p, m) => MemoryMarshal.Cast<byte, ushort>(Pixels((p.TileId.X - 1) * TileSize, (p.TileId.Y - 1) * TileSize, m.ImageSize.Width, m.ImageSize.Height)).ToArray());
 
     #endregion
 

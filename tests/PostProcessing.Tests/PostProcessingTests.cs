@@ -1,21 +1,15 @@
-using System.Collections.Immutable;
-using System.Runtime.InteropServices;
 using System.Text.Json.Nodes;
 using AlignmentStep.Services.AlignedImageProvider;
 using ImageIO.Models;
-using ImageIO.Models.DatasetSize;
-using ImageIO.Services.ImageProviders;
 using ImageIO.Services.ImageWriters;
 using ImageViewer.UI;
 using PostProcessing.Services;
 using PostProcessing.Services.SettingsConverter;
 using PostProcessing.UI.Experiments;
 using ProcessingController.UI;
-using SoftwareCommon.Models.Core;
 using SoftwareCommon.Models.Tasks;
 using SoftwareCommon.Services;
 using SoftwareCommon.Services.LogManager;
-using SoftwareCommon.Services.MemoryManager;
 using SoftwareCommon.Services.TaskOrchestrator;
 using Xunit;
 using ProcessingControllerService = ProcessingController.Services.ProcessingController.ProcessingController;
@@ -25,7 +19,7 @@ namespace PostProcessing.Tests;
 public sealed class PostProcessingTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("start").FullName;
-    private readonly RecordedPrompts _prompts = new();
+    private readonly ScriptedPrompts _prompts = new();
     private readonly List<AppServices> _services = [];
 
     private string SettingsDirectory => Path.Combine(_dir, "AppSettings");
@@ -37,20 +31,6 @@ public sealed class PostProcessingTests : IDisposable
     }
 
     #region Helpers
-
-    private sealed class RecordedPrompts : IPromptService
-    {
-        public List<string> Messages { get; } = [];
-        public void ShowError(string message) => Messages.Add(message);
-        public void ShowWarning(string message) => Messages.Add(message);
-        public void ShowInfo(string message) => Messages.Add(message);
-
-        public bool AskYesNoQuestion(string question)
-        {
-            Messages.Add(question);
-            return true;
-        }
-    }
 
     private JsonObject ReadSettings(string file) => JsonNode.Parse(File.ReadAllText(Path.Combine(SettingsDirectory, file)))!.AsObject();
 
@@ -65,39 +45,8 @@ public sealed class PostProcessingTests : IDisposable
     }
 
     /// <summary> One tile of 8x6 pixels, 2 planes and one channel, as an acquisition leaves it. </summary>
-    private sealed class Acquisition : IImageProvider
-    {
-        private static readonly ImageMetadata Metadata = new()
-        {
-            TimePoint = 1, SettingsProfile = "SP", Position = "Pos1", TileId = (1, 1), TimeDelta = 0, TimeInterval = 1,
-            VoxelXSize = 1, VoxelYSize = 1, VoxelZSize = 2, Coordinates = (0.0, 0.0, 0.0), ZStackDirection = 1, HasContiguousTiles = false,
-            ImageSize = new ImageSize { Width = 8, Height = 6, TimePoints = 1, Planes = 2, Channels = 1, Views = 1, Tiles = (1, 1), BytesPerPixel = 2 },
-            ChannelNames = ["C1"], ChannelColors = [ImageColor.Green], IsChannelAvailable = [true],
-            CompanyName = "Company", SoftwareName = "Tests", SoftwareVersion = new Version(1, 0, 0),
-        };
-
-        private readonly DatasetSize _datasetSize = new();
-
-        public Acquisition() => _datasetSize.AddImageMetadata(Metadata);
-
-        public IDatasetSize DatasetSize => _datasetSize;
-        public ImageMetadata? GetImageMetadata(DatasetPosition p) => Metadata.IsMetadataForPosition(p) ? Metadata : null;
-        public ITask? GetImage(DatasetPosition p) => HasImage(p) ? new PlaneTask(p) : null;
-        public bool HasImage(DatasetPosition p) => GetImageMetadata(p) != null && p.Plane is 1 or 2 && p.Channel == 0;
-        public object? GetOptionalData(string optionalKey) => null;
-
-        private sealed record PlaneTaskId(DatasetPosition Position) : BaseUniqueId;
-
-        private sealed class PlaneTask(DatasetPosition p) : ITask
-        {
-            public BaseUniqueId Id { get; } = new PlaneTaskId(p);
-            public IImmutableList<ITask> Prerequisites => [];
-
-            public TaskResult Execute(IImmutableList<DetailedTaskResult> prerequisitesResults, int threadCount, MemoryManager memoryManager,
-                CancellationToken cancellationToken) =>
-                TaskResult.Success(MemoryMarshal.AsBytes(Enumerable.Range(0, 48).Select(i => (ushort)(i * p.Plane)).ToArray().AsSpan()).ToArray());
-        }
-    }
+    private static MemoryImageProvider Acquisition() => new([TestSupport.Metadata(8, 6, 2, 1) with { VoxelXSize = 1, VoxelYSize = 1 }],
+        (p, _) => [.. Enumerable.Range(0, 48).Select(i => (ushort)(i * p.Plane))]);
 
     /// <summary> An experiment folder written by ImageIO's OME-TIFF writer, with the Settings folder an acquisition leaves. </summary>
     private string WriteExperiment(AppServices services)
@@ -106,7 +55,7 @@ public sealed class PostProcessingTests : IDisposable
         using (var writer = ImageWriterUtils.GetWriter(ImageFormat.OMETiffStack)!)
         {
             Assert.Null(writer.Initialize(directory, CompressionMethod.None));
-            Assert.Null(writer.InitializeWriting(new Acquisition(), 1, "SP", "Pos1", [0], []));
+            Assert.Null(writer.InitializeWriting(Acquisition(), 1, "SP", "Pos1", [0], []));
             using var runner = new TaskRunner("Acquisition", writer.Tasks, services, TaskPriority.High);
             runner.Start();
             Assert.True(runner.WaitForCompletion(60000, CancellationToken.None));

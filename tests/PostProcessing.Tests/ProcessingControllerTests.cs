@@ -1,8 +1,6 @@
 using System.Collections.Immutable;
 using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Text.Json.Nodes;
-using AlignmentStep.Models;
 using AlignmentStep.Models.Settings;
 using AlignmentStep.Services.AlignedImageProvider;
 using CropStep.Services.CroppedImageProvider;
@@ -20,22 +18,17 @@ using ProcessingController.Models.Settings;
 using ProcessingController.Services.ProcessingController.Models;
 using ProcessingController.Services.SettingsConverter;
 using ShadingCorrectionStep.Services.ShadingCorrectedImageProvider;
-using SoftwareCommon.Models.Core;
 using SoftwareCommon.Models.Math;
 using SoftwareCommon.Models.Tasks;
-using SoftwareCommon.Services;
 using SoftwareCommon.Services.LogManager;
-using SoftwareCommon.Services.MemoryManager;
-using SoftwareCommon.Services.PermissionManager;
 using SoftwareCommon.Services.SettingsConverter;
-using SoftwareCommon.Services.TaskOrchestrator;
 using SoftwareCommon.Utilities;
 using Xunit;
 using ProcessingControllerService = ProcessingController.Services.ProcessingController.ProcessingController;
 
 namespace PostProcessing.Tests;
 
-public sealed class ProcessingControllerTests : IDisposable
+public sealed class ProcessingControllerTests : ServicesTest
 {
     private const string Profile = "SP";
 
@@ -43,26 +36,11 @@ public sealed class ProcessingControllerTests : IDisposable
     private static readonly UserSettingsConversionManager Conversion =
         new([new ProcessingSettingsConverterV3_0_0(), new ProcessingSettingsConverterV3_1_0()]);
 
-    private readonly string _dir = Directory.CreateTempSubdirectory("controller").FullName;
-    private readonly ScriptedPrompts _prompts = new();
-    private readonly SimplePermissionManager _permissions = new(false);
-    private readonly AppServices _services;
     private readonly ImageViewer.Models.ImageViewer _viewer = new();
     private readonly ProcessingControllerService _controller;
 
     public ProcessingControllerTests()
     {
-        var memoryManager = new MemoryManager(1L << 30);
-        _services = new AppServices
-        {
-            LogManager = new FileLogManager(Path.Combine(_dir, "log.txt")),
-            PathManager = new PathManager(Path.Combine(_dir, "AppSettings")),
-            SettingsManager = new SettingsManager(),
-            PromptService = _prompts,
-            MemoryManager = memoryManager,
-            TaskOrchestrator = new TaskOrchestrator(memoryManager, threadCount: 2),
-            PermissionManager = _permissions,
-        };
         // The default processing settings, as the settings folder's converters write them at the first start.
         var settingsPath = Path.Combine(_services.PathManager.AppSettingsDirectory, "ProcessingSettings.json");
         Directory.CreateDirectory(_services.PathManager.AppSettingsDirectory);
@@ -74,98 +52,32 @@ public sealed class ProcessingControllerTests : IDisposable
         Assert.Null(_controller.Initialize(_services));
     }
 
-    public void Dispose()
+    public override void Dispose()
     {
         _controller.Dispose();
-        _services.TaskOrchestrator.Dispose();
-        Directory.Delete(_dir, true);
+        base.Dispose();
     }
 
     #region Helpers
-
-    /// <summary> Stands in for the user: records what is shown and answers each question through Answer (yes by default). </summary>
-    private sealed class ScriptedPrompts : IPromptService
-    {
-        public List<string> Messages { get; } = [];
-        public Func<string, bool> Answer { get; set; } = _ => true;
-        public void ShowError(string message) => Messages.Add(message);
-        public void ShowWarning(string message) => Messages.Add(message);
-        public void ShowInfo(string message) => Messages.Add(message);
-
-        public bool AskYesNoQuestion(string question)
-        {
-            Messages.Add(question);
-            return Answer(question);
-        }
-    }
 
     /// <summary> Noise over the stage, so that overlapping tiles show the same pixels and align at one shift only. </summary>
     private static ushort Pixel(int x, int y, int z, int channel) => (ushort)(1000 * (channel + 1) + ((x * 73856093) ^ (y * 19349663) ^ (z * 83492791)) % 1000);
 
     private static ImageMetadata GetMetadata(int timePoint, string position, Vector2I tileId, int timePoints, Vector2I tiles,
-        int width, int height, int planes) => new()
+        int width, int height, int planes)
     {
-        TimePoint = timePoint,
-        SettingsProfile = Profile,
-        Position = position,
-        TileId = tileId,
-        TimeDelta = timePoint - 1,
-        TimeInterval = 1,
-        VoxelXSize = 1,
-        VoxelYSize = 1,
-        VoxelZSize = 2,
-        // The stage X axis runs against the pixel X axis: the tile on the right has the smaller X.
-        Coordinates = (-(tileId.X - 1) * width * 3 / 4.0, 0.0, 0.0),
-        ZStackDirection = 1,
-        ImageSize = new ImageSize
+        var metadata = TestSupport.Metadata(width, height, planes, tileId: tileId, tiles: tiles);
+        return metadata with
         {
-            Width = width, Height = height, TimePoints = timePoints, Planes = planes, Channels = 2, Views = 1, Tiles = tiles, BytesPerPixel = 2,
-        },
-        HasContiguousTiles = false,
-        ChannelNames = ["C1", "C2"],
-        ChannelColors = [ImageColor.Green, ImageColor.Magenta],
-        IsChannelAvailable = [true, true],
-        CompanyName = "Company",
-        SoftwareName = "Tests",
-        SoftwareVersion = new Version(1, 0, 0),
-    };
-
-    /// <summary> An acquisition held in memory, the source that ImageIO's writer turns into an experiment folder. </summary>
-    private sealed class MemoryProvider(IEnumerable<ImageMetadata> metadata) : IImageProvider
-    {
-        private readonly IImmutableList<ImageMetadata> _metadata = [.. metadata];
-        private DatasetSize? _datasetSize;
-
-        public IDatasetSize DatasetSize => _datasetSize ??= _metadata.Aggregate(new DatasetSize(), (size, m) => { size.AddImageMetadata(m); return size; });
-        public ImageMetadata? GetImageMetadata(DatasetPosition p) => _metadata.FirstOrDefault(m => m.IsMetadataForPosition(p));
-        public ITask? GetImage(DatasetPosition p) => HasImage(p) ? new PlaneTask(GetImageMetadata(p)!, p) : null;
-        public bool HasImage(DatasetPosition p) => GetImageMetadata(p) is { } m && p.Plane >= 1 && p.Plane <= m.ImageSize.Planes && p.Channel is 0 or 1;
-        public object? GetOptionalData(string optionalKey) => null;
-
-        private sealed record PlaneTaskId(DatasetPosition Position) : BaseUniqueId;
-
-        private sealed class PlaneTask(ImageMetadata metadata, DatasetPosition p) : ITask
-        {
-            public BaseUniqueId Id { get; } = new PlaneTaskId(p);
-            public IImmutableList<ITask> Prerequisites => [];
-
-            public TaskResult Execute(IImmutableList<DetailedTaskResult> prerequisitesResults, int threadCount, MemoryManager memoryManager,
-                CancellationToken cancellationToken)
-            {
-                var size = metadata.ImageSize;
-                var offset = -(int)metadata.Coordinates.X;
-                ushort[] pixels = [.. from y in Enumerable.Range(0, size.Height) from x in Enumerable.Range(0, size.Width) select Pixel(x + offset, y, p.Plane, p.Channel!.Value)];
-                return TaskResult.Success(MemoryMarshal.AsBytes(pixels.AsSpan()).ToArray());
-            }
-        }
-    }
-
-    private void RunTasks(string name, IImmutableList<ITask> tasks)
-    {
-        using var runner = new TaskRunner(name, tasks, _services, TaskPriority.High);
-        runner.Start();
-        Assert.True(runner.WaitForCompletion(60000, CancellationToken.None));
-        Assert.Null(runner.Error);
+            TimePoint = timePoint,
+            Position = position,
+            TimeDelta = timePoint - 1,
+            VoxelXSize = 1,
+            VoxelYSize = 1,
+            // The stage X axis runs against the pixel X axis: the tile on the right has the smaller X.
+            Coordinates = (-(tileId.X - 1) * width * 3 / 4.0, 0.0, 0.0),
+            ImageSize = metadata.ImageSize with { TimePoints = timePoints },
+        };
     }
 
     /// <summary>
@@ -177,8 +89,10 @@ public sealed class ProcessingControllerTests : IDisposable
     {
         var directory = Path.Combine(_dir, name);
         positions ??= ["Pos1"];
-        var source = new MemoryProvider(from t in Enumerable.Range(1, timePoints) from position in positions from x in Enumerable.Range(1, tilesX)
-            select GetMetadata(t, position, (x, 1), timePoints, (tilesX, 1), width, height, planes));
+        // An acquisition held in memory, the source that ImageIO's writer turns into an experiment folder.
+        var source = new MemoryImageProvider(from t in Enumerable.Range(1, timePoints) from position in positions from x in Enumerable.Range(1, tilesX)
+            select GetMetadata(t, position, (x, 1), timePoints, (tilesX, 1), width, height, planes),
+            (p, m) => TestSupport.Plane(m.ImageSize, (x, y) => Pixel(x - (int)m.Coordinates.X, y, p.Plane, p.Channel!.Value)));
         using (var writer = ImageWriterUtils.GetWriter(ImageFormat.OMETiffStack)!)
         {
             Assert.Null(writer.Initialize(directory, CompressionMethod.None));
@@ -187,7 +101,7 @@ public sealed class ProcessingControllerTests : IDisposable
                 for (var t = 1; t <= timePoints; t++)
                 {
                     Assert.Null(writer.InitializeWriting(source, t, Profile, position, [0, 1], []));
-                    RunTasks("Acquisition", writer.Tasks);
+                    RunTasks(writer.Tasks);
                 }
             }
         }
@@ -266,15 +180,8 @@ public sealed class ProcessingControllerTests : IDisposable
 
     private void Show(IImageReader experiment) => _viewer.SelectedDisplay.ImageProvider = experiment;
 
-    private ushort[] ReadPlane(IImageProvider provider, DatasetPosition position)
-    {
-        var task = provider.GetImage(position)!;
-        _services.TaskOrchestrator.AddPendingTask(task, "Test", TaskPriority.High);
-        DetailedTaskResult? result = null;
-        Assert.True(SpinWait.SpinUntil(() => (result = _services.TaskOrchestrator.GetTaskResult(task.Id)) != null, 60000));
-        _services.TaskOrchestrator.ReleaseTask(task.Id, "Test");
-        return MemoryMarshal.Cast<byte, ushort>((byte[])result!.Data!).ToArray();
-    }
+    private ushort[] ReadPlane(IImageProvider provider, DatasetPosition position) =>
+        TestSupport.Plane(provider.GetImage(position), _services.TaskOrchestrator);
 
     #endregion
 

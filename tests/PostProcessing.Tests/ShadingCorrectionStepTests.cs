@@ -15,8 +15,7 @@ public class ShadingCorrectionStepTests
     /// A flat signal of 1000 above the dark offset of 100, shaded by <paramref name="shading"/>.
     /// </summary>
     private static MemoryImageProvider Source(Quad2D shading, IImmutableList<Quad2D>? metadataFactors, long? darkOffset = 100) =>
-        new MemoryImageProvider().Add(
-            StepTests.Metadata(8, 6, 2, darkOffset: darkOffset, shadingCorrectionFactors: metadataFactors),
+        TestSupport.Stack(TestSupport.Metadata(8, 6, 2, 1) with { DarkOffset = darkOffset, ShadingCorrectionFactors = metadataFactors },
             (x, y, _) => (int)Math.Round(100 + 1000 * (shading.A0 + shading.Ax * x + shading.Ay * y +
                 shading.Axx * x * x + shading.Ayy * y * y + shading.Axy * x * y)));
 
@@ -27,8 +26,8 @@ public class ShadingCorrectionStepTests
 
         var provider = new ShadingCorrectedImageProvider(source, new ShadingCorrectionStepSettings { Enabled = true });
 
-        Assert.All(StepTests.RunPlane(provider, StepTests.Position(2)), v => Assert.InRange(v, 1099, 1101));
-        Assert.Null(provider.GetImageMetadata(StepTests.Position())!.ShadingCorrectionFactors);
+        Assert.All(TestSupport.Plane(provider.GetImage(TestSupport.Position(2))), v => Assert.InRange(v, 1099, 1101));
+        Assert.Null(provider.GetImageMetadata(TestSupport.Position())!.ShadingCorrectionFactors);
     }
 
     [Fact]
@@ -38,7 +37,7 @@ public class ShadingCorrectionStepTests
 
         var provider = new ShadingCorrectedImageProvider(source, new ShadingCorrectionStepSettings { Enabled = true });
 
-        Assert.Equal(source.GetImage(StepTests.Position())!.Id, provider.GetImage(StepTests.Position())!.Id);
+        Assert.Equal(source.GetImage(TestSupport.Position())!.Id, provider.GetImage(TestSupport.Position())!.Id);
     }
 
     [Fact]
@@ -49,7 +48,7 @@ public class ShadingCorrectionStepTests
         var provider = new ShadingCorrectedImageProvider(source, new ShadingCorrectionStepSettings { Enabled = true });
 
         Assert.Equal("Cannot compute shading corrected image without dark offset information.",
-            StepTests.Run(provider.GetImage(StepTests.Position())!).ErrorMessage);
+            TestSupport.Result(provider.GetImage(TestSupport.Position())!).ErrorMessage);
     }
 
     [Fact]
@@ -61,6 +60,6 @@ public class ShadingCorrectionStepTests
 
         var provider = new ShadingCorrectedImageProvider(source, settings);
 
-        Assert.All(StepTests.RunPlane(provider, StepTests.Position()), v => Assert.InRange(v, 1099, 1101));
+        Assert.All(TestSupport.Plane(provider.GetImage(TestSupport.Position())), v => Assert.InRange(v, 1099, 1101));
     }
 }

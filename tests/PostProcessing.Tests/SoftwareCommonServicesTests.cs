@@ -1,10 +1,8 @@
 using System.Collections.Concurrent;
 using System.Collections.Immutable;
-using System.IO;
 using System.Text.Json.Nodes;
 using SoftwareCommon.Models.Core;
 using SoftwareCommon.Models.Tasks;
-using SoftwareCommon.Services;
 using SoftwareCommon.Services.LogManager;
 using SoftwareCommon.Services.MemoryManager;
 using SoftwareCommon.Services.PermissionManager;
@@ -14,7 +12,7 @@ using Xunit;
 
 namespace PostProcessing.Tests;
 
-public class SoftwareCommonServicesTests : IDisposable
+public class SoftwareCommonServicesTests : ServicesTest
 {
     private record TestTaskId(string Name) : BaseUniqueId;
 
@@ -38,31 +36,6 @@ public class SoftwareCommonServicesTests : IDisposable
     }
 
     private readonly ConcurrentQueue<string> _log = new();
-    private readonly TaskOrchestrator _orchestrator;
-    private readonly AppServices _services;
-    private readonly string _directory = Directory.CreateTempSubdirectory("SoftwareCommonServicesTests").FullName;
-
-    public SoftwareCommonServicesTests()
-    {
-        var memoryManager = new MemoryManager(1 << 20);
-        _orchestrator = new TaskOrchestrator(memoryManager, threadCount: 2);
-        _services = new AppServices
-        {
-            LogManager = new FileLogManager(Path.Combine(_directory, "log.txt")),
-            PathManager = new PathManager("SoftwareCommonServicesTests"),
-            SettingsManager = new SettingsManager(),
-            PromptService = null!,
-            MemoryManager = memoryManager,
-            TaskOrchestrator = _orchestrator,
-            PermissionManager = new SimplePermissionManager(false),
-        };
-    }
-
-    public void Dispose()
-    {
-        _orchestrator.Dispose();
-        Directory.Delete(_directory, true);
-    }
 
     private TaskRunner RunToEnd(params ITask[] tasks)
     {
@@ -141,19 +114,19 @@ public class SoftwareCommonServicesTests : IDisposable
         var first = new TestTask("tile", _log);
         var second = new TestTask("tile", _log);
 
-        _orchestrator.AddPendingTask(first, "viewer", TaskPriority.High);
-        _orchestrator.AddPendingTask(second, "histogram", TaskPriority.Low);
-        Assert.True(SpinWait.SpinUntil(() => _orchestrator.GetTaskResult(second.Id) != null, 5000));
+        _services.TaskOrchestrator.AddPendingTask(first, "viewer", TaskPriority.High);
+        _services.TaskOrchestrator.AddPendingTask(second, "histogram", TaskPriority.Low);
+        Assert.True(SpinWait.SpinUntil(() => _services.TaskOrchestrator.GetTaskResult(second.Id) != null, 5000));
 
-        Assert.Same(_orchestrator.GetTaskResult(first.Id), _orchestrator.GetTaskResult(second.Id));
-        Assert.Equal("tile", _orchestrator.GetTaskResult(first.Id)!.Data);
+        Assert.Same(_services.TaskOrchestrator.GetTaskResult(first.Id), _services.TaskOrchestrator.GetTaskResult(second.Id));
+        Assert.Equal("tile", _services.TaskOrchestrator.GetTaskResult(first.Id)!.Data);
         Assert.Equal(["tile"], _log);
 
         // The result stays until its last owner releases it.
-        _orchestrator.ReleaseTask(first.Id, "viewer");
-        Assert.NotNull(_orchestrator.GetTaskResult(first.Id));
-        _orchestrator.ReleaseTask(first.Id, "histogram");
-        Assert.Null(_orchestrator.GetTaskResult(first.Id));
+        _services.TaskOrchestrator.ReleaseTask(first.Id, "viewer");
+        Assert.NotNull(_services.TaskOrchestrator.GetTaskResult(first.Id));
+        _services.TaskOrchestrator.ReleaseTask(first.Id, "histogram");
+        Assert.Null(_services.TaskOrchestrator.GetTaskResult(first.Id));
     }
 
     private class AddSectionConverter(Version targetVersion, string section) : IUserSettingsConverter
@@ -181,8 +154,8 @@ public class SoftwareCommonServicesTests : IDisposable
         var manager = new UserSettingsConversionManager(ImmutableList.Create<IUserSettingsConverter>(
             new AddSectionConverter(new Version(3, 1, 0), "Second"),
             new AddSectionConverter(new Version(3, 0, 0), "First")));
-        string oldFile = Path.Combine(_directory, "old.json");
-        string currentFile = Path.Combine(_directory, "current.json");
+        string oldFile = Path.Combine(_dir, "old.json");
+        string currentFile = Path.Combine(_dir, "current.json");
         File.WriteAllText(oldFile, """{"Input":1}""");
         File.WriteAllText(currentFile, """{"Version":"3.1.0","Input":1}""");
 
