@@ -130,11 +130,11 @@ public class SoftwareCommonTests
             {
                 manager.AllocateBuffer(80, out byte[] _, out var id, CancellationToken.None);
                 otherTaskHolds.Set();
-                release.Wait();
+                release.Wait(10000);
                 manager.ReleaseBuffer(id);
             }
         });
-        otherTaskHolds.Wait();
+        Assert.True(otherTaskHolds.Wait(10000));
 
         using (manager.EnterTask(new DataId("this")))
         {
@@ -142,10 +142,11 @@ public class SoftwareCommonTests
             Assert.False(manager.AllocateBuffer(40, out byte[] _, out _, cancellation.Token));
 
             release.Set();
-            Assert.True(manager.AllocateBuffer(40, out byte[] _, out _, CancellationToken.None));
+            using var patience = new CancellationTokenSource(10000);
+            Assert.True(manager.AllocateBuffer(40, out byte[] _, out _, patience.Token));
         }
 
-        other.Wait();
+        Assert.True(other.Wait(10000));
         Assert.True(manager.UsedSize <= 100);
     }
 
