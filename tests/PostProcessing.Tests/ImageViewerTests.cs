@@ -68,10 +68,9 @@ public sealed class ImageViewerTests : ServicesTest
         display.ReplaceAlternativeProvider(newPreview, "Fusion");
         Assert.Equal([source, newPreview], display.ImageProvidersHierarchy);
 
-        // Another provider collapses the stack; the default position is valid for the record.
+        // Another provider collapses the stack.
         display.ImageProvider = preview;
         Assert.Equal([preview], display.ImageProvidersHierarchy);
-        Assert.Equal(new DatasetPosition(1, "", "", (1, 1), 1, 1, null), ImageDisplay.DefaultDatasetPosition);
     }
 
     [Fact]

@@ -321,7 +321,7 @@ public sealed class ProcessingControllerTests : ServicesTest
         {
             [PreviewMode.ShadingCorrection] = typeof(ShadingCorrectedImageProvider),
             [PreviewMode.Fusion] = typeof(FusedImageProvider),
-            // Without the deblur licence the deblur preview ends with fusion.
+            // Deblur is off here, so the deblur preview ends with fusion.
             [PreviewMode.ICCDeblur] = typeof(FusedImageProvider),
             [PreviewMode.Crop] = typeof(CroppedImageProvider),
             [PreviewMode.Downsample] = typeof(DownsampledImageProvider),

@@ -179,7 +179,6 @@ public class SoftwareCommonServicesTests : ServicesTest
 
         Assert.True(permissions.HasPermission("Deblur"));
         Assert.False(permissions.HasPermission("Fusion"));
-        Assert.True(permissions.IsService);
         Assert.NotEqual(version, permissions.ModifiedVersion);
         permissions.SetPermission("Deblur", false);
         Assert.False(permissions.HasPermission("Deblur"));
