@@ -87,7 +87,7 @@ public class FusionStepTests : IDisposable
                     Assert.Equal(scene, value);
                 else if (x > 19)
                     Assert.Equal(scene + 10000, value);
-                else if (x < 19)
+                else
                     Assert.InRange(value, scene + 1, scene + 9999);
             }
         }

@@ -13,7 +13,7 @@ public partial class ComputeFusedImageTask
     /// Places every used source tile in the pixel frame of the output tile. Output pixel i reads
     /// source pixel i + offset, where offset is the output tile's start minus the source tile's
     /// start in raster voxels. dstPixelBoundaries holds [xMin, xMax, yMin, yMax) of the output
-    /// pixels whose source pixel and its +1 neighbours lie in the source tile; dstBoundaries holds
+    /// pixels whose source pixel lies in the source tile; dstBoundaries holds
     /// the source tile's whole extent (pixel edges) in the same frame; srcBoundaries holds the
     /// source pixel read at (xMin, yMin); interpWeights holds the 8 trilinear weights, index
     /// z*4+y*2+x, from the sub-pixel offset and the fractional source plane.
@@ -37,12 +37,12 @@ public partial class ComputeFusedImageTask
             var offsetX = _tileShift.X - tilePosition.X;
             var offsetY = _tileShift.Y - tilePosition.Y;
 
-            // Example: offset -100.25 and a source 512 wide give output pixels 101 to 610, which
-            // read source pixels 0.75 to 509.75.
+            // Example: offset -100.25 and a source 512 wide give output pixels 101 to 611, which
+            // read source pixels 0.75 to 510.75; offset -100 gives 100 to 611, source 0 to 511.
             var xMin = Math.Max(0, (int)Math.Ceiling(-offsetX));
             var yMin = Math.Max(0, (int)Math.Ceiling(-offsetY));
-            var xMax = Math.Max(xMin, Math.Min(width, (int)Math.Ceiling(_sourceImageSize!.Width - 1 - offsetX)));
-            var yMax = Math.Max(yMin, Math.Min(height, (int)Math.Ceiling(_sourceImageSize.Height - 1 - offsetY)));
+            var xMax = Math.Max(xMin, Math.Min(width, (int)Math.Floor(_sourceImageSize!.Width - 1 - offsetX) + 1));
+            var yMax = Math.Max(yMin, Math.Min(height, (int)Math.Floor(_sourceImageSize.Height - 1 - offsetY) + 1));
             dstPixelBoundaries[sourcePosition] = [xMin, xMax, yMin, yMax];
             dstBoundaries[sourcePosition] = [-offsetX - 0.5, _sourceImageSize.Width - 0.5 - offsetX,
                                              -offsetY - 0.5, _sourceImageSize.Height - 0.5 - offsetY];
