@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using ImageIO.Models;
 using ImageIO.Utilities;
 using PostProcessingCommon.Utilities;
@@ -26,9 +25,7 @@ public partial class DownsampledImageProvider
             return _sourceProvider.GetImageMetadata(datasetPosition);
         }
 
-        if (datasetPosition.TimePoint > DatasetSize.TimePointCount
-            || !DatasetSize.GetPositions(datasetPosition.SettingsProfile).Contains(datasetPosition.Position)
-            || !DatasetSize.GetTileIds(datasetPosition.Position, datasetPosition.SettingsProfile).Contains(datasetPosition.TileId)
+        if (!DatasetSize.IsDatasetPositionValidForMetadata(datasetPosition)
             || datasetPosition.Plane > DatasetSize.GetPlaneCount(datasetPosition.Position, datasetPosition.SettingsProfile))
         {
             return null;
