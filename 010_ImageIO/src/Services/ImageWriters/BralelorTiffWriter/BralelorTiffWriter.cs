@@ -352,7 +352,7 @@ public class BralelorTiffWriter : IImageWriter
     var commonType = GetCommonType(metadata.ImageSize.BytesPerPixel);
     var creationGuid = Guid.NewGuid();
     var agent = $"{metadata.CompanyName}, {metadata.SoftwareName}, V{metadata.SoftwareVersion}";
-    var creationExtra = WriterTools.FormatCreationHistoryForExtras(agent, creationGuid, 0, []);
+    var creationExtra = WriterTools.FormatCreationHistoryForExtras(agent, creationGuid);
 
     var levelTemplate = new WriterViewer
     {
@@ -391,7 +391,7 @@ public class BralelorTiffWriter : IImageWriter
                 Block = ToXyz(_blockSize),
                 SeriesAxes =
                 [
-                    new Axis(AxisCategory.T, metadata.ImageSize.TimePoints),
+                    new Axis(AxisCategory.Time, metadata.ImageSize.TimePoints),
                 ],
                 BinCount = 65536, // Setting the bin count
             };
@@ -411,7 +411,7 @@ public class BralelorTiffWriter : IImageWriter
     // The archive must be started before the viewer is added.
     newWriter.StartArchive(imageName, [creationExtra]);
 
-    var viewer = newWriter.AddViewer(levelTemplate, 0, 0);
+    var viewer = newWriter.AddViewer(levelTemplate);
     _writers[key] = (newWriter, viewer);
 
     return (newWriter, viewer);
