@@ -110,7 +110,6 @@ namespace PelneNex.Reading
             var series = new ReaderSeries
             {
                 Id = id,
-                Level = (int)json.GetInteger(Keys.Level),
                 SampleType = sampleType,
                 SampleBytes = sampleBytes,
                 Length = json.GetInteger(Keys.SeriesLength, 1),
@@ -121,7 +120,6 @@ namespace PelneNex.Reading
                 StatsOffsetsTable = Column(Keys.StatsOffsetsTable),
                 StatsByteCountsTable = Column(Keys.StatsByteCountsTable),
                 OffsetOrigin = Column(Keys.OffsetOrigin),
-                StoreIds = Column(Keys.StoreId),
                 Codec = new FourCC(map.GetIntegerArray(Keys.Codec, [0])[0]),
                 StatsCodec = new FourCC(map.GetIntegerArray(Keys.StatsCodec, [0])[0]),
             };

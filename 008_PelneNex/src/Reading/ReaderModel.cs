@@ -24,7 +24,6 @@ public class ReaderViewer
 public class ReaderSeries
 {
     public long Id;
-    public int Level;
     public CommonType SampleType;
     public long SampleBytes;
     public long Length;
@@ -35,7 +34,7 @@ public class ReaderSeries
     /// Store map columns, one row per store slot. The table addresses are relative to the store content start,
     /// whose negated stream position is <see cref="OffsetOrigin"/>; a negative table address marks an empty slot.
     /// </summary>
-    public long[] OffsetsTable = [], ByteCountsTable = [], StatsOffsetsTable = [], StatsByteCountsTable = [], OffsetOrigin = [], StoreIds = [];
+    public long[] OffsetsTable = [], ByteCountsTable = [], StatsOffsetsTable = [], StatsByteCountsTable = [], OffsetOrigin = [];
 
     /// <summary>
     /// First store map row of each volume; the rows of a volume run up to the first row of the next.
