@@ -1,5 +1,6 @@
 using System;
 using System.Buffers.Binary;
+using System.Runtime.InteropServices;
 using SoftwareCommon.Models.Math;
 
 namespace ImageIO.Utilities;
@@ -17,24 +18,17 @@ public static class ImageUtils
     /// Copies the columns xMin..xMax-1 of the rows yMin..yMax-1 into a packed plane.
     /// </summary>
     public static void Crop(ReadOnlySpan<byte> source, Span<byte> destination, int sourceStride, int bytesPerPixel,
-        int xMin, int xMax, int yMin, int yMax)
-    {
-        var rowLength = (xMax - xMin) * bytesPerPixel;
-        for (var y = yMin; y < yMax; y++)
-            source.Slice(y * sourceStride + xMin * bytesPerPixel, rowLength)
-                .CopyTo(destination.Slice((y - yMin) * rowLength, rowLength));
-    }
+        int xMin, int xMax, int yMin, int yMax) =>
+        CopyRegion(source, destination, xMin, yMin, 0, 0, xMax - xMin, yMax - yMin, sourceStride,
+            (xMax - xMin) * bytesPerPixel, bytesPerPixel);
 
     /// <summary>
     /// Float version of Crop; width is the source width in pixels.
     /// </summary>
     public static void Crop(ReadOnlySpan<float> source, Span<float> destination, int width, int x1, int x2, int y1,
-        int y2)
-    {
-        var rowLength = x2 - x1;
-        for (var y = y1; y < y2; y++)
-            source.Slice(y * width + x1, rowLength).CopyTo(destination.Slice((y - y1) * rowLength, rowLength));
-    }
+        int y2) =>
+        Crop(MemoryMarshal.AsBytes(source), MemoryMarshal.AsBytes(destination), width * sizeof(float), sizeof(float),
+            x1, x2, y1, y2);
 
     /// <summary>
     /// Copies a width x height pixel region from (sourceX, sourceY) to (destinationX, destinationY).
