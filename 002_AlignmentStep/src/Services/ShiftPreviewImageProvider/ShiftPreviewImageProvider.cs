@@ -194,10 +194,10 @@ public class ComputeImage2ChannelTask : ITask<byte[]>
             // Plane1 can be the same as Plane2 in case the plane is not a mid
             var sourceImagePlaneH = prerequisitesResults.Count == 1 ? sourceImagePlaneL : (byte[])prerequisitesResults[1].Data;
 
-            // The integer part of the start becomes a pixel offset. The fractional part goes into
-            // the weights as a negated sub-pixel shift.
-            var translationX = (int)Math.Truncate(_startX);
-            var translationY = (int)Math.Truncate(_startY);
+            // The start rounded up becomes a pixel offset. The rest goes into the weights as a
+            // negated sub-pixel shift (the fraction of -start), so that both add up to the start.
+            var translationX = (int)Math.Ceiling(_startX);
+            var translationY = (int)Math.Ceiling(_startY);
 
             var weights = ImageUtils.CalculateInterpolationWeights(-_startX, -_startY, _plane);
             ImageUtils.WriteInterpolatedPlane(
