@@ -74,7 +74,7 @@ public class FusionStepTests : ServicesTest
                     Assert.Equal(scene, value);
                 else if (x > 19)
                     Assert.Equal(scene + 10000, value);
-                else if (x < 19)
+                else
                     Assert.InRange(value, scene + 1, scene + 9999);
             }
         }
