@@ -10,7 +10,6 @@ using AlignmentStep.Utilities;
 using ImageIO.Models;
 using ImageIO.Services.ImageProviders;
 using ImageIO.Services.ImageProviders.ImageReaders;
-using ImageIO.Services.ImageWriters;
 using SoftwareCommon.Models.Math;
 using SoftwareCommon.Models.Tasks;
 using Xunit;
@@ -83,22 +82,11 @@ public sealed class AlignmentStepTests : ServicesTest
     /// <summary> Writes the experiment with the OME-TIFF writer and opens it through an AlignedImageReader. </summary>
     private AlignedImageReader Write(Vector2I tiles, int views, Func<Vector2I, int, Vector3I> offset)
     {
-        using (var writer = ImageWriterUtils.GetWriter(ImageFormat.OMETiffStack)!)
-        {
-            Assert.Null(writer.Initialize(_dir, CompressionMethod.None));
-            Assert.Null(writer.Clear(Profile, Position, []));
-            Assert.Null(writer.InitializeWriting(Source(tiles, views, offset), 1, Profile, Position, [0], []));
-            RunTasks(writer.Tasks);
-        }
+        Write(Source(tiles, views, offset), _dir, ImageFormat.OMETiffStack, CompressionMethod.None, [Position], 1);
         return Read();
     }
 
-    private AlignedImageReader Read()
-    {
-        Assert.Null(ImageReaderUtils.FindReaderFor(_dir, out var reader));
-        reader!.InitializeReading(_dir, true, _services.LogManager);
-        return new AlignedImageReader(reader, _services);
-    }
+    private AlignedImageReader Read() => new(Open(_dir), _services);
 
     /// <summary> The 2x1 experiment with two views, each moved by its content offset. </summary>
     private AlignedImageReader WriteTwoTilesTwoViews() => Write((2, 1), 2,

@@ -71,26 +71,10 @@ public sealed class ImageIOTests : ServicesTest
     private ushort[] GetResult(ITask? task) => TestSupport.Plane(task, _services.TaskOrchestrator);
 
     /// <summary> Writes time points 1 and 2 of a position through the writer of the format. </summary>
-    private IImageWriter Write(IImageProvider source, ImageFormat format, CompressionMethod compression,
-        string position, params string[] optionalData)
-    {
-        var writer = ImageWriterUtils.GetWriter(format)!;
-        Assert.Null(writer.Initialize(_dir, compression));
-        Assert.Null(writer.Clear(Profile, position, [.. optionalData]));
-        for (var t = 1; t <= 2; t++)
-        {
-            Assert.Null(writer.InitializeWriting(source, t, Profile, position, [0, 1], [.. optionalData]));
-            RunTasks(writer.Tasks);
-        }
-        return writer;
-    }
+    private void Write(IImageProvider source, ImageFormat format, CompressionMethod compression, string position, params string[] optionalData) =>
+        Write(source, _dir, format, compression, [position], 2, optionalData);
 
-    private IImageReader Read()
-    {
-        Assert.Null(ImageReaderUtils.FindReaderFor(_dir, out var reader));
-        reader!.InitializeReading(_dir, true, _services.LogManager);
-        return reader;
-    }
+    private IImageReader Read() => Open(_dir);
 
     #endregion
 
@@ -102,7 +86,7 @@ public sealed class ImageIOTests : ServicesTest
     public void OMETiffStack_WrittenExperiment_ReadsBackEqual(CompressionMethod compression)
     {
         var source = GetExperiment();
-        Write(source, ImageFormat.OMETiffStack, compression, "Pos1").Dispose();
+        Write(source, ImageFormat.OMETiffStack, compression, "Pos1");
 
         var reader = Read();
         Assert.Equal((ImageFormat.OMETiffStack, compression == CompressionMethod.LZW ? compression : CompressionMethod.ZSTD_MEDIUM),
@@ -129,7 +113,7 @@ public sealed class ImageIOTests : ServicesTest
     {
         var source = GetExperiment();
         var withPyramids = new Pyramid2DImageProviderWrapper(source, ImmutableDictionary<(string, string), int>.Empty.Add((Profile, "Pos1"), 2));
-        Write(withPyramids, ImageFormat.OMETiffStack, CompressionMethod.None, "Pos1", "Pyramids", "Histograms", "TiffOffsets").Dispose();
+        Write(withPyramids, ImageFormat.OMETiffStack, CompressionMethod.None, "Pos1", "Pyramids", "Histograms", "TiffOffsets");
 
         var optional = Path.Combine(_dir, "Pos1_SP_Optional");
         var p = At(1, "Pos1", (2, 1), 3, 1);
@@ -229,7 +213,7 @@ public sealed class ImageIOTests : ServicesTest
         var source = Source(new[] { 1, 2 }.Select(t =>
             GetMetadata(t, "Pos1", (1, 1), t, 512, 512, 4, (1, 1), tileSize)));
         Directory.CreateDirectory(Path.Combine(_dir, "Pos1_SP_Optional"));
-        Write(source, ImageFormat.BralelorTiff, CompressionMethod.ZSTD_LOW, "Pos1").Dispose();
+        Write(source, ImageFormat.BralelorTiff, CompressionMethod.ZSTD_LOW, "Pos1");
         Assert.False(Directory.Exists(Path.Combine(_dir, "Pos1_SP_Optional")));
 
         var path = Path.Combine(_dir, "Pos1_SP", "Pos1_SP.bralelor.tif");
@@ -271,7 +255,7 @@ public sealed class ImageIOTests : ServicesTest
         Assert.Null(reader);
         Assert.Equal([(new OMETiffStackReader().Name, "Experiment directory is empty.")], failures!);
 
-        Write(GetExperiment(), ImageFormat.OMETiffStack, CompressionMethod.None, "Pos1").Dispose();
+        Write(GetExperiment(), ImageFormat.OMETiffStack, CompressionMethod.None, "Pos1");
         var companion = Path.Combine(_dir, "Pos1_SP", "ome-tiff.companion.ome");
         File.WriteAllText(companion, File.ReadAllText(companion).Replace(", V1.6.0\"", ", V0.9.0\""));
         Assert.Equal($"Could not load metadata '{companion}'. Incompatible format version.",

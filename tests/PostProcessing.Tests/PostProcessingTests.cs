@@ -7,27 +7,23 @@ using PostProcessing.Services;
 using PostProcessing.Services.SettingsConverter;
 using PostProcessing.UI.Experiments;
 using ProcessingController.UI;
-using SoftwareCommon.Models.Tasks;
 using SoftwareCommon.Services;
 using SoftwareCommon.Services.LogManager;
-using SoftwareCommon.Services.TaskOrchestrator;
 using Xunit;
 using ProcessingControllerService = ProcessingController.Services.ProcessingController.ProcessingController;
 
 namespace PostProcessing.Tests;
 
-public sealed class PostProcessingTests : IDisposable
+public sealed class PostProcessingTests : ServicesTest
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("start").FullName;
-    private readonly ScriptedPrompts _prompts = new();
-    private readonly List<AppServices> _services = [];
+    private readonly List<AppServices> _started = [];
 
     private string SettingsDirectory => Path.Combine(_dir, "AppSettings");
 
-    public void Dispose()
+    public override void Dispose()
     {
-        _services.ForEach(services => services.TaskOrchestrator.Dispose());
-        Directory.Delete(_dir, true);
+        _started.ForEach(services => services.TaskOrchestrator.Dispose());
+        base.Dispose();
     }
 
     #region Helpers
@@ -38,9 +34,9 @@ public sealed class PostProcessingTests : IDisposable
     private AppServices CreateServices()
     {
         Assert.Null(AppStartup.LoadApplicationSettings(SettingsDirectory, out var applicationSettings));
-        var services = AppStartup.CreateServices(new PathManager(SettingsDirectory), new FileLogManager(Path.Combine(_dir, "log.txt")),
+        var services = AppStartup.CreateServices(new PathManager(SettingsDirectory), new FileLogManager(Path.Combine(_dir, "start.log")),
             _prompts, applicationSettings);
-        _services.Add(services);
+        _started.Add(services);
         return services;
     }
 
@@ -49,19 +45,10 @@ public sealed class PostProcessingTests : IDisposable
         (p, _) => [.. Enumerable.Range(0, 48).Select(i => (ushort)(i * p.Plane))]);
 
     /// <summary> An experiment folder written by ImageIO's OME-TIFF writer, with the Settings folder an acquisition leaves. </summary>
-    private string WriteExperiment(AppServices services)
+    private string WriteExperiment()
     {
         var directory = Path.Combine(_dir, "Experiment");
-        using (var writer = ImageWriterUtils.GetWriter(ImageFormat.OMETiffStack)!)
-        {
-            Assert.Null(writer.Initialize(directory, CompressionMethod.None));
-            Assert.Null(writer.InitializeWriting(Acquisition(), 1, "SP", "Pos1", [0], []));
-            using var runner = new TaskRunner("Acquisition", writer.Tasks, services, TaskPriority.High);
-            runner.Start();
-            Assert.True(runner.WaitForCompletion(60000, CancellationToken.None));
-            Assert.Null(runner.Error);
-        }
-
+        Write(Acquisition(), directory, ImageFormat.OMETiffStack, CompressionMethod.None, ["Pos1"], 1);
         Directory.CreateDirectory(Path.Combine(directory, ImageWriterUtils.SettingsDirectory));
         return directory;
     }
@@ -121,7 +108,7 @@ public sealed class PostProcessingTests : IDisposable
         Assert.Null(controller.Initialize(services));
         var imageViewer = new ImageViewerViewModel(viewer, services);
         var experiments = new ExperimentsViewModel(new ProcessingControllerViewModel(controller, imageViewer, services), imageViewer, services);
-        string directory = WriteExperiment(services);
+        string directory = WriteExperiment();
 
         // A folder inside the experiment finds the experiment.
         ExperimentViewModel? experiment = AppStartup.RegisterExperimentFolder(experiments,

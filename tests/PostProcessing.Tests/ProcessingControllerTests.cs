@@ -93,26 +93,8 @@ public sealed class ProcessingControllerTests : ServicesTest
         var source = new MemoryImageProvider(from t in Enumerable.Range(1, timePoints) from position in positions from x in Enumerable.Range(1, tilesX)
             select GetMetadata(t, position, (x, 1), timePoints, (tilesX, 1), width, height, planes),
             (p, m) => TestSupport.Plane(m.ImageSize, (x, y) => Pixel(x - (int)m.Coordinates.X, y, p.Plane, p.Channel!.Value)));
-        using (var writer = ImageWriterUtils.GetWriter(ImageFormat.OMETiffStack)!)
-        {
-            Assert.Null(writer.Initialize(directory, CompressionMethod.None));
-            foreach (var position in positions)
-            {
-                for (var t = 1; t <= timePoints; t++)
-                {
-                    Assert.Null(writer.InitializeWriting(source, t, Profile, position, [0, 1], []));
-                    RunTasks(writer.Tasks);
-                }
-            }
-        }
-        return Open(directory);
-    }
-
-    private IImageReader Open(string directory)
-    {
-        Assert.Null(ImageReaderUtils.FindReaderFor(directory, out var reader));
-        reader!.InitializeReading(directory, true, _services.LogManager);
-        return new AlignedImageReader(reader, _services);
+        Write(source, directory, ImageFormat.OMETiffStack, CompressionMethod.None, positions, timePoints);
+        return new AlignedImageReader(Open(directory), _services);
     }
 
     /// <summary>
@@ -227,7 +209,7 @@ public sealed class ProcessingControllerTests : ServicesTest
         Assert.InRange(metadata.ImageSize.TotalHeight, 61, 62);
 
         // The alignment is stored in the input experiment, where a newly opened reader finds it.
-        var provider = (AlignmentResultsProvider)Open(Path.Combine(_dir, "Exp")).GetOptionalData("AlignmentResults")!;
+        var provider = (AlignmentResultsProvider)new AlignedImageReader(Open(Path.Combine(_dir, "Exp")), _services).GetOptionalData("AlignmentResults")!;
         Assert.Null(provider.GetAlignmentResults(Profile, "Pos1", out var results));
         var tilePositions = results!.GetResult("Alignment")!.GetTilePositions(1, 1)!;
         Assert.Equal((0, -72), (Math.Round(tilePositions[(1, 1)].X), Math.Round(tilePositions[(2, 1)].X)));

@@ -3,6 +3,8 @@ using System.Runtime.InteropServices;
 using ImageIO.Models;
 using ImageIO.Models.DatasetSize;
 using ImageIO.Services.ImageProviders;
+using ImageIO.Services.ImageProviders.ImageReaders;
+using ImageIO.Services.ImageWriters;
 using SoftwareCommon.Models.Core;
 using SoftwareCommon.Models.Math;
 using SoftwareCommon.Models.Tasks;
@@ -45,6 +47,35 @@ public abstract class ServicesTest : IDisposable
     {
         _services.TaskOrchestrator.Dispose();
         Directory.Delete(_dir, true);
+    }
+
+    /// <summary>
+    /// Writes the time points of the positions of an acquisition of profile "SP" through the writer of the format, as the
+    /// acquisition does, with the optional data named beside them.
+    /// </summary>
+    protected void Write(IImageProvider source, string directory, ImageFormat format, CompressionMethod compression,
+        string[] positions, int timePoints, params string[] optionalData)
+    {
+        using var writer = ImageWriterUtils.GetWriter(format)!;
+        Assert.Null(writer.Initialize(directory, compression));
+        foreach (var position in positions)
+        {
+            Assert.Null(writer.Clear("SP", position, [.. optionalData]));
+            for (var t = 1; t <= timePoints; t++)
+            {
+                Assert.Null(writer.InitializeWriting(source, t, "SP", position, [.. Enumerable.Range(0, source.DatasetSize.GetChannels("SP").Count)],
+                    [.. optionalData]));
+                RunTasks(writer.Tasks);
+            }
+        }
+    }
+
+    /// <summary> Opens an experiment through the reader that ImageReaderUtils finds for it, as the program does. </summary>
+    protected IImageReader Open(string directory)
+    {
+        Assert.Null(ImageReaderUtils.FindReaderFor(directory, out var reader));
+        reader!.InitializeReading(directory, true, _services.LogManager);
+        return reader;
     }
 
     /// <summary> Runs the tasks through a TaskRunner, as the processing does; they end without error. </summary>
