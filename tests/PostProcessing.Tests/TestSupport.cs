@@ -19,7 +19,8 @@ namespace PostProcessing.Tests;
 
 /// <summary>
 /// A test's temporary folder and the program's services over it (log file and settings folder in it, memory manager,
-/// task orchestrator, a scripted user at the prompts, permissions set by hand), removed after each test.
+/// task orchestrator, a scripted user at the prompts, permissions set by hand), removed after each test; experiments are
+/// written, opened and run through them as the program does.
 /// </summary>
 public abstract class ServicesTest : IDisposable
 {
