@@ -23,8 +23,10 @@ public class SoftwareCommonServicesTests : ServicesTest
     private class TestTask(string name, ConcurrentQueue<string> log, params ITask[] prerequisites) : ITask
     {
         public Func<CancellationToken, TaskResult>? Body { get; init; }
+        public Func<bool>? CanRun { get; init; }
         public BaseUniqueId Id { get; } = new TestTaskId(name);
         public IImmutableList<ITask> Prerequisites { get; } = prerequisites.ToImmutableList();
+        public bool CanExecute() => CanRun?.Invoke() ?? true;
 
         public TaskResult Execute(IImmutableList<DetailedTaskResult> prerequisitesResults, int threadCount,
             MemoryManager memoryManager, CancellationToken cancellationToken)
@@ -138,6 +140,32 @@ public class SoftwareCommonServicesTests : ServicesTest
         Assert.NotNull(_services.TaskOrchestrator.GetTaskResult(first.Id));
         _services.TaskOrchestrator.ReleaseTask(first.Id, "histogram");
         Assert.Null(_services.TaskOrchestrator.GetTaskResult(first.Id));
+    }
+
+    [Fact]
+    public void TaskOrchestrator_RunsOnWhenATaskHoldingALockThatCanExecuteTakesUnloadsCachedData()
+    {
+        var memoryManager = new MemoryManager(100);
+        var orchestrator = new TaskOrchestrator(memoryManager, threadCount: 2);
+        var cached = new TestTask("cached", _log) { Body = _ => { memoryManager.AllocateData(new TestTaskId("cached"), 80); return TaskResult.Success(); } };
+        var taskLock = new object();
+        var allocating = new TestTask("allocating", _log)
+        {
+            Body = token => { lock (taskLock) { Thread.Sleep(200); memoryManager.AllocateBuffer(50, out byte[] _, out _, token); } return TaskResult.Success(); },
+        };
+        var waiting = new TestTask("waiting", _log) { CanRun = () => { lock (taskLock) return true; } };
+
+        orchestrator.AddPendingTask(cached, "test", TaskPriority.Low);
+        Assert.True(SpinWait.SpinUntil(() => orchestrator.GetTaskResult(cached.Id) != null, 5000));
+        orchestrator.ReleaseTask(cached.Id, "test");
+        orchestrator.AddPendingTask(allocating, "test", TaskPriority.Low);
+        Assert.True(SpinWait.SpinUntil(() => _log.Contains("allocating"), 5000));
+        orchestrator.AddPendingTask(waiting, "test", TaskPriority.Low);
+
+        // The buffer unloads the cached result while the scheduler waits for the lock in CanExecute.
+        Task<bool> isWaitingDone = Task.Run(() => SpinWait.SpinUntil(() => orchestrator.GetTaskResult(waiting.Id) != null, 5000));
+        Assert.True(isWaitingDone.Wait(6000) && isWaitingDone.Result);
+        orchestrator.Dispose();
     }
 
     private class AddSectionConverter(Version targetVersion, string section) : IUserSettingsConverter
