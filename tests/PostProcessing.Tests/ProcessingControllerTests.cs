@@ -1,5 +1,6 @@
 using System.Collections.Immutable;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Text.Json.Nodes;
 using AlignmentStep.Models.Settings;
 using AlignmentStep.Services.AlignedImageProvider;
@@ -192,7 +193,7 @@ public sealed class ProcessingControllerTests : ServicesTest
     [Fact]
     public void Process_AlignsFusesAndWritesOMETiff_SettingsBesideOutput_ResultsBesideInput()
     {
-        var experiment = CreateExperiment("Exp");
+        var experiment = CreateExperiment("Exp", timePoints: 3, positions: ["Pos1", "Pos2", "Pos3", "Pos4"], planes: 8);
         Register(experiment, alignment: true, fusion: true);
         Show(experiment);
 
@@ -207,6 +208,9 @@ public sealed class ProcessingControllerTests : ServicesTest
         Assert.Equal((new Vector2I(1, 1), 2), (metadata.ImageSize.Tiles, metadata.ImageSize.Channels));
         Assert.InRange(metadata.ImageSize.TotalWidth, 165, 166);
         Assert.InRange(metadata.ImageSize.TotalHeight, 61, 62);
+        // The histograms written with it count each voxel of the fused planes once, whatever order the planes are written in.
+        Assert.All(Directory.GetFiles(outputDirectory, "*.bin", SearchOption.AllDirectories), file => Assert.Equal(
+            metadata.ImageSize.TotalWidth * metadata.ImageSize.TotalHeight * metadata.ImageSize.Planes, MemoryMarshal.Cast<byte, long>(File.ReadAllBytes(file)).ToArray().Sum()));
 
         // The alignment is stored in the input experiment, where a newly opened reader finds it.
         var provider = (AlignmentResultsProvider)new AlignedImageReader(Open(Path.Combine(_dir, "Exp")), _services).GetOptionalData("AlignmentResults")!;

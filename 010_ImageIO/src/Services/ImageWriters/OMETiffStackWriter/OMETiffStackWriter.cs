@@ -482,6 +482,18 @@ public class OMETiffStackWriter : IImageWriter, ITaskProvider
             }
         }
 
+        // The histogram is combined before this write is counted below, so a thread that finds
+        // every plane written (and saves the histogram) finds every plane's histogram combined.
+        // Each histogram path has its own lock, so different histograms can be combined in
+        // parallel. Dictionary access itself stays under _objectLock.
+        if (_writeHistogram)
+        {
+            lock (currentHistogramLock)
+            {
+                HistogramUtils.CombineHistogram(currentHistogram, histogram);
+            }
+        }
+
         // Check if the image has all planes
         writeCount = 0;
         lock (_objectLock)
@@ -596,14 +608,6 @@ public class OMETiffStackWriter : IImageWriter, ITaskProvider
         // Update histogram
         if (_writeHistogram)
         {
-            // Each histogram path has its own lock, so different histograms can be combined in
-            // parallel. Dictionary access itself stays under _objectLock.
-            lock (currentHistogramLock)
-            {
-                HistogramUtils.CombineHistogram(currentHistogram, histogram);
-            }
-
-
             if (
                 (!metadata.HasContiguousTiles && writeCount == metadata.ImageSize.Planes)
                 || (metadata.HasContiguousTiles && writeCount == maxWriteCount)
