@@ -248,12 +248,17 @@ public sealed class AlignmentStepTests : ServicesTest
 
         viewModel.AlignmentNameEdit = " ";
         Assert.Equal(["Alignment name cannot be empty."], viewModel.GetErrors(nameof(viewModel.AlignmentNameEdit)).Cast<string>());
+        Assert.False(viewModel.SaveCommand.CanExecute(null));
 
+        // Apply stays disabled while a child editor has an error, and is enabled once it is corrected.
+        viewModel.GlobalOptimization.MinTileCorrelationEdit = "abc";
         viewModel.AlignmentNameEdit = "Second";
+        Assert.False(viewModel.SaveCommand.CanExecute(null));
         viewModel.SettingsProfiles.Single().ReferenceChannelEdit = "C1";
         viewModel.ViewAlignment.DownsamplingFactorXYEdit = "4x";
         viewModel.GlobalOptimization.MinTileCorrelationEdit = "0.5";
         Assert.False(viewModel.HasErrors);
+        Assert.True(viewModel.SaveCommand.CanExecute(null));
         viewModel.Save();
         Assert.Equal(("Second", 4, 0.5), (settings.AlignmentName, settings.ViewAlignment.DownsamplingFactorXY, settings.GlobalOptimization.MinTileCorrelation));
         Assert.Equal([new AlignmentSettingsProfile(Profile, 0)], settings.SettingsProfiles);

@@ -18,6 +18,9 @@ namespace SoftwareCommon.UI.Core;
 /// error, their dirty state is the parent's, and saving or cancelling the parent saves or cancels
 /// them. A child without a model of its own is loaded and saved by its parent's overrides.
 /// </para>
+/// <para>
+/// <see cref="SaveCommand"/> is enabled while the editor has no errors, its own or its children's.
+/// </para>
 /// </summary>
 public class BaseEditionViewModel : BaseViewModel
 {
@@ -46,6 +49,7 @@ public class BaseEditionViewModel : BaseViewModel
     {
         _model = model;
         SaveCommand = new ViewModelCommand(Save);
+        PropertyChanged += OnOwnPropertyChanged;
     }
 
     #region Properties
@@ -262,6 +266,17 @@ public class BaseEditionViewModel : BaseViewModel
         foreach (ChildEditor childEditor in _childEditors.Where(child => child.Editor == sender).ToList())
         {
             ValidateProperty(childEditor.PropertyName);
+        }
+    }
+
+    /// <summary>
+    /// The save command is enabled while the editor has no errors, its own or its children's.
+    /// </summary>
+    private void OnOwnPropertyChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(HasErrors))
+        {
+            SaveCommand.SetEnable(!HasErrors);
         }
     }
 
