@@ -18,6 +18,7 @@ using PostProcessingImageViewer.Models;
 using ProcessingController.Models.Settings;
 using ProcessingController.Services.ProcessingController.Models;
 using ProcessingController.Services.SettingsConverter;
+using ProcessingController.UI.OutputStepSettings;
 using ShadingCorrectionStep.Services.ShadingCorrectedImageProvider;
 using SoftwareCommon.Models.Math;
 using SoftwareCommon.Models.Tasks;
@@ -421,6 +422,21 @@ public sealed class ProcessingControllerTests : ServicesTest
         Assert.Null(Conversion.Convert(saved, out var savedJson, null));
         Assert.Null(Json.TryLoadFromJsonString(savedJson, out ProcessingUserSettings again));
         Assert.Equal("_old", again.Output.ExperimentSuffix);
+    }
+
+    [Fact]
+    public void OutputSettingsEditor_DisabledWithoutAnAllowedCompression_SavesAndKeepsTheStoredOne()
+    {
+        // Without the Jetraw licence a stored Jetraw compression loads as no selection.
+        var settings = (ProcessingUserSettings)_controller.DefaultProcessingSettings.Clone();
+        settings.Output.Compression = CompressionMethod.Jetraw;
+        var viewModel = new OutputStepSettingsViewModel(settings.Output);
+        Assert.Null(viewModel.CompressionEdit);
+
+        viewModel.EnabledEdit = false;
+        Assert.True(viewModel.SaveCommand.CanExecute(null));
+        viewModel.Save();
+        Assert.Equal((false, CompressionMethod.Jetraw), (settings.Output.Enabled, settings.Output.Compression));
     }
 
     [Fact]

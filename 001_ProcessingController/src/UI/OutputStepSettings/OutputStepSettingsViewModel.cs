@@ -121,9 +121,9 @@ namespace ProcessingController.UI.OutputStepSettings
             Model.Path = PathEdit;
             Model.ExperimentSuffix = ExperimentSuffixEdit;
             Model.Format = FormatEdit;
-            // Assumes validation has already rejected a null compression; with none selected this
-            // throws.
-            Model.Compression = CompressionEdit!.Value;
+            // A disabled step may have no compression selected; the stored one is then kept.
+            if (CompressionEdit.HasValue)
+                Model.Compression = CompressionEdit.Value;
             Model.SavePyramid = SavePyramidEdit;
             base.SaveToModel();
         }
