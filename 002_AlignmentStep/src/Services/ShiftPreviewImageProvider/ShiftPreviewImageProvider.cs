@@ -162,8 +162,8 @@ public class ComputeImage2ChannelTask : ITask<byte[]>
         if (plane1 >= 1)
         {
             // A mid plane beyond the last whole plane, or below plane 1, gets no prerequisites and
-            // yields an all-zero canvas. A whole plane above Planes is still requested.
-            if (!isMidPlane || plane2 <= _imageMetadata.ImageSize.Planes)
+            // yields an all-zero canvas. A whole plane above Planes is treated the same way.
+            if ((isMidPlane ? plane2 : plane1) <= _imageMetadata.ImageSize.Planes)
             {
                 prerequisitesBuilder.Add(imageProvider.GetImage(datasetPosition with { Plane = plane1 }));
                 if (isMidPlane)
