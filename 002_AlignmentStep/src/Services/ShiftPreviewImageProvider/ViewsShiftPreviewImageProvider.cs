@@ -125,6 +125,7 @@ public class ViewsShiftPreviewImageProvider : BaseShiftPreviewImageProvider
             case 1:
                 var metadata1 = _imageProvider.GetImageMetadata(datasetPosition1);
                 var metadata2 = GetImageMetadata(datasetPosition);
+                var view2Metadata = _imageProvider.GetImageMetadata(datasetPosition1 with { View = 2 });
                 // The view shift depends only on time point and tile. Check HasImage first to
                 // avoid the exception below.
                 var shift = _alignmentResult.GetViewShift(datasetPosition.TimePoint, datasetPosition.TileId);
@@ -132,9 +133,8 @@ public class ViewsShiftPreviewImageProvider : BaseShiftPreviewImageProvider
                     throw new InvalidOperationException("No shift available.");
                 var imageSize1 = ImageGeometryUtils.ComputeImageSize(metadata1);
                 var imageSize2 = ImageGeometryUtils.ComputeImageSize(metadata2);
-                // Here the shift is applied to view 1's coordinates, while the sizing step adds it
-                // to view 2.
-                var imageSizeBoundary1 = ImageGeometryUtils.ComputeImageBoundary(metadata1.Coordinates + shift.Value.Shift, imageSize1, metadata1.ZStackDirection);
+                // As in the sizing step, the shift is added to view 2's coordinates.
+                var imageSizeBoundary1 = ImageGeometryUtils.ComputeImageBoundary(view2Metadata.Coordinates + shift.Value.Shift, imageSize1, view2Metadata.ZStackDirection);
                 var imageSizeBoundary2 = ImageGeometryUtils.ComputeImageBoundary(metadata2.Coordinates, imageSize2, metadata2.ZStackDirection);
                 var view2PositionInRaster = ImageGeometryUtils.GetTilePositionInRaster(imageSizeBoundary2, imageSizeBoundary1, metadata1.VoxelXSize, metadata1.VoxelYSize, metadata1.VoxelZSize);
                 // Changes the preview plane into a view 2 plane using view 2's Z offset in the
