@@ -137,16 +137,21 @@ public sealed class AlignmentStepTests : ServicesTest
         Assert.True(shift.Confidence > 0.9, $"Confidence {shift.Confidence}");
     }
 
-    [Fact]
-    public void PairwiseTileAlignment_FindsTheShiftInEachView()
+    [Theory]
+    [InlineData(1)]
+    [InlineData(2)]
+    public void PairwiseTileAlignment_FindsTheShiftInEachView(int downsamplingFactorZ)
     {
-        var result = Align(WriteTwoTilesTwoViews(), GetSettings(), out _);
+        var settings = GetSettings();
+        settings.TileAlignment.DownsamplingFactorZ = downsamplingFactorZ;
+        var result = Align(WriteTwoTilesTwoViews(), settings, out _);
 
         foreach (var view in new[] { 1, 2 })
         {
             var shift = result.GetPairwiseTileShift(1, view, (1, 1), (2, 1))!.Value;
-            AssertShift(ToStage(TileOffset), shift, VoxelXY);
-            Assert.True(shift.Confidence > 0.7, $"Confidence {shift.Confidence}");
+            AssertShift(ToStage(TileOffset), shift, VoxelXY * downsamplingFactorZ);
+            // Averaged plane pairs one plane apart share half their noise, so the correlation drops with the factor.
+            Assert.True(shift.Confidence > 0.7 / downsamplingFactorZ, $"Confidence {shift.Confidence}");
         }
     }
 

@@ -188,6 +188,7 @@ public partial class ComputeImageShiftTask : ITask
         var fftHeight = _overlapInfo.CropRegion1.Height / _downsamplingFactorXY;
         var metadata = _imageProvider.GetImageMetadata(_datasetPosition1);
         var bytesPerPixel = metadata.ImageSize.BytesPerPixel;
+        var downsampledPlaneCount = _planeCount / _downsamplingFactorZ;
 
         // Get overlap 1 and overlap 2
         ConcatenateAndPad(prerequisitesResults, fftWidth, fftHeight, bytesPerPixel, true,
@@ -198,27 +199,27 @@ public partial class ComputeImageShiftTask : ITask
         if (cancellationToken.IsCancellationRequested)
             return TaskResult.Failure("Task was cancelled.");
 
-        ExportOverlapTiffImages(overlap1.Span, fftWidth, fftHeight, _planeCount, bytesPerPixel, true);
-        ExportOverlapTiffImages(overlap2.Span, fftWidth, fftHeight, _planeCount, bytesPerPixel, false);
+        ExportOverlapTiffImages(overlap1.Span, fftWidth, fftHeight, downsampledPlaneCount, bytesPerPixel, true);
+        ExportOverlapTiffImages(overlap2.Span, fftWidth, fftHeight, downsampledPlaneCount, bytesPerPixel, false);
 
-        var errorMessage = ComputePCM(overlap1.Span, overlap2.Span, fftWidth, fftHeight, _planeCount, bytesPerPixel, threadCount,
+        var errorMessage = ComputePCM(overlap1.Span, overlap2.Span, fftWidth, fftHeight, downsampledPlaneCount, bytesPerPixel, threadCount,
             out var pcmFloat, out var pcmFloatId, memoryManager, cancellationToken);
         if (errorMessage != null)
             return TaskResult.Failure(errorMessage);
 
-        FindLocalMaxima(pcmFloat, fftWidth, fftHeight, _planeCount, out var localMaxima, out var lmWeights, parallelOptions);
+        FindLocalMaxima(pcmFloat, fftWidth, fftHeight, downsampledPlaneCount, out var localMaxima, out var lmWeights, parallelOptions);
 
         var allRoundedShifts = new List<Vector3D>();
         var allLmWeights = new List<float>();
         for (var i = 0; i < localMaxima.Count; i++)
         {
             var localMaximum = localMaxima[i];
-            var roundedShifts = MaximaToOverlapPxShifts(localMaximum, pcmFloat, fftWidth, fftHeight, _planeCount);
+            var roundedShifts = MaximaToOverlapPxShifts(localMaximum, pcmFloat, fftWidth, fftHeight, downsampledPlaneCount);
             allRoundedShifts.AddRange(roundedShifts);
             allLmWeights.AddRange(Enumerable.Repeat(lmWeights[i], roundedShifts.Count));
         }
 
-        ExportPCMImage(pcmFloat, fftWidth, fftHeight, _planeCount, bytesPerPixel);
+        ExportPCMImage(pcmFloat, fftWidth, fftHeight, downsampledPlaneCount, bytesPerPixel);
         // The PCM buffer is released only after the maxima, centroids and debug export have all
         // read it.
         memoryManager.ReleaseBuffer(pcmFloatId);
@@ -226,7 +227,7 @@ public partial class ComputeImageShiftTask : ITask
         // compute NCC between the overlaps for each shift using parallel processing
         var nccValues = new List<double>(allRoundedShifts.Count);
         foreach (var shift in allRoundedShifts)
-            nccValues.Add(ComputeNCC(overlap1.Span, overlap2.Span, fftWidth, fftHeight, _planeCount,
+            nccValues.Add(ComputeNCC(overlap1.Span, overlap2.Span, fftWidth, fftHeight, downsampledPlaneCount,
                 bytesPerPixel, shift, parallelOptions));
         // The overlaps are still needed for NCC, so they are released only after all candidate
         // shifts have been scored.
@@ -266,17 +267,18 @@ public partial class ComputeImageShiftTask : ITask
     {
         // Downsample the images
         var planeSize = width * height * bytesPerPixel;
+        var downsampledPlaneCount = _planeCount / _downsamplingFactorZ;
         // If either allocation fails, for example on cancellation, the method returns with the
         // overlap possibly unset. Execute then checks the token before using it.
-        if (!memoryManager.AllocateBuffer(planeSize * _planeCount, out overlap, out overlapId, cancellationToken) ||
+        if (!memoryManager.AllocateBuffer(planeSize * downsampledPlaneCount, out overlap, out overlapId, cancellationToken) ||
             !memoryManager.AllocateBuffer(width * height, out Span<float> sumBuffer, out var sumBufferId, cancellationToken))
             return;
 
-        for (var p = 0; p < _planeCount; p++)
+        for (var p = 0; p < downsampledPlaneCount; p++)
         {
             var downsampledPlanes = new List<byte[]>();
-            // Here the loop bound _planeCount counts source planes, not downsampled ones.
-            var reflectedP = ImageUtils.ReflectCoordinate(p, _planeCount);
+            // Here the loop bound counts downsampled planes, not source ones.
+            var reflectedP = ImageUtils.ReflectCoordinate(p, downsampledPlaneCount);
             for (var i = 0; i < _downsamplingFactorZ; i++)
             {
                 // Output plane p averages source planes reflectedP*factorZ through
