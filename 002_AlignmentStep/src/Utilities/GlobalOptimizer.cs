@@ -346,7 +346,7 @@ public static class GlobalOptimizer
         //The key here is the coordinate of any view 1 tilem viewshift, and the confidence.
         SortedSet<(double coord, double confidence)> viewShiftXShifts = new(CoordConfidenceComparer);
         // The comparer looks only at the coordinate, so a second shift with an equal coordinate is
-        // dropped from the SortedSet along with its confidence.
+        // merged into the existing entry by adding its confidence.
         SortedSet<(double coord, double confidence)> viewShiftYShifts = new(CoordConfidenceComparer);
         SortedSet<(double coord, double confidence)> viewShiftZShifts = new(CoordConfidenceComparer);
 
@@ -361,9 +361,9 @@ public static class GlobalOptimizer
                 var shift = imageShift.Shift - viewDiff;
 
                 //The tuple for the switchshift.
-                viewShiftXShifts.Add((shift.X, imageShift.Confidence));
-                viewShiftYShifts.Add((shift.Y, imageShift.Confidence));
-                viewShiftZShifts.Add((shift.Z, imageShift.Confidence));
+                AddWeightedCoord(viewShiftXShifts, shift.X, imageShift.Confidence);
+                AddWeightedCoord(viewShiftYShifts, shift.Y, imageShift.Confidence);
+                AddWeightedCoord(viewShiftZShifts, shift.Z, imageShift.Confidence);
             }
         }
 
@@ -407,6 +407,17 @@ public static class GlobalOptimizer
     /// </summary>
     private static readonly IComparer<(double coord, double confidence)> CoordConfidenceComparer = Comparer<(double, double)>.Create((k1, k2) =>
         k1.Item1.CompareTo(k2.Item1));
+
+    //Adds a coordinate, summing the confidence into any entry with the same coordinate.
+    private static void AddWeightedCoord(SortedSet<(double coord, double confidence)> values, double coord, double confidence)
+    {
+        if (values.TryGetValue((coord, 0), out var existing))
+        {
+            values.Remove(existing);
+            confidence += existing.confidence;
+        }
+        values.Add((coord, confidence));
+    }
 
     /// <summary>
     /// Interpolates between the two coordinates that straddle half of the total weight. Example:
