@@ -552,6 +552,8 @@ namespace ImageViewer.UI
 			// a time point only counts as complete once its final tile exists.
 			if (DisplayMode == DisplayModes.MultiTile)
 				position = position with { TileId = TileCount };
+			if (_imageBuffer.Metadata == null)
+				return null;
 			var latestTimePoint = _imageBuffer.Metadata.TimePoint;
 			var isComplete = false;
 			// If the buffer is still on the current position at the newest time point and not
