@@ -779,12 +779,12 @@ public class ImageLayerViewModel : BaseViewModel
     {
       var oldFactors = _pyramidProvider!.GetLevelFactor(tile.Level).XY;
       var newFactors = _pyramidProvider.GetLevelFactor(childrenLevel).XY;
-      // The child range covers 0-based ids from (id-1)*new/old through id*new/old-1, written as
+      // The child range covers 0-based ids from (id-1)*old/new through id*old/new-1, written as
       // 1-based. For example, parent tile 2 at factor 4 going to factor 1 gives children 5 to 8.
       // The lookup skips ids past the edge that are absent from _tileMap.
-      var startChild = (tile.TileId - 1) * newFactors / oldFactors
+      var startChild = (tile.TileId - 1) * oldFactors / newFactors
          + 1;
-      var endChild = tile.TileId * newFactors / oldFactors;
+      var endChild = tile.TileId * oldFactors / newFactors;
       for (int y = startChild.Y; y <= endChild.Y; y++)
       {
         for (int x = startChild.X; x <= endChild.X; x++)
