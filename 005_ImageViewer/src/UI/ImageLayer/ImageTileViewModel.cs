@@ -495,6 +495,10 @@ public class ImageTileViewModel : BaseViewModel, IDisposable
     public void Dispose()
     {
         CancelImageLoadingTask();
+        foreach (ChannelInfoViewModel channel in _channels)
+        {
+            channel.PropertyChanged -= Channel_OnPropertyChanged;
+        }
     }
 
     private void Channel_OnPropertyChanged(object? sender, PropertyChangedEventArgs e)
