@@ -79,7 +79,7 @@ public class ScaleBarViewModel : BaseViewModel
         // Power of ten at or below maxWidth; for maxWidth 370 this is 100, so the candidates are
         // 500, 200 and 100 and 200 is chosen.
         var baseMultiple =
-            (int)Math.Pow(10, Math.Floor(Math.Log10(maxWidth)));
+            Math.Pow(10, Math.Floor(Math.Log10(maxWidth)));
 
         // Multiples are tried largest first, so the first one strictly below maxWidth wins; if
         // none fits, Text and BarSize keep their previous values.
