@@ -227,6 +227,8 @@ public class ViewTransformViewModel : BaseViewModel {
             double offsetX = OffsetX + (CanvasSize.Value.X - oldCanvasSize.Value.X) / 2.0;
             double offsetY = OffsetY + (CanvasSize.Value.Y - oldCanvasSize.Value.Y) / 2.0;
             SetTransform(Zoom, offsetX, offsetY);
+        } else {
+            ZoomFit();
         }
     }
 
