@@ -131,8 +131,8 @@ public class Axis
         if (Category != AxisCategory.A) jw.WriteString("category", Category.ToString());
         if (!string.IsNullOrWhiteSpace(Units)) jw.WriteString("units", Units);
         jw.WriteNumber("count", Count);
-        // Start and Step are written only when at least one of them is positive.
-        if (Start > 0 || Step > 0)
+        // Start and Step are written only when at least one of them is nonzero.
+        if (Start != 0 || Step != 0)
         {
             jw.WriteNumber("start", Start);
             jw.WriteNumber("step", Step);
@@ -213,7 +213,7 @@ public class BlockStats
     /// <summary> True when the above applies, the count matches, and the histogram tally matches the count. </summary>
     /// <param name="expectedCount"> Count of data in the block must match what they describe. </param>
     public bool IsValidWith(double expectedCount) => IsValid && Count == expectedCount && Histogram != null
-        && ((Histogram.Min() < 0) || Histogram.Sum() == expectedCount);
+        && Histogram.All(h => h >= 0) && Histogram.Sum() == expectedCount;
 
     /// <summary> True if the histogram domain covers every typed integer value for <paramref name="type"/>. </summary>
     /// <remarks> Non-zero start or step can still yield a lossless histogram if it is a positionally-shifted version of the type. </remarks>
@@ -466,6 +466,7 @@ public class BlockStats
         outSet.BinStart = bins.Start;
         outSet.BinStep = bins.Step;
         outSet.Histogram = new long[bins.Count];
+        if (outSet.Histogram.Length == 0) return outSet;
 
         var aStart = a.GetIndex(a.Min);
         var aEnd = a.GetIndex(a.Max) + 1;
