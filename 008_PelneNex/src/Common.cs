@@ -126,7 +126,7 @@ public static class Constraints
         var sizeMax = ChunkBytesMax / sampleBytes;
         // The target is raised so that the total samples split into about ChunkCountWarning
         // chunks, but it stays within the byte maximum.
-        var target = (long)Clamp((loWH * bounds.Z) / ChunkCountWarning, ChunkSamplesTarget, sizeMax);
+        var target = (long)Clamp((loWH * bounds.Z) / ChunkCountWarning, Min(ChunkSamplesTarget, sizeMax), sizeMax);
 
         // Flat mode needs a narrow width and a whole volume that fits under the allocation limit.
         if (allowFlatMode && bounds.X <= FlatModeWidthMax
