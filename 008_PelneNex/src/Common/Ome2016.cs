@@ -40,7 +40,7 @@ namespace PelneNex.Common
 			L(@"       >");
 			L($@"  <Pixels ID=""Pixels:{sb.Length}""");
 			// Integer types are at least 8 bits; a bit count of 1 still yields uint8.
-			L(@"          Type=""" + (isFloat ? "float" : $"uint{Math.Max(bitCount, 8)}") + @"""");
+			L(@"          Type=""" + (isFloat ? (bitCount == 64 ? "double" : "float") : $"uint{Math.Max(bitCount, 8)}") + @"""");
 			L($@"          SizeX=""{size.X}""");
 			L($@"          SizeY=""{size.Y}""");
 			L($@"          SizeZ=""{size.Z}""");
