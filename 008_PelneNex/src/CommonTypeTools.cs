@@ -157,13 +157,13 @@ public static class CommonTypeTools
     public static bool TryEncodeBits(long bitCount, char typeChar, int arity, out CommonType code)
     {
         code = CommonType.Invalid;
-        // signed and floating point sizes must be a power of 2 up to 1024 bits
+        // signed and floating point sizes must be a power of 2 from 8 up to 1024 bits
         var standardIdx = "ubif".IndexOf(char.ToLower(typeChar));
-        // Signed and float types must be a power of 2 up to 1024 bits. Unsigned and bitset types
+        // Signed and float types must be a power of 2 from 8 up to 1024 bits. Unsigned and bitset types
         // also accept any count from 1 to 15.
         if (standardIdx > 1)
         {
-            if (!long.IsPow2(bitCount) || bitCount > 1024) return false;
+            if (!long.IsPow2(bitCount) || bitCount < 8 || bitCount > 1024) return false;
         }
         else if (bitCount < 1 || bitCount > 15)
         {
@@ -191,6 +191,7 @@ public static class CommonTypeTools
             // The tuple group stores arity - 2 in bits 2 to 4, the low type bit in bit 1, and
             // 64-bit in bit 0. "f32,f32" encodes to 96 | 2 | 0 = 98, which decodes back as f32
             // with arity 2.
+            if (bitCount != 32 && bitCount != 64) return false;
             lowBit = 96;
             middleBits = ((arity - 2) << 2) | ((standardIdx & 0x1) << 1);
             valueSize = (bitCount == 64 ? 1 : 0);
@@ -250,7 +251,7 @@ public static class CommonTypeTools
         {
             CommonType.CommonTime => new DateTime(value),
             CommonType.NtTime => DateTime.FromFileTimeUtc(value),
-            CommonType.PosixTime => new DateTime(1970, 1, 1) + new TimeSpan(checked(value * TimeSpan.TicksPerSecond)),
+            CommonType.PosixTime => new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc) + new TimeSpan(checked(value * TimeSpan.TicksPerSecond)),
             _ => throw new NotSupportedException(),
         };
 
