@@ -85,7 +85,7 @@ namespace PelneNex.Extensions
 			StringBuilder sb = new StringBuilder("\"marker\": {")
 				.Append($" \"{Keys.Group}\": {Group.ToString(CultureInfo.InvariantCulture)},");
 			// Each property is appended with a trailing comma, or as nothing when null, empty or
-			// 1000 characters or longer; values are inserted as they stand without JSON escaping.
+			// 1000 characters or longer; values are inserted with JSON string escaping.
 			Be(Keys.MarkerId, MarkerId);
 			Be(Keys.MarkerName, MarkerName);
 			Be(Keys.MarkerCode, MarkerCode);
@@ -108,7 +108,7 @@ namespace PelneNex.Extensions
 			series.Extras = (series.Extras ?? System.Array.Empty<string>()).Append(markerInfo).ToArray();
 
 			// Conditionally appends the property if its value is usable.
-			void Be(string key, string? value) => sb.Append(IsOk(value) ? $" \"{key}\": \"{value}\"," : "");
+			void Be(string key, string? value) => sb.Append(IsOk(value) ? $" \"{key}\": \"{JsonEncodedText.Encode(value!)}\"," : "");
 		}
 
 		/// <summary>
