@@ -272,7 +272,7 @@ namespace PelneNex.Reading
             {
                 throw new FormatException("Invalid string array package.");
             }
-            var jsonStarts = ParseArray<long>(buffer, jsonMap, buffer.Length - jsonMap);
+            var jsonStarts = ParseArray<long>(buffer, jsonMap, buffer.Length - sizeof(long) - jsonMap);
             // The table must have at least one entry; a single entry yields an empty array.
             if (jsonStarts.Length == 0)
             {
@@ -327,9 +327,9 @@ namespace PelneNex.Reading
             return key.Substring(0, key.Length - mod);
         }
 
-        private static bool IsPackaged(string key) => key.EndsWith(PackageModifier, StringComparison.OrdinalIgnoreCase);
+        private static bool IsPackaged(string key) => key.Replace('_', ' ').EndsWith(PackageModifier, StringComparison.OrdinalIgnoreCase);
 
-        private static bool IsRanged(string key) => key.EndsWith(RangeModifier, StringComparison.OrdinalIgnoreCase);
+        private static bool IsRanged(string key) => key.Replace('_', ' ').EndsWith(RangeModifier, StringComparison.OrdinalIgnoreCase);
 
         private static T[] ParseArray<T>(byte[] buffer) where T : unmanaged => ParseArray<T>(buffer, 0, buffer.Length);
 
