@@ -651,6 +651,7 @@ public static void WriteExtras(Utf8JsonWriter jw, string[] extras, Action<int, E
 			string v = kv[(colon+1)..].Trim();
 			if (!string.IsNullOrEmpty(k) && !string.IsNullOrEmpty(v))
 			{
+				using (JsonDocument.Parse(v)) { }
 				jw.WritePropertyName(k);
 				jw.WriteRawValue(v, skipInputValidation: false);
 			}
@@ -786,6 +787,13 @@ private static (int channelCutoff, int levelCutoff) CheckLevels(WriterViewer vie
 	for (int li = 0; li < ch[0].Levels.Length; li++)
 		for (int i = 0; i < channelCutoff; i++)
 		{
+			if (li >= ch[i].Levels.Length)
+			{
+				if (li > 0)
+					return (channelCutoff, li);
+				channelCutoff = i;
+				continue;
+			}
 			WriterSeries l = ch[i].Levels[li];
 			long layerShortZ = l.Block.Z == 1 ? l.VolumeBounds.Z : 1;
 			if (l.SampleType != se.SampleType || !l.IsAlignedWith(ch[0].Levels[li]) || layerShortZ != shortZ)
