@@ -319,6 +319,12 @@ namespace ICCDeblurStep.UI
         {
             foreach (ICCDeblurStepSettingsProfileViewModel settingsProfilesViewModel in SettingsProfiles)
             {
+                foreach (ICCDeblurStepChannelViewModel resetChannelViewModel in settingsProfilesViewModel.Channels)
+                {
+                    resetChannelViewModel.EnabledEdit = false;
+                    resetChannelViewModel.ObjectSizeEdit = "10";
+                }
+
                 Models.Settings.ICCDeblurSettingsProfile? settingsProfileModel = Model.SettingsProfiles.FirstOrDefault(sp => sp.Name == settingsProfilesViewModel.Name);
                 if (settingsProfileModel is null)
                     continue;
