@@ -109,9 +109,10 @@ public class ImageBuffer : IImageBuffer
 			}
 
 			if (!continueLive || needClearBufferLocation)
+			{
 				_bufferLocation.Clear();
-
-			_datasetPositionHistory.Clear();
+				_datasetPositionHistory.Clear();
+			}
 			_acquiredImageCount = 0;
 			_acquiredImageCountPerChannelView.Clear();
 			_savedImageCountPerChannelView.Clear();
@@ -122,7 +123,6 @@ public class ImageBuffer : IImageBuffer
 			if ((newExperiment && !continueLive) || needClearBufferLocation)
 				_discoveredDatasetSize.Clear();
 
-			// The history is always cleared even when _bufferLocation is kept.
 			if (newExperiment || isLive || _metadata.TimePoint != metadata.TimePoint)
 				_savedDatasetPositions.Clear();
 
@@ -174,6 +174,7 @@ public class ImageBuffer : IImageBuffer
 		int currentCount;
 		int sourceIndex;
 		int sourceStride;
+		int writeIndex;
 		lock (_objectLock)
 		{
 			if (_acquiredImageCountPerChannelView.TryGetValue(currentChannelView, out int channelViewCount))
@@ -187,7 +188,7 @@ public class ImageBuffer : IImageBuffer
 #pragma warning disable S6561
 			// The queue head is the oldest frame. If it occupies the slot about to be written, the
 			// ring has wrapped, and an unsaved frame there blocks the write.
-			if (_datasetPositionHistory.FirstOrDefault() is { } latestPosition && _bufferLocation[latestPosition] == _curIndex)
+			if (_datasetPositionHistory.FirstOrDefault() is { } latestPosition && (_bufferLocation.TryGetValue(latestPosition, out var latestIndex) ? latestIndex == _curIndex : _datasetPositionHistory.Count >= _bufferData.Count))
 			{
 				if (!_savedDatasetPositions.Contains(latestPosition))
 					return "Buffer is full.";
@@ -200,7 +201,10 @@ public class ImageBuffer : IImageBuffer
 #pragma warning restore S6561
 
 			frameSize = _metadata.ImageSize;
-			frameData = _bufferData[_curIndex];
+			writeIndex = _curIndex;
+			frameData = _bufferData[writeIndex];
+			_datasetPositionHistory.Enqueue(datasetPosition);
+			IncreaseCurrentBufferIndex();
 		}
 
 		// A flip starts at the last row and walks upward. Example: height 4, offsetTop 2, stride
@@ -230,8 +234,7 @@ public class ImageBuffer : IImageBuffer
 		lock (_objectLock)
 		{
 			// The position is published only after the copy completes.
-			_bufferLocation[datasetPosition] = _curIndex;
-			_datasetPositionHistory.Enqueue(datasetPosition);
+			_bufferLocation[datasetPosition] = writeIndex;
 			++_acquiredImageCount;
 			// Keyed by 1-based view, so GetLastAcquired expects the same.
 			_lastAcquired[viewIndex + 1] = datasetPosition;
@@ -240,8 +243,6 @@ public class ImageBuffer : IImageBuffer
 			// Versions are kept only in live mode, so GetImageVersion returns -1 otherwise.
 			if (_isLive)
 				_dataVersion[datasetPosition] = _imageAcquisitionVersion;
-
-			IncreaseCurrentBufferIndex();
 		}
 
 		return null;
