@@ -288,7 +288,10 @@ namespace ImageIO.Services.ImageProviders.ImageBuffer
                 // Counts a completed stack only when the last source plane arrives. For example,
                 // with 50 planes only Plane == 50 increments the channel's count.
                 if (_sourceImagePlaneCount == datasetPosition.Plane)
+                {
                     _acquiredImageCountPerChannel[maxProjDatasetPosition.Channel!.Value]++;
+                    ++_acquiredImageCount;
+                }
 
                 {
                     // Bumped on every merged plane, so readers can detect partial updates.
