@@ -1,4 +1,5 @@
 using System.Collections.Immutable;
+using System.Globalization;
 using System.Runtime.InteropServices;
 using BitMiracle.LibTiff.Classic;
 using ImageIO.Models;
@@ -88,7 +89,11 @@ public sealed class ImageIOTests : ServicesTest
         var source = GetExperiment();
         Write(source, ImageFormat.OMETiffStack, compression, "Pos1");
 
-        var reader = Read();
+        // Read on a machine whose decimal separator is a comma: the file's numbers are written with a dot.
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("de-DE");
+        IImageReader reader;
+        try { reader = Read(); } finally { CultureInfo.CurrentCulture = culture; }
         Assert.Equal((ImageFormat.OMETiffStack, compression == CompressionMethod.LZW ? compression : CompressionMethod.ZSTD_MEDIUM),
             (reader.Format, reader.AssociatedCompression));
         var size = reader.DatasetSize;

@@ -1,4 +1,5 @@
 using System.Collections.Immutable;
+using System.Globalization;
 using System.IO;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -373,13 +374,13 @@ public class OMETiffStackReader : IImageReader
 			}
 
 			if (!double.TryParse(
-				    objectiveElement.Attribute("NominalMagnification")?.Value,
-				    out magnification))
+				    objectiveElement.Attribute("NominalMagnification")?.Value, NumberStyles.Float,
+				    CultureInfo.InvariantCulture, out magnification))
 				return "Could not parse objective magnification.";
 
 			if (!double.TryParse(
-				    objectiveElement.Attribute("LensNA")?.Value,
-				    out numericalAperture))
+				    objectiveElement.Attribute("LensNA")?.Value, NumberStyles.Float,
+				    CultureInfo.InvariantCulture, out numericalAperture))
 				return "Could not parse objective numerical aperture.";
 		}
 
@@ -411,8 +412,8 @@ public class OMETiffStackReader : IImageReader
 				if (objectiveSettingsElement == null) return "No objective settings element.";
 
 				if (!double.TryParse(
-					    objectiveSettingsElement.Attribute("RefractiveIndex")?.Value,
-					    out refractiveIndex))
+					    objectiveSettingsElement.Attribute("RefractiveIndex")?.Value, NumberStyles.Float,
+					    CultureInfo.InvariantCulture, out refractiveIndex))
 					return "Could not parse refractive index.";
 			}
 
@@ -433,10 +434,12 @@ public class OMETiffStackReader : IImageReader
 			var stageLabelElement = imageElement.Element(omeNamespace + "StageLabel");
 			if (stageLabelElement != null)
 			{
-				if (!double.TryParse(stageLabelElement.Attribute("X")?.Value, out var tileXPosition))
+				if (!double.TryParse(stageLabelElement.Attribute("X")?.Value, NumberStyles.Float,
+					    CultureInfo.InvariantCulture, out var tileXPosition))
 					return "Could not parse tile X.";
 
-				if (!double.TryParse(stageLabelElement.Attribute("Y")?.Value, out var tileYPosition))
+				if (!double.TryParse(stageLabelElement.Attribute("Y")?.Value, NumberStyles.Float,
+					    CultureInfo.InvariantCulture, out var tileYPosition))
 					return "Could not parse tile Y.";
 
 				var stageLabelName = stageLabelElement.Attribute("Name")?.Value;
@@ -494,18 +497,22 @@ public class OMETiffStackReader : IImageReader
 			if (!int.TryParse(pixelsElement.Attribute("SizeC")?.Value, out var sizeC))
 				return "Could not parse size C.";
 
-			if (!double.TryParse(pixelsElement.Attribute("PhysicalSizeX")?.Value, out var voxelXSize))
+			if (!double.TryParse(pixelsElement.Attribute("PhysicalSizeX")?.Value, NumberStyles.Float,
+				    CultureInfo.InvariantCulture, out var voxelXSize))
 				return "Could not parse physical size X.";
 
-			if (!double.TryParse(pixelsElement.Attribute("PhysicalSizeY")?.Value, out var voxelYSize))
+			if (!double.TryParse(pixelsElement.Attribute("PhysicalSizeY")?.Value, NumberStyles.Float,
+				    CultureInfo.InvariantCulture, out var voxelYSize))
 				return "Could not parse physical size Y.";
 
 			double? voxelZSize = null;
 			double? timeInterval = null;
-			if (double.TryParse(pixelsElement.Attribute("PhysicalSizeZ")?.Value, out var tmpVoxelZSize))
+			if (double.TryParse(pixelsElement.Attribute("PhysicalSizeZ")?.Value, NumberStyles.Float,
+				    CultureInfo.InvariantCulture, out var tmpVoxelZSize))
 				voxelZSize = tmpVoxelZSize;
 
-			if (double.TryParse(pixelsElement.Attribute("TimeIncrement")?.Value, out var tmpTimeInterval))
+			if (double.TryParse(pixelsElement.Attribute("TimeIncrement")?.Value, NumberStyles.Float,
+				    CultureInfo.InvariantCulture, out var tmpTimeInterval))
 				timeInterval = tmpTimeInterval;
 
 			if (pixelsElement.Attribute("PhysicalSizeXUnit")?.Value != "µm")
@@ -623,7 +630,8 @@ public class OMETiffStackReader : IImageReader
 				var firstPlaneElement = xPs.First();
 				var lastPlaneElement = xPs.Last();
 
-				if (!double.TryParse(firstPlaneElement.Attribute("DeltaT")?.Value, out var timeDelta))
+				if (!double.TryParse(firstPlaneElement.Attribute("DeltaT")?.Value, NumberStyles.Float,
+					    CultureInfo.InvariantCulture, out var timeDelta))
 					return $"Could not parse plane time delta T at time point {timePoint}.";
 
 				if (firstPlaneElement.Attribute("DeltaTUnit")?.Value != "s")
@@ -631,16 +639,20 @@ public class OMETiffStackReader : IImageReader
 
 				timeDeltas[timePoint] = timeDelta;
 
-				if (!double.TryParse(firstPlaneElement.Attribute("PositionX")?.Value, out var positionX1))
+				if (!double.TryParse(firstPlaneElement.Attribute("PositionX")?.Value, NumberStyles.Float,
+					    CultureInfo.InvariantCulture, out var positionX1))
 					return $"Could not parse first plane position X at time point {timePoint}.";
 
-				if (!double.TryParse(firstPlaneElement.Attribute("PositionY")?.Value, out var positionY1))
+				if (!double.TryParse(firstPlaneElement.Attribute("PositionY")?.Value, NumberStyles.Float,
+					    CultureInfo.InvariantCulture, out var positionY1))
 					return $"Could not parse first plane position Y at time point {timePoint}.";
 
-				if (!double.TryParse(firstPlaneElement.Attribute("PositionZ")?.Value, out var positionZ1))
+				if (!double.TryParse(firstPlaneElement.Attribute("PositionZ")?.Value, NumberStyles.Float,
+					    CultureInfo.InvariantCulture, out var positionZ1))
 					return $"Could not parse first plane position Z at time point {timePoint}.";
 
-				if (!double.TryParse(lastPlaneElement.Attribute("PositionZ")?.Value, out var positionZ2))
+				if (!double.TryParse(lastPlaneElement.Attribute("PositionZ")?.Value, NumberStyles.Float,
+					    CultureInfo.InvariantCulture, out var positionZ2))
 					return $"Could not parse last plane position Z at time point {timePoint}.";
 
 				var coordinate = (positionX1, positionY1, (positionZ1 + positionZ2) / 2);
