@@ -137,7 +137,15 @@ public class MaxProjXYProvider : IImageProvider
     public bool HasImage(DatasetPosition datasetPosition)
     {
         var numPlanes = _sourceProvider.DatasetSize.GetPlaneCount(datasetPosition.Position, datasetPosition.SettingsProfile);
-        return _sourceProvider.HasImage(datasetPosition with { Plane = numPlanes }); // Returns true if the last plane is available
+        var tileId = datasetPosition.TileId;
+        if (DatasetSize.HasContiguousTiles)
+        {
+            // The projected axis's tile index counts Z chunks; the source is read at tile index 1 on that axis
+            tileId = _planeType == ImagePlaneType.XZ ? tileId with { Y = 1 }
+                : _planeType == ImagePlaneType.ZY ? tileId with { X = 1 }
+                : tileId;
+        }
+        return _sourceProvider.HasImage(datasetPosition with { Plane = numPlanes, TileId = tileId }); // Returns true if the last plane is available
     }
 
     public object? GetOptionalData(string optionalKey)
