@@ -90,7 +90,7 @@ public static class ImageWriterUtils
     /// </summary>
     public static (string? settingsProfile, string position) ParseImageName(string imageName)
     {
-        var imageNameSplit = imageName.Split(NameSeparator);
+        var imageNameSplit = imageName.Split(NameSeparator, 2);
 
         if (imageNameSplit.Length < 2)
         {
