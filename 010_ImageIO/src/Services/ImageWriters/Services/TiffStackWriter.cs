@@ -383,14 +383,23 @@ namespace ImageIO.Services.ImageWriters.Services
                     {
                         // Precompressed data goes in as raw bytes, with no further encoding.
                         // WriteEncodedStrip would run the library's own compressor on it.
-                        tiff.WriteRawStrip(0, image, imageLength);
+                        if (tiff.WriteRawStrip(0, image, imageLength) == -1)
+                        {
+                            return $"Could not write image strip to '{filePath}'.";
+                        }
                     }
                     else
                     {
-                        tiff.WriteEncodedStrip(0, image, imageLength);
+                        if (tiff.WriteEncodedStrip(0, image, imageLength) == -1)
+                        {
+                            return $"Could not write image strip to '{filePath}'.";
+                        }
                     }
 
-                    tiff.WriteDirectory();
+                    if (!tiff.WriteDirectory())
+                    {
+                        return $"Could not write TIFF directory to '{filePath}'.";
+                    }
                 }
                 else
                 {
@@ -409,11 +418,17 @@ namespace ImageIO.Services.ImageWriters.Services
 
                     if (isPrecompressed)
                     {
-                        tiff.WriteRawTile(tileIndex, image, imageLength);
+                        if (tiff.WriteRawTile(tileIndex, image, imageLength) == -1)
+                        {
+                            return $"Could not write image tile to '{filePath}'.";
+                        }
                     }
                     else
                     {
-                        tiff.WriteEncodedTile(tileIndex, image, imageLength);
+                        if (tiff.WriteEncodedTile(tileIndex, image, imageLength) == -1)
+                        {
+                            return $"Could not write image tile to '{filePath}'.";
+                        }
                     }
                 }
             }
