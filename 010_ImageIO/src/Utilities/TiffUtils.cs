@@ -13,7 +13,7 @@ public static class TiffUtils
     {
         var existingFolder = Path.GetDirectoryName(filePath);
         // Creates any missing parent folders first so that opening the file does not fail.
-        if (existingFolder is not null && !Directory.Exists(existingFolder))
+        if (!string.IsNullOrEmpty(existingFolder) && !Directory.Exists(existingFolder))
         {
             Directory.CreateDirectory(existingFolder);
         }
