@@ -60,7 +60,7 @@ namespace CropStep.Services.CroppedImageProvider
                                 levelPositions[(profile, position)] = new PositionCropSettings(
                                     pSettings.CenterX / factors.X,
                                     pSettings.CenterY / factors.Y,
-                                    pSettings.StartPlane / factors.Z,
+                                    (pSettings.StartPlane - 1) / factors.Z + 1,
                                     pSettings.Width / factors.X,
                                     pSettings.Height / factors.Y,
                                     pSettings.PlaneCount / factors.Z);
