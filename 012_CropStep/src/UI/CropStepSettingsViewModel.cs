@@ -114,7 +114,8 @@ public class CropStepSettingsViewModel : ProcessingStepSettingsViewModel<CropSte
         _datasetSize = datasetSize;
         _datasetSizeVersion = datasetSize?.ModifiedVersion;
 
-        ResetPositionSettings();
+        if (datasetSize != null)
+            ResetPositionSettings();
     }
 
     /// <summary>
