@@ -42,7 +42,7 @@ namespace PostProcessingCommon.Services.RetiledImageProvider.Models
             string settingsProfile)
         {
             var key = (position, settingsProfile);
-            // Plain Dictionary, unlike the providers' caches; concurrent first calls may both
+            // ConcurrentDictionary, like the providers' caches; concurrent first calls may both
             // compute the same values.
             if (!_tileIds.ContainsKey(key))
             {
@@ -128,10 +128,10 @@ namespace PostProcessingCommon.Services.RetiledImageProvider.Models
         private readonly IImageProvider _sourceProvider;
         private readonly int _tileSize;
 
-        private readonly Dictionary<(string, string), Vector2I>
+        private readonly ConcurrentDictionary<(string, string), Vector2I>
             _tileCount = new();
 
-        private readonly Dictionary<(string, string), IImmutableList<Vector2I>>
+        private readonly ConcurrentDictionary<(string, string), IImmutableList<Vector2I>>
             _tileIds = new();
 
         public RetiledDatasetSize(IImageProvider sourceProvider, int newTileSize)
