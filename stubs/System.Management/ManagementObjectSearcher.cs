@@ -1,5 +1,5 @@
 // Stand-in for WMI (the System.Management package) off Windows, where WMI does not exist: answers the one
-// query that 014's SettingsConverter_V3_0_0 makes, Win32_ComputerSystem.TotalPhysicalMemory, from the OS
+// query that PostProcessing's SettingsConverter_V3_0_0 makes, Win32_ComputerSystem.TotalPhysicalMemory, from the OS
 // (/proc/meminfo, else the runtime's view of the machine's memory). On Windows the build takes the real package.
 namespace System.Management;
 

@@ -1,6 +1,6 @@
 /*
  * Stand-in for Intel MKL's mkl_rt.2.dll, off Windows only: the functions that
- * 013_PostProcessingCommon's MKLUtils (class MKL) imports, with the argument types MKLUtils
+ * PostProcessingCommon's MKLUtils (class MKL) imports, with the argument types MKLUtils
  * passes, written over FFTW3 (single precision, libfftw3f with its threads library).
  * Vector maths: vsSub, vsMul, vcMul, vcMulByConj, vcConj, vcAbs, cblas_sscal.
  * DFTI: single-precision real descriptors of rank 1 to 3, conjugate-even data as COMPLEX_COMPLEX
