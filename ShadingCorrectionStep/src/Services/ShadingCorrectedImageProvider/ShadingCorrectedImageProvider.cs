@@ -1,117 +1,141 @@
 using ImageIO.Models;
-using ImageIO.Models.DatasetSize;
 using ImageIO.Services.ImageProviders;
-using SoftwareCommon.Models.Core;
+using ImageIO.Services.ImageProviders.PyramidProvider;
+using ImageIO.Utilities;
+using PostProcessingCommon.Utilities;
+using ShadingCorrectionStep.Models.Settings;
 using SoftwareCommon.Models.Math;
 using SoftwareCommon.Models.Tasks;
-using SoftwareCommon.Services;
-using SoftwareCommon.Services.MemoryManager;
-using SoftwareCommon.Services.MemoryManager.Models;
-using SoftwareCommon.Utilities.Tasks;
-using System;
 using System.Collections.Concurrent;
 using System.Collections.Immutable;
-using System.Text.Json;
-using System.Threading;
 
 namespace ShadingCorrectionStep.Services.ShadingCorrectedImageProvider;
 
-public partial class ComputeShadingCorrectedImageTask : ITask
+public class ShadingCorrectedImageProvider : IImageProvider
 {
-    /// <summary>
-    /// Builds the correction as two prerequisites, a weight image and the source image; their order
-    /// in Prerequisites must match the indexes read in Execute.
-    /// </summary>
-    public ComputeShadingCorrectedImageTask(IImageProvider source, DatasetPosition datasetPosition, Quad2D? correctionFactors)
-    {
-        var getSourceImageTask = source.GetImage(datasetPosition) ?? throw new ArgumentException("Source image provider does not have an image at the given position.", nameof(source));
-        // The null-forgiving operator only silences the compiler; the explicit check below still
-        // runs.
-        _sourceImageMetadata = source.GetImageMetadata(datasetPosition)!;
+	private readonly IImageProvider _source;
+	private readonly ConcurrentDictionary<DatasetPosition, ImageMetadata> _cachedMetadata = [];
+	private readonly ConcurrentDictionary<DatasetPosition, ITask> _cachedTasks = [];
+	private readonly ShadingCorrectionStepSettings _settings;
+	private readonly IPyramidProvider _pyramidProvider;
 
-        if (_sourceImageMetadata == null)
-            throw new ArgumentException("Source image provider does not have metadata for the given position.", nameof(source));
+	public ShadingCorrectedImageProvider(IImageProvider source, ShadingCorrectionStepSettings settings)
+	{
+		_source = source;
+		// A clone is kept so later edits to the caller's settings object do not change factors for
+		// images already requested.
+		_settings = (ShadingCorrectionStepSettings)settings.Clone();
 
-        // The weight image depends only on image size and factors, so its task id is shared by
-        // every tile with the same size and factors.
-        var ComputeCorrectionWeightImageTask = new ComputeShadingCorrectionWeightImageTask((Vector2I)(_sourceImageMetadata.ImageSize.Width, _sourceImageMetadata.ImageSize.Height), correctionFactors);
+		object? optionalSourcePyramidData = _source.GetOptionalData("Pyramids");
+		if (optionalSourcePyramidData is IPyramidProvider sourcePyramid)
+		{
+			_pyramidProvider = new MappedPyramidProvider(sourcePyramid, this, (levelProvider, level) =>
+			{
+				// Clones the constructor argument, not _settings; each level gets its own copy so
+				// scaling its factors leaves this level's settings untouched.
+				var adjustedSettings = settings.Clone() as ShadingCorrectionStepSettings;
+				if (adjustedSettings!.CorrectionFactors != null)
+				{
+					// Factors are scaled by the level's XY factor because a downsampled level
+					// covers the same field with fewer pixels.
+					var factor = sourcePyramid.GetLevelFactor(level);
 
-        // The id combines the source image id with the factors, so changing the factors yields a
-        // distinct result.
-        Id = new ComputeShadingCorrectedImageTaskId(getSourceImageTask.Id, correctionFactors);
+					adjustedSettings.CorrectionFactors = [.. adjustedSettings.CorrectionFactors.Select(f => f.Scale(factor.XY)).ToArray()];
+				}
 
-        Prerequisites = ImmutableList.Create<ITask>(ComputeCorrectionWeightImageTask, getSourceImageTask);
-    }
+				return new ShadingCorrectedImageProvider(levelProvider, adjustedSettings);
+			});
+		}
+	}
 
-    public BaseUniqueId Id { get; }
-    public IImmutableList<ITask> Prerequisites { get; }
+	public ImageIO.Models.DatasetSize.IDatasetSize DatasetSize => _source.DatasetSize;
 
+	public ImageMetadata? GetImageMetadata(DatasetPosition datasetPosition)
+	{
+		if (_cachedMetadata.TryGetValue(datasetPosition, out var metadata))
+		{
+			return metadata;
+		}
 
-    /// <summary>
-    /// Fails when the metadata has no dark offset, and throws for any pixel format other than two
-    /// bytes per pixel.
-    /// </summary>
-    public TaskResult Execute(
-        IImmutableList<DetailedTaskResult> prerequisitesResults,
-        int threadCount,
-        MemoryManager memoryManager,
-        CancellationToken cancellationToken)
-    {
-        if (_sourceImageMetadata.DarkOffset is null)
-            return TaskResult.Failure("Cannot compute shading corrected image without dark offset information.");
+		var originalMetadata = _source.GetImageMetadata(datasetPosition);
+		if (originalMetadata == null)
+		{
+			return null;
+		}
 
-        // Index 0 is the weight image and index 1 the source image, in the order set by the
-        // constructor.
-        var weightTaskResult = prerequisitesResults[0];
-        var imageTaskResult = prerequisitesResults[1];
+		// Factors are cleared in the output metadata because the images it describes are already
+		// corrected, so a later step must not apply them again.
+		metadata = originalMetadata with { ShadingCorrectionFactors = null };
+		metadata = MetadataUtils.UpdateSoftwareMetadata(metadata);
 
-        var weightData = (float[])weightTaskResult.Data!;
-        var imageData = (byte[])imageTaskResult.Data!;
+		_cachedMetadata[datasetPosition] = metadata;
 
-        // Reserves memory for the output, which is the same size as the source image, before
-        // allocating it.
-        memoryManager.AllocateData(Id, imageData.Length, TaskResultsUtils.GetMaxCacheBehavior(prerequisitesResults));
+		return metadata;
+	}
 
-        var correctedData = new byte[imageData.Length];
-        if (_sourceImageMetadata.ImageSize.BytesPerPixel == 2)
-        {
-            ApplyCorrectionU16(weightData, imageData, correctedData);
-        }
-        else
-        {
-            throw new NotSupportedException($"Unsupported bytes per pixel: {_sourceImageMetadata.ImageSize.BytesPerPixel}");
-        }
+	public ITask GetImage(DatasetPosition datasetPosition)
+	{
+		if (_cachedTasks.TryGetValue(datasetPosition, out var task))
+		{
+			return task;
+		}
 
-        return TaskResult.Success(correctedData);
-    }
+		Quad2D? shadingCorrectionFactors = default;
+		if (_settings.FactorsFromMetadata)
+		{
+			var metadata = _source.GetImageMetadata(datasetPosition);
 
-    private readonly ImageMetadata _sourceImageMetadata;
+			// Views are numbered from 1, so view N reads element N-1; a view beyond the list gets
+			// no factors and still goes through the corrected task with null.
+			if (metadata?.ShadingCorrectionFactors != null && datasetPosition.View <= metadata.ShadingCorrectionFactors.Count)
+			{
+				shadingCorrectionFactors = metadata.ShadingCorrectionFactors[datasetPosition.View - 1];
+			}
+		}
+		else if (_settings.CorrectionFactors != null && datasetPosition.View <= _settings.CorrectionFactors.Count)
+		{
+			shadingCorrectionFactors = _settings.CorrectionFactors[datasetPosition.View - 1];
+		}
+
+		// Flat factors change nothing, so the source image is returned directly and is not cached
+		// here.
+		if (shadingCorrectionFactors != null && shadingCorrectionFactors.Value.IsFlat())
+		{
+			return _source.GetImage(datasetPosition);
+		}
+
+		task = new ComputeShadingCorrectedImageTask(_source, datasetPosition, shadingCorrectionFactors);
+
+		_cachedTasks[datasetPosition] = task;
+
+		return task;
+	}
+
+	public bool HasImage(DatasetPosition datasetPosition)
+	{
+		return _source.HasImage(datasetPosition);
+	}
+
+	public object? GetOptionalData(string optionalKey)
+	{
+		// Returns null when the source exposes no pyramid provider, so callers see no pyramids.
+		if (optionalKey == "Pyramids")
+		{
+			return _pyramidProvider;
+		}
+
+		if (MaxProjectionUtils.MaxProjectionKeys.Contains(optionalKey))
+		{
+			return _source.GetOptionalData(optionalKey);
+		}
+
+		if (optionalKey == "AlignmentResults")
+		{
+			return _source.GetOptionalData(optionalKey);
+		}
+
+		// Keys not listed here are dropped, since other source data may no longer match the
+		// corrected images.
+		return null;
+	}
 }
-
-/// <summary>
-/// Record equality lets identical source and factors map to the same result.
-/// </summary>
-internal record ComputeShadingCorrectedImageTaskId(BaseUniqueId GetSourceImageId, Quad2D? CorrectionFactors) : BaseUniqueId;
-
-public partial class ComputeShadingCorrectionWeightImageTask : ITask
-{
-    /// <summary>
-    /// No prerequisites; its id depends only on the size and factors, so tiles with matching values
-    /// share one weight image.
-    /// </summary>
-    public ComputeShadingCorrectionWeightImageTask(Vector2I imageSize, Quad2D? correctionFactors)
-    {
-        _imageSize = imageSize;
-        _correctionFactors = correctionFactors;
-
-        Id = new ComputeShadingCorrectionWeightImageTaskId(imageSize, correctionFactors);
-    }
-
-    public BaseUniqueId Id { get; }
-    public IImmutableList<ITask> Prerequisites => ImmutableList<ITask>.Empty;
-
-    private readonly Vector2I _imageSize;
-    private readonly Quad2D? _correctionFactors;
-}
-
-internal record ComputeShadingCorrectionWeightImageTaskId(Vector2I ImageSize, Quad2D? CorrectionFactors) : BaseUniqueId;

@@ -1,35 +1,55 @@
+using ImageIO.Models;
+using ImageIO.Models.DatasetSize;
+using ImageIO.Services.ImageProviders;
+using SoftwareCommon.Models.Core;
+using SoftwareCommon.Models.Math;
 using SoftwareCommon.Models.Tasks;
+using SoftwareCommon.Services;
 using SoftwareCommon.Services.MemoryManager;
 using SoftwareCommon.Services.MemoryManager.Models;
+using SoftwareCommon.Utilities.Tasks;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Immutable;
-using System.Runtime.InteropServices;
+using System.Text.Json;
 using System.Threading;
 
 namespace ShadingCorrectionStep.Services.ShadingCorrectedImageProvider;
 
-public partial class ComputeShadingCorrectedImageTask
+public partial class ComputeShadingCorrectedImageTask : ITask
 {
     /// <summary>
-    /// Scales each pixel's signal above the dark offset by its weight; the dark offset itself is
-    /// kept, and the result is rounded and clamped to 16 bits.
+    /// Builds the correction as two prerequisites, a weight image and the source image; their order
+    /// in Prerequisites must match the indexes read in Execute.
     /// </summary>
-    private void ApplyCorrectionU16(float[] weight, byte[] image, byte[] corrected)
+    public ComputeShadingCorrectedImageTask(IImageProvider source, DatasetPosition datasetPosition, Quad2D? correctionFactors)
     {
-        var darkOffset = (float)_sourceImageMetadata.DarkOffset!.Value;
-        var source = MemoryMarshal.Cast<byte, ushort>(image.AsSpan());
-        var target = MemoryMarshal.Cast<byte, ushort>(corrected.AsSpan());
-        for (var i = 0; i < source.Length; i++)
-        {
-            target[i] = (ushort)Math.Clamp(MathF.Round((source[i] - darkOffset) * weight[i] + darkOffset), 0, ushort.MaxValue);
-        }
-    }
-}
+        var getSourceImageTask = source.GetImage(datasetPosition) ?? throw new ArgumentException("Source image provider does not have an image at the given position.", nameof(source));
+        // The null-forgiving operator only silences the compiler; the explicit check below still
+        // runs.
+        _sourceImageMetadata = source.GetImageMetadata(datasetPosition)!;
 
-public partial class ComputeShadingCorrectionWeightImageTask
-{
+        if (_sourceImageMetadata == null)
+            throw new ArgumentException("Source image provider does not have metadata for the given position.", nameof(source));
+
+        // The weight image depends only on image size and factors, so its task id is shared by
+        // every tile with the same size and factors.
+        var ComputeCorrectionWeightImageTask = new ComputeShadingCorrectionWeightImageTask((Vector2I)(_sourceImageMetadata.ImageSize.Width, _sourceImageMetadata.ImageSize.Height), correctionFactors);
+
+        // The id combines the source image id with the factors, so changing the factors yields a
+        // distinct result.
+        Id = new ComputeShadingCorrectedImageTaskId(getSourceImageTask.Id, correctionFactors);
+
+        Prerequisites = ImmutableList.Create<ITask>(ComputeCorrectionWeightImageTask, getSourceImageTask);
+    }
+
+    public BaseUniqueId Id { get; }
+    public IImmutableList<ITask> Prerequisites { get; }
+
+
     /// <summary>
-    /// The weight of each pixel is the inverse of the shading factor there (1 without factors).
+    /// Fails when the metadata has no dark offset, and throws for any pixel format other than two
+    /// bytes per pixel.
     /// </summary>
     public TaskResult Execute(
         IImmutableList<DetailedTaskResult> prerequisitesResults,
@@ -37,21 +57,61 @@ public partial class ComputeShadingCorrectionWeightImageTask
         MemoryManager memoryManager,
         CancellationToken cancellationToken)
     {
-        var length = _imageSize.X * _imageSize.Y;
-        memoryManager.AllocateData(Id, length * sizeof(float), CacheBehavior.PreferCache);
-        var weight = new float[length];
-        if (_correctionFactors is not { } factors)
+        if (_sourceImageMetadata.DarkOffset is null)
+            return TaskResult.Failure("Cannot compute shading corrected image without dark offset information.");
+
+        // Index 0 is the weight image and index 1 the source image, in the order set by the
+        // constructor.
+        var weightTaskResult = prerequisitesResults[0];
+        var imageTaskResult = prerequisitesResults[1];
+
+        var weightData = (float[])weightTaskResult.Data!;
+        var imageData = (byte[])imageTaskResult.Data!;
+
+        // Reserves memory for the output, which is the same size as the source image, before
+        // allocating it.
+        memoryManager.AllocateData(Id, imageData.Length, TaskResultsUtils.GetMaxCacheBehavior(prerequisitesResults));
+
+        var correctedData = new byte[imageData.Length];
+        if (_sourceImageMetadata.ImageSize.BytesPerPixel == 2)
         {
-            Array.Fill(weight, 1f);
-            return TaskResult.Success(weight);
+            ApplyCorrectionU16(weightData, imageData, correctedData);
+        }
+        else
+        {
+            throw new NotSupportedException($"Unsupported bytes per pixel: {_sourceImageMetadata.ImageSize.BytesPerPixel}");
         }
 
-        factors.Evaluate(_imageSize, weight);
-        for (var i = 0; i < length; i++)
-        {
-            weight[i] = 1f / weight[i];
-        }
-
-        return TaskResult.Success(weight);
+        return TaskResult.Success(correctedData);
     }
+
+    private readonly ImageMetadata _sourceImageMetadata;
 }
+
+/// <summary>
+/// Record equality lets identical source and factors map to the same result.
+/// </summary>
+internal record ComputeShadingCorrectedImageTaskId(BaseUniqueId GetSourceImageId, Quad2D? CorrectionFactors) : BaseUniqueId;
+
+public partial class ComputeShadingCorrectionWeightImageTask : ITask
+{
+    /// <summary>
+    /// No prerequisites; its id depends only on the size and factors, so tiles with matching values
+    /// share one weight image.
+    /// </summary>
+    public ComputeShadingCorrectionWeightImageTask(Vector2I imageSize, Quad2D? correctionFactors)
+    {
+        _imageSize = imageSize;
+        _correctionFactors = correctionFactors;
+
+        Id = new ComputeShadingCorrectionWeightImageTaskId(imageSize, correctionFactors);
+    }
+
+    public BaseUniqueId Id { get; }
+    public IImmutableList<ITask> Prerequisites => ImmutableList<ITask>.Empty;
+
+    private readonly Vector2I _imageSize;
+    private readonly Quad2D? _correctionFactors;
+}
+
+internal record ComputeShadingCorrectionWeightImageTaskId(Vector2I ImageSize, Quad2D? CorrectionFactors) : BaseUniqueId;
