@@ -328,7 +328,7 @@ public class BlockStats
         // This is a running update of the mean and variance. The variance is turned back into a
         // sum of squared deviations so new values can be added to it. For data {2, 4} starting
         // empty, the mean goes 2 then 3, the sum goes 0 then 2, and Variance = 2 / 2 = 1.
-        var mar = Variance * Count;
+        var m2 = Variance * Count;
         for (int i = 0; i < data.Length; i++)
         {
             var delta = data[i] - Mean;
@@ -337,11 +337,11 @@ public class BlockStats
             // The divisor counts the samples seen so far, including this one. It has to be used
             // before Count is updated below.
             Mean += delta / (Count + i + 1);
-            mar += delta * (data[i] - Mean);
+            m2 += delta * (data[i] - Mean);
         }
         Count += data.Length;
         // For an empty span on an empty block this is 0 / 0, so Variance becomes NaN.
-        Variance = mar / Count;
+        Variance = m2 / Count;
     }
 
     /// <summary>Creates an empty histogram using the bounds as pre-determined dimensions.</summary>

@@ -121,20 +121,20 @@ public static class Constraints
         Xyz chunk = Xyz.Unit;
         // With no positive sample size, or any non-positive bound, the result is a 1x1x1 chunk.
         if (sampleBytes < 1 || !bounds.IsGtZero) return chunk;
-        var loWH = (double)bounds.X * bounds.Y;
+        var planeSamples = (double)bounds.X * bounds.Y;
         var lowChunk = ChunkBytesMin / sampleBytes;
         var sizeMax = ChunkBytesMax / sampleBytes;
         // The target is raised so that the total samples split into about ChunkCountWarning
         // chunks, but it stays within the byte maximum.
-        var target = (long)Clamp((loWH * bounds.Z) / ChunkCountWarning, Min(ChunkSamplesTarget, sizeMax), sizeMax);
+        var target = (long)Clamp((planeSamples * bounds.Z) / ChunkCountWarning, Min(ChunkSamplesTarget, sizeMax), sizeMax);
 
         // Flat mode needs a narrow width and a whole volume that fits under the allocation limit.
         if (allowFlatMode && bounds.X <= FlatModeWidthMax
-            && loWH * bounds.Z * sampleBytes <= AllocationWarning)
+            && planeSamples * bounds.Z * sampleBytes <= AllocationWarning)
         {
             // A whole plane is used as one chunk when it fits the byte limits and is large enough,
             // or when there are few planes.
-            if (loWH >= lowChunk && loWH <= sizeMax && (loWH >= target / 4 || bounds.Z <= FlatModeSegmentWarning))
+            if (planeSamples >= lowChunk && planeSamples <= sizeMax && (planeSamples >= target / 4 || bounds.Z <= FlatModeSegmentWarning))
                 chunk = new(bounds.X, bounds.Y, 1); // entire plane fits
             else
             {
@@ -178,21 +178,21 @@ public static class Constraints
         {
             return segment != 1 && segment >= minimum ? segment : singular; // return factor if possible, otherwise useful default
         }
-        long bestScore = -1, scoreLimit = long.MaxValue, half = extent / 4;
+        long bestSegment = -1, bestRemainder = long.MaxValue, half = extent / 4;
         segment = Min((extent + half) / 2, maximum); // begin above the midpoint and count down
         // If no exact factor is found, the first power of 2 whose remainder is at most a quarter
         // of the extent is returned. Failing that, the size with the smallest remainder is
         // returned. This is -1 only when no size down to the lower limit was tried.
         for (; segment >= low; --segment)
         {
-            var amod = extent % segment;
+            var remainder = extent % segment;
             // prefer power-of-2 sizes with a small remainder, otherwise the size with the smallest remainder
-            if (amod <= half && System.Numerics.BitOperations.IsPow2(segment)) return segment; // BitOperations.IsPow2: 1 is true
-            if (amod >= scoreLimit) continue;
-            bestScore = segment;
-            scoreLimit = amod;
+            if (remainder <= half && System.Numerics.BitOperations.IsPow2(segment)) return segment; // BitOperations.IsPow2: 1 is true
+            if (remainder >= bestRemainder) continue;
+            bestSegment = segment;
+            bestRemainder = remainder;
         }
-        return bestScore;
+        return bestSegment;
     }
 
     /// <summary> Naively finds a good block split for oversized volumes. </summary>

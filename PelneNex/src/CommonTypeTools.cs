@@ -168,21 +168,21 @@ public static class CommonTypeTools
         else if (bitCount < 1 || bitCount > 15)
         {
             // Bitset types may reach 16 * 1024 bits. Unsigned types stop at 1024.
-            if (!long.IsPow2(bitCount) || bitCount > 1024 * (typeChar == 'b' ? 16 : 1)) return false;
+            if (!long.IsPow2(bitCount) || bitCount > 1024 * (typeChar == CommonTypeTools.BitsetCode ? 16 : 1)) return false;
         }
 
         // By default the code falls in the packed group (64), with the type index in bits 3 and 4.
         // u8 encodes to 64, which decodes back as 8 unsigned bits.
-        long lowBit = 64, middleBits = standardIdx << 3, valueSize = (bitCount.Log2Ceiling() - 3);
+        long groupBits = 64, middleBits = standardIdx << 3, valueSize = (bitCount.Log2Ceiling() - 3);
         if (bitCount > 1024) // use smallest size selector and 2^11 bits to produce larger bounds (1Kb * 2^value)
         {
-            lowBit = 32;
+            groupBits = 32;
             middleBits = 0;
             valueSize = (bitCount.Log2Ceiling() - 11) << 3;
         }
         else if (bitCount < 16 && bitCount != 8) // use 4 low position bits to represent fewer bit counts
         {
-            lowBit = 32;
+            groupBits = 32;
             middleBits = standardIdx << 4;
             valueSize = bitCount;
         }
@@ -192,11 +192,11 @@ public static class CommonTypeTools
             // 64-bit in bit 0. "f32,f32" encodes to 96 | 2 | 0 = 98, which decodes back as f32
             // with arity 2.
             if (bitCount != 32 && bitCount != 64) return false;
-            lowBit = 96;
+            groupBits = 96;
             middleBits = ((arity - 2) << 2) | ((standardIdx & 0x1) << 1);
             valueSize = (bitCount == 64 ? 1 : 0);
         }
-        code = (CommonType)(lowBit | middleBits | valueSize);
+        code = (CommonType)(groupBits | middleBits | valueSize);
         return true;
     }
 

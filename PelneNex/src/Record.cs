@@ -90,7 +90,7 @@ namespace PelneNex
         /// <summary>
         /// Checks if the record version is valid for this library.
         /// </summary>
-        public bool IsValidVersion => this.Version.Type == 4;
+        public bool IsValidVersion => this.Version.Type == Constants.CurrentVersion;
 
         /// <summary>
         /// Checks if the record identifiers are one of the 4 types of acceptable records.
@@ -122,19 +122,19 @@ namespace PelneNex
         /// <summary>
         /// Determines if the source file container requires this package record to begin with a Record header entry.
         /// </summary>
-        public bool IsContainerHeaderRequired => (this.Version.Flags & 8192) != 0;
+        public bool IsContainerHeaderRequired => (this.Version.Flags & (ushort)FileFormat.VersionFlags.ContainerHeader) != 0;
         /// <summary>
         /// Determines if the source file container requires this package record to end with a Record footer entry.
         /// </summary>
-        public bool IsContainerFooterRequired => (this.Version.Flags & 16384) != 0;
+        public bool IsContainerFooterRequired => (this.Version.Flags & (ushort)FileFormat.VersionFlags.ContainerFooter) != 0;
         /// <summary>
         /// Determines if a Record header was written at the start of the data for this package.
         /// </summary>
-        public bool IsPackageHeaderRequired => (this.Version.Flags & 2048) != 0;
+        public bool IsPackageHeaderRequired => (this.Version.Flags & (ushort)FileFormat.VersionFlags.PackageHeader) != 0;
         /// <summary>
         /// Determines if a Record footer will be written at the end of the data for this package.
         /// </summary>
-        public bool IsPackageFooterRequired => (this.Version.Flags & 4096) != 0;
+        public bool IsPackageFooterRequired => (this.Version.Flags & (ushort)FileFormat.VersionFlags.PackageFooter) != 0;
 
         /// <summary>
         /// Checks if this package is an expected container header or node index entry.
@@ -153,13 +153,13 @@ namespace PelneNex
         /// <summary>
         /// Constructs a package record.
         /// </summary>
-        public Record(Common.FourCC constant, ushort contentType, long id, long link, long contentBytes, Common.FourCC compression = default, long uncompressed = 0)
+        public Record(Common.FourCC marker, ushort contentType, long id, long link, long contentBytes, Common.FourCC compression = default, long uncompressed = 0)
         {
             // Flags 30720 = 2048 + 4096 + 8192 + 16384, which sets all four header and footer
             // requirement bits. Bit 1 is clear, so the record is not tombstoned. Version type 4 is
             // the only type IsValidVersion accepts.
-            this.Version = new Common.Control64(constant, (ushort)30720, (ushort)4);
-            this.Content = new Common.Control64(compression, (ushort)0, contentType);
+            this.Version = new Common.Control64(marker, (ushort)Constants.VersionFlagsDefault, Constants.CurrentVersion);
+            this.Content = new Common.Control64(compression, 0, contentType);
             this.ContentBytes = contentBytes;
             // Uncompressed is forced to 0 when there is no codec, so ContentBytesUncompressed
             // falls back to ContentBytes.
@@ -186,7 +186,7 @@ namespace PelneNex
 
         public bool IsRecordType(Common.FourCC type)
         {
-            return (uint)Version.Codec == (uint)type && Version.Type == 4;
+            return (uint)Version.Codec == (uint)type && Version.Type == Constants.CurrentVersion;
         }
     }
 }

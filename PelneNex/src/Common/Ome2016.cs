@@ -73,7 +73,7 @@ namespace PelneNex.Common
 				L($@"             />");
 			}
 			if (startPage.HasValue)
-				L($@"    <TiffData IFD=""{startPage}"" PlaneCount=""{(long)size.Z * sizeT * channels.Length}"" />");
+				L($@"    <TiffData IFD=""{startPage}"" PlaneCount=""{size.Z * sizeT * channels.Length}"" />");
 			else
 				L($@"    <TiffData />");
 			L(@"  </Pixels>");

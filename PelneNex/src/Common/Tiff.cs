@@ -110,25 +110,25 @@ namespace PelneNex.Common
 			/// <summary>
 			/// Tags are in ascending order, which TIFF requires within a directory.
 			/// </summary>
-			[FieldOffset(8 + 0 * 20)] private Entry SubFileType;
-			[FieldOffset(8 + 1 * 20)] private Entry ImageWidth;
-			[FieldOffset(8 + 2 * 20)] private Entry ImageLength;
-			[FieldOffset(8 + 3 * 20)] private Entry BitsPerSample;
-			[FieldOffset(8 + 4 * 20)] private Entry Compression;
-			[FieldOffset(8 + 5 * 20)] private Entry PhotometricInterpretation;
-			[FieldOffset(8 + 6 * 20)] private Entry ImageDescription;
-			[FieldOffset(8 + 7 * 20)] private Entry SamplesPerPixel;
-			[FieldOffset(8 + 8 * 20)] private Entry Software;
-			[FieldOffset(8 + 9 * 20)] private Entry TileWidth;
-			[FieldOffset(8 + 10 * 20)] private Entry TileLength;
-			[FieldOffset(8 + 11 * 20)] private Entry TileOffsets;
-			[FieldOffset(8 + 12 * 20)] private Entry TileByteCounts;
-			[FieldOffset(8 + 13 * 20)] private Entry SubIfd;
-			[FieldOffset(8 + 14 * 20)] private Entry SampleFormat;
-			[FieldOffset(8 + 15 * 20)] private Entry ImageDepth;
-			[FieldOffset(8 + 16 * 20)] private Entry TileDepth;
-			[FieldOffset(8 + 17 * 20)] public long NextDirectory;
-			public const int SizeOf = 8 + 17 * 20 + 8;
+			[FieldOffset(8 + 0 * Entry.SizeOf)] private Entry SubFileType;
+			[FieldOffset(8 + 1 * Entry.SizeOf)] private Entry ImageWidth;
+			[FieldOffset(8 + 2 * Entry.SizeOf)] private Entry ImageLength;
+			[FieldOffset(8 + 3 * Entry.SizeOf)] private Entry BitsPerSample;
+			[FieldOffset(8 + 4 * Entry.SizeOf)] private Entry Compression;
+			[FieldOffset(8 + 5 * Entry.SizeOf)] private Entry PhotometricInterpretation;
+			[FieldOffset(8 + 6 * Entry.SizeOf)] private Entry ImageDescription;
+			[FieldOffset(8 + 7 * Entry.SizeOf)] private Entry SamplesPerPixel;
+			[FieldOffset(8 + 8 * Entry.SizeOf)] private Entry Software;
+			[FieldOffset(8 + 9 * Entry.SizeOf)] private Entry TileWidth;
+			[FieldOffset(8 + 10 * Entry.SizeOf)] private Entry TileLength;
+			[FieldOffset(8 + 11 * Entry.SizeOf)] private Entry TileOffsets;
+			[FieldOffset(8 + 12 * Entry.SizeOf)] private Entry TileByteCounts;
+			[FieldOffset(8 + 13 * Entry.SizeOf)] private Entry SubIfd;
+			[FieldOffset(8 + 14 * Entry.SizeOf)] private Entry SampleFormat;
+			[FieldOffset(8 + 15 * Entry.SizeOf)] private Entry ImageDepth;
+			[FieldOffset(8 + 16 * Entry.SizeOf)] private Entry TileDepth;
+			[FieldOffset(8 + 17 * Entry.SizeOf)] public long NextDirectory;
+			public const int SizeOf = 8 + 17 * Entry.SizeOf + 8;
 
 			public Directory(Xyz size, Xyz block, long sampleBytes, bool isFloat, bool isCompressed)
 			{

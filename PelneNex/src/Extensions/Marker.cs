@@ -86,19 +86,19 @@ namespace PelneNex.Extensions
 				.Append($" \"{Keys.Group}\": {Group.ToString(CultureInfo.InvariantCulture)},");
 			// Each property is appended with a trailing comma, or as nothing when null, empty or
 			// 1000 characters or longer; values are inserted with JSON string escaping.
-			Be(Keys.MarkerId, MarkerId);
-			Be(Keys.MarkerName, MarkerName);
-			Be(Keys.MarkerCode, MarkerCode);
-			Be(Keys.MarkerColor, MarkerColor);
-			Be(Keys.DyeId, DyeId);
-			Be(Keys.DyeName, DyeName);
-			Be(Keys.TargetId, TargetId);
-			Be(Keys.TargetName, TargetName);
-			Be(Keys.TargetCode, TargetCode);
+			AppendProperty(Keys.MarkerId, MarkerId);
+			AppendProperty(Keys.MarkerName, MarkerName);
+			AppendProperty(Keys.MarkerCode, MarkerCode);
+			AppendProperty(Keys.MarkerColor, MarkerColor);
+			AppendProperty(Keys.DyeId, DyeId);
+			AppendProperty(Keys.DyeName, DyeName);
+			AppendProperty(Keys.TargetId, TargetId);
+			AppendProperty(Keys.TargetName, TargetName);
+			AppendProperty(Keys.TargetCode, TargetCode);
 			// Extras are raw JSON name-value pairs; empty or over-long ones are dropped, the rest
 			// get the same trailing comma as the named properties.
-			foreach (string group in Extras.Where(i => IsOk(i)))
-				sb.Append(' ').Append(group).Append(',');
+			foreach (string extra in Extras.Where(i => IsOk(i)))
+				sb.Append(' ').Append(extra).Append(',');
 			// The last character is always a comma here, because group is always written, so
 			// replacing it with a brace closes the object without a dangling comma.
 			sb[^1] = '}';
@@ -108,7 +108,7 @@ namespace PelneNex.Extensions
 			series.Extras = (series.Extras ?? System.Array.Empty<string>()).Append(markerInfo).ToArray();
 
 			// Conditionally appends the property if its value is usable.
-			void Be(string key, string? value) => sb.Append(IsOk(value) ? $" \"{key}\": \"{JsonEncodedText.Encode(value!)}\"," : "");
+			void AppendProperty(string key, string? value) => sb.Append(IsOk(value) ? $" \"{key}\": \"{JsonEncodedText.Encode(value!)}\"," : "");
 		}
 
 		/// <summary>

@@ -127,8 +127,7 @@ namespace PelneNex.Reading
                 // the real modifier.
                 if (IsPackaged(key))
                 {
-                    var buffer = ReadPackage(value.GetInt64());
-                    return Encoding.UTF8.GetString(buffer);
+                    return Encoding.UTF8.GetString(ReadPackage(value.GetInt64()));
                 }
 
                 return value.GetString() ?? fallback;
@@ -142,8 +141,7 @@ namespace PelneNex.Reading
             {
                 if (IsPackaged(key))
                 {
-                    var buffer = ReadPackage(value.GetInt64());
-                    return new ReaderJsonObject(Encoding.UTF8.GetString(buffer), ReadPackage);
+                    return new ReaderJsonObject(Encoding.UTF8.GetString(ReadPackage(value.GetInt64())), ReadPackage);
                 }
 
                 return new ReaderJsonObject(value, ReadPackage);
@@ -235,8 +233,7 @@ namespace PelneNex.Reading
             }
             else if (IsPackaged(key))
             {
-                var result = GetStringArray(value.GetInt64());
-                return result.Select(i => new ReaderJsonObject(i, ReadPackage)).ToArray();
+                return GetStringArray(value.GetInt64()).Select(i => new ReaderJsonObject(i, ReadPackage)).ToArray();
             }
             else
             {

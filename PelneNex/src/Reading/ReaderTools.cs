@@ -52,9 +52,9 @@ namespace PelneNex.Reading
 
             var pairs = new List<(long position, Record record)>();
 
-            if (archiveRecord.IsRecordType(Constants.AIVI) && recordAddress >= 48)
+            if (archiveRecord.IsRecordType(Constants.AIVI) && recordAddress >= Record.SizeOf)
             {
-                stream.Position = recordAddress - 48;
+                stream.Position = recordAddress - Record.SizeOf;
                 var preRecord = stream.ReadStruct<Record>();
                 if (preRecord.IsRecordType(Constants.IVIA))
                     pairs.Add((recordAddress, preRecord));
@@ -64,7 +64,7 @@ namespace PelneNex.Reading
             {
                 pairs.Add((recordAddress, archiveRecord));
 
-                stream.Position = recordAddress += 48;
+                stream.Position = recordAddress += Record.SizeOf;
                 archiveRecord = recordAddress + 96 > stream.Length
                     ? default : stream.ReadStruct<Record>();
             }
@@ -73,8 +73,8 @@ namespace PelneNex.Reading
 
             while (MoveToPreviousArchive())
             {
-                stream.Position = Math.Max(0, recordAddress -= 48);
-                archiveRecord = recordAddress < 48
+                stream.Position = Math.Max(0, recordAddress -= Record.SizeOf);
+                archiveRecord = recordAddress < Record.SizeOf
                     ? default : stream.ReadStruct<Record>();
 
                 if (archiveRecord.IsRecordType(Constants.IVIA))
@@ -90,7 +90,7 @@ namespace PelneNex.Reading
 
                 if (archiveRecord.IsRecordType(Constants.AIVI) && IsValidContentBytes(stream, recordAddress, archiveRecord))
                 {
-                    stream.Position = recordAddress += 48 + archiveRecord.ContentBytes;
+                    stream.Position = recordAddress += Record.SizeOf + archiveRecord.ContentBytes;
                     archiveRecord = stream.ReadStruct<Record>();
                     return true;
                 }
@@ -99,7 +99,7 @@ namespace PelneNex.Reading
                 if (error == null && index.Any())
                 {
                     var (position, record) = index.OrderBy(i => i.position).Last();
-                    stream.Position = recordAddress = position + record.ContentBytes + (archiveRecord.IsPackageFooterRequired ? 48 : 0);
+                    stream.Position = recordAddress = position + record.ContentBytes + (archiveRecord.IsPackageFooterRequired ? Record.SizeOf : 0);
                     archiveRecord = stream.ReadStruct<Record>();
                     return true;
                 }
@@ -114,7 +114,7 @@ namespace PelneNex.Reading
 
                 if (archiveRecord.IsRecordType(Constants.IVIA) && IsValidContentBytes(stream, recordAddress, archiveRecord))
                 {
-                    stream.Position = recordAddress -= archiveRecord.ContentBytes + 48;
+                    stream.Position = recordAddress -= archiveRecord.ContentBytes + Record.SizeOf;
                     archiveRecord = stream.ReadStruct<Record>();
                     return true;
                 }
@@ -122,7 +122,7 @@ namespace PelneNex.Reading
                 var (index, error, _) = GetArchiveIndex(stream, recordAddress, archiveRecord, false);
                 if (error == null && index.Any())
                 {
-                    stream.Position = recordAddress = index.Min(i => i.position) - 48 * (archiveRecord.IsPackageHeaderRequired ? 2 : 1);
+                    stream.Position = recordAddress = index.Min(i => i.position) - Record.SizeOf * (archiveRecord.IsPackageHeaderRequired ? 2 : 1);
                     archiveRecord = stream.ReadStruct<Record>();
                     return true;
                 }
@@ -151,14 +151,14 @@ namespace PelneNex.Reading
 
             return _IterateArchive(stream, recordAddress
                                                         + (startRecord.IsRecordType(Constants.AIVI)
-                                                            ? 48
+                                                            ? Record.SizeOf
                                                             : (startRecord.IsRecordType(Constants.IVIA)
                                                                 ? -startRecord.ContentBytes
                                                                 : 0)));
 
             static IEnumerable<(long, Record)> _IterateArchive(Stream stream, long next)
             {
-                while (next >= 0 && next + 48 <= stream.Length)
+                while (next >= 0 && next + Record.SizeOf <= stream.Length)
                 {
                     stream.Position = next;
                     var record = stream.ReadStruct<Record>();
@@ -182,14 +182,14 @@ namespace PelneNex.Reading
 
             return _IterateArchive(stream, recordAddress
                                                         + (startRecord.IsRecordType(Constants.IVIA)
-                                                            ? -48
+                                                            ? -Record.SizeOf
                                                             : (startRecord.IsRecordType(Constants.AIVI)
                                                                 ? startRecord.ContentBytes
                                                                 : 0)));
 
             static IEnumerable<(long, Record)> _IterateArchive(Stream stream, long next)
             {
-                while (next >= 0 && next + 48 <= stream.Length)
+                while (next >= 0 && next + Record.SizeOf <= stream.Length)
                 {
                     stream.Position = next;
                     var record = stream.ReadStruct<Record>();
@@ -233,13 +233,13 @@ namespace PelneNex.Reading
             {
                 if (startRecord.IsContainerHeaderRequired && startRecord.ContentBytes > 0)
                 {
-                    var preAddress = recordAddress - (48 + startRecord.ContentBytes);
+                    var preAddress = recordAddress - (Record.SizeOf + startRecord.ContentBytes);
                     var preBytes = preAddress < 0 ? startRecord.ContentBytes : stream.Read64From(preAddress + 16);
                     if (preBytes != startRecord.ContentBytes)
                         warnings.Add($"Bralelor archive size of {startRecord.ContentBytes} in footer does not match size of {preBytes} in header.");
                 }
 
-                recordAddress -= 48;
+                recordAddress -= Record.SizeOf;
                 stream.Position = recordAddress;
                 startRecord = stream.ReadStruct<Record>();
             }
@@ -272,7 +272,7 @@ namespace PelneNex.Reading
 
             if (error == null)
             {
-                var indexTargetAddress = recordAddress + (startRecord.IsHeader ? 48 : -startRecord.ContentBytes);
+                var indexTargetAddress = recordAddress + (startRecord.IsHeader ? Record.SizeOf : -startRecord.ContentBytes);
                 var content = ReadContent(startRecord, stream, indexTargetAddress);
 
                 if (content == null || content.Length == 0)
@@ -432,10 +432,10 @@ namespace PelneNex.Reading
                 return "Bralelor archive index building requires that either package headers or footers exist.";
 
             if (startRecord.IsRecordType(Constants.AIVI))
-                recordAddress += startRecord.IsPackageHeaderRequired ? 48 : startRecord.ContentBytes;
+                recordAddress += startRecord.IsPackageHeaderRequired ? Record.SizeOf : startRecord.ContentBytes;
 
             if (startRecord.IsRecordType(Constants.IVIA))
-                recordAddress -= startRecord.IsPackageFooterRequired ? 48 : startRecord.ContentBytes;
+                recordAddress -= startRecord.IsPackageFooterRequired ? Record.SizeOf : startRecord.ContentBytes;
 
             stream.Position = recordAddress;
             startRecord = stream.ReadStruct<Record>();
@@ -457,7 +457,7 @@ namespace PelneNex.Reading
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public static bool IsValidContentBytes(Stream stream, long recordAddress, Record record)
         {
-            var size = 48 + (record.IsHeader ? record.ContentBytes : 0);
+            var size = Record.SizeOf + (record.IsHeader ? record.ContentBytes : 0);
 
             if (record.ContentBytes < 0
                 || stream == null
@@ -475,11 +475,11 @@ namespace PelneNex.Reading
 
             if (record.IsHeader)
             {
-                recordAddress += 48 + record.ContentBytes;
+                recordAddress += Record.SizeOf + record.ContentBytes;
 
                 if (footer)
                 {
-                    var footerBytes = recordAddress + 48 <= stream.Length
+                    var footerBytes = recordAddress + Record.SizeOf <= stream.Length
                                         ? (long?)stream.Read64From(recordAddress + 16)
                                         : null;
                     return footerBytes == record.ContentBytes || footerBytes == -1;
@@ -492,7 +492,7 @@ namespace PelneNex.Reading
             {
                 if (footer)
                 {
-                    recordAddress -= 48 + record.ContentBytes;
+                    recordAddress -= Record.SizeOf + record.ContentBytes;
                     var headerBytes = recordAddress < 0 ? (long?)null : stream.Read64From(recordAddress + 16);
                     return headerBytes == record.ContentBytes || headerBytes == -1;
                 }
@@ -559,7 +559,7 @@ namespace PelneNex.Reading
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         internal static IEnumerable<long> GetBackwardSearchIndicies(long size, bool backward)
         {
-            size -= 48;
+            size -= Record.SizeOf;
             for (int searchExponent = 2; searchExponent <= size.Log2(); searchExponent++)
             {
                 var position = ((long)Math.Pow(2, searchExponent) / 8) * 8;

@@ -202,7 +202,7 @@ namespace PelneNex.Writing
         private void WriteStoreBinary(Context cx, bool zeroedData)
         {
             var channels = cx.Viewer.Channels;
-            var metadataFoundCount = 0L;
+            var seriesCount = 0L;
             var remainingDataNeeded = 0L;
             for (var c = 0; c < channels.Length; c++)
             {
@@ -210,27 +210,27 @@ namespace PelneNex.Writing
                 {
                     if (cx.SeriesIds[c][l] > 0)
                     {
-                        metadataFoundCount++;
+                        seriesCount++;
                         var s = channels[c].Levels[l];
-                        // The name totalBytes actually holds a count of blocks across all volumes.
+                        // totalBlocks is the count of blocks across all volumes.
                         // For example, Length 3 with BlockCount 4 gives 12 blocks.
-                        var totalBytes = checked(s.Length * s.BlockCount);
+                        var totalBlocks = checked(s.Length * s.BlockCount);
                         // Within the region, each series stores all voxel blocks followed by all
                         // stats blocks. For example, 12 blocks of 4096 bytes put StatsOffset at
                         // BlockOffset + 49152.
                         this.Series[cx.SeriesIds[c][l]] = (
                             checked(this.BaseStream.Position + remainingDataNeeded),
-                            checked(this.BaseStream.Position + remainingDataNeeded + checked(totalBytes * s.BlockBytes)),
+                            checked(this.BaseStream.Position + remainingDataNeeded + checked(totalBlocks * s.BlockBytes)),
                             s.BlockBytes,
-                            totalBytes,
+                            totalBlocks,
                             s.BinCount);
-                        remainingDataNeeded = checked(remainingDataNeeded + (totalBytes * s.BlockBytes));
-                        remainingDataNeeded = checked(remainingDataNeeded + (totalBytes * BlockStats.GetSerializedSize(s.BinCount)));
+                        remainingDataNeeded = checked(remainingDataNeeded + (totalBlocks * s.BlockBytes));
+                        remainingDataNeeded = checked(remainingDataNeeded + (totalBlocks * BlockStats.GetSerializedSize(s.BinCount)));
                     }
                 }
             }
-            var offsets = new long[5];
-            offsets[0] = this.BaseStream.Position;
+            var offsets = new long[Constants.StoreSectionCount];
+            offsets[Constants.StoreSection_Data] = this.BaseStream.Position;
             if (zeroedData)
             {
                 // Zero-filling writes 8 KiB chunks. Subtracting a full buffer length on the last
@@ -245,7 +245,7 @@ namespace PelneNex.Writing
             }
             // Seeking skips the region when it is not zero-filled, and the following tables land
             // after it either way.
-            this.BaseStream.Position = checked(offsets[0] + remainingDataNeeded);
+            this.BaseStream.Position = checked(offsets[Constants.StoreSection_Data] + remainingDataNeeded);
 
             cx.TableOffsets = new long[channels.Length][];
             for (var c = 0; c < channels.Length; c++)
@@ -282,7 +282,7 @@ namespace PelneNex.Writing
                     }
                 }
             }
-            offsets[1] = this.BaseStream.Position;
+            offsets[Constants.StoreSection_Volumes] = this.BaseStream.Position;
             for (var c = 0; c < channels.Length; c++)
             {
                 for (var l = 0; l < channels[c].Levels.Length; l++)
@@ -307,7 +307,7 @@ namespace PelneNex.Writing
                     }
                 }
             }
-            offsets[2] = this.BaseStream.Position;
+            offsets[Constants.StoreSection_Series] = this.BaseStream.Position;
             for (var c = 0; c < channels.Length; c++)
             {
                 for (var l = 0; l < channels[c].Levels.Length; l++)
@@ -315,19 +315,19 @@ namespace PelneNex.Writing
                     if (cx.SeriesIds[c][l] > 0)
                     {
                         var s = channels[c].Levels[l];
-                        WriterTools.WriteStoreSeries(BaseStream, s, s.Length, cx.SeriesIds[c][l], (FourCC)0u, (FourCC)0u);
+                        WriterTools.WriteStoreSeries(BaseStream, s, s.Length, cx.SeriesIds[c][l], 0u, 0u);
                     }
                 }
             }
             // Trailer layout: the negated region start, the number of series, then five section
             // offsets relative to offsets[0]. The first of these offsets is always 0.
-            offsets[3] = this.BaseStream.Position;
-            this.BaseStream.Write64(checked(0 - offsets[0]));
-            this.BaseStream.Write64(metadataFoundCount);
-            offsets[4] = this.BaseStream.Position;
+            offsets[Constants.StoreSection_Fixed] = this.BaseStream.Position;
+            this.BaseStream.Write64(checked(0 - offsets[Constants.StoreSection_Data]));
+            this.BaseStream.Write64(seriesCount);
+            offsets[Constants.StoreSection_Index] = this.BaseStream.Position;
             for (var i = 0; i < offsets.Length; i++)
             {
-                this.BaseStream.Write64(checked(offsets[i] - offsets[0]));
+                this.BaseStream.Write64(checked(offsets[i] - offsets[Constants.StoreSection_Data]));
             }
         }
 
@@ -457,7 +457,7 @@ namespace PelneNex.Writing
                 {
                     WriterTools.WriteSeriesJson(BaseStream, series, cx.SeriesIds[ic][0], cx.ViewerId, 0, cx.TableOffsets[ic][0], cx.OffsetOrigin, cx.StoreBinaryId);
                 }
-                var groupSeen = 0L;
+                var pyramidGroupId = 0L;
                 for (var l = 1; l < cx.SeriesIds[ic].Length; l++)
                 {
                     if (cx.SeriesIds[ic][l] != 0)
@@ -465,14 +465,14 @@ namespace PelneNex.Writing
                         // The "pyramid" group is created only once the first extra level is found,
                         // and it is parented to the level 0 series. Channels with a single level
                         // get no group.
-                        if (groupSeen == 0)
+                        if (pyramidGroupId == 0)
                         {
-                            groupSeen = this.WriteGroup("pyramid", cx.SeriesIds[ic][0], null);
+                            pyramidGroupId = this.WriteGroup("pyramid", cx.SeriesIds[ic][0], null);
                         }
                         series = cx.Viewer.Channels[ic].Levels[l];
-                        using (Package(PackageType.Series, cx.SeriesIds[ic][l], groupSeen))
+                        using (Package(PackageType.Series, cx.SeriesIds[ic][l], pyramidGroupId))
                         {
-                            WriterTools.WriteSeriesJson(BaseStream, series, cx.SeriesIds[ic][l], groupSeen, l, cx.TableOffsets[ic][l], cx.OffsetOrigin, cx.StoreBinaryId);
+                            WriterTools.WriteSeriesJson(BaseStream, series, cx.SeriesIds[ic][l], pyramidGroupId, l, cx.TableOffsets[ic][l], cx.OffsetOrigin, cx.StoreBinaryId);
                         }
                     }
                 }

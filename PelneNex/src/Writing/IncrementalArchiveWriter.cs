@@ -75,8 +75,8 @@ public sealed class IncrementalArchiveWriter : IArchiveWriter, IWriterToolsCallb
 		}
 		public (long, long) FindTableValues(Stream stream, long block, bool stats)
 		{
-			var t1 = stats ? 2 : 0;
-			var t2 = stats ? 3 : 1;
+			var addressTable = stats ? Constants.StoreTable_StatsOffsets : Constants.StoreTable_Offsets;
+			var sizeTable = stats ? Constants.StoreTable_StatsByteCounts : Constants.StoreTable_ByteCounts;
 			Series.CheckTotalBlockIndex(block, "block");
 			var volume = block / Series.BlockCount; block %= Series.BlockCount;
 			var (s, e) = GetStores(volume);
@@ -86,8 +86,8 @@ public sealed class IncrementalArchiveWriter : IArchiveWriter, IWriterToolsCallb
 				if (Stores[i] != null)
 				{
 					var (c, d) = Stores[i]!.GetLocalIndexes(SeriesId, volume);
-					var addr = Stores[i]!.FindTableValue(stream, c, d, t2, block, Series.BlockCount);
-					if (addr != 0) return (Stores[i]!.FindTableValue(stream, c, d, t1, block, Series.BlockCount), addr);
+					var addr = Stores[i]!.FindTableValue(stream, c, d, sizeTable, block, Series.BlockCount);
+					if (addr != 0) return (Stores[i]!.FindTableValue(stream, c, d, addressTable, block, Series.BlockCount), addr);
 				}
 			return default;
 		}
@@ -145,8 +145,8 @@ public sealed class IncrementalArchiveWriter : IArchiveWriter, IWriterToolsCallb
 			TrimAndCheck(false);
 			var s = Writer.BaseStream;
 
-			var sections = new long[5];
-			sections[0] = Writer.ContentStart;
+			var sections = new long[Constants.StoreSectionCount];
+			sections[Constants.StoreSection_Data] = Writer.ContentStart;
 			// The tables go after the block data plus reservedBytes of slack, so later blocks up
 			// to that size can be appended without moving the tables; ReservedBytes reports what
 			// is left of that gap.
@@ -167,7 +167,7 @@ public sealed class IncrementalArchiveWriter : IArchiveWriter, IWriterToolsCallb
 					s.WriteArray(ActiveTables[cs][vs][3]);
 				}
 			}
-			sections[1] = s.Position;
+			sections[Constants.StoreSection_Volumes] = s.Position;
 
 			VolumeStructs = new long[TableBases.Length][];
 			for (var cs = 0; cs < TableBases.Length; ++cs)
@@ -180,15 +180,15 @@ public sealed class IncrementalArchiveWriter : IArchiveWriter, IWriterToolsCallb
 					// Each table is BlockCount longs, laid out in the order written above: voxel
 					// addresses, voxel sizes, stats addresses, stats sizes. With 64 blocks, len is
 					// 512 bytes and the stats address table starts 1024 bytes after the base.
-					var (ab, ae, vb, ve) = (TableBases[cs][vs], TableBases[cs][vs] + len, TableBases[cs][vs] + 2 * len, TableBases[cs][vs] + 3 * len);
-					var blocks = ActiveTables[cs][vs][1].Count(i => i != 0);
+					var (offsetsTable, byteCountsTable, statsOffsetsTable, statsByteCountsTable) = (TableBases[cs][vs], TableBases[cs][vs] + len, TableBases[cs][vs] + 2 * len, TableBases[cs][vs] + 3 * len);
+					var blocks = ActiveTables[cs][vs][Constants.StoreTable_ByteCounts].Count(i => i != 0);
 					WriterTools.WriteStoreVolume(
-						s, SeriesVolumes[cs][vs], (ab, ae, vb, ve),
+						s, SeriesVolumes[cs][vs], (offsetsTable, byteCountsTable, statsOffsetsTable, statsByteCountsTable),
 						Writer.IsVoxelsCompressed ? 0 : blocks, Writer.IsVoxelsCompressed ? blocks : 0, 0
 					);
 				}
 			}
-			sections[2] = s.Position;
+			sections[Constants.StoreSection_Series] = s.Position;
 
 			for (var cs = 0; cs < TableBases.Length; ++cs)
 			{
@@ -200,14 +200,14 @@ public sealed class IncrementalArchiveWriter : IArchiveWriter, IWriterToolsCallb
 				);
 			}
 
-			sections[3] = s.Position;
-			s.Write64(0 - sections[0]);
+			sections[Constants.StoreSection_Fixed] = s.Position;
+			s.Write64(0 - sections[Constants.StoreSection_Data]);
 			s.Write64(TableBases.Length);
-			sections[4] = s.Position;
+			sections[Constants.StoreSection_Index] = s.Position;
 			// Section offsets are written relative to the content start, so the first entry is
 			// always zero.
 			for (var cs = 0; cs < sections.Length; ++cs)
-				s.Write64(sections[cs] - sections[0]);
+				s.Write64(sections[cs] - sections[Constants.StoreSection_Data]);
 
 			// The binary package must be closed before its JSON package can be opened; Package
 			// throws while NextStart is negative.
@@ -225,7 +225,7 @@ public sealed class IncrementalArchiveWriter : IArchiveWriter, IWriterToolsCallb
 			Writer.BaseStream.SetLengthAndPosition(NextInsert);
 			// Re-enters the open state for the binary package: its content starts 48 bytes after
 			// the record offset, and the header is not rewritten.
-			Writer.NextStart = 0 - (offset + 48);
+			Writer.NextStart = 0 - (offset + Record.SizeOf);
 			Package = new PackageScope(Writer);
 			LastTableStart = -1;
 			TableBases = VolumeStructs = [];
@@ -246,8 +246,8 @@ public sealed class IncrementalArchiveWriter : IArchiveWriter, IWriterToolsCallb
 			// A new volume needs new tables, which only exist in memory, so a committed store has
 			// to be reopened; the stale on-disk tables are truncated by Reopen.
 			if (vs == -1) { vs = SeriesVolumes[cs].Count; SeriesVolumes[cs].Add(volume); ActiveTables[cs].Add([new long[len], new long[len], new long[len], new long[len]]); if (IsCommitted) Reopen(); }
-			if (voxels.Length > 0) WriteData(cs, vs, block, len, voxels, 0, 1);
-			if (stats.Length > 0) WriteData(cs, vs, block, len, stats, 2, 3);
+			if (voxels.Length > 0) WriteData(cs, vs, block, len, voxels, Constants.StoreTable_Offsets, Constants.StoreTable_ByteCounts);
+			if (stats.Length > 0) WriteData(cs, vs, block, len, stats, Constants.StoreTable_StatsOffsets, Constants.StoreTable_StatsByteCounts);
 		}
 		public void WriteData(int s, int v, long block, long len, ReadOnlySpan<byte> data, long addrTable, long sizeTable)
 		{
@@ -259,9 +259,9 @@ public sealed class IncrementalArchiveWriter : IArchiveWriter, IWriterToolsCallb
 			{
 				Writer.BaseStream.Write64To(ContentStart + TableBases[s][v] + (addrTable * len + block) * 8, NextInsert);
 				Writer.BaseStream.Write64To(ContentStart + TableBases[s][v] + (sizeTable * len + block) * 8, data.Length);
-				if (sizeTable == 1)
+				if (sizeTable == Constants.StoreTable_ByteCounts)
 				{
-					var items = ActiveTables[s][v][1].Count(i => i != 0);
+					var items = ActiveTables[s][v][Constants.StoreTable_ByteCounts].Count(i => i != 0);
 					// The block counts sit 24 and 32 bytes into the volume struct written by
 					// WriteStoreVolume, one for raw and one for compressed blocks.
 					Writer.BaseStream.Write64To(ContentStart + VolumeStructs[s][v] + 24, Writer.IsVoxelsCompressed ? 0 : items);
@@ -321,7 +321,7 @@ public sealed class IncrementalArchiveWriter : IArchiveWriter, IWriterToolsCallb
 			// An uncommitted scope leaves no finished package: NextStart is set back to the
 			// package start (content start minus the 48 header bytes) and Trim truncates
 			// everything written since.
-			if (Uncommitted) { Writer.NextStart = Writer.ContentStart - 48; Writer.Trim(); return; }
+			if (Uncommitted) { Writer.NextStart = Writer.ContentStart - Record.SizeOf; Writer.Trim(); return; }
 			var (offset, record) = Writer.RecordIndex[^1];
 			Writer.RecordIndex[^1] = (offset, WriterTools.WritePackageFinish(Writer.BaseStream, Writer.RecordIndex[^1].Item1, record.Content.Type, record.Identifier, record.Link));
 			Writer.NextStart = Writer.BaseStream.Position;
@@ -501,8 +501,8 @@ public sealed class IncrementalArchiveWriter : IArchiveWriter, IWriterToolsCallb
 		{
 			if (replacement.Channels[c].Levels.Length != cx.Viewer.Channels?[c].Levels.Length)
 				throw new ArgumentException($"Mismatched level count at channel index {c}.");
-			var i1 = replacement.Channels[c].Levels.Length;
-			for (var l = 0; l < i1; ++l)
+			var levelCount = replacement.Channels[c].Levels.Length;
+			for (var l = 0; l < levelCount; ++l)
 			{
 				var propOld = cx.Viewer.Channels[c].Levels[l];
 				var propNew = replacement.Channels[c].Levels[l];
@@ -602,7 +602,7 @@ public sealed class IncrementalArchiveWriter : IArchiveWriter, IWriterToolsCallb
 			// the trailer is written.
 			BaseStream.Position = NextStart;
 		}
-		WriterTools.WriteArchiveFinish(BaseStream, FirstStart, GetNextId(), RecordIndex, 48);
+		WriterTools.WriteArchiveFinish(BaseStream, FirstStart, GetNextId(), RecordIndex, Record.SizeOf);
 		BaseStream.SetLength(BaseStream.Position);
 		// Restoring the earlier start makes the next write overwrite the metadata and trailer just
 		// written, so flushed metadata is always replaced by the next flush.
@@ -662,23 +662,23 @@ public sealed class IncrementalArchiveWriter : IArchiveWriter, IWriterToolsCallb
 		}
 		// Worst case - have to reassemble everything
 		var saved = BaseStream.Position;
-		var rddataAddr = new long[length];
-		var tempdataAddr = new long[length];
-		var rddataSize = new long[length];
-		var tempdataSize = new long[length];
+		var mergedOffsets = new long[length];
+		var storeOffsets = new long[length];
+		var mergedSizes = new long[length];
+		var storeSizes = new long[length];
 		// Later stores overwrite earlier entries for the same block, so the merged tables take
 		// each block's newest copy.
 		for (var s = stores1; s <= stores2; ++s)
 		{
 			if (info.Stores[s] == null) continue;
 			BaseStream.Position = info.Stores[s]!.GetTableBase(info.SeriesId, volume, false);
-			BaseStream.ReadArray(tempdataAddr); BaseStream.ReadArray(tempdataSize);
+			BaseStream.ReadArray(storeOffsets); BaseStream.ReadArray(storeSizes);
 			for (var i = 0; i < length; ++i)
-				if (tempdataSize[i] != 0)
-					(rddataAddr[i], rddataSize[i]) = (tempdataAddr[i], tempdataSize[i]);
+				if (storeSizes[i] != 0)
+					(mergedOffsets[i], mergedSizes[i]) = (storeOffsets[i], storeSizes[i]);
 		}
 		BaseStream.Position = saved;
-		return (BaseStream.WriteArray(rddataAddr), BaseStream.WriteArray(rddataSize));
+		return (BaseStream.WriteArray(mergedOffsets), BaseStream.WriteArray(mergedSizes));
 	}
 
 	IWriterToolsCallbacks.IPackageScope IWriterToolsCallbacks.GetPackageScope(PackageType type, long id, long parent, bool uncommitted)

@@ -92,5 +92,5 @@ public class MockArchiveWriter : IArchiveWriter
     public (long BlockOffset, long BlockBytes) GetAddressOfBlock(long series, long block, bool stats) => (-1, -1);
 
     /// <inheritdoc/>
-    public bool TryFlush(long explectedBytes = 0) => true;
+    public bool TryFlush(long expectedBytes = 0) => true;
 }

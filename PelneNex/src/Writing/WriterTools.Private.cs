@@ -14,8 +14,7 @@ public static class WriterTools
 /// Writes the AIVI outer header with contentBytes −1 (unknown until finished). Returns stream position of contentStart = header start + 48.
 public static long WriteArchiveStart(Stream stream)
 {
-	Record r = new Record(Constants.AIVI, (ushort)998, 0L, 0L, -1L, default(FourCC), 0L);
-	return stream.WriteStruct(r);
+	return stream.WriteStruct(new Record(Constants.AIVI, 998, 0L, 0L, -1L, default(FourCC), 0L));
 }
 
 /// <summary>
@@ -41,7 +40,7 @@ public static void WriteArchiveFinish(Stream stream, long archiveContentStart, l
 	if (index is not null && index.Count > 0)
 	{
 		// The INDX content begins 48 bytes after the current position (after header write)
-		long indxContentStart = checked(stream.Position + 48L);
+		long indxContentStart = checked(stream.Position + Record.SizeOf);
 		// Each index entry takes 56 bytes, an 8-byte address plus a 48-byte Record; with 3
 		// packages plus the INDX itself that is 4 × 56 = 224 bytes.
 		long indxContentBytes = checked((index.Count + 1) * 56); // +1 for the INDX record itself.
@@ -88,25 +87,24 @@ public static void WriteArchiveFinish(Stream stream, long archiveContentStart, l
 		// The INDX package adds its content plus a 48-byte header and a 48-byte footer to the
 		// archive length; a length of −1 stays unknown.
 		if (realLen != -1)
-			realLen += indxContentBytes + 2L * 48L;
+			realLen += indxContentBytes + 2L * Record.SizeOf;
 	} // end if (index total count)
 
 	// Closing IVIA footer
-	Record footer = new Record(Constants.IVIA, (ushort)998, 0L, 0L, realLen, default(FourCC), 0L);
+	Record footer = new Record(Constants.IVIA, 998, 0L, 0L, realLen, default(FourCC), 0L);
 	stream.WriteStruct(footer);
 
 	// The outer header begins 48 bytes before contentStart and holds contentBytes at offset 16, so
 	// this patches the −1 written by WriteArchiveStart.
 	if (archiveContentStart >= 0L)
-		stream.Write64To(checked(archiveContentStart - 48L + 16L), realLen);
+		stream.Write64To(checked(archiveContentStart - Record.SizeOf + 16L), realLen);
 }
 
 
 /// Writes a partial PACK header (contentBytes = −1) and returns the stream position of contentStart (= headerStart + 48).
 public static long WritePackageStart(Stream stream, ushort contentType, long id, long link)
 {
-	Record r = new Record(Constants.PACK, contentType, id, link, -1L, default(FourCC), 0L);
-	return stream.WriteStruct(r);
+	return stream.WriteStruct(new Record(Constants.PACK, contentType, id, link, -1L, default(FourCC), 0L));
 }
 
 
@@ -117,7 +115,7 @@ public static Record WritePackageFinish(Stream stream, long absAddressOfHeader, 
 	// contentEnd is measured from the header start, so it includes the 48-byte header;
 	// contentBytes subtracts it again.
 	long contentEnd   = checked(stream.Position - absAddressOfHeader);
-	long contentBytes = checked(contentEnd - 48L);
+	long contentBytes = checked(contentEnd - Record.SizeOf);
 
 	// Overwrites the −1 placeholder at header offset 16, then seeks back to the end of the content
 	// so the footer follows it.
@@ -169,15 +167,15 @@ public static void EditRecordFields(Stream stream, long contentAddress, Record r
 	record.Version.Codec = Constants.PACK;
 	if (record.IsPackageHeaderRequired)
 	{
-		stream.Position = checked(contentAddress - 48L);
+		stream.Position = checked(contentAddress - Record.SizeOf);
 		stream.WriteStruct(record.Version);
-		stream.Write64To(checked(contentAddress - 48L + 32L), record.Identifier);
-		stream.Write64To(checked(contentAddress - 48L + 40L), record.Link      );
+		stream.Write64To(checked(contentAddress - Record.SizeOf + 32L), record.Identifier);
+		stream.Write64To(checked(contentAddress - Record.SizeOf + 40L), record.Link      );
 	}
 
 	// The footer is placed by ContentBytes, so it is edited only when that length is confirmed
 	// against the stream; otherwise the write could land outside the package.
-	if (record.IsPackageFooterRequired && Reading.ReaderTools.IsValidContentBytes(stream, checked(contentAddress - 48L), record))
+	if (record.IsPackageFooterRequired && Reading.ReaderTools.IsValidContentBytes(stream, checked(contentAddress - Record.SizeOf), record))
 	{
 		record.Version.Codec = Constants.KCAP;
 
@@ -272,9 +270,9 @@ public static long WriteAttachedNode(IWriterToolsCallbacks writer, IEnumerable<W
 	var s = writer.GetContentStream();
 
 	parent = Math.Max(parent, writer.RootId);
-	long headerAddress = reservedIdOrZero > 0 ? reservedIdOrZero : writer.GetNextId();
-	using (writer.GetPackageScope(PackageType.Attached, headerAddress, parent, isPart: false))
-		WriteAttachedJson(s, headerAddress, parent, sorted, contentIds);
+	long attachedId = reservedIdOrZero > 0 ? reservedIdOrZero : writer.GetNextId();
+	using (writer.GetPackageScope(PackageType.Attached, attachedId, parent, isPart: false))
+		WriteAttachedJson(s, attachedId, parent, sorted, contentIds);
 
 	for (int i = 0; i < sorted.Length; i++)
 	{
@@ -283,19 +281,19 @@ public static long WriteAttachedNode(IWriterToolsCallbacks writer, IEnumerable<W
 			var item = sorted[i];
 			var type = (PackageType)item.PackagedContentType;
 
-			using var scope = writer.GetPackageScope(type, contentIds[i], headerAddress, isPart: true);
+			using var scope = writer.GetPackageScope(type, contentIds[i], attachedId, isPart: true);
 			long streamPositionBefore = s.Position;
 			item.PackagedContentCallback?.Invoke(item.Key ?? string.Empty, s);
 			// A callback that seeks backwards would overwrite bytes that are already written, so
 			// the package is abandoned by throwing instead of being committed.
 			if (s.Position < streamPositionBefore)
-				throw new Exception($"The callback for key '{item.Key}' of attached node #{headerAddress} corrupted the writer's target stream.");
+				throw new Exception($"The callback for key '{item.Key}' of attached node #{attachedId} corrupted the writer's target stream.");
 			// Only a committed scope is finished; on an exception the scope is disposed without
 			// Commit.
 			scope.Commit();
 		}
 	}
-	return headerAddress;
+	return attachedId;
 }
 
 /// Formats the "history" creation event for inclusion in an <c>extras</c> string[] entry. Returns an empty string when <paramref name="agent"/> is null or blank.
@@ -380,7 +378,7 @@ public static void WriteAttachedJson(Stream stream, long id, long parent, Writer
 				if (contentIds[i] <= 0)
 					throw new Exception("Missing content id.");
 				jw.WriteNumber(Keys.Packaged("content"), contentIds[i]);
-				jw.WriteNumber("type", (int)(ushort)item.PackagedContentType);
+				jw.WriteNumber("type", (int)item.PackagedContentType);
 			}
 			jw.WriteString("time", now.ToString("yyyy-MM-ddTHH:mm:ssZ"));
 			jw.WriteEndObject();
@@ -527,7 +525,7 @@ public static void WriteSeriesJson(Stream stream, WriterSeries series, long seri
 {
 	// Each series takes four tables of BlockCount longs each (offsets, byte counts, stats offsets,
 	// stats byte counts), so for 10 blocks tableStep is 80 and entries are 320 bytes apart.
-	long tableStep = (long)series.BlockCount * sizeof(long);
+	long tableStep = series.BlockCount * sizeof(long);
 	long[] tableCol = Enumerable.Range(0, (int)series.Length).Select(i => tableBase + i * tableStep * 4).ToArray();
 	long[] offsetOriginCol = { offsetOrigin };
 	long[] storeIdCol = { storeBinaryId };
@@ -566,7 +564,7 @@ public static void WriteSeriesJson(Stream stream, WriterSeries series, long seri
 		jw.WriteEndArray();
 	}
 	jw.WriteNumber("level", level);
-	int lengthBitwidth = (int)series.Length;
+	int seriesLength = (int)series.Length;
 
 	jw.WriteStartObject("store map");
 		jw.WriteNumber("count", entries);
@@ -597,10 +595,10 @@ public static void WriteSeriesJson(Stream stream, WriterSeries series, long seri
 		// "0..9", and 1 to 8 entries are listed in full.
 		if (colIndex is not null)
 			WriteNumberArray(jw, "index", colIndex);
-		else if (lengthBitwidth > 8)
-			jw.WriteString(Keys.Ranged("index"), $"0..{lengthBitwidth - 1}");
-		else if (lengthBitwidth > 0)
-			WriteRaw(jw, "index", "[" + string.Join(',', Enumerable.Range(0, lengthBitwidth)) + "]");
+		else if (seriesLength > 8)
+			jw.WriteString(Keys.Ranged("index"), $"0..{seriesLength - 1}");
+		else if (seriesLength > 0)
+			WriteRaw(jw, "index", "[" + string.Join(',', Enumerable.Range(0, seriesLength)) + "]");
 	jw.WriteEndObject();
 
 	FinishJson(jw, seriesId, parent, series.Extras, PackageType.Series);
@@ -666,7 +664,7 @@ public static void WriteNodeKeys(Utf8JsonWriter jw, long id, long parent, Packag
 {
 	jw.WriteNumber("id", id);
 	jw.WriteNumber("parent", parent);
-	jw.WriteNumber("type code", (int)(ushort)type);
+	jw.WriteNumber("type code", (int)type);
 }
 
 
@@ -741,7 +739,7 @@ public static void WriteTiff(IWriterToolsCallbacks writer, IWriterViewerContext 
 	var pages = new List<Common.Tiff.Directory>();
 	var levels = new List<int>();
 	long offsetOfPageArray;
-	using(var position = writer.GetPackageScope(PackageType.TiffBinary, binaryId, id, isPart: false))
+	using(var scope = writer.GetPackageScope(PackageType.TiffBinary, binaryId, id, isPart: false))
 	{
 		AddTiffPages(writer, viewerForTiff, channelCutoff, levelCutoff, time.Count, pages, levels, isCompressed);
 
@@ -749,15 +747,15 @@ public static void WriteTiff(IWriterToolsCallbacks writer, IWriterViewerContext 
 		offsetOfPageArray = stream.Position;
 		// Each page directory takes 356 bytes; the room is reserved now and filled once the pages
 		// are linked and the description has been appended.
-		stream.Position = checked(offsetOfPageArray + pages.Count * 356);
+		stream.Position = checked(offsetOfPageArray + pages.Count * Common.Tiff.Directory.SizeOf);
 
 		var pagesArray = pages.ToArray();
 		Common.Tiff.LinkPages(pagesArray, levels, stream, offsetOfPageArray);
 
-		string tag308 = tiffDescriptionOverride ?? GetTiffDescription(viewerForTiff.Viewer, channelCutoff, time);
+		string description = tiffDescriptionOverride ?? GetTiffDescription(viewerForTiff.Viewer, channelCutoff, time);
 
 		pagesArray[0].WriteSoftware   (stream, tiffSoftwareAscii);
-		pagesArray[0].WriteDescription(stream, tag308           );
+		pagesArray[0].WriteDescription(stream, description      );
 
 		// Write the linked page directories into the reserved room, then return to the end.
 		long entireNodeEnd = stream.Position;
@@ -766,7 +764,7 @@ public static void WriteTiff(IWriterToolsCallbacks writer, IWriterViewerContext 
 		stream.Position = entireNodeEnd;
 	}
 
-	using(var position = writer.GetPackageScope(PackageType.Tiff, id, viewerForTiff.ViewerId, isPart: false))
+	using(var scope = writer.GetPackageScope(PackageType.Tiff, id, viewerForTiff.ViewerId, isPart: false))
 		WriteTiffJson(stream, id, binaryId, pages.Count, viewerForTiff, tiffDescriptionOverride);
 
 	// The TIFF header's first-directory offset sits at +8; 0 means there are no pages.
@@ -825,8 +823,8 @@ private static void AddTiffPages(IWriterToolsCallbacks writer, IWriterViewerCont
 			if (l.Block.Z == 1)                      // single-plane blocks: one page per Z-plane
 			{ blocksPlane /= planeBounds.Z; planeBounds.Z = 1; }
 
-			l.SampleType.Deconstruct(out int bits, out bool signed);
-			var page = new Common.Tiff.Directory(planeBounds, l.Block, (bits + 7) / 8, signed, isCompressed);
+			l.SampleType.Deconstruct(out int bits, out bool isFloat);
+			var page = new Common.Tiff.Directory(planeBounds, l.Block, (bits + 7) / 8, isFloat, isCompressed);
 
 			for (int t = 0; t < timeCount; t++)
 			{
@@ -839,8 +837,8 @@ private static void AddTiffPages(IWriterToolsCallbacks writer, IWriterViewerCont
 					// entries.
 					if (blocksPlane == 1)
 					{
-						var (ofsAddr, bcAddr) = writer.GetAddressOfBlock(viewerForTiff.GetSeriesId(ci, li), checked(t * blocks + b), false);
-						page.SetTables(ofsAddr, bcAddr);
+						var (blockOffset, blockBytes) = writer.GetAddressOfBlock(viewerForTiff.GetSeriesId(ci, li), checked(t * blocks + b), false);
+						page.SetTables(blockOffset, blockBytes);
 						pages.Add(page);
 					}
 					else
@@ -860,7 +858,7 @@ private static void AddTiffPages(IWriterToolsCallbacks writer, IWriterViewerCont
 /// Generates the OME-XML image description for the first TIFF page of a viewer.
 private static string GetTiffDescription(WriterViewer viewer, int channelCutoff, Axis time)
 {
-	viewer.FirstSeries.SampleType.Deconstruct(out int sampleBits, out bool sampleSigned);
+	viewer.FirstSeries.SampleType.Deconstruct(out int sampleBits, out bool sampleIsFloat);
 	var infoChannels = new (string, string)[channelCutoff];
 	for (int i = 0; i < channelCutoff; i++)
 	{
@@ -868,7 +866,7 @@ private static string GetTiffDescription(WriterViewer viewer, int channelCutoff,
 		infoChannels[i].Item2 = viewer.Channels[i].Color ?? "#FFFFFF";
 	}
 	var schema = Common.Ome2016.Start(null);
-	Common.Ome2016.AddImage(schema, null, viewer.Name, sampleBits, sampleSigned, viewer.VolumeBounds, time.Count, viewer.VolumeAxesStep, time.Step, infoChannels);
+	Common.Ome2016.AddImage(schema, null, viewer.Name, sampleBits, sampleIsFloat, viewer.VolumeBounds, time.Count, viewer.VolumeAxesStep, time.Step, infoChannels);
 	return Common.Ome2016.Finish(schema).ToString();
 }
 
