@@ -129,7 +129,7 @@ public static class ImageGeometryUtils
 
         // Offset of this tile's origin from the origin of the whole image, zero for single-tile
         // images.
-        var tileBoundary = (xPos: 0.0, yPos: 0.0);
+        var tileOffset = (xPos: 0.0, yPos: 0.0);
         if (metadata.HasContiguousTiles)
         {
             if (metadata.ImageSize.StandardTileSize == null)
@@ -142,7 +142,7 @@ public static class ImageGeometryUtils
             // voxel 0.5 gives 256.
             double xPos = (metadata.TileId.X - 1) * standardTileSize * metadata.VoxelXSize;
             double yPos = (metadata.TileId.Y - 1) * standardTileSize * metadata.VoxelYSize;
-            tileBoundary = (xPos, yPos);
+            tileOffset = (xPos, yPos);
         }
         else
         {
@@ -154,15 +154,15 @@ public static class ImageGeometryUtils
             }
         }
 
-        var tileBoundaries = ComputeImageBoundary(metadata);
+        var tileBoundary = ComputeImageBoundary(metadata);
         // X grows downward and Y upward from the origin, matching ComputeImageBoundary's
         // orientation.
-        var xFrom = tileBoundaries.XFrom + tileBoundary.xPos;
+        var xFrom = tileBoundary.XFrom + tileOffset.xPos;
         double xTo = xFrom - (metadata.ImageSize.TotalWidth * metadata.VoxelXSize);
-        double yFrom = tileBoundaries.YFrom - tileBoundary.yPos;
+        double yFrom = tileBoundary.YFrom - tileOffset.yPos;
         double yTo = yFrom + (metadata.ImageSize.TotalHeight * metadata.VoxelYSize);
 
-        return (xFrom, xTo, yFrom, yTo, tileBoundaries.ZFrom, tileBoundaries.ZTo);
+        return (xFrom, xTo, yFrom, yTo, tileBoundary.ZFrom, tileBoundary.ZTo);
     }
 
     /// <summary>
@@ -383,9 +383,9 @@ public static class ImageGeometryUtils
     public static Vector2I ComputeTileSize(Vector2I tileId, int standardTileSize, Vector2I totalImageSize)
     {
         var tileStart = (tileId - 1) * standardTileSize;
-        var tileDifference = new Vector2I(standardTileSize, standardTileSize);
-        tileDifference = tileDifference.Min(totalImageSize - tileStart);
-        return tileDifference;
+        var tileSize = new Vector2I(standardTileSize, standardTileSize);
+        tileSize = tileSize.Min(totalImageSize - tileStart);
+        return tileSize;
     }
 
     /// <summary>
@@ -394,13 +394,13 @@ public static class ImageGeometryUtils
     public static ImageBoundary ComputeTileBoundary(Vector2I tileId, Vector2D standardTileSize,
         Vector2D tileSize, ImageBoundary totalImageBoundary)
     {
-        double totalXRange = totalImageBoundary.XFrom - ((tileId.X - 1) * standardTileSize.X);
-        double tileXEnd = totalXRange - tileSize.X;
+        double tileXStart = totalImageBoundary.XFrom - ((tileId.X - 1) * standardTileSize.X);
+        double tileXEnd = tileXStart - tileSize.X;
 
-        double totalYStarts = totalImageBoundary.YFrom + ((tileId.Y - 1) * standardTileSize.Y);
-        double tileYEnd = totalYStarts + tileSize.Y;
+        double tileYStart = totalImageBoundary.YFrom + ((tileId.Y - 1) * standardTileSize.Y);
+        double tileYEnd = tileYStart + tileSize.Y;
 
-        return (totalXRange, tileXEnd, totalYStarts, tileYEnd,
+        return (tileXStart, tileXEnd, tileYStart, tileYEnd,
             totalImageBoundary.ZFrom, totalImageBoundary.ZTo);
     }
 

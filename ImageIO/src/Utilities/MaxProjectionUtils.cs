@@ -214,14 +214,14 @@ public static class MaxProjectionUtils
     /// Projection size for the given plane; with contiguous tiles each tile is projected on its
     /// own, so the page size is capped at the standard tile size.
     /// </summary>
-    public static ImageSize GetMaxProjectionImageSize(ImageSize imageSize, bool hasContinuousTiles,
+    public static ImageSize GetMaxProjectionImageSize(ImageSize imageSize, bool hasContiguousTiles,
         ImagePlaneType planeType)
     {
         var maxProjectionVolume = GetMaxProjectionVolume(imageSize.Volume, planeType);
 
         int width;
         int height;
-        if (hasContinuousTiles)
+        if (hasContiguousTiles)
         {
             // Contiguous tiles cannot be sized without a standard tile size, so this fails before
             // the size is used.
@@ -233,7 +233,7 @@ public static class MaxProjectionUtils
 
         (width, height) = maxProjectionVolume.XY;
 
-        if (hasContinuousTiles)
+        if (hasContiguousTiles)
         {
             // For tiles projections must be done per tile in Z direction
             width = Math.Min(width, imageSize.StandardTileSize!.Value);
@@ -248,18 +248,18 @@ public static class MaxProjectionUtils
             Planes = 1
         };
 
-        if (hasContinuousTiles)
+        if (hasContiguousTiles)
         {
             // Number of tiles along Z, rounded up; e.g. 300 planes with tile size 128 gives 3.
-            var tileDepth = (int)Math.Ceiling(imageSize.Planes / (double)imageSize.StandardTileSize!.Value);
+            var zTileCount = (int)Math.Ceiling(imageSize.Planes / (double)imageSize.StandardTileSize!.Value);
 
             // The collapsed axis is swapped for Z in totals and tile counts, matching
             // GetMaxProjectionVolume.
             var (totalWidth, totalHeight, tiles) = planeType switch
             {
                 ImagePlaneType.XY => (imageSize.TotalWidth, imageSize.TotalHeight, imageSize.Tiles),
-                ImagePlaneType.XZ => (imageSize.TotalWidth, imageSize.Planes, (Vector2I)(imageSize.Tiles.X, tileDepth)),
-                ImagePlaneType.ZY => (imageSize.Planes, imageSize.TotalHeight, (Vector2I)(tileDepth, imageSize.Tiles.Y)),
+                ImagePlaneType.XZ => (imageSize.TotalWidth, imageSize.Planes, (Vector2I)(imageSize.Tiles.X, zTileCount)),
+                ImagePlaneType.ZY => (imageSize.Planes, imageSize.TotalHeight, (Vector2I)(zTileCount, imageSize.Tiles.Y)),
                 _ => throw new InvalidOperationException($"Unsupported plane type: {planeType}")
             };
 
@@ -280,7 +280,7 @@ public static class MaxProjectionUtils
     /// </summary>
     public static ImageMetadata GetMaxProjectionMetadata(ImageMetadata sourceMetadata, ImagePlaneType planeType)
     {
-        var valueX = planeType switch
+        var voxelXSize = planeType switch
         {
             ImagePlaneType.XY => sourceMetadata.VoxelXSize,
             ImagePlaneType.XZ => sourceMetadata.VoxelXSize,
@@ -288,7 +288,7 @@ public static class MaxProjectionUtils
             _ => throw new InvalidOperationException($"Unsupported plane type: {planeType}")
         };
 
-        var valueY = planeType switch
+        var voxelYSize = planeType switch
         {
             ImagePlaneType.XY => sourceMetadata.VoxelYSize,
             ImagePlaneType.XZ => sourceMetadata.VoxelZSize.GetValueOrDefault(),
@@ -296,16 +296,14 @@ public static class MaxProjectionUtils
             _ => throw new InvalidOperationException($"Unsupported plane type: {planeType}")
         };
 
-        var newMetadata = sourceMetadata with
+        return sourceMetadata with
         {
             ImageSize = GetMaxProjectionImageSize(sourceMetadata.ImageSize, sourceMetadata.HasContiguousTiles, planeType),
-            VoxelXSize = valueX,
-            VoxelYSize = valueY,
+            VoxelXSize = voxelXSize,
+            VoxelYSize = voxelYSize,
             // The result is 2D, so the Z voxel size no longer applies.
             VoxelZSize = null,
             PlaneType = planeType,
         };
-
-        return newMetadata;
     }
 }

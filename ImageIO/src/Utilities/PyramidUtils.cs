@@ -15,7 +15,7 @@ public static class PyramidUtils
     /// Builds a pyramid whose level 0 is the given provider; each later level is made from the
     /// previous one, so levels have to be added in ascending order.
     /// </summary>
-    public static Pyramid2DProvider Generate2DPyramidProvider(IImageProvider baseLevelProvider, int levelCount, int levelFactor = 2)
+    public static Pyramid2DProvider Generate2DPyramidProvider(IImageProvider baseLevelProvider, int levelCount, int levelFactor = Pyramid2DDefaultLevelFactor)
     {
         var pyramidProvider =
             new Pyramid2DProvider(
@@ -57,7 +57,7 @@ public static class PyramidUtils
     /// Cumulative downscale factor for a level. At each step it scales X, Y or both, whichever
     /// keeps the pixel sizes nearest to equal, so anisotropic pixels drift towards square.
     /// </summary>
-    public static Vector3I Get2DPyramidLevelFactor(int level, double pixelXSize, double pixelYSize, int levelFactor = 2)
+    public static Vector3I Get2DPyramidLevelFactor(int level, double pixelXSize, double pixelYSize, int levelFactor = Pyramid2DDefaultLevelFactor)
     {
         var xFactor = 1;
         var yFactor = 1;

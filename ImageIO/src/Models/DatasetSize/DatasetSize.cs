@@ -149,8 +149,7 @@ public class DatasetSize : ModifiableObject, IDatasetSize
 
                 // First image for this position and profile fixes the tile count. Later images are
                 // assumed to share it.
-                var tileCount = _tileCount.ContainsKey(imageKey);
-                if (!tileCount)
+                if (!_tileCount.ContainsKey(imageKey))
                 {
                     _tileCount[imageKey] = metadata.ImageSize.Tiles;
                     OnModified();

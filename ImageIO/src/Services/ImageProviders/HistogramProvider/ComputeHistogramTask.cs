@@ -24,10 +24,10 @@ namespace ImageIO.Services.ImageProviders.HistogramProvider
             var metadata = imageProvider.GetImageMetadata(datasetPosition);
             _bytesPerPixel = metadata.ImageSize.BytesPerPixel;
             _pixelCount = metadata.ImageSize.Width * metadata.ImageSize.Height;
-            var getImageTaskResult = imageProvider.GetImage(datasetPosition);
+            var sourceImageTask = imageProvider.GetImage(datasetPosition);
 
-            Id = new ComputeHistogramTaskId(getImageTaskResult.Id);
-            Prerequisites = [getImageTaskResult];
+            Id = new ComputeHistogramTaskId(sourceImageTask.Id);
+            Prerequisites = [sourceImageTask];
         }
 
         #region ITask Members
@@ -42,7 +42,7 @@ namespace ImageIO.Services.ImageProviders.HistogramProvider
             MemoryManager memoryManager,
             System.Threading.CancellationToken cancellationToken)
         {
-            var imageData = (byte[])((TaskResult)prerequisitesResults[0]).Data!;
+            var imageData = (byte[])prerequisitesResults[0].Data!;
             var histogramLength = HistogramUtils.GetHistogramLength(_bytesPerPixel);
             var resultMemorySize = histogramLength * sizeof(long);
 
@@ -51,7 +51,7 @@ namespace ImageIO.Services.ImageProviders.HistogramProvider
             memoryManager.AllocateData(Id, resultMemorySize, CacheBehavior.Default);
 
             var resultData = new long[histogramLength];
-            var potentialErrorString = HistogramUtils.ComputeHistogram((ReadOnlySpan<byte>)imageData, _pixelCount, _bytesPerPixel, resultData);
+            var potentialErrorString = HistogramUtils.ComputeHistogram(imageData, _pixelCount, _bytesPerPixel, resultData);
 
             // A non-null string from the histogram computation is an error message.
             if (potentialErrorString != null)

@@ -51,14 +51,14 @@ public class ImageBuffer : IImageBuffer
 	public ImageBuffer(int bufferLengthPerChannelView, int maxChannelCount, int maxViewCount, int maxWidth, int maxHeight, int maxPlaneCount,  int bytesPerPixel)
 	{
 		// Slots are sized for the largest frame, so any smaller frame fits. Example: 2048x1024 at
-		// 2 bytes gives 4,194,304 bytes, and with 100 planes YZ gives 409,600 and XZ gives
+		// 2 bytes gives 4,194,304 bytes, and with 100 planes XZ gives 409,600 and ZY gives
 		// 204,800.
 		var frameSize = maxWidth * maxHeight * bytesPerPixel;
-		var yzProjPlaneSize = maxWidth * maxPlaneCount * bytesPerPixel;
-		var xzProjPlaneSize = maxHeight * maxPlaneCount * bytesPerPixel;
+		var xzPlaneSize = maxWidth * maxPlaneCount * bytesPerPixel;
+		var zyPlaneSize = maxHeight * maxPlaneCount * bytesPerPixel;
 
-		_maxProjImageBuffers["MaxX"] = new(maxChannelCount, maxViewCount, xzProjPlaneSize, ImagePlaneType.ZY);
-		_maxProjImageBuffers["MaxY"] = new(maxChannelCount, maxViewCount, yzProjPlaneSize, ImagePlaneType.XZ);
+		_maxProjImageBuffers["MaxX"] = new(maxChannelCount, maxViewCount, zyPlaneSize, ImagePlaneType.ZY);
+		_maxProjImageBuffers["MaxY"] = new(maxChannelCount, maxViewCount, xzPlaneSize, ImagePlaneType.XZ);
 		_maxProjImageBuffers["MaxZ"] = new(maxChannelCount, maxViewCount, frameSize, ImagePlaneType.XY);
 
 		// Total slots across all channel/view pairs, e.g. 10 x 4 channels x 2 views = 80.
@@ -188,14 +188,14 @@ public class ImageBuffer : IImageBuffer
 #pragma warning disable S6561
 			// The queue head is the oldest frame. If it occupies the slot about to be written, the
 			// ring has wrapped, and an unsaved frame there blocks the write.
-			if (_datasetPositionHistory.FirstOrDefault() is { } latestPosition && (_bufferLocation.TryGetValue(latestPosition, out var latestIndex) ? latestIndex == _curIndex : _datasetPositionHistory.Count >= _bufferData.Count))
+			if (_datasetPositionHistory.FirstOrDefault() is { } oldestPosition && (_bufferLocation.TryGetValue(oldestPosition, out var oldestIndex) ? oldestIndex == _curIndex : _datasetPositionHistory.Count >= _bufferData.Count))
 			{
-				if (!_savedDatasetPositions.Contains(latestPosition))
+				if (!_savedDatasetPositions.Contains(oldestPosition))
 					return "Buffer is full.";
 
 				// The old entry is dropped before the copy, so readers cannot fetch the slot while
 				// it is being overwritten.
-				_bufferLocation.Remove(latestPosition);
+				_bufferLocation.Remove(oldestPosition);
 				_datasetPositionHistory.Dequeue();
 			}
 #pragma warning restore S6561

@@ -177,7 +177,7 @@ namespace ImageIO.Services.ImageProviders.ImageBuffer
                 if (!project)
                     return;
 
-                var multiViewImageSizeBytes = imageSize.Width * imageSize.Height * imageSize.BytesPerPixel;
+                var imageSizeBytes = imageSize.Width * imageSize.Height * imageSize.BytesPerPixel;
                 var imageBufferIndex = 0;
 
                 for (var channel = 0; channel < imageSize.Channels; ++channel)
@@ -212,7 +212,7 @@ namespace ImageIO.Services.ImageProviders.ImageBuffer
 
                         // The slot is zeroed so the first plane merged by max wins. Only the
                         // projected image's bytes are cleared, not the whole slot.
-                        Array.Clear(_bufferData[imageBufferIndex], 0, multiViewImageSizeBytes);
+                        Array.Clear(_bufferData[imageBufferIndex], 0, imageSizeBytes);
                         imageBufferIndex++;
                     }
                 }

@@ -57,15 +57,15 @@ public static class ImageReaderUtils
             }
 
             // A null message from CheckCompatibility means the reader can open the directory.
-            var neverCompatibleMessage = readerInstance.CheckCompatibility(experimentDirectory);
-            if (neverCompatibleMessage == null)
+            var incompatibilityMessage = readerInstance.CheckCompatibility(experimentDirectory);
+            if (incompatibilityMessage == null)
             {
                 // We found a compatible reader
                 reader = readerInstance;
                 return null;
             }
 
-            failedReaders.Add((readerInstance.Name, neverCompatibleMessage));
+            failedReaders.Add((readerInstance.Name, incompatibilityMessage));
         }
         return failedReaders.ToImmutable();
     }
@@ -88,7 +88,7 @@ public static class ImageReaderUtils
         {
             var childDirectories = Directory.GetDirectories(currentDirectory);
 
-            // Check if any child directory name has the "[Settings Profile]_Pos[#]" format
+            // Check if any child directory name has the "Pos[#]_[Settings Profile]" format
             var hasValidSettingsAndPosition = childDirectories.Any(d => 
                 GetSettingsProfileAndPositionFor(Path.GetFileName(d)) != null);
 
@@ -117,7 +117,7 @@ public static class ImageReaderUtils
             return null;
         }
 
-        // The position should be named as [Settings Profile]_Pos[#]
+        // The position folder is named Pos[#]_[Settings Profile], as ImageWriterUtils.GetImageName writes it
 
         var parts = directoryName.Split('_');
         // Only the first two underscore parts are used. For "A_B_C", parts[0] is "A" and parts[1]
@@ -146,18 +146,18 @@ public static class ImageReaderUtils
         }
 
         // The file is in a position folder, but we need to find out which one, going up the directory until we find a folder that matches the expected pattern
-        var currenPath = Directory.Exists(filePath) ? filePath : Path.GetDirectoryName(filePath);
+        var currentPath = Directory.Exists(filePath) ? filePath : Path.GetDirectoryName(filePath);
         // Walks up from the path toward the experiment directory. The experiment directory itself
         // is never matched, and the closest matching folder wins.
-        while (currenPath != experimentDir)
+        while (currentPath != experimentDir)
         {
-            var folderName = Path.GetFileName(currenPath);
+            var folderName = Path.GetFileName(currentPath);
             var match = GetSettingsProfileAndPositionFor(folderName);
             if (match != null)
             {
                 return match;
             }
-            currenPath = Path.GetDirectoryName(currenPath);
+            currentPath = Path.GetDirectoryName(currentPath);
         }
 
         return null;

@@ -12,7 +12,7 @@ namespace ImageIO.Services.ImageProviders.MaxProjection;
 /// </summary>
 internal class GetMaxProjZTask : ITask
 {
-    private const int PlaneGroupSize = 10;
+    private const int GroupCount = 10;
     private readonly ImageSize _maxProjImageSize;
 
     public GetMaxProjZTask(IImageProvider sourceProvider, DatasetPosition datasetPosition, int firstPlane, int lastPlane, ImageSize maxProjImageSize)
@@ -25,11 +25,11 @@ internal class GetMaxProjZTask : ITask
         
         ImmutableArray<ITask>.Builder prerequisitesBuilder = ImmutableArray.CreateBuilder<ITask>();
         int depth = lastPlane - firstPlane + 1;
-        // Fewer than PlaneGroupSize planes are read directly. Groups of 1 plane therefore always
+        // Fewer than GroupCount planes are read directly. Groups of 1 plane therefore always
         // end in a leaf.
-        if (depth < PlaneGroupSize)
+        if (depth < GroupCount)
         {
-            // If the number of planes is less than the plane group size, we gather each plane directly.
+            // If the number of planes is less than the group count, we gather each plane directly.
             for (int plane = firstPlane; plane <= lastPlane; ++plane)
             {
                 ITask imageTask = sourceProvider.GetImage(datasetPosition with { Plane = plane });
@@ -39,7 +39,7 @@ internal class GetMaxProjZTask : ITask
         else
         {
             // Else, split the planes.
-            int nbPlanesPerGroup = depth / PlaneGroupSize;
+            int nbPlanesPerGroup = depth / GroupCount;
             for (int plane = firstPlane; plane <= lastPlane; plane += nbPlanesPerGroup)
             {
                 int endPlane = Math.Min(plane + nbPlanesPerGroup - 1, lastPlane);

@@ -7,7 +7,6 @@ using ImageIO.Services.ImageProviders.MaxProjection.Models;
 using ImageIO.Utilities;
 using SoftwareCommon.Models.Math;
 using SoftwareCommon.Models.Tasks;
-using Vector2IU = SoftwareCommon.Models.Math.Vector2I;
 
 namespace ImageIO.Services.ImageProviders.MaxProjection;
 
@@ -82,16 +81,14 @@ public class MaxProjXYProvider : IImageProvider
             {
                 case ImagePlaneType.XZ:
                     width = metadata.ImageSize.Width;
-                    var maxZ = metadata.ImageSize.StandardTileSize.Value;
                     // Example: StandardTileSize 256, 600 source planes, TileId.Y 3 gives firstZ
                     // 512 and height min(256, 88) = 88, so the last chunk is shorter.
-                    var firstZ = maxZ * (datasetPosition.TileId.Y - 1); // Y is Z in these dataset sizes
+                    var firstZ = metadata.ImageSize.StandardTileSize.Value * (datasetPosition.TileId.Y - 1); // Y is Z in these dataset sizes
                     height = Math.Min(metadata.ImageSize.StandardTileSize.Value, sharedMetadata.ImageSize.Planes - firstZ);
                     break;
 
                 case ImagePlaneType.ZY:
-                    var maxX = metadata.ImageSize.StandardTileSize.Value;
-                    var firstX = maxX * (datasetPosition.TileId.X - 1); // X is Z in these dataset sizes
+                    var firstX = metadata.ImageSize.StandardTileSize.Value * (datasetPosition.TileId.X - 1); // X is Z in these dataset sizes
                     // Same chunking as XZ, but along the width: TileId.X picks the Z chunk and the
                     // last chunk holds only the remaining planes.
                     width = Math.Min(metadata.ImageSize.StandardTileSize.Value, sharedMetadata.ImageSize.Planes - firstX);

@@ -6,7 +6,6 @@ using ImageIO.Services.ImageProviders.MaxProjection.Models;
 using ImageIO.Utilities;
 using SoftwareCommon.Models.Math;
 using SoftwareCommon.Models.Tasks;
-using Vector2IU = SoftwareCommon.Models.Math.Vector2I;
 
 namespace ImageIO.Services.ImageProviders.MaxProjection;
 

@@ -17,7 +17,7 @@ public class EmptyPyramidProvider(IImageProvider baseProvider) : IPyramidProvide
 
     public Vector3I GetLevelFactor(int level)
     {
-        return (Vector3I)(1, 1, 1);
+        return (1, 1, 1);
     }
 
     public IImageProvider GetLevelProvider(int level)

@@ -301,11 +301,11 @@ public class BralelorTiffWriter : IImageWriter
         writer.UpdateViewer(viewer, replacement);
       }
 
-      var l = viewer.Viewer.Channels[channel].Levels[level];
+      var levelSeries = viewer.Viewer.Channels[channel].Levels[level];
       var levelId = viewer.GetLevelIds(channel)[level];
       // Blocks for all time points share one block range per level, so each time point is offset
       // by a whole level's block count; block ids are 1-based, hence the minus one.
-      var index = (_timePoint - 1) * l.BlockCount + l.Grid.GetIndex(ToXyz(blockId - 1));
+      var index = (_timePoint - 1) * levelSeries.BlockCount + levelSeries.Grid.GetIndex(ToXyz(blockId - 1));
 
       writer.WriteBlock(levelId, index, block, CompressionStrategy != 0, stats, CompressionStrategy != 0);
       _writtenBlocks++;
@@ -475,7 +475,7 @@ public class BralelorTiffWriter : IImageWriter
   private static IImmutableList<Vector3I> GetLevels(Vector3I imageVolume)
   {
     var resolutions = ImmutableArray.CreateBuilder<Vector3I>();
-    long levelSizeMin;
+    long largestFaceSize;
     var volume = ToXyz(imageVolume);
     do
     {
@@ -484,8 +484,8 @@ public class BralelorTiffWriter : IImageWriter
       volume = Xyz.Unit.GetMax(volume / 2);
       // Levels stop once even the largest face of the next volume falls below PyramidMinFace
       // voxels. The full-resolution level is always included.
-      levelSizeMin = Math.Max(volume.XY, Math.Max(volume.X * volume.Z, volume.Y * volume.Z));
-    } while (Constraints.IsVolumeValid(volume) && levelSizeMin >= PyramidMinFace);
+      largestFaceSize = Math.Max(volume.XY, Math.Max(volume.X * volume.Z, volume.Y * volume.Z));
+    } while (Constraints.IsVolumeValid(volume) && largestFaceSize >= PyramidMinFace);
 
     return resolutions.ToImmutable();
   }

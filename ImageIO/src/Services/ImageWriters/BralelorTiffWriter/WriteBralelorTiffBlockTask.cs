@@ -270,7 +270,7 @@ internal class WriteBralelorTiffBlockTask : ITask
             max = Math.Max(max, value);
           }
 
-          histogram[(int)value]++;
+          histogram[value]++;
         }
       }
 

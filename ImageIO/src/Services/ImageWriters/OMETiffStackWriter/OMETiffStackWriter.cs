@@ -398,7 +398,7 @@ public class OMETiffStackWriter : IImageWriter, ITaskProvider
         }
 
         string imageFilePath, tiffMetadataString, saveError;
-        string historgramFilePath = null;
+        string histogramFilePath = null;
         long[] currentHistogram = null;
         object currentHistogramLock = null;
         int writeCount;
@@ -426,7 +426,7 @@ public class OMETiffStackWriter : IImageWriter, ITaskProvider
 
             if (_writeHistogram)
             {
-                historgramFilePath = GetHistogramPath(
+                histogramFilePath = GetHistogramPath(
                     imageFilePath,
                     channelIndex,
                     viewIndex,
@@ -434,14 +434,14 @@ public class OMETiffStackWriter : IImageWriter, ITaskProvider
                     ExperimentDirectory,
                     OptionalModifier
                 );
-                if (!_histograms.TryGetValue(historgramFilePath, out currentHistogram))
+                if (!_histograms.TryGetValue(histogramFilePath, out currentHistogram))
                 {
                     // array of addition attributes is added by default by HistogramUtils
                     currentHistogram = new long[HistogramUtils.GetHistogramLength(metadata.ImageSize.BytesPerPixel)];
-                    _histograms[historgramFilePath] = currentHistogram;
-                    _histogramLocks[historgramFilePath] = new object();
+                    _histograms[histogramFilePath] = currentHistogram;
+                    _histogramLocks[histogramFilePath] = new object();
                 }
-                currentHistogramLock = _histogramLocks[historgramFilePath];
+                currentHistogramLock = _histogramLocks[histogramFilePath];
             }
         }
 
@@ -644,7 +644,7 @@ public class OMETiffStackWriter : IImageWriter, ITaskProvider
                         // running total at that moment.
                         if (_writtenHistograms.Add((metadata.TileId, channelIndex, viewIndex)))
                         {
-                            saveError = WriteHistogram(historgramFilePath, currentHistogram);
+                            saveError = WriteHistogram(histogramFilePath, currentHistogram);
 
                             if (saveError != null)
                             {

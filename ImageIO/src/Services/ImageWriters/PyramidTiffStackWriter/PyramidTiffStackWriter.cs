@@ -599,9 +599,7 @@ public class PyramidTiffStackWriter(Func<DatasetPosition, ITask> writeBaseLevelT
             metadata.HasContiguousTiles,
             customSuffix: $"{PyramidSuffix}{factor:00}");
 
-        var imageFileName = Path.Combine(imageDirectory, fileName);
-
-        return imageFileName;
+        return Path.Combine(imageDirectory, fileName);
     }
 
     /// <summary>
@@ -636,9 +634,8 @@ public class PyramidTiffStackWriter(Func<DatasetPosition, ITask> writeBaseLevelT
         // The offsets file keeps the image's base name, with ".json" in place of the extension.
         var tiffOffsetsFileName = Path.GetFileNameWithoutExtension(imageFilePath) + ".json";
         // The folder comes from the metadata's profile and position, not from the image path.
-        var tiffOffsetsPath = Path.Combine(GetTiffOffsetsDirectory(metadata.SettingsProfile, metadata.Position,
+        return Path.Combine(GetTiffOffsetsDirectory(metadata.SettingsProfile, metadata.Position,
             experimentDirectory, optionalModifier, metadata.IsPhotomanipulation), tiffOffsetsFileName);
-        return tiffOffsetsPath;
     }
 }
 

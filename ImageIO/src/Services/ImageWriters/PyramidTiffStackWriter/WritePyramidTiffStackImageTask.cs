@@ -88,12 +88,11 @@ public class WritePyramidTiffStackImageTask : ITask
 
         if (writeData)
         {
-            ITask process = _needImagePreparation
+            ITask imageTask = _needImagePreparation
                 ? new PrepareWriteTiffStackImageTask(_currentLevelProvider, datasetPosition, preparedImageLength,
                     writer.Compression, Id)
                 : _currentLevelProvider.GetImage(datasetPosition);
-            ITask task = process;
-            Prerequisites = ImmutableList.Create(task);
+            Prerequisites = ImmutableList.Create(imageTask);
         }
         else
         {
@@ -203,12 +202,12 @@ public class WritePyramidTiffStackImageTask : ITask
             {
                 // The prepared result is an (array, length) pair, and the length can be less than
                 // the array.
-                var preparedImage = ((byte[], int))((TaskResult)prerequisitesResults[0]).Data!;
+                var preparedImage = ((byte[], int))prerequisitesResults[0].Data!;
                 (image, imageLength) = preparedImage;
             }
             else
             {
-                image = (byte[])((TaskResult)prerequisitesResults[0]).Data!;
+                image = (byte[])prerequisitesResults[0].Data!;
                 imageLength = image.Length;
             }
         }

@@ -263,13 +263,13 @@ namespace ImageIO.Services.ImageWriters.Services
                         var compressionLevel = GetZstdCompressionLevel(compression);
 
                         // Process the image
-                        var preparedImageLength2 = Zstd.Compress(imageToProcess.AsSpan()[..imageLength], preparedImage, compressionLevel);
-                        if (Zstd.IsError(preparedImageLength2))
+                        var compressedLength = Zstd.Compress(imageToProcess.AsSpan()[..imageLength], preparedImage, compressionLevel);
+                        if (Zstd.IsError(compressedLength))
                         {
-                            return $"Error during compression to Zstandard, error code: {preparedImageLength2}";
+                            return $"Error during compression to Zstandard, error code: {compressedLength}";
                         }
 
-                        preparedImageLength = preparedImageLength2;
+                        preparedImageLength = compressedLength;
                         break;
                     }
                 default:
@@ -632,15 +632,13 @@ namespace ImageIO.Services.ImageWriters.Services
         /// </summary>
         static int GetZstdCompressionLevel(CompressionMethod compression)
         {
-            var result = compression switch
+            return compression switch
             {
                 CompressionMethod.ZSTD_LOW => -7,
                 CompressionMethod.ZSTD_MEDIUM => 1,
                 CompressionMethod.ZSTD_HIGH => 6,
                 _ => throw new ArgumentOutOfRangeException(nameof(compression), "Invalid compression method for Zstandard."),
             };
-
-            return result;
         }
 
         /// <summary>

@@ -111,16 +111,16 @@ public class OMETiffStackReader : IImageReader
 						_metadataLastWriteTime[omeCompanionFile] = fileLastWriteTime;
 					}
 
-					var result2 = GetPyramidInfo(imageDirectory, optionalModifier);
-					if (result2 != null)
+					var pyramidInfo = GetPyramidInfo(imageDirectory, optionalModifier);
+					if (pyramidInfo != null)
 					{
 						var (settingsProfile, position) = ImageWriterUtils.ParseImageName(Path.GetFileName(imageDirectory));
 
-						pyramidLevelsBuilder[(settingsProfile, position)] = result2.Value.levelCount;
+						pyramidLevelsBuilder[(settingsProfile, position)] = pyramidInfo.Value.levelCount;
 
 						if (tiffStackPyramidFactor == null)
-							tiffStackPyramidFactor = result2.Value.factor;
-						else if (tiffStackPyramidFactor != result2.Value.factor)
+							tiffStackPyramidFactor = pyramidInfo.Value.factor;
+						else if (tiffStackPyramidFactor != pyramidInfo.Value.factor)
 							throw new InvalidOperationException(
 								$"Inconsistent pyramid level factors detected across images.");
 					}
@@ -149,7 +149,7 @@ public class OMETiffStackReader : IImageReader
 		var masterPyramidProvider = masterProvider?.GetOptionalData("Pyramids") as IPyramidProvider;
 
 		_pyramidProvider = new TiffStackPyramidProvider(this, pyramidLevelsBuilder.ToImmutable(),
-			tiffStackPyramidFactor ?? 2, experimentDirectory, _logManager, optionalModifier, masterPyramidProvider);
+			tiffStackPyramidFactor ?? PyramidUtils.Pyramid2DDefaultLevelFactor, experimentDirectory, _logManager, optionalModifier, masterPyramidProvider);
 	}
 
 	public ImageMetadata GetImageMetadata(DatasetPosition datasetPosition)
@@ -252,14 +252,14 @@ public class OMETiffStackReader : IImageReader
 		XDocument metadataDoc;
 		try
 		{
-			string omeTiff;
+			string omeXml;
 			using (var fs = new FileStream(omeCompanionFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
 			using (var sr = new StreamReader(fs))
 			{
-				omeTiff = sr.ReadToEnd();
+				omeXml = sr.ReadToEnd();
 			}
 
-			metadataDoc = XDocument.Parse(omeTiff);
+			metadataDoc = XDocument.Parse(omeXml);
 		}
 		catch (Exception e)
 		{
@@ -445,19 +445,19 @@ public class OMETiffStackReader : IImageReader
 				var stageLabelName = stageLabelElement.Attribute("Name")?.Value;
 				if (stageLabelName == null) return "Stage label name is missing.";
 
-				var match2 = Regex.Match(stageLabelName, StageLabelNamingPattern);
-				if (!match2.Success) return "Could not parse stage label name.";
+				var stageLabelMatch = Regex.Match(stageLabelName, StageLabelNamingPattern);
+				if (!stageLabelMatch.Success) return "Could not parse stage label name.";
 
-				if (!int.TryParse(match2.Groups[1].Value, out tileX))
+				if (!int.TryParse(stageLabelMatch.Groups[1].Value, out tileX))
 					return "Could not parse tile X.";
 
-				if (!int.TryParse(match2.Groups[2].Value, out tileY))
+				if (!int.TryParse(stageLabelMatch.Groups[2].Value, out tileY))
 					return "Could not parse tile Y.";
 
-				if (!int.TryParse(match2.Groups[3].Value, out tileCountX))
+				if (!int.TryParse(stageLabelMatch.Groups[3].Value, out tileCountX))
 					return "Could not parse tile count X.";
 
-				if (!int.TryParse(match2.Groups[4].Value, out tileCountY))
+				if (!int.TryParse(stageLabelMatch.Groups[4].Value, out tileCountY))
 					return "Could not parse tile count Y.";
 
 				if (tileCountX < 1) return "Tile count X is invalid.";
@@ -569,7 +569,7 @@ public class OMETiffStackReader : IImageReader
 				channelColors = channelColors.Add(value.ColorFromValue());
 			}
 
-			var isChannelAvailable = new bool[sizeT];
+			var hasImagesAtTimePoint = new bool[sizeT];
 			var channelAvailabilityByTimePoint = new Dictionary<int, ImmutableArray<bool>>();
 			var xTiffChunks = pixelsElement.Elements(omeNamespace + "TiffData").ToList();
 			for (var i = 0; i < xTiffChunks.Count; i++)
@@ -610,7 +610,7 @@ public class OMETiffStackReader : IImageReader
 							channels = Enumerable.Repeat(false, sizeC).ToArray().ToImmutableArray();
 
 						channelAvailabilityByTimePoint[firstT] = channels.SetItem(firstC, true);
-						isChannelAvailable[firstT] = true;
+						hasImagesAtTimePoint[firstT] = true;
 					}
 				}
 			}
@@ -621,7 +621,7 @@ public class OMETiffStackReader : IImageReader
 			var timeDeltas = new double[sizeT];
 			for (var timePoint = 0; timePoint < sizeT; timePoint++)
 			{
-				if (!isChannelAvailable[timePoint]) continue;
+				if (!hasImagesAtTimePoint[timePoint]) continue;
 
 				var xPs = planeElements.Where(xP =>
 					int.TryParse(xP.Attribute("TheT")?.Value, out var t) && t == timePoint).ToList();
@@ -684,7 +684,7 @@ public class OMETiffStackReader : IImageReader
 
 			for (var timePoint = 0; timePoint < sizeT; timePoint++)
 			{
-				if (!isChannelAvailable[timePoint]) continue;
+				if (!hasImagesAtTimePoint[timePoint]) continue;
 
 				if (!anyUsesFastTileAssembly)
 				{
@@ -815,12 +815,12 @@ public class OMETiffStackReader : IImageReader
 
 			foreach (var keyValue in imageFile)
 			{
-				var referenceImageMetadata = GetReferenceDatasetPosition(keyValue.Key, anyUsesFastTileAssembly);
+				var referenceDatasetPosition = GetReferenceDatasetPosition(keyValue.Key, anyUsesFastTileAssembly);
 
-				if (_imageFile.ContainsKey(referenceImageMetadata)) continue;
+				if (_imageFile.ContainsKey(referenceDatasetPosition)) continue;
 
 				var imagePath = Path.Combine(directory, keyValue.Value);
-				_imageFile[referenceImageMetadata] = imagePath;
+				_imageFile[referenceDatasetPosition] = imagePath;
 			}
 
 			_metadataTimePointCount[omeCompanionFile] = maxTCounter;

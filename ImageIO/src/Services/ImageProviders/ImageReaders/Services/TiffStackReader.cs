@@ -115,9 +115,9 @@ public class TiffStackReader
                     }
                 }
 
-                var offset4 = imageFileOffsets[plane - 1];
+                var planeDirectoryOffset = imageFileOffsets[plane - 1];
 
-                if (!tiff.SetSubDirectory(offset4))
+                if (!tiff.SetSubDirectory(planeDirectoryOffset))
                 {
                     return "Could not set OME-TIFF directory.";
                 }
@@ -163,7 +163,7 @@ public class TiffStackReader
                 
             }
 
-            int success2;
+            int readByteCount;
             if (hasContiguousTiles)
             {
                 // Tiles are numbered row by row from 1-based ids; with 4 tiles across, tile (2, 3)
@@ -173,14 +173,14 @@ public class TiffStackReader
                 {
                     // Compressed tiles are read raw because LibTiff cannot decode these custom
                     // compression types; decoding happens below.
-                    success2 = tiff.ReadRawTile(tileIndex, holder, 0, holder.Length);
+                    readByteCount = tiff.ReadRawTile(tileIndex, holder, 0, holder.Length);
                 }
                 else
                 {
-                    success2 = tiff.ReadEncodedTile(tileIndex, holder, 0, holder.Length);
+                    readByteCount = tiff.ReadEncodedTile(tileIndex, holder, 0, holder.Length);
                 }
 
-                if (success2 == -1)
+                if (readByteCount == -1)
                 {
                     return "Could not read OME-TIFF tile.";
                 }
@@ -214,10 +214,10 @@ public class TiffStackReader
 
                 // For raw reads this is the compressed byte count used as the decoder input
                 // length.
-                success2 = totalBytesRead;
+                readByteCount = totalBytesRead;
             }
 
-            BaseUniqueId imageId2 = null;
+            BaseUniqueId decodedBufferId = null;
             if (isJetrawCompressed)
             {
                 if (memoryManager == null)
@@ -225,7 +225,7 @@ public class TiffStackReader
                     throw new InvalidOperationException("Memory manager is required for Jetraw decompression.");
                 }
 
-                var holder2 = image;
+                var decodedBuffer = image;
                 // Jetraw output size is counted in pixels, not bytes, unlike the buffer sizes
                 // elsewhere.
                 var outputSize = imageSize.Width * imageSize.Height;
@@ -233,17 +233,17 @@ public class TiffStackReader
                 {
                     var size = imageSize.StandardTileSize.Value * imageSize.StandardTileSize.Value * imageSize.BytesPerPixel;
                     outputSize = imageSize.StandardTileSize.Value * imageSize.StandardTileSize.Value;
-                    if (!memoryManager.AllocateBuffer(size, out holder2, out imageId2, cancellationToken))
+                    if (!memoryManager.AllocateBuffer(size, out decodedBuffer, out decodedBufferId, cancellationToken))
                     {
                         return "Reading was cancelled.";
                     }
                 }
 
-                fixed (byte* imageWords = holder)
+                fixed (byte* encodedPtr = holder)
                 {
-                    fixed (byte* imageSpan2 = holder2)
+                    fixed (byte* decodedPtr = decodedBuffer)
                     {
-                        var result = Jetraw.jetraw_decode((IntPtr)imageWords, success2, (IntPtr)imageSpan2, outputSize);
+                        var result = Jetraw.jetraw_decode((IntPtr)encodedPtr, readByteCount, (IntPtr)decodedPtr, outputSize);
                         if (result != 0)
                         {
                             return $"Error during Jetraw decompression, error code: {result}.";
@@ -253,7 +253,7 @@ public class TiffStackReader
 
                 // Without cropping, decoding writes straight into the caller's array and no copy
                 // follows.
-                holder = holder2;
+                holder = decodedBuffer;
                 
             }
 
@@ -264,24 +264,24 @@ public class TiffStackReader
                     throw new InvalidOperationException("Memory manager is required for Zstandard decompression.");
                 }
 
-                var holder2 = image;
+                var decodedBuffer = image;
                 if (needsCropping)
                 {
                     var size = imageSize.StandardTileSize.Value * imageSize.StandardTileSize.Value * imageSize.BytesPerPixel;
                     
-                    if (!memoryManager.AllocateBuffer(size, out holder2, out imageId2, cancellationToken))
+                    if (!memoryManager.AllocateBuffer(size, out decodedBuffer, out decodedBufferId, cancellationToken))
                     {
                         return "Reading was cancelled.";
                     }
                 }
 
-                var resultno = Zstd.Decompress(holder.AsSpan(0, success2), holder2);
+                var resultno = Zstd.Decompress(holder.AsSpan(0, readByteCount), decodedBuffer);
                 if (Zstd.IsError(resultno))
                 {
                     return $"Error during Zstandard decompression, error code: {resultno}.";
                 }
 
-                holder = holder2;
+                holder = decodedBuffer;
 
 
             }
@@ -306,9 +306,9 @@ public class TiffStackReader
                 memoryManager.ReleaseBuffer(imageId);
             }
 
-            if (imageId2 != null)
+            if (decodedBufferId != null)
             {
-                memoryManager.ReleaseBuffer(imageId2);
+                memoryManager.ReleaseBuffer(decodedBufferId);
             }
 
             return null;

@@ -52,14 +52,14 @@ public class TiffStackPyramidProvider : IPyramidProvider
         // Level factors are derived from the voxel size of the first position of the first
         // settings profile, so all positions are assumed to share that voxel size.
         var position = new DatasetPosition(1, settingsProfile, firstPosition, (1, 1), 1, 1, 0);
-        var previousMetadata = GetLevelProvider(0)?.GetImageMetadata(position);
+        var baseMetadata = GetLevelProvider(0)?.GetImageMetadata(position);
 
-        if (previousMetadata == null)
+        if (baseMetadata == null)
         {
             throw new InvalidOperationException($"Cannot get level factor for level {level} because the previous level does not have a valid image metadata.");
         }
 
-        return PyramidUtils.Get2DPyramidLevelFactor(level, previousMetadata.VoxelXSize, previousMetadata.VoxelYSize, _levelFactor);
+        return PyramidUtils.Get2DPyramidLevelFactor(level, baseMetadata.VoxelXSize, baseMetadata.VoxelYSize, _levelFactor);
     }
 
     public IImageProvider GetLevelProvider(int level)

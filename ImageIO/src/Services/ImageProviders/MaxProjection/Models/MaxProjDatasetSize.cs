@@ -6,11 +6,10 @@ using SoftwareCommon.Models.Math;
 using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;
-using Vector2IU = SoftwareCommon.Models.Math.Vector2I;
 
 namespace ImageIO.Services.ImageProviders.MaxProjection.Models;
 
-internal record SPData(Vector2IU TileCount, IImmutableList<Vector2IU> TileIds);
+internal record SPData(Vector2I TileCount, IImmutableList<Vector2I> TileIds);
 
 /// <summary>
 /// Wraps a source dataset size. It always reports one plane. Its tile grid is rebuilt from the
@@ -45,7 +44,7 @@ internal class MaxProjDatasetSize : ModifiableObject, IDatasetSize
                 var sourceModifiedVersion = _sourceDatasetSize.ModifiedVersion;
                 if (sourceModifiedVersion != _sourceDatasetVersion)
                 {
-                    _sourceDatasetVersion = (_sourceDatasetSize as IModifiable)?.ModifiedVersion;
+                    _sourceDatasetVersion = _sourceDatasetSize?.ModifiedVersion;
                     _spData.Clear();
                     OnModified();
                 }
@@ -72,13 +71,13 @@ internal class MaxProjDatasetSize : ModifiableObject, IDatasetSize
         return _sourceDatasetSize.GetSettingsProfiles(position);
     }
 
-    public IImmutableList<Vector2IU> GetTileIds(string position, string settingsProfile)
+    public IImmutableList<Vector2I> GetTileIds(string position, string settingsProfile)
     {
         var data = GetSPData(position, settingsProfile);
         return data.TileIds;
     }
 
-    public Vector2IU GetTileCount(string position, string settingsProfile)
+    public Vector2I GetTileCount(string position, string settingsProfile)
     {
         var data = GetSPData(position, settingsProfile);
         return data.TileCount;
@@ -131,7 +130,7 @@ internal class MaxProjDatasetSize : ModifiableObject, IDatasetSize
 
             // Ids are 1-based, row-major, with y outer. Example: 2x2 gives (1,1), (2,1), (1,2),
             // (2,2).
-            var tileIdsBuilder = ImmutableArray.CreateBuilder<Vector2IU>(sourceTileCount.X * sourceTileCount.Y);
+            var tileIdsBuilder = ImmutableArray.CreateBuilder<Vector2I>(sourceTileCount.X * sourceTileCount.Y);
             for (var y = 1; y <= sourceTileCount.Y; y++)
             {
                 for (var x = 1; x <= sourceTileCount.X; x++)

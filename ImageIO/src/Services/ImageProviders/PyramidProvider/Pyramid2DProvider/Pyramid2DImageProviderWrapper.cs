@@ -28,7 +28,7 @@ public class Pyramid2DImageProviderWrapper : IImageProvider
         // The pyramid is generated deep enough for the largest requested level count, halving per
         // level. Each pair's own count is then set below. An empty levelCounts throws here,
         // because Max has no element.
-        Pyramid2DProvider pyramid2DProvider = PyramidUtils.Generate2DPyramidProvider(_source, levelCounts.Max(kvp => kvp.Value), 2);
+        Pyramid2DProvider pyramid2DProvider = PyramidUtils.Generate2DPyramidProvider(_source, levelCounts.Max(kvp => kvp.Value), PyramidUtils.Pyramid2DDefaultLevelFactor);
         foreach (((string settingsProfile, string position), int levelCount) in levelCounts)
             pyramid2DProvider.SetLevelCount(settingsProfile, position, levelCount);
 

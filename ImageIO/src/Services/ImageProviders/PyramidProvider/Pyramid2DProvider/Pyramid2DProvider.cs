@@ -16,7 +16,7 @@ public class Pyramid2DProvider : ModifiableObject, IPyramidProvider
     private readonly List<IImageProvider> _levelProviders;
     private readonly int _levelFactor;
 
-    public Pyramid2DProvider(IImmutableList<IImageProvider>? levelProviders = null, int levelFactor = 2)
+    public Pyramid2DProvider(IImmutableList<IImageProvider>? levelProviders = null, int levelFactor = PyramidUtils.Pyramid2DDefaultLevelFactor)
     {
         _levelProviders = levelProviders?.ToList() ?? [];
         _levelFactor = levelFactor;
@@ -37,16 +37,16 @@ public class Pyramid2DProvider : ModifiableObject, IPyramidProvider
     /// </summary>
     public Vector3I GetLevelFactor(int level)
     {
-        IImageProvider previousLevelProvider = GetLevelProvider(0);
-        string settingsProfile = previousLevelProvider.DatasetSize.SettingsProfiles[0];
-        string position = previousLevelProvider.DatasetSize.GetPositions(settingsProfile)[0];
+        IImageProvider baseLevelProvider = GetLevelProvider(0);
+        string settingsProfile = baseLevelProvider.DatasetSize.SettingsProfiles[0];
+        string position = baseLevelProvider.DatasetSize.GetPositions(settingsProfile)[0];
 
         DatasetPosition datasetPosition = new(1, settingsProfile, position, (1, 1), 1, 1, 0);
-        ImageMetadata? previousImageMetadata = GetLevelProvider(0)?.GetImageMetadata(datasetPosition);
-        if (previousImageMetadata == null)
+        ImageMetadata? baseImageMetadata = GetLevelProvider(0)?.GetImageMetadata(datasetPosition);
+        if (baseImageMetadata == null)
             throw new InvalidOperationException($"Cannot get level factor for level {level} because the previous level does not have a valid image metadata.");
 
-        return PyramidUtils.Get2DPyramidLevelFactor(level, previousImageMetadata.VoxelXSize, previousImageMetadata.VoxelYSize, _levelFactor);
+        return PyramidUtils.Get2DPyramidLevelFactor(level, baseImageMetadata.VoxelXSize, baseImageMetadata.VoxelYSize, _levelFactor);
     }
 
     public IImageProvider GetLevelProvider(int level)

@@ -484,13 +484,13 @@ internal class OMEXmlWriter
 
     private static double GetCoordinateZForPlane(ImageMetadata metadata, int plane)
     {
-        double zTop = metadata.Coordinates.Z;
+        double zCenter = metadata.Coordinates.Z;
         double? zSpacing = metadata.VoxelZSize;
 
         if (zSpacing == null)
         {
             // Keep at the starting Z coordinate
-            return zTop;
+            return zCenter;
         }
 
         // We record positions starting where imaging was centered upon, starting ±(n/2*spacing) from the actual center of the plane
@@ -499,9 +499,9 @@ internal class OMEXmlWriter
 
         // Coordinates.Z is treated as the stack centre. Plane 1 is offset by +(n-1)/2*spacing, and
         // each further plane steps one spacing the other way. For example, with 5 planes, spacing
-        // 2 and direction 1, plane 1 gives zTop+4 and plane 5 gives zTop-4. A direction of -1
+        // 2 and direction 1, plane 1 gives zCenter+4 and plane 5 gives zCenter-4. A direction of -1
         // mirrors this.
-        return zTop + (direction * ((((planeCount - 1) * zSpacing.Value) / 2) - ((plane - 1) * zSpacing.Value)));
+        return zCenter + (direction * ((((planeCount - 1) * zSpacing.Value) / 2) - ((plane - 1) * zSpacing.Value)));
     }
 
     private static XDocument GenerateBaseOmeDoc(string docUUID)

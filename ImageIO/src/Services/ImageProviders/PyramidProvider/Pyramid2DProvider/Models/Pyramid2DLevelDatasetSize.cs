@@ -47,10 +47,10 @@ public class Pyramid2DLevelDatasetSize : ModifiableObject, IDatasetSize
             {
                 // The base is checked for changes only when this property is read. GetTileIds and
                 // GetTileCount alone can return stale cached info.
-                int? modifiedVersion = ((IModifiable?)_baseLevelDatasetSize)?.ModifiedVersion;
+                int? modifiedVersion = _baseLevelDatasetSize?.ModifiedVersion;
                 if (modifiedVersion != _baseLevelVersion)
                 {
-                    _baseLevelVersion = ((IModifiable?)_baseLevelDatasetSize)?.ModifiedVersion;
+                    _baseLevelVersion = _baseLevelDatasetSize?.ModifiedVersion;
                     // The cache is cleared before OnModified, so listeners that query again
                     // rebuild from the current base.
                     _tileInfo.Clear();
