@@ -11,7 +11,7 @@ namespace AlignmentStep.UI;
 /// </summary>
 public class AlignmentStepSettingsProfileViewModel : BaseEditionViewModel
 {
-    private string _referenceChannelEditEdit;
+    private string _referenceChannelEdit;
     
     
     public AlignmentStepSettingsProfileViewModel(
@@ -34,13 +34,13 @@ public class AlignmentStepSettingsProfileViewModel : BaseEditionViewModel
     
     public string ReferenceChannelEdit
     {
-        get => _referenceChannelEditEdit;
+        get => _referenceChannelEdit;
         set
         {
-            if (_referenceChannelEditEdit == value)
+            if (_referenceChannelEdit == value)
                 return;
                 
-            SetEditionProperty(nameof(ReferenceChannelEdit), ref _referenceChannelEditEdit, value);
+            SetEditionProperty(nameof(ReferenceChannelEdit), ref _referenceChannelEdit, value);
         }
     }
     

@@ -240,9 +240,8 @@ public class AlignmentStepSettingsViewModel : ProcessingStepSettingsViewModel<Al
             var settingsProfile = Model.SettingsProfiles.FirstOrDefault(sp => sp.Name == settingsProfilesViewModel.Name);
             if (settingsProfile != null)
             {
-                var index = settingsProfile.ReferenceChannel;
                 settingsProfilesViewModel.ReferenceChannelEdit =
-                    settingsProfilesViewModel.Channels.ElementAtOrDefault(index);
+                    settingsProfilesViewModel.Channels.ElementAtOrDefault(settingsProfile.ReferenceChannel);
             }
         }
     }

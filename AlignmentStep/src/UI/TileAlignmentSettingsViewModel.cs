@@ -97,15 +97,15 @@ public class TileAlignmentSettingsViewModel : BaseEditionViewModel<TileAlignment
 
     protected override void LoadModelToEdition()
     {
-        var downsamplingFactorXYEdit = DownsamplingValues.IndexOf(Model.DownsamplingFactorXY);
+        var downsamplingIndexXY = DownsamplingValues.IndexOf(Model.DownsamplingFactorXY);
         // A factor that is not in DownsamplingValues, such as 3, loads as "None" instead of
         // failing.
-        downsamplingFactorXYEdit = downsamplingFactorXYEdit == -1 ? 0 : downsamplingFactorXYEdit;
-        DownsamplingFactorXYEdit = DownsamplingLabels[downsamplingFactorXYEdit];
+        downsamplingIndexXY = downsamplingIndexXY == -1 ? 0 : downsamplingIndexXY;
+        DownsamplingFactorXYEdit = DownsamplingLabels[downsamplingIndexXY];
         
-        var downsamplingFactorZEdit = DownsamplingValues.IndexOf(Model.DownsamplingFactorZ);
-        downsamplingFactorZEdit = downsamplingFactorZEdit == -1 ? 0 : downsamplingFactorZEdit;
-        DownsamplingFactorZEdit = DownsamplingLabels[downsamplingFactorZEdit];
+        var downsamplingIndexZ = DownsamplingValues.IndexOf(Model.DownsamplingFactorZ);
+        downsamplingIndexZ = downsamplingIndexZ == -1 ? 0 : downsamplingIndexZ;
+        DownsamplingFactorZEdit = DownsamplingLabels[downsamplingIndexZ];
         
         InterpolateCorrelationEdit = Model.InterpolateCorrelation;
         

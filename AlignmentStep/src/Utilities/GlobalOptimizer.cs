@@ -107,7 +107,7 @@ public static class GlobalOptimizer
 
         //Most highly correlated tile is first, etc.
 
-        var componentRepresentative = new Dictionary<int, HashSet<(int tx, int ty, int v)>>();
+        var setIdToTiles = new Dictionary<int, HashSet<(int tx, int ty, int v)>>();
         // Each tile maps to the id of the set that holds it. This is a union-find without path
         // compression, so merging means relabelling every member of one set.
         var tileToSetMap = new Dictionary<(int tx, int ty, int v), int>();
@@ -120,15 +120,15 @@ public static class GlobalOptimizer
             {
                 // Every (tile, view) pair gets a unique starting id. Example: with 2 views, tile
                 // index 3 and view 2 give 3*2+1 = 7.
-                int zzz = (tileIndex * viewCount + (v - 1));
+                int initialSetId = (tileIndex * viewCount + (v - 1));
                 var tile = (tileIds[tileIndex].X, tileIds[tileIndex].Y, v);
 
                 //every tile starts out in its own link set. Keys are totally arbitrary, are just
                 //smallish ints that best not overlap with X or Y
-                componentRepresentative[zzz] = [tile];
+                setIdToTiles[initialSetId] = [tile];
 
                 //Map the tile to its Id.
-                tileToSetMap[tile] = zzz;
+                tileToSetMap[tile] = initialSetId;
 
                 //Ever tile has an empty set of links.
                 tileToLinks[tile] = [];
@@ -147,14 +147,14 @@ public static class GlobalOptimizer
             if (setId1 != setId2)
             {
                 //'move' all the tiles in setId2 into setId1
-                foreach (var otherTile in componentRepresentative[setId2])
+                foreach (var otherTile in setIdToTiles[setId2])
                 {
-                    componentRepresentative[setId1].Add(otherTile);
+                    setIdToTiles[setId1].Add(otherTile);
                     tileToSetMap[otherTile] = setId1;
                 }
 
                 //setId2 no longer exists. setId1 is now the master set.
-                componentRepresentative.Remove(setId2);
+                setIdToTiles.Remove(setId2);
 
                 //tile1 and tile2 are now connected to each other
                 tileToLinks[tile1].Add(tile2);
@@ -166,7 +166,7 @@ public static class GlobalOptimizer
 
         //The tiles that aren't connected to each other.
         //Equivalent to getting all the values of the dictionary
-        connectedTiles = componentRepresentative.Select(x => x.Value).ToList();
+        connectedTiles = setIdToTiles.Select(x => x.Value).ToList();
     }
 
     //Resolved the tile positions with a connected set of tiles
@@ -183,10 +183,10 @@ public static class GlobalOptimizer
         {
             foreach (var tile in tileSet)
             {
-                DatasetPosition imageData = new(timePoint, settingsProfile, position, new Vector2I(tile.tx, tile.ty), 1, tile.v, null);
+                DatasetPosition datasetPosition = new(timePoint, settingsProfile, position, new Vector2I(tile.tx, tile.ty), 1, tile.v, null);
                 // Every tile needs metadata coordinates. A missing entry stops the whole
                 // optimization.
-                ImageMetadata? metadata = imageProvider.GetImageMetadata(imageData) ?? throw new Exception($"No metadata found for tile {tile}.");
+                ImageMetadata? metadata = imageProvider.GetImageMetadata(datasetPosition) ?? throw new Exception($"No metadata found for tile {tile}.");
                 origTilePositions[tile] = metadata.Coordinates!;
             }
         }

@@ -170,8 +170,7 @@ public class PairwiseTileShiftPreviewImageProvider : BaseShiftPreviewImageProvid
     /// </summary>
     public override bool HasImage(DatasetPosition datasetPosition)
     {
-        var globalShift = _alignmentResult.GetPairwiseTileShift(datasetPosition.TimePoint, datasetPosition.View, TileId1, TileId2);
-        return globalShift != null;
+        return _alignmentResult.GetPairwiseTileShift(datasetPosition.TimePoint, datasetPosition.View, TileId1, TileId2) != null;
     }
 
     #region Utilities

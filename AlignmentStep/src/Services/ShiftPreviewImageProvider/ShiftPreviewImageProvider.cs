@@ -112,7 +112,7 @@ public class ComputeImage1ChannelTask : ITask<byte[]>
             }
         }
 
-        return TaskResult.Success((object)resultImage);
+        return TaskResult.Success(resultImage);
     }
 }
 
@@ -217,6 +217,6 @@ public class ComputeImage2ChannelTask : ITask<byte[]>
                 weights);
         }
 
-        return TaskResult.Success((object)resultImage);
+        return TaskResult.Success(resultImage);
     }
 }

@@ -63,11 +63,11 @@ public class ViewsShiftPreviewImageProvider : BaseShiftPreviewImageProvider
         var datasetPosition = new DatasetPosition(1, settingsProfile, position, tileIds.First(), 1, 1, null);
         var view1Metadata = imageProvider.GetImageMetadata(datasetPosition);
         var view2Metadata = imageProvider.GetImageMetadata(datasetPosition with { View = 2 });
-        ComputeImageSizeAndRelTile1Position(imageProvider, alignmentResult, view1Metadata, view2Metadata);
+        ComputeImageSizeAndRelView1Position(imageProvider, alignmentResult, view1Metadata, view2Metadata);
         var channelName = view1Metadata.ChannelNames[channel];
         _channelNames = ImmutableList.Create(["View 1 - " + channelName, "View 2 - " + channelName]);
         // Pass the plane count computed above, so this call must come after
-        // ComputeImageSizeAndRelTile1Position.
+        // ComputeImageSizeAndRelView1Position.
         DatasetSize = new ViewsShiftPreviewDatasetSize(imageProvider.DatasetSize, settingsProfile, position, _imagePlaneCount, _channelNames);
     }
 
@@ -155,8 +155,7 @@ public class ViewsShiftPreviewImageProvider : BaseShiftPreviewImageProvider
     /// </summary>
     public override bool HasImage(DatasetPosition datasetPosition)
     {
-        var shift = _alignmentResult.GetViewShift(datasetPosition.TimePoint, datasetPosition.TileId);
-        return shift != null;
+        return _alignmentResult.GetViewShift(datasetPosition.TimePoint, datasetPosition.TileId) != null;
     }
 
     #region Utilities
@@ -165,7 +164,7 @@ public class ViewsShiftPreviewImageProvider : BaseShiftPreviewImageProvider
     /// Sizes the raster to hold view 1 and view 2 at the smallest and the largest shift on each
     /// axis, over all time points and tiles.
     /// </summary>
-    private void ComputeImageSizeAndRelTile1Position(IImageProvider imageProvider, AlignmentResult alignmentResult, ImageMetadata view1Metadata, ImageMetadata view2Metadata)
+    private void ComputeImageSizeAndRelView1Position(IImageProvider imageProvider, AlignmentResult alignmentResult, ImageMetadata view1Metadata, ImageMetadata view2Metadata)
     {
         // Let's find a bounding box of the view shifts over all time points and tiles
         double minX = double.MaxValue;
@@ -202,16 +201,16 @@ public class ViewsShiftPreviewImageProvider : BaseShiftPreviewImageProvider
         var imageSizeBoundary2Min = ImageGeometryUtils.ComputeImageBoundary(view2CoordinatesMin, imageSize1, view2Metadata.ZStackDirection);
         var imageSizeBoundary2Max = ImageGeometryUtils.ComputeImageBoundary(view2CoordinatesMax, imageSize1, view2Metadata.ZStackDirection);
         var aggregatedImageSizeBoundary = ImageGeometryUtils.AggregateImageBoundaries(ImmutableList.Create(imageSizeBoundary1, imageSizeBoundary2Min, imageSizeBoundary2Max));
-        (aggregatedImageSizeBoundary, var imageSize, var tile1PositionInRaster) =
+        (aggregatedImageSizeBoundary, var imageSize, var view1PositionInRaster) =
             ImageGeometryUtils.ConstrainedRasterizeBoundary(aggregatedImageSizeBoundary, imageSizeBoundary1,
                 view1Metadata.VoxelXSize, view1Metadata.VoxelYSize, view1Metadata.VoxelZSize);
         _imageWidth = imageSize.X;
         _imageHeight = imageSize.Y;
         _imagePlaneCount = imageSize.Z;
-        _view1StartX = tile1PositionInRaster.X;
-        _view1StartY = tile1PositionInRaster.Y;
+        _view1StartX = view1PositionInRaster.X;
+        _view1StartY = view1PositionInRaster.Y;
         // Raster positions start at 0, but planes are numbered from 1.
-        _view1StartPlane = tile1PositionInRaster.Z + 1;
+        _view1StartPlane = view1PositionInRaster.Z + 1;
 
         // _view1ShiftFromCenter is needed to adjust Coordinates in ImageMetadata
         _view1ShiftFromCenter = aggregatedImageSizeBoundary.Center - view1Metadata.Coordinates;

@@ -306,7 +306,7 @@ public partial class ComputeImageShiftTask : ITask
         // accumulation.
         sumBuffer.Clear();
         fixed (byte* pResultByte = &downsampledPlane.GetPinnableReference())
-        fixed (float* pResult = &sumBuffer.GetPinnableReference())
+        fixed (float* pSum = &sumBuffer.GetPinnableReference())
         {
             for (var i = 0; i < _downsamplingFactorZ; i++)
             {
@@ -317,7 +317,7 @@ public partial class ComputeImageShiftTask : ITask
                         if (bytesPerPixel == 2)
                         {
                             var pValue = pBuffer + pixel * bytesPerPixel;
-                            pResult[pixel] += *(ushort*)pValue;
+                            pSum[pixel] += *(ushort*)pValue;
                         }
                         else
                         {
@@ -333,7 +333,7 @@ public partial class ComputeImageShiftTask : ITask
                 if (bytesPerPixel == 2)
                 {
                     var pValue = pResultByte + pixel * bytesPerPixel;
-                    *(ushort*)pValue = (ushort)(pResult[pixel] * inverseDownsamplingFactorZ);
+                    *(ushort*)pValue = (ushort)(pSum[pixel] * inverseDownsamplingFactorZ);
                 }
                 else
                 {
@@ -357,18 +357,18 @@ public partial class ComputeImageShiftTask : ITask
         // Both FFT buffers use the padded in-place layout from GetFFTImage3DSize, which is larger
         // than width*height*planes. The second buffer ends up holding the PCM and is owned by the
         // caller, who releases it.
-        if (!memoryManager.AllocateBuffer(fftSize, out Span<float> fftImage1Byte,
+        if (!memoryManager.AllocateBuffer(fftSize, out Span<float> fftImage1,
                 out var fftImage1Id, cancellationToken) ||
             !memoryManager.AllocateBuffer(fftSize, out fftPCM, out fftPCMId,
                 cancellationToken))
             return "Task was cancelled.";
 
         // Converting to fft in-place format
-        MKLUtils.Image3DToFFTFormat(overlap1, fftImage1Byte, width, height, planes, bytesPerPixel);
+        MKLUtils.Image3DToFFTFormat(overlap1, fftImage1, width, height, planes, bytesPerPixel);
         MKLUtils.Image3DToFFTFormat(overlap2, fftPCM, width, height, planes, bytesPerPixel);
 
         // Compute FFT
-        var errorMessage = MKLUtils.FFT3(fftImage1Byte, width, height, planes, threadCount);
+        var errorMessage = MKLUtils.FFT3(fftImage1, width, height, planes, threadCount);
         if (errorMessage != null) return errorMessage;
         errorMessage = MKLUtils.FFT3(fftPCM, width, height, planes, threadCount);
         if (errorMessage != null) return errorMessage;
@@ -376,13 +376,13 @@ public partial class ComputeImageShiftTask : ITask
 
         // One norms buffer is reused for both spectra. Its contents are overwritten by the second
         // Normalize call.
-        var norms = new float[fftImage1Byte.Length];
+        var norms = new float[fftImage1.Length];
 
-        MKLUtils.Normalize(fftImage1Byte, norms, NormalizationTolerance);
+        MKLUtils.Normalize(fftImage1, norms, NormalizationTolerance);
         MKLUtils.Normalize(fftPCM, norms, NormalizationTolerance);
 
         // Multiply the second FFT by the conjugate of the first FFT. Put the result in the second FFT buffer
-        MKLUtils.MultiplyByConjugate(fftImage1Byte, fftPCM, fftPCM);
+        MKLUtils.MultiplyByConjugate(fftImage1, fftPCM, fftPCM);
 
         // IFFT the result
         errorMessage = MKLUtils.IFFT3(fftPCM, width, height, planes, threadCount);
@@ -541,8 +541,7 @@ public partial class ComputeImageShiftTask : ITask
             // sigma above the mean gets weight 0.5, one 20 sigma above gets about 0.90, and one 5
             // sigma above gets about 0.10.
             var z = (m.value - mean) / stdDev;
-            var x = 1f / (1 + MathF.Exp(-PCMContrastFactor * (z - PCMContrastSigmoidCenter)));
-            return x;
+            return 1f / (1 + MathF.Exp(-PCMContrastFactor * (z - PCMContrastSigmoidCenter)));
         }).ToImmutableList();
     }
 

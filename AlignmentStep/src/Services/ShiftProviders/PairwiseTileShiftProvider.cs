@@ -98,7 +98,7 @@ public class PairwiseTileShiftProvider : ITaskProvider
 
     public IImmutableList<ITask> Tasks { get; }
 
-    private static (double From, double To)? GetPlaneSwitches(DatasetPosition datasetPosition1, DatasetPosition datasetPosition2, AlignmentResult alignmentResult, IImageProvider imageProvider)
+    private static (double Tile1, double Tile2)? GetPlaneSwitches(DatasetPosition datasetPosition1, DatasetPosition datasetPosition2, AlignmentResult alignmentResult, IImageProvider imageProvider)
     {
         // Compute switching plane based on view 1 switching plane and the approximate view shift
         var tileShifts = alignmentResult.GetViewShifts(datasetPosition1.TimePoint);
@@ -124,7 +124,7 @@ public class PairwiseTileShiftProvider : ITaskProvider
         return (switchingPlane1, switchingPlane2);
     }
 
-    private static (int PlaneFrom, int PlaneTo) GetPlaneRange((double From, double To)? planeSwitches,
+    private static (int PlaneFrom, int PlaneTo) GetPlaneRange((double Tile1, double Tile2)? planeSwitches,
         int view, int planeCount)
     {
         // Null switches mean the whole stack, 1 through planeCount.
@@ -135,13 +135,13 @@ public class PairwiseTileShiftProvider : ITaskProvider
             case 1:
                 // View 1 runs from the first plane up to the lower switching plane plus the
                 // radius, capped at planeCount; switches 42.3 and 45.1 give 1 to 53.
-                var viewPlane = (int)Math.Ceiling(Math.Min(planeSwitches.Value.From, planeSwitches.Value.To));
+                var viewPlane = (int)Math.Ceiling(Math.Min(planeSwitches.Value.Tile1, planeSwitches.Value.Tile2));
                 viewPlane = Math.Min(planeCount, viewPlane + PlaneRadius);
                 return (1, viewPlane);
             case 2:
                 // View 2 runs from the higher switching plane minus the radius, at least 1, to the
                 // last plane; switches 42.3 and 45.1 give 35 to planeCount.
-                viewPlane = (int)Math.Floor(Math.Max(planeSwitches.Value.From, planeSwitches.Value.To));
+                viewPlane = (int)Math.Floor(Math.Max(planeSwitches.Value.Tile1, planeSwitches.Value.Tile2));
                 viewPlane = Math.Max(1, viewPlane - PlaneRadius);
                 return (viewPlane, planeCount);
             default:

@@ -65,7 +65,7 @@ namespace AlignmentStep.Services.ViewSharpnessProvider
         public unsafe TaskResult Execute(IImmutableList<DetailedTaskResult> prerequisitesResults, int threadCount, MemoryManager memoryManager, CancellationToken cancellationToken)
         {
             // The only prerequisite is the get-image task, so result 0 holds the raw plane bytes.
-            Span<byte> inputImage = (byte[])((TaskResult)prerequisitesResults[0]).Data!;
+            Span<byte> inputImage = (byte[])prerequisitesResults[0].Data!;
             ImageMetadata imageMetadata = _imageProvider.GetImageMetadata(DatasetPosition);
 
             // Convert to MKL format
@@ -94,15 +94,15 @@ namespace AlignmentStep.Services.ViewSharpnessProvider
             int height = imageMetadata.ImageSize.Height / 2;
             // Frequency radius matching the maximum feature size; lower frequencies describe
             // larger structures and are skipped. For width 512 and size 50 this is 10.24.
-            float candidate = (float)width / _maxFeatureSize;
+            float cutoffRadius = (float)width / _maxFeatureSize;
             // Usable radial range above the cutoff, rounded down to whole bins: 512 - 11 = 501,
             // then 500, giving 51 bins.
-            int candidate2 = width - (int)Math.Ceiling(candidate);
-            candidate2 -= candidate2 % BinSize;
-            int bIndexMax2 = candidate2 / BinSize + 1;
+            int binnedRange = width - (int)Math.Ceiling(cutoffRadius);
+            binnedRange -= binnedRange % BinSize;
+            int binCount = binnedRange / BinSize + 1;
 
-            if (!memoryManager.AllocateBuffer(bIndexMax2, out Span<double> buffer1, out BaseUniqueId? bufferToken3, cancellationToken, clear: true) ||
-                !memoryManager.AllocateBuffer(bIndexMax2, out Span<int> buffer2, out BaseUniqueId? bufferToken4, cancellationToken, clear: true))
+            if (!memoryManager.AllocateBuffer(binCount, out Span<double> binSums, out BaseUniqueId? bufferToken3, cancellationToken, clear: true) ||
+                !memoryManager.AllocateBuffer(binCount, out Span<int> binCounts, out BaseUniqueId? bufferToken4, cancellationToken, clear: true))
                 return TaskResult.Failure("Task was cancelled.");
 
             double sharpness = 0;
@@ -110,8 +110,8 @@ namespace AlignmentStep.Services.ViewSharpnessProvider
             float aspectRatio = (float)imageMetadata.ImageSize.Width / imageMetadata.ImageSize.Height;
 
             fixed (float* magnitudePtr = &magnitude.GetPinnableReference())
-            fixed (double* buffer1Ptr = &buffer1.GetPinnableReference())
-            fixed (int* buffer2Ptr = &buffer2.GetPinnableReference())
+            fixed (double* binSumsPtr = &binSums.GetPinnableReference())
+            fixed (int* binCountsPtr = &binCounts.GetPinnableReference())
             {
                 for (int y = 0; y < imageMetadata.ImageSize.Height; y++)
                 {
@@ -126,57 +126,57 @@ namespace AlignmentStep.Services.ViewSharpnessProvider
                         if (x == 0 && y == 0)
                             continue;
 
-                        float distance = MathF.Sqrt(x * x + adjustedY * adjustedY) - candidate;
+                        float distance = MathF.Sqrt(x * x + adjustedY * adjustedY) - cutoffRadius;
                         if (distance < 0)
                             continue;
 
                         int index;
                         // Distances past the last full bin, such as corner frequencies, are all
                         // gathered in the last bin.
-                        if (distance > candidate2)
-                            index = bIndexMax2 - 1;
+                        if (distance > binnedRange)
+                            index = binCount - 1;
                         else
                             index = (int)(distance / BinSize);
 
-                        buffer1Ptr[index] += magnitudePtr[y * width + x];
-                        buffer2Ptr[index] += 1;
+                        binSumsPtr[index] += magnitudePtr[y * width + x];
+                        binCountsPtr[index] += 1;
                     }
                 }
 
                 // Find the index with the lowest average
-                double buffer1AvgMin = double.MaxValue;
-                int bIndexMax = bIndexMax2 - 1;
+                double minRunningAverage = double.MaxValue;
+                int noiseFloorBin = binCount - 1;
                 double sum = 0;
                 int count = 0;
                 // Averages accumulate from the highest frequencies downward; the bin where the
                 // running average is lowest marks where the noise floor starts.
-                for (int i = bIndexMax2 - 1; i >= 0; i--)
+                for (int i = binCount - 1; i >= 0; i--)
                 {
-                    sum += buffer1Ptr[i];
-                    count += buffer2Ptr[i];
+                    sum += binSumsPtr[i];
+                    count += binCountsPtr[i];
                     // count can be zero when the highest bins are empty, giving NaN, which never
                     // compares lower and so is never chosen.
-                    double buffer1Avg = sum / count;
-                    if (buffer1Avg < buffer1AvgMin)
+                    double runningAverage = sum / count;
+                    if (runningAverage < minRunningAverage)
                     {
-                        buffer1AvgMin = buffer1Avg;
-                        bIndexMax = i;
+                        minRunningAverage = runningAverage;
+                        noiseFloorBin = i;
                     }
                 }
-                for (int i = 0; i < bIndexMax2; i++)
+                for (int i = 0; i < binCount; i++)
                 {
                     // Empty bins keep a zero sum rather than dividing by zero.
-                    if (buffer2Ptr[i] > 0)
-                        buffer1Ptr[i] /= buffer2Ptr[i];
+                    if (binCountsPtr[i] > 0)
+                        binSumsPtr[i] /= binCountsPtr[i];
                 }
 
-                for (int i = 0; i < bIndexMax; i++)
+                for (int i = 0; i < noiseFloorBin; i++)
                 {
-                    sharpness += buffer1Ptr[i];
+                    sharpness += binSumsPtr[i];
                 }
                 // Subtracts the noise-floor average so that only energy above it counts towards
                 // sharpness.
-                sharpness -= buffer1AvgMin * (bIndexMax - 1);
+                sharpness -= minRunningAverage * (noiseFloorBin - 1);
                 sharpness *= 10;
                 // Dividing by the pixel count keeps scores comparable between image sizes.
                 sharpness *= normalization;

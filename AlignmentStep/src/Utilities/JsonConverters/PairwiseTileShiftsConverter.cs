@@ -36,14 +36,14 @@ public class PairwiseTileShiftsConverter :
             // Convert the IImmutableDictionary to a serializable Dictionary<string, double[]>
             Dictionary<string, double[]> serializableNestedDict = new();
 
-            foreach (var (offsetsTuple, shift) in nestedDict)
+            foreach (var (tilePair, shift) in nestedDict)
             {
                 // Compose the nested key from a double-tuple of Vector2I tile positions into a string
-                var serializableOffsetTuple = FormatTuple4((offsetsTuple.Tile1, offsetsTuple.Tile2));
+                var serializableTilePairKey = FormatTuple4((tilePair.Tile1, tilePair.Tile2));
 
                 // Each shift is stored as a fixed order of four values, X, Y, Z and Confidence,
                 // and Read expects exactly that order.
-                serializableNestedDict[serializableOffsetTuple] = [shift.X, shift.Y, shift.Z, shift.Confidence];
+                serializableNestedDict[serializableTilePairKey] = [shift.X, shift.Y, shift.Z, shift.Confidence];
             }
 
             serializableDict[serializableKeyTuple] = serializableNestedDict;
@@ -83,16 +83,16 @@ public class PairwiseTileShiftsConverter :
             var nestedDictBuilder = ImmutableDictionary
                 .CreateBuilder<(Vector2I Tile1, Vector2I Tile2), ImageShift>();
 
-            foreach (var (offsetsTuple, shift) in nestedSerializableDict)
+            foreach (var (tilePairKey, shift) in nestedSerializableDict)
             {
                 // Parse the offsets keys as a nested comma-separated "((x, y), (x, y))" tuple of tuples string
                 // and convert into an ((Vector2I Tile1, Vector2I Tile2)) tuple
-                var offsetsTupleParsed = ParseTuple4(offsetsTuple);
+                var parsedTilePair = ParseTuple4(tilePairKey);
                 // The int tuples are converted to Vector2I here so the keys match the type used in
                 // the dictionary.
-                var offsetsTupleVectors = (
-                    (Vector2I)offsetsTupleParsed.Tile1Position,
-                    (Vector2I)offsetsTupleParsed.Tile2Position
+                var tilePair = (
+                    (Vector2I)parsedTilePair.Tile1Position,
+                    (Vector2I)parsedTilePair.Tile2Position
                 );
 
                 // Parse shift values into an ImageShift
@@ -102,10 +102,10 @@ public class PairwiseTileShiftsConverter :
                     throw new JsonException($"Expected an array of four values for tile shift, got {shift.Length}.");
                 }
 
-                var shiftTuple = new ImageShift(shift[0], shift[1], shift[2], shift[3]);
+                var imageShift = new ImageShift(shift[0], shift[1], shift[2], shift[3]);
                 // If two string keys parse to the same tile pair, the later one overwrites the
                 // earlier.
-                nestedDictBuilder[offsetsTupleVectors] = shiftTuple;
+                nestedDictBuilder[tilePair] = imageShift;
             }
 
             result[outerKey] = nestedDictBuilder.ToImmutable();

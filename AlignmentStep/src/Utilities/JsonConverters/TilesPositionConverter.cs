@@ -35,9 +35,9 @@ public class TilesPositionConverter :
             Dictionary<string, double[]> serializableNestedDict = new();
             foreach (var (tileId, tilePosition) in nestedDict)
             {
-                string serializableOffsetTuple = FormatTuple2(tileId);
+                string serializableTileKey = FormatTuple2(tileId);
                 // The order X, Y, Z must match the order Read uses to rebuild the Vector3D.
-                serializableNestedDict[serializableOffsetTuple] = [tilePosition.X, tilePosition.Y, tilePosition.Z];
+                serializableNestedDict[serializableTileKey] = [tilePosition.X, tilePosition.Y, tilePosition.Z];
             }
 
             serializableDict[serializableKeyTuple] = serializableNestedDict; // Assign back into outer tuple key
@@ -79,20 +79,20 @@ public class TilesPositionConverter :
 
             // The length check comes before key parsing, so a bad array is reported before a bad
             // key.
-            foreach (var (offsetsTuple, offset) in nestedSerializableDict)
+            foreach (var (tileKey, positionValues) in nestedSerializableDict)
             {
                 // Parse position values into a Vector3D
-                if (offset.Length != 3)
+                if (positionValues.Length != 3)
                 {
                     throw new JsonException(
-                        $"Expected an array of three double values for tile position, got {offset.Length}.");
+                        $"Expected an array of three double values for tile position, got {positionValues.Length}.");
                 }
 
-                Vector2I offsetsTupleKey = ParseTuple2(offsetsTuple);
+                Vector2I tileId = ParseTuple2(tileKey);
                 // The double triple is converted explicitly into a Vector3D.
-                var offsetTuple = (Vector3D)(offset[0], offset[1], offset[2]);
+                var tilePosition = (Vector3D)(positionValues[0], positionValues[1], positionValues[2]);
                 // If two keys parse to the same tile, the later one overwrites the earlier.
-                nestedDictBuilder[offsetsTupleKey] = offsetTuple;
+                nestedDictBuilder[tileId] = tilePosition;
             }
 
             result[outerKey] = nestedDictBuilder.ToImmutable();

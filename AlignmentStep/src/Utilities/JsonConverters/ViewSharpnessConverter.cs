@@ -34,10 +34,10 @@ public class ViewSharpnessConverter :
             Dictionary<string, double[]> serializableNestedDict = new();
             foreach (var (tileId, tileSharpnessValues) in nestedDict)
             {
-                string serializableOffsetTuple = FormatTuple2(tileId);
+                string serializableTileKey = FormatTuple2(tileId);
                 // The array is stored by reference, not copied, so changes made before the JSON is
                 // written will appear in the output.
-                serializableNestedDict[serializableOffsetTuple] = tileSharpnessValues;
+                serializableNestedDict[serializableTileKey] = tileSharpnessValues;
             }
 
             serializableDict[serializableKeyTuple] = serializableNestedDict; // Assign back into outer tuple key
@@ -80,12 +80,12 @@ public class ViewSharpnessConverter :
             // Re-assign the already deserialized nested dictionary to the new one
             var nestedDictBuilder = ImmutableDictionary.CreateBuilder<Vector2I, double[]>();
 
-            foreach (var (offsetsTuple, sharpnessValues) in nestedSerializableDict)
+            foreach (var (tileKey, sharpnessValues) in nestedSerializableDict)
             {
                 // Convert the nested key as a comma-separated "(x, y)" tuple string into an Vector2I
-                Vector2I offsetsTupleKey = ParseTuple2(offsetsTuple);
+                Vector2I tileId = ParseTuple2(tileKey);
                 // If two keys parse to the same tile, the later one overwrites the earlier.
-                nestedDictBuilder[offsetsTupleKey] = sharpnessValues;
+                nestedDictBuilder[tileId] = sharpnessValues;
             }
 
             result[(outTime, outChannel)] = nestedDictBuilder.ToImmutable();

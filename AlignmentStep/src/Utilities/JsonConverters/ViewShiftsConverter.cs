@@ -37,8 +37,7 @@ public class ViewShiftsConverter :
                 // Format the Vector2I as a comma-separated tuple string
                 var key = FormatTuple2(vector2I);
                 // The order X, Y, Z, Confidence must match the order Read uses.
-                var shiftValues = new double[] { shift.X, shift.Y, shift.Z, shift.Confidence };
-                innerDict[key] = shiftValues;
+                innerDict[key] = new double[] { shift.X, shift.Y, shift.Z, shift.Confidence };
             }
 
             serializableDict[outerKey] = innerDict;
@@ -70,7 +69,7 @@ public class ViewShiftsConverter :
         foreach (var (outerKey, innerSerializableDict) in serializableDict!)
         {
             // Convert inner Dictionary<string, double[]> to IImmutableDictionary<Vector2I, ImageShift>
-            var innerImmutableDict = new Dictionary<Vector2I, ImageShift>();
+            var innerDict = new Dictionary<Vector2I, ImageShift>();
             foreach (var (key, shift) in innerSerializableDict)
             {
                 if (shift.Length != 4)
@@ -81,11 +80,11 @@ public class ViewShiftsConverter :
                 // Parse the key as a comma-separated (x, y) tuple string into a Vector2I
                 Vector2I vector2I = ParseTuple2(key);
                 // If two keys parse to the same tile, the later one overwrites the earlier.
-                innerImmutableDict[vector2I] = new ImageShift(shift[0], shift[1], shift[2], shift[3]);
+                innerDict[vector2I] = new ImageShift(shift[0], shift[1], shift[2], shift[3]);
             }
 
             // A plain dictionary is filled first and then copied into an immutable one.
-            result[outerKey] = innerImmutableDict.ToImmutableDictionary();
+            result[outerKey] = innerDict.ToImmutableDictionary();
         }
 
         return result;

@@ -68,16 +68,16 @@ public class ViewSwitchZConverter :
         foreach (var (outerKey, innerSerializableDict) in serializableDict!)
         {
             // Convert inner Dictionary<string, double> to IImmutableDictionary<Vector2I, double>
-            var innerImmutableDict = new Dictionary<Vector2I, double>();
+            var innerDict = new Dictionary<Vector2I, double>();
             foreach (var (key, switchZ) in innerSerializableDict)
             {
                 // Parse the key as a comma-separated (x, y) tuple string into a Vector2I
                 Vector2I vector2I = ParseTuple2(key);
                 // If two keys parse to the same tile, the later one overwrites the earlier.
-                innerImmutableDict[vector2I] = switchZ;
+                innerDict[vector2I] = switchZ;
             }
 
-            result[outerKey] = innerImmutableDict.ToImmutableDictionary();
+            result[outerKey] = innerDict.ToImmutableDictionary();
         }
 
         return result;

@@ -46,8 +46,8 @@ namespace AlignmentStep.Services.ShiftProviders.Utilities
 
             // Calculate the remaining space between the overlap image dimensions and the overlap boundary.
             // These are positioned at the center.
-            var reminderOverlapShiftX = overlapBoundaryOrNull.Value.Width - (overlapWidth * voxelXSize);
-            var reminderOverlapShiftY = overlapBoundaryOrNull.Value.Height - (overlapHeight * voxelYSize);
+            var remainderOverlapShiftX = overlapBoundaryOrNull.Value.Width - (overlapWidth * voxelXSize);
+            var remainderOverlapShiftY = overlapBoundaryOrNull.Value.Height - (overlapHeight * voxelYSize);
 
             var overlapMarginX = 0;
             var overlapMarginY = 0;
@@ -90,7 +90,7 @@ namespace AlignmentStep.Services.ShiftProviders.Utilities
             // shift is negated so that its sign follows the order of the tiles.
             if (image1XFrom > image2XFrom)
             {
-                reminderOverlapShiftX *= -1;
+                remainderOverlapShiftX *= -1;
                 cropRegion1XFrom = imageMetadata1.ImageSize.Width - overlapWidth - overlapMarginX;
                 cropRegion2XFrom = overlapMarginX;
             }
@@ -113,7 +113,7 @@ namespace AlignmentStep.Services.ShiftProviders.Utilities
             }
             else
             {
-                reminderOverlapShiftY *= -1;
+                remainderOverlapShiftY *= -1;
                 cropRegion1YFrom = overlapMarginY;
                 cropRegion2YFrom = (imageMetadata2.ImageSize.Height - overlapHeight - overlapMarginY);
             }
@@ -131,7 +131,7 @@ namespace AlignmentStep.Services.ShiftProviders.Utilities
             var cropRegion1 = new CropRegion(cropRegion1XFrom, cropRegion1XTo, cropRegion1YFrom, cropRegion1YTo);
             var cropRegion2 = new CropRegion(cropRegion2XFrom, cropRegion2XTo, cropRegion2YFrom, cropRegion2YTo);
 
-            var overlapShift = new Vector2D(reminderOverlapShiftX, reminderOverlapShiftY);
+            var overlapShift = new Vector2D(remainderOverlapShiftX, remainderOverlapShiftY);
 
             return new OverlapInfo(cropRegion1, cropRegion2, overlapShift);
         }
@@ -177,22 +177,22 @@ namespace AlignmentStep.Services.ShiftProviders.Utilities
             {
                 // Example: 100 planes in 2 chunks gives (0,60) and (40,100) before adding From.
                 // The first chunk has no lower overlap and the last has no upper overlap.
-                var upper = (int)Math.Round(planeRangeLength * i / (double)chunks);
-                var upperExt = (int)Math.Round(planeRangeLength * (i + 1) / (double)chunks);
+                var chunkFrom = (int)Math.Round(planeRangeLength * i / (double)chunks);
+                var chunkTo = (int)Math.Round(planeRangeLength * (i + 1) / (double)chunks);
 
                 if (i != 0)
                 {
-                    upper -= PlaneRangeOverlap;
+                    chunkFrom -= PlaneRangeOverlap;
                 }
                 if (i != chunks - 1)
                 {
-                    upperExt += PlaneRangeOverlap;
+                    chunkTo += PlaneRangeOverlap;
                 }
 
-                upper += initialPlaneRange.From;
-                upperExt += initialPlaneRange.From;
+                chunkFrom += initialPlaneRange.From;
+                chunkTo += initialPlaneRange.From;
 
-                builder.Add((upper, upperExt));
+                builder.Add((chunkFrom, chunkTo));
             }
 
             return builder.ToImmutable();
