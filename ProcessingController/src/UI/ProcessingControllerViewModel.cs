@@ -279,11 +279,9 @@ namespace ProcessingController.UI
 
                 // An experiment that was never registered, or no selection at all, yields null,
                 // which clears Settings and so disables Start in single mode.
-                var settings = _currentExperimentImageProvider is not null
+                Settings = _currentExperimentImageProvider is not null
                     ? _experimentsSettings.GetValueOrDefault(_currentExperimentImageProvider)
                     : null;
-
-                Settings = settings;
             }
 
             UpdateCommandsStatus();

@@ -371,10 +371,8 @@ public class ProcessingSettingsViewModel : BaseEditionViewModel<ProcessingUserSe
 		};
 
 		// Show the dialog to the user.
-		var result = dlg.ShowDialog();
-
 		// Check to if operation was cancelled.
-		if (result != true)
+		if (dlg.ShowDialog() != true)
 			// Exit.
 			return;
 

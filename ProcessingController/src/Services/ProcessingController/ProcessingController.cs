@@ -1307,10 +1307,10 @@ namespace ProcessingController.Services.ProcessingController
                 keysToClear.Add("TiffOffsets");
                 foreach (string key in MaxProjectionUtils.MaxProjectionKeys)
                 {
-                    string? elearError = _imageInputWriter!.Clear(settingsProfile, position, keysToClear.ToImmutable(), key, false);
-                    if (elearError != null)
+                    string? clearError = _imageInputWriter!.Clear(settingsProfile, position, keysToClear.ToImmutable(), key, false);
+                    if (clearError != null)
                     {
-                        return "Failed to clear existing data for maximum intensity projection '"+ key + "': " + elearError;
+                        return "Failed to clear existing data for maximum intensity projection '"+ key + "': " + clearError;
                     }
                 }
             }
@@ -1331,10 +1331,10 @@ namespace ProcessingController.Services.ProcessingController
                     keysToClear.Add("TiffOffsets");
                 }
                 // Only the kinds of optional data selected for writing are cleared.
-                string? elearError = _imageInputWriter!.Clear(settingsProfile, position, keysToClear.ToImmutable(), null, true);
-                if (elearError != null)
+                string? clearError = _imageInputWriter!.Clear(settingsProfile, position, keysToClear.ToImmutable(), null, true);
+                if (clearError != null)
                 {
-                    return "Failed to clear existing optional data: " + elearError;
+                    return "Failed to clear existing optional data: " + clearError;
                 }
             }
 
@@ -1470,10 +1470,10 @@ namespace ProcessingController.Services.ProcessingController
             if (_currentProcessingSettings!.InputOptionalData.Pyramids)
             {
                 // We use the pyramid settings of the max projection key.
-                ImageMetadata maxProjectionMetadata = GetFirstTileMetadata(provider, settingsProfile, position);
-                // The pyramid level count uses the same limit as the max projections, so input
-                // pyramids and projection pyramids share their levels.
-                int levelCount = PyramidUtils.Get2DPyramidLevelCount(new Vector2I(maxProjectionMetadata.ImageSize.TotalWidth, maxProjectionMetadata.ImageSize.TotalHeight), MaxProjectionPyramid2DLevelCount);
+                ImageMetadata inputMetadata = GetFirstTileMetadata(provider, settingsProfile, position);
+                // The pyramid level count uses the same level factor as the max projections, so
+                // input pyramids and projection pyramids share their levels.
+                int levelCount = PyramidUtils.Get2DPyramidLevelCount(new Vector2I(inputMetadata.ImageSize.TotalWidth, inputMetadata.ImageSize.TotalHeight), MaxProjectionPyramid2DLevelFactor);
                 provider = new Pyramid2DImageProviderWrapper(provider, ImmutableDictionary<(string, string), int>.Empty.Add((settingsProfile, position), levelCount));
             }
 
@@ -1539,15 +1539,15 @@ namespace ProcessingController.Services.ProcessingController
             // 12 over 3 time points gives 4 each.
             double progressRangeForTimePoints = progressRange / imageProviderForWriting.DatasetSize.TimePointCount;
             double localProgressRangeForTimePoints = GetLocalProgressRange(position) / imageProviderForWriting.DatasetSize.TimePointCount;
-            for (int t2 = 1; t2 <= imageProviderForWriting.DatasetSize.TimePointCount; t2++)
+            for (int timePoint = 1; timePoint <= imageProviderForWriting.DatasetSize.TimePointCount; timePoint++)
             {
                 double timePointProgress = Progress;
                 double localTimePointProgress = _currentWritingProgress;
 
-                int timePointLogIndex = AddProcessingLogLine($"{LogShift}{LogShift}{LogShift}{LogShift}Processing time point {t2} of {imageProviderForWriting.DatasetSize.TimePointCount}...");
+                int timePointLogIndex = AddProcessingLogLine($"{LogShift}{LogShift}{LogShift}{LogShift}Processing time point {timePoint} of {imageProviderForWriting.DatasetSize.TimePointCount}...");
                 long timePointStartTimestamp = Stopwatch.GetTimestamp();
 
-                timePointState = $"{t2}/{imageProviderForWriting.DatasetSize.TimePointCount}";
+                timePointState = $"{timePoint}/{imageProviderForWriting.DatasetSize.TimePointCount}";
                 State = ProcessingControllerState.Writing(_currentExperimentState, timePointState, settingsProfileState, positionState);
 
                 ImmutableArray<string>.Builder keysToSave = ImmutableArray.CreateBuilder<string>();
@@ -1560,8 +1560,8 @@ namespace ProcessingController.Services.ProcessingController
                 keysToSave.Add("Histograms");
                 keysToSave.Add("TiffOffsets");
 
-                IImmutableList<int> availableChannels = GetAvailableChannels(imageProviderForWriting, t2, settingsProfile, position);
-                string? error = _imageWriter!.InitializeWriting(imageProviderForWriting, t2, settingsProfile, position, availableChannels, keysToSave.ToImmutable(), null, false);
+                IImmutableList<int> availableChannels = GetAvailableChannels(imageProviderForWriting, timePoint, settingsProfile, position);
+                string? error = _imageWriter!.InitializeWriting(imageProviderForWriting, timePoint, settingsProfile, position, availableChannels, keysToSave.ToImmutable(), null, false);
                 if (error != null)
                 {
                     return "Failed to initialize writing image writer: " + error;
@@ -1591,7 +1591,7 @@ namespace ProcessingController.Services.ProcessingController
                     // profile and position, which the remaining-size calculation scales against.
                     _currentWritingProgress = localTimePointProgress + localProgressRangeForTimePoints;
                     double timePointTime = (double)(Stopwatch.GetTimestamp() - timePointStartTimestamp) / Stopwatch.Frequency;
-                    ReplaceProcessingLogLine(timePointLogIndex, $"{LogShift}{LogShift}{LogShift}{LogShift}Processed time point {t2} in {Time.FormatDuration(timePointTime)}.");
+                    ReplaceProcessingLogLine(timePointLogIndex, $"{LogShift}{LogShift}{LogShift}{LogShift}Processed time point {timePoint} in {Time.FormatDuration(timePointTime)}.");
                 }
             }
             return null;
@@ -1604,8 +1604,8 @@ namespace ProcessingController.Services.ProcessingController
         {
             lock (ObjectLock)
             {
-                string imageReadingSettingsPath = Path.Combine(directory, ProcessingSettingsName);
-                string? error = _services!.SettingsManager.SaveSettings(imageReadingSettingsPath, processingSettings, false);
+                string processingSettingsPath = Path.Combine(directory, ProcessingSettingsName);
+                string? error = _services!.SettingsManager.SaveSettings(processingSettingsPath, processingSettings, false);
                 if (error != null)
                 {
                     return error;
@@ -1673,11 +1673,11 @@ namespace ProcessingController.Services.ProcessingController
                 return "No settings profiles are defined in the input step settings.";
             }
 
-            IImageProvider imageInputWithoutInputStepApplied = ApplyInputStep(imageInput, settings.Input);
+            IImageProvider filteredImageInput = ApplyInputStep(imageInput, settings.Input);
             // The filter changes the output if it drops time points or any profile keeps only some
             // channels. Alignment and optional data writing run on the unfiltered input, so only a
             // warning is shown for them.
-            bool inputStepWithChangedOutput = imageInput.DatasetSize.TimePointCount != imageInputWithoutInputStepApplied.DatasetSize.TimePointCount ||
+            bool inputStepWithChangedOutput = imageInput.DatasetSize.TimePointCount != filteredImageInput.DatasetSize.TimePointCount ||
                 settings.Input.SettingsProfiles.Any(settingsProfile => !settingsProfile.ChannelsAll);
 
             List<string> alreadyExistingObjects = [];
@@ -1689,13 +1689,13 @@ namespace ProcessingController.Services.ProcessingController
                 if (alignmentProvider == null)
                     throw new Exception("The image input does not provide alignment results.");
                 
-                foreach (string position in imageInputWithoutInputStepApplied.DatasetSize.Positions)
+                foreach (string position in filteredImageInput.DatasetSize.Positions)
                 {
                     // The search stops at the first profile and position that already hold a
                     // result with this alignment name; one hit is enough to ask before
                     // overwriting.
                     if (existAlignmentResults) break;
-                    foreach (string settingsProfile in imageInputWithoutInputStepApplied.DatasetSize.GetSettingsProfiles(position))
+                    foreach (string settingsProfile in filteredImageInput.DatasetSize.GetSettingsProfiles(position))
                     {
                         if (existAlignmentResults) break;
                         string? error = alignmentProvider.GetAlignmentResults(settingsProfile, position, out AlignmentResults? alignmentResults);
@@ -1737,10 +1737,10 @@ namespace ProcessingController.Services.ProcessingController
                         IImageProvider? maxProjectionProvider = imageInput.GetOptionalData(key) as IImageProvider;
                         if (maxProjectionProvider != null)
                         {
-                            foreach (string position in imageInputWithoutInputStepApplied.DatasetSize.Positions)
+                            foreach (string position in filteredImageInput.DatasetSize.Positions)
                             {
                                 if (existMaxProjections) break;
-                                foreach (string settingsProfile in imageInputWithoutInputStepApplied.DatasetSize.GetSettingsProfiles(position))
+                                foreach (string settingsProfile in filteredImageInput.DatasetSize.GetSettingsProfiles(position))
                                 {
                                     if (existMaxProjections) break;
                                     // A max projection only counts as existing if it covers a
@@ -1766,10 +1766,10 @@ namespace ProcessingController.Services.ProcessingController
                     if (pyramidProvider?.GetLevelProvider(1) != null)
                     {
                         bool existPyramids = false;
-                        foreach (string position in imageInputWithoutInputStepApplied.DatasetSize.Positions)
+                        foreach (string position in filteredImageInput.DatasetSize.Positions)
                         {
                             if (existPyramids) break;
-                            foreach (string settingsProfile in imageInputWithoutInputStepApplied.DatasetSize.GetSettingsProfiles(position))
+                            foreach (string settingsProfile in filteredImageInput.DatasetSize.GetSettingsProfiles(position))
                             {
                                 if (existPyramids) break;
                                 if (pyramidProvider.GetLevelCount(settingsProfile, position) > 1)
@@ -1810,9 +1810,9 @@ namespace ProcessingController.Services.ProcessingController
                         AlignmentResultsProvider? alignmentProvider = imageInput.GetOptionalData("AlignmentResults") as AlignmentResultsProvider;
                         if (alignmentProvider == null)
                             throw new Exception("The image input does not provide alignment results.");
-                        foreach (string position in imageInputWithoutInputStepApplied.DatasetSize.Positions)
+                        foreach (string position in filteredImageInput.DatasetSize.Positions)
                         {
-                            foreach (string settingsProfile in imageInputWithoutInputStepApplied.DatasetSize.GetSettingsProfiles(position))
+                            foreach (string settingsProfile in filteredImageInput.DatasetSize.GetSettingsProfiles(position))
                             {
                                 string? error = alignmentProvider.GetAlignmentResults(settingsProfile, position, out AlignmentResults? alignmentResults);
                                 if (error != null)
@@ -1824,8 +1824,8 @@ namespace ProcessingController.Services.ProcessingController
                                 {
                                     return $"The fusion source alignment '{sourceAlignmentName}' does not exist for the settings profile '{settingsProfile}' at position '{position}'. Run the alignment step first.";
                                 }
-                                int viewCount = imageInputWithoutInputStepApplied.DatasetSize.GetViewCount(settingsProfile);
-                                for (int timePoint = 1; timePoint <= imageInputWithoutInputStepApplied.DatasetSize.TimePointCount; timePoint++)
+                                int viewCount = filteredImageInput.DatasetSize.GetViewCount(settingsProfile);
+                                for (int timePoint = 1; timePoint <= filteredImageInput.DatasetSize.TimePointCount; timePoint++)
                                 {
                                     // Check whether the source alignment has the necessary data.
                                     for (int view = 1; view <= viewCount; view++)
@@ -1850,11 +1850,11 @@ namespace ProcessingController.Services.ProcessingController
                 // single 1 x 1 tile.
                 if (imageInput.DatasetSize.HasContiguousTiles)
                 {
-                    foreach (string position in imageInputWithoutInputStepApplied.DatasetSize.Positions)
+                    foreach (string position in filteredImageInput.DatasetSize.Positions)
                     {
-                        foreach (string settingsProfile in imageInputWithoutInputStepApplied.DatasetSize.GetSettingsProfiles(position))
+                        foreach (string settingsProfile in filteredImageInput.DatasetSize.GetSettingsProfiles(position))
                         {
-                            if (imageInputWithoutInputStepApplied.DatasetSize.GetTileCount(position, settingsProfile) != (1, 1))
+                            if (filteredImageInput.DatasetSize.GetTileCount(position, settingsProfile) != (1, 1))
                             {
                                 return $"The fusion cannot be applied to the position '{position}' with the settings profile '{settingsProfile}' because it contains multiple contiguous tiles.";
                             }
@@ -2007,17 +2007,17 @@ namespace ProcessingController.Services.ProcessingController
 
             if (processingSettings.Output.SavePyramid)
             {
-                // Output pyramids request a level count of 2, the same value as
-                // MaxProjectionPyramid2DLevelCount, and the count is derived from the final total
+                // Output pyramids use a level factor of 2, the same value as
+                // MaxProjectionPyramid2DLevelFactor, and the count is derived from the final total
                 // width and height.
-                int levelCount = PyramidUtils.Get2DPyramidLevelCount(new Vector2I(metadataAfterAllSteps.ImageSize.TotalWidth, metadataAfterAllSteps.ImageSize.TotalHeight), 2);
+                int levelCount = PyramidUtils.Get2DPyramidLevelCount(new Vector2I(metadataAfterAllSteps.ImageSize.TotalWidth, metadataAfterAllSteps.ImageSize.TotalHeight), PyramidUtils.Pyramid2DDefaultLevelFactor);
                 imageProviderForWriting = new Pyramid2DImageProviderWrapper(imageProviderForWriting, ImmutableDictionary<(string, string), int>.Empty.Add((settingsProfile, position), levelCount));
             }
 
             return imageProviderForWriting;
         }
 
-        private const int MaxProjectionPyramid2DLevelCount = 2; // The first level has the same spatial sampling than a raw image.
+        private const int MaxProjectionPyramid2DLevelFactor = 2; // The first level has the same spatial sampling than a raw image.
 
         private static IImmutableDictionary<string, IImageProvider> GetMaxProjectionProviders(string settingsProfile, string position, IImageProvider imageInput)
         {
@@ -2032,10 +2032,10 @@ namespace ProcessingController.Services.ProcessingController
                     _ => throw new Exception("Invalid maximum intensity projection key: " + key),
                 };
                 // Every projection key gets the pyramid level count derived from the input's full
-                // XY size, with a limit of MaxProjectionPyramid2DLevelCount.
+                // XY size, with a level factor of MaxProjectionPyramid2DLevelFactor.
                 ImageMetadata firstImageMetadata = GetFirstTileMetadata(imageInput, settingsProfile, position);
                 int levelCount = PyramidUtils.Get2DPyramidLevelCount(
-                    new Vector2I(firstImageMetadata.ImageSize.TotalWidth, firstImageMetadata.ImageSize.TotalHeight), MaxProjectionPyramid2DLevelCount);
+                    new Vector2I(firstImageMetadata.ImageSize.TotalWidth, firstImageMetadata.ImageSize.TotalHeight), MaxProjectionPyramid2DLevelFactor);
                 imageProvider = new Pyramid2DImageProviderWrapper(imageProvider, ImmutableDictionary<(string, string), int>.Empty.Add((settingsProfile, position), levelCount));
                 imageProviders[key] = imageProvider;
             }

@@ -159,9 +159,7 @@ public class InputStepSettingsViewModel : ProcessingStepSettingsViewModel<Models
                     ? null
                     : ImmutableList.Create(settingsProfile.ChannelsEdit.Cast<string>().ToArray());
 
-                var newSettingsProfile =
-                    new InputStepSettingsProfile(settingsProfile.Name, positions, channels);
-                settingsProfiles.Add(newSettingsProfile);
+                settingsProfiles.Add(new InputStepSettingsProfile(settingsProfile.Name, positions, channels));
             }
 
         Model.SettingsProfiles = settingsProfiles.ToImmutable();
