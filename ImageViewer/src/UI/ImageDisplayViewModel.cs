@@ -510,9 +510,9 @@ namespace ImageViewer.UI
 				var planes = metadata.ImageSize.Planes;
 				if (position.Plane > planes)
 					position = position with { Plane = planes };
-				var view = metadata.ImageSize.Views;
-				if (position.View > view)
-					position = position with { View = view };
+				var views = metadata.ImageSize.Views;
+				if (position.View > views)
+					position = position with { View = views };
 				// A position is returned only when metadata exists for it, so the result can be
 				// displayed.
 				return position;

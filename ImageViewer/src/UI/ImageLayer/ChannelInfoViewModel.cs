@@ -635,9 +635,9 @@ public class ChannelInfoViewModel : BaseViewModel, IDisposable
         _imageBufferAcquisitionVersion = _sourceImageBuffer!.ImageAcquisitionVersion;
         _imageBufferSavedVersion = _sourceImageBuffer!.ImageSavedVersion;
 
-        var z = _sourceImageBuffer!.DatasetSize.GetPlaneCount(datasetPosition!.Position, datasetPosition!.SettingsProfile);
-        var p = _sourceImageBuffer!.DatasetSize.GetViewCount(datasetPosition!.SettingsProfile);
-        var numImagesPerChannel = z * p;
+        var planeCount = _sourceImageBuffer!.DatasetSize.GetPlaneCount(datasetPosition!.Position, datasetPosition!.SettingsProfile);
+        var viewCount = _sourceImageBuffer!.DatasetSize.GetViewCount(datasetPosition!.SettingsProfile);
+        var numImagesPerChannel = planeCount * viewCount;
         // With no planes or views, dividing would give NaN or infinity, so the old percentages are
         // kept.
         if (numImagesPerChannel == 0)

@@ -60,7 +60,7 @@ public class ComputeRGBImageTileTask : ITask
         if (cancellationToken.IsCancellationRequested)
             return TaskResult.Failure("Task was cancelled.");
 
-        var channelImages = prerequisitesResults.Select(result => (byte[]) ((TaskResult) result).Data!).ToImmutableList();
+        var channelImages = prerequisitesResults.Select(result => (byte[]) result.Data!).ToImmutableList();
         var rgbImage = Blend(channelImages, pixelCount, _bytesPerPixel, _channelDisplaySettings, _channelStats);
         _imageTileViewModel.SetBitmapImage(rgbImage);
         return TaskResult.Success(rgbImage);

@@ -59,8 +59,8 @@ public class GetTileMaxProjectionTask : ITask
         var dataResult = new byte[byteSize];
         foreach (DetailedTaskResult prerequisiteResult in prerequisitesResults)
         {
-            var projOf = (byte[]) ((TaskResult) prerequisiteResult).Data!;
-            MaxProjectionUtils.MaxProjectZImage(dataResult, projOf, _imageSize.Width, _imageSize.Height, _imageSize.BytesPerPixel);
+            var tileImage = (byte[]) prerequisiteResult.Data!;
+            MaxProjectionUtils.MaxProjectZImage(dataResult, tileImage, _imageSize.Width, _imageSize.Height, _imageSize.BytesPerPixel);
         }
         return TaskResult.Success(dataResult);
     }

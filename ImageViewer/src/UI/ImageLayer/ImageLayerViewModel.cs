@@ -258,7 +258,7 @@ public class ImageLayerViewModel : BaseViewModel
     if (_targetPosition == datasetPosition) return;
 
     // Check if all channels are computing their histogram for the target position
-    bool allChannelsReady = true;
+    bool allReady = true;
     foreach (var channel in Channels)
     {
       // Channels that are not available are ignored, so a channel that never loads cannot block
@@ -266,11 +266,11 @@ public class ImageLayerViewModel : BaseViewModel
       if (channel is { IsHistogramLoading: true, IsAvailable: true }
         && channel.LoadedDatasetPosition != _targetPosition)
       {
-        allChannelsReady = false;
+        allReady = false;
         break;
       }
     }
-    if (!allChannelsReady) return;
+    if (!allReady) return;
 
     // Check if all _displayedTiles are computing their image for the target position
     foreach (var tile in _displayedTiles)
@@ -278,11 +278,11 @@ public class ImageLayerViewModel : BaseViewModel
       if (tile is { IsImageLoading: true }
         && tile.LoadedDatasetPosition != _targetPosition)
       {
-        allChannelsReady = false;
+        allReady = false;
         break;
       }
     }
-    if (!allChannelsReady) return;
+    if (!allReady) return;
 
     _targetPosition = datasetPosition;
   }
@@ -530,9 +530,8 @@ public class ImageLayerViewModel : BaseViewModel
           // The overlap is the gap between this tile's right edge and its neighbour's left edge,
           // converted from physical units to pixels. Abs makes it positive whichever way the tiles
           // overlap.
-          double hOverlap = Math.Abs(neighbourBounds.XFrom - bounds.XTo)
-                            / _currentMetadata.VoxelXSize;
-          tileOverlap.X = hOverlap;
+          tileOverlap.X = Math.Abs(neighbourBounds.XFrom - bounds.XTo)
+                          / _currentMetadata.VoxelXSize;
           _hasHorizontalOverlap = true;
         }
       }
@@ -552,9 +551,8 @@ public class ImageLayerViewModel : BaseViewModel
         {
           var bounds = ImageGeometryUtils.ComputeImageBoundary(_currentMetadata);
           var neighbourBounds = ImageGeometryUtils.ComputeImageBoundary(bottomNeighbourMetadata);
-          var vOverlap = Math.Abs(neighbourBounds.YFrom - bounds.YTo)
-                            / _currentMetadata.VoxelYSize;
-          tileOverlap.Y = vOverlap;
+          tileOverlap.Y = Math.Abs(neighbourBounds.YFrom - bounds.YTo)
+                          / _currentMetadata.VoxelYSize;
           _hasVerticalOverlap = true;
         }
       }

@@ -439,7 +439,7 @@ public class ImageTileViewModel : BaseViewModel, IDisposable
             {
                 // On a hard error, the tile is blanked to black. This assumes the stride equals 3
                 // bytes times the width.
-                Unsafe.InitBlock((void*)_imageBackBuffer, (byte)0, (uint)dataSize);
+                Unsafe.InitBlock((void*)_imageBackBuffer, 0, (uint)dataSize);
             }
             Image!.AddDirtyRect(new Int32Rect(0, 0, Image.PixelWidth, Image.PixelHeight));
             Image.Unlock();

@@ -68,13 +68,13 @@ public class ScaleBarViewModel : BaseViewModel
             return;
         }
 
-        var pixelsPerMicron = _imageDisplay.Metadata.VoxelXSize / _imageDisplay.ViewTransform.PixelRatioX;
+        var micronsPerPixel = _imageDisplay.Metadata.VoxelXSize / _imageDisplay.ViewTransform.PixelRatioX;
 
         // The quarter of the canvas width is converted into the same unit as the bar length, so
         // its value bounds the length that can be shown.
         var maxWidth =
             _imageDisplay.ViewTransform.CanvasSize.Value.X * MaxRelativeWidth / _imageDisplay.ViewTransform.Zoom *
-            pixelsPerMicron;
+            micronsPerPixel;
 
         // Power of ten at or below maxWidth; for maxWidth 370 this is 100, so the candidates are
         // 500, 200 and 100 and 200 is chosen.
@@ -90,7 +90,7 @@ public class ScaleBarViewModel : BaseViewModel
             {
                 Text    = $"{testSize}μm";
                 // Converts the chosen length back to screen units so the bar matches the text.
-                BarSize = testSize / pixelsPerMicron * _imageDisplay.ViewTransform.Zoom;
+                BarSize = testSize / micronsPerPixel * _imageDisplay.ViewTransform.Zoom;
                 break;
             }
         }

@@ -21,7 +21,7 @@ public partial class TileMiniMapControl
 
     public static readonly DependencyProperty ImageMetadataProperty =
         DependencyProperty.Register(nameof(ImageMetadata), typeof(ImageMetadata), typeof(TileMiniMapControl),
-                                    new PropertyMetadata(OnImageSizeChanged));
+                                    new PropertyMetadata(OnImageMetadataChanged));
 
     public static readonly DependencyProperty TileCountProperty =
         DependencyProperty.Register(nameof(TileCount), typeof(Vector2I?), typeof(TileMiniMapControl),
@@ -169,7 +169,7 @@ public partial class TileMiniMapControl
     /// <summary>
     /// Any change to ImageMetadata can change the physical aspect ratio.
     /// </summary>
-    private static void OnImageSizeChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+    private static void OnImageMetadataChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
     {
         if (d is not TileMiniMapControl control)
         {

@@ -37,7 +37,7 @@ public class AlignmentExtensionViewModel : BaseViewModel
 
     private IImmutableList<TilePositionResult> _tilePositions = ImmutableList<TilePositionResult>.Empty;
     private Vector2I? _inPreviewFirstTileId;
-    private Vector2I? _inPreviewSecondSecondTileId;
+    private Vector2I? _inPreviewSecondTileId;
 
     private IImmutableList<string> _channels = ImmutableList<string>.Empty;
     private string? _selectedPreviewChannel;
@@ -158,12 +158,12 @@ public class AlignmentExtensionViewModel : BaseViewModel
 
     public Vector2I? InPreviewSecondTileId
     {
-        get => _inPreviewSecondSecondTileId;
+        get => _inPreviewSecondTileId;
         private set
         {
-            if (Equals(_inPreviewSecondSecondTileId, value))
+            if (Equals(_inPreviewSecondTileId, value))
                 return;
-            SetProperty(ref _inPreviewSecondSecondTileId, value);
+            SetProperty(ref _inPreviewSecondTileId, value);
         }
     }
 
@@ -443,12 +443,12 @@ public class AlignmentExtensionViewModel : BaseViewModel
 
         // The preview is given the channel's index in Channels, not its name. The suffix is only
         // appended, never reordered, so the index still matches the dataset's channel order.
-        var referenceChannel = Channels.IndexOf(SelectedPreviewChannel!);
-        if (referenceChannel < 0)
+        var previewChannelIndex = Channels.IndexOf(SelectedPreviewChannel!);
+        if (previewChannelIndex < 0)
             return;
 
         _selectedDisplay!.Model.SetAlternativeProvider(new ViewsShiftPreviewImageProvider(_selectedDisplay.SourceImageProvider, alignmentResult,
-            _selectedDisplay.SettingsProfile, _selectedDisplay.Position, referenceChannel), nameof(PreviewMode.ViewsShift));
+            _selectedDisplay.SettingsProfile, _selectedDisplay.Position, previewChannelIndex), nameof(PreviewMode.ViewsShift));
     }
 
     private void SelectTileForPreview(object? tileIdObject)
@@ -475,8 +475,8 @@ public class AlignmentExtensionViewModel : BaseViewModel
         if (_alignmentResults?.GetResult(SelectedAlignmentName!) is not { } alignmentResult)
             return;
 
-        var referenceChannel = Channels.IndexOf(SelectedPreviewChannel!);
-        if (referenceChannel < 0)
+        var previewChannelIndex = Channels.IndexOf(SelectedPreviewChannel!);
+        if (previewChannelIndex < 0)
             return;
 
         if (tileId1 is not { } tileId1Value || tileId2 is not { } tileId2Value)
@@ -485,7 +485,7 @@ public class AlignmentExtensionViewModel : BaseViewModel
         _selectedDisplay!.Model.SetAlternativeProvider(
             new PairwiseTileShiftPreviewImageProvider(_selectedDisplay.SourceImageProvider,
                 alignmentResult, _selectedDisplay.SettingsProfile, _selectedDisplay.Position, tileId1Value,
-                tileId2Value, referenceChannel), nameof(PreviewMode.PairwiseTileShift));
+                tileId2Value, previewChannelIndex), nameof(PreviewMode.PairwiseTileShift));
     }
 
     public void ResetPreviewIfNeeded()
