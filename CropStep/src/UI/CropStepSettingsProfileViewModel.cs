@@ -67,8 +67,8 @@ public class CropStepSettingsProfileViewModel
         // Remove positions that are not available anymore.
         foreach (
             var position in Positions
-                .Where(sp =>
-                    !positions.Contains(sp
+                .Where(positionViewModel =>
+                    !positions.Contains(positionViewModel
                         .Name))
                 .ToList())
         {
@@ -86,27 +86,27 @@ public class CropStepSettingsProfileViewModel
             // An existing editor keeps its edits and is checked against the new volume.
             var imageVolume =
                 imageVolumes[i];
-            var sp = Positions
+            var positionViewModel = Positions
                 .FirstOrDefault(p =>
                     p.Name == position);
-            if (sp != null)
+            if (positionViewModel != null)
             {
                 var index =
-                    Positions.IndexOf(sp);
+                    Positions.IndexOf(positionViewModel);
                 // Earlier slots already match positions[0..i-1], so an existing editor is found at
                 // index i or later and moving it into i keeps that true.
                 if (index != i)
                     Positions.Move(index, i);
-                sp.UpdateImageVolume(imageVolume);
+                positionViewModel.UpdateImageVolume(imageVolume);
             }
             else
             {
-                sp = new CropStepPositionSettingsViewModel(
+                positionViewModel = new CropStepPositionSettingsViewModel(
                     position, imageVolume);
-                RegisterChildEditor(sp,
+                RegisterChildEditor(positionViewModel,
                     nameof(Positions),
                     $"Errors in position '{position}'");
-                Positions.Insert(i, sp);
+                Positions.Insert(i, positionViewModel);
             }
         }
 

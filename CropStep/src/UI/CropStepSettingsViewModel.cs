@@ -166,22 +166,22 @@ public class CropStepSettingsViewModel : ProcessingStepSettingsViewModel<CropSte
             var positions = _datasetSize.GetPositions(settingsProfile);
             var imageSizes = ComputeImageVolumes(settingsProfile, positions);
 
-            var positionViewModel = SettingsProfiles.FirstOrDefault(sp => sp.Name == settingsProfile);
-            if (positionViewModel != null)
+            var profileViewModel = SettingsProfiles.FirstOrDefault(sp => sp.Name == settingsProfile);
+            if (profileViewModel != null)
             {
-                positionViewModel.UpdatePositions(positions, imageSizes);
+                profileViewModel.UpdatePositions(positions, imageSizes);
 
-                var index = SettingsProfiles.IndexOf(positionViewModel);
+                var index = SettingsProfiles.IndexOf(profileViewModel);
                 if (index != i)
                     SettingsProfiles.Move(index, i);
             }
             else
             {
-                positionViewModel = new CropStepSettingsProfileViewModel(settingsProfile, positions, imageSizes);
-                RegisterChildEditor(positionViewModel, nameof(SettingsProfiles),
+                profileViewModel = new CropStepSettingsProfileViewModel(settingsProfile, positions, imageSizes);
+                RegisterChildEditor(profileViewModel, nameof(SettingsProfiles),
                     "Errors in settings profile '" + settingsProfile + "'.");
 
-                SettingsProfiles.Insert(i, positionViewModel);
+                SettingsProfiles.Insert(i, profileViewModel);
             }
         }
 

@@ -48,7 +48,7 @@ public class CropImageTask : ITask
 
         // Top-left corner of the crop. Integer halving makes it e.g. centre 100, width 11 give
         // start 95, ending at 106 exclusive.
-        var xy = new Vector2I(cropSettings.CenterX - cropSettings.Width / 2,
+        var cropStart = new Vector2I(cropSettings.CenterX - cropSettings.Width / 2,
             cropSettings.CenterY - cropSettings.Height / 2);
 
         // Calculate tile range and crop size
@@ -67,7 +67,7 @@ public class CropImageTask : ITask
             // Tile ids are 1-based, so tile (2,1) with tile size 512 starts at pixel (512,0).
             var tileOffset = (datasetPosition.TileId - 1) * tileSize;
 
-            xy += tileOffset;
+            cropStart += tileOffset;
             // The crop size is shrunk by this tile's offset and capped at one tile. For example,
             // width 1000, offset 512 and tile size 512 give 488, then 488.
             _cropSize = new Vector2I(cropSettings.Width, cropSettings.Height) - tileOffset;
@@ -75,8 +75,8 @@ public class CropImageTask : ITask
 
             // Converts pixel bounds to 1-based tile indices; for example, x 700 with tile size 512
             // lands in tile 2.
-            firstTile = (xy / (double)tileSize + 1d).Floor();
-            lastTile = ((xy + _cropSize) / (double)tileSize).Ceiling();
+            firstTile = (cropStart / (double)tileSize + 1d).Floor();
+            lastTile = ((cropStart + _cropSize) / (double)tileSize).Ceiling();
         }
         else
         {
@@ -87,11 +87,11 @@ public class CropImageTask : ITask
             _cropSize = new Vector2I(cropSettings.Width, cropSettings.Height);
         }
 
-        exclusiveEndX = xy.X + _cropSize.X;
-        exclusiveEndY = xy.Y + _cropSize.Y;
+        exclusiveEndX = cropStart.X + _cropSize.X;
+        exclusiveEndY = cropStart.Y + _cropSize.Y;
 
         // Precompute positions and crops
-        var tilePositionBuilder = ImmutableArray.CreateBuilder<(Vector2I, Vector2I, Vector2I, int)>();
+        var croppedRegionsBuilder = ImmutableArray.CreateBuilder<(Vector2I, Vector2I, Vector2I, int)>();
         var imageTaskBuilder = ImmutableArray.CreateBuilder<ITask>();
         var sourceDatasetPositionsBuilder = ImmutableArray.CreateBuilder<DatasetPosition>();
 
@@ -113,8 +113,8 @@ public class CropImageTask : ITask
 
                 // Clamps the region to this tile's bounds; the result offset places it relative to
                 // the crop corner.
-                var startX = Math.Max(xy.X - tileOffset.X, 0);
-                var startY = Math.Max(xy.Y - tileOffset.Y, 0);
+                var startX = Math.Max(cropStart.X - tileOffset.X, 0);
+                var startY = Math.Max(cropStart.Y - tileOffset.Y, 0);
 
                 var endX = Math.Min(exclusiveEndX - tileOffset.X, imageSize.Width);
                 var endY = Math.Min(exclusiveEndY - tileOffset.Y, imageSize.Height);
@@ -122,18 +122,18 @@ public class CropImageTask : ITask
                 var width = endX - startX;
                 var height = endY - startY;
 
-                var resultX = tileOffset.X + startX - xy.X;
-                var resultY = tileOffset.Y + startY - xy.Y;
+                var resultX = tileOffset.X + startX - cropStart.X;
+                var resultY = tileOffset.Y + startY - cropStart.Y;
 
                 // precompute these results
-                tilePositionBuilder.Add((new Vector2I(startX, startY), new Vector2I(resultX, resultY),
+                croppedRegionsBuilder.Add((new Vector2I(startX, startY), new Vector2I(resultX, resultY),
                     new Vector2I(width, height), imageSize.Width));
                 imageTaskBuilder.Add(source.GetImage(datasetPositionTile));
                 sourceDatasetPositionsBuilder.Add(datasetPositionTile);
             }
         }
 
-        _croppedRegions = tilePositionBuilder.ToImmutable();
+        _croppedRegions = croppedRegionsBuilder.ToImmutable();
         Prerequisites = imageTaskBuilder.ToImmutable();
         SourceDatasetPositions = sourceDatasetPositionsBuilder.ToImmutable();
 

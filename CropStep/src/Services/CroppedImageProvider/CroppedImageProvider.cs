@@ -221,10 +221,10 @@ namespace CropStep.Services.CroppedImageProvider
                 // Subtracting the tile start leaves the width and height remaining from this tile
                 // onward. The Min below caps it at one standard tile, so the last tile may be
                 // smaller.
-                var currentTileStartX = (datasetPosition.TileId - 1) * standardTileSize;
-                var neededImageSize = (Vector2I)(cropSettings.Width, cropSettings.Height) - currentTileStartX;
+                var currentTileStart = (datasetPosition.TileId - 1) * standardTileSize;
+                var neededImageSize = (Vector2I)(cropSettings.Width, cropSettings.Height) - currentTileStart;
                 var croppedTileSize = neededImageSize
-                    .Min((Vector2I)(standardTileSize, standardTileSize));
+                    .Min((standardTileSize, standardTileSize));
                 newImageSize = metadata.ImageSize with
                 {
                     TotalWidth = cropSettings.Width,

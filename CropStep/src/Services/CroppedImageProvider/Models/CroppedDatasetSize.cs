@@ -43,12 +43,10 @@ namespace CropStep.Services.CroppedImageProvider.Models
             {
                 lock (ObjectLock)
                 {
-                    // A source size that is not IModifiable yields null. After the first read the
-                    // stored version also stays null, so the cache is never invalidated.
-                    var sourceVersion = ((IModifiable)_sourceProvider.DatasetSize)?.ModifiedVersion;
+                    var sourceVersion = _sourceProvider.DatasetSize?.ModifiedVersion;
                     if (sourceVersion != _sourceDatasetVersion)
                     {
-                        _sourceDatasetVersion = ((IModifiable)_sourceProvider.DatasetSize)?.ModifiedVersion;
+                        _sourceDatasetVersion = _sourceProvider.DatasetSize?.ModifiedVersion;
                         _spData.Clear();
                         OnModified();
                     }
@@ -84,7 +82,7 @@ namespace CropStep.Services.CroppedImageProvider.Models
         {
             if (!GetSettingsProfiles(position).Contains(settingsProfile))
             {
-                return (Vector2I)(0, 0);
+                return (0, 0);
             }
             return GetSPData(position, settingsProfile).TileCount;
         }
@@ -160,12 +158,12 @@ namespace CropStep.Services.CroppedImageProvider.Models
                     {
                         for (var j = 1; j <= tileCountX; j++)
                         {
-                            tileIds.Add((Vector2I)(j, i));
+                            tileIds.Add((j, i));
                         }
                     }
 
                     spData = new SPData(
-                        (Vector2I)(tileCountX, tileCountY),
+                        (tileCountX, tileCountY),
                         tileIds.ToImmutable(),
                         cropSettings.PlaneCount);
                 }
