@@ -197,11 +197,11 @@ public class FusionStepSettingsViewModel : ProcessingStepSettingsViewModel<Fusio
             // Fusion is possible when some settings profile has more than one view, or when some
             // position has a tile grid other than 1x1 and the tiles are not already contiguous.
             var hasMultipleViews = datasetSize.SettingsProfiles.Any(s => datasetSize.GetViewCount(s) > 1);
-            var isFusion = datasetSize.SettingsProfiles.Any(
+            var hasMultipleTiles = datasetSize.SettingsProfiles.Any(
                 s => datasetSize
                     .GetPositions(s)
                     .Any(p => datasetSize.GetTileCount(p, s) != (1, 1)));
-            CanFuse = hasMultipleViews || (isFusion && !datasetSize.HasContiguousTiles);
+            CanFuse = hasMultipleViews || (hasMultipleTiles && !datasetSize.HasContiguousTiles);
             if (!CanFuse)
                 PartialSaveAndReset(() =>
                 {
@@ -222,8 +222,8 @@ public class FusionStepSettingsViewModel : ProcessingStepSettingsViewModel<Fusio
         }
 
         // Alignment results are read only for the first settings profile and its first position.
-        var settings = _datasetSize.SettingsProfiles.FirstOrDefault();
-        var position = _datasetSize.GetPositions(settings).FirstOrDefault();
+        var settingsProfile = _datasetSize.SettingsProfiles.FirstOrDefault();
+        var position = _datasetSize.GetPositions(settingsProfile).FirstOrDefault();
         if (_imageInput?.GetOptionalData("AlignmentResults") is not AlignmentResultsProvider
             alignmentResultsProvider)
         {
@@ -232,7 +232,7 @@ public class FusionStepSettingsViewModel : ProcessingStepSettingsViewModel<Fusio
         }
 
         // A provider error is treated the same as having no results.
-        var error = alignmentResultsProvider.GetAlignmentResults(settings, position, out _alignmentResults);
+        var error = alignmentResultsProvider.GetAlignmentResults(settingsProfile, position, out _alignmentResults);
         if (error != null)
             _alignmentResults = null;
         UpdateAvailableSourceAlignments();

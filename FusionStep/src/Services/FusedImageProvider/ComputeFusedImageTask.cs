@@ -126,23 +126,23 @@ public partial class ComputeFusedImageTask : ITask
         buf.Clear();
         foreach (var sourcePosition in _sourceToPrerequisiteIndex.Keys)
         {
-            var positionIndex = _sourceToPrerequisiteIndex[sourcePosition].first;
-            var nextPositionIndex = _sourceToPrerequisiteIndex[sourcePosition].second;
+            var planeIndex = _sourceToPrerequisiteIndex[sourcePosition].first;
+            var nextPlaneIndex = _sourceToPrerequisiteIndex[sourcePosition].second;
             // The index from the constructor selects the result in prerequisitesResults, which
             // follows the order of Prerequisites.
-            var planeData = (byte[]) prerequisitesResults[positionIndex].Data!;
-            var nextData = nextPositionIndex == -1
+            var planeData = (byte[]) prerequisitesResults[planeIndex].Data!;
+            var nextData = nextPlaneIndex == -1
                 ? planeData
-                : (byte[]) prerequisitesResults[nextPositionIndex].Data!;
+                : (byte[]) prerequisitesResults[nextPlaneIndex].Data!;
             var w = interpWeights[sourcePosition];
             var dstMinX = dstPixelBoundaries[sourcePosition][0];
             var dstMinY = dstPixelBoundaries[sourcePosition][2];
             var dstWidth = dstPixelBoundaries[sourcePosition][1] - dstMinX;
             var dstHeight = dstPixelBoundaries[sourcePosition][3] - dstMinY;
-            var b = srcBoundaries[sourcePosition];
+            var srcStart = srcBoundaries[sourcePosition];
             ImageUtils.WriteInterpolatedPlaneWithBlend(planeData, nextData, buf,
                                                        dstMinX, dstMinY,
-                                                       b[0], b[1],
+                                                       srcStart[0], srcStart[1],
                                                        dstWidth, dstHeight,
                                                        _sourceImageSize!.Width, _sourceImageSize.Height,
                                                        _tileMetadata.ImageSize.Width,

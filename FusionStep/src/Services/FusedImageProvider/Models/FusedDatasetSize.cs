@@ -393,7 +393,7 @@ public class FusedDatasetSize(
 
     #region FusedDataSource image size calculation
 
-    public static (Vector3D ImageSize, Vector3I TileSize) GetImageSize(IImageProvider sourceProvider,
+    public static (Vector3D BoundarySize, Vector3I ImageSize) GetImageSize(IImageProvider sourceProvider,
         AlignmentResultsProvider? alignmentProvider, string? sourceAlignment,
         string settingsProfile, string position, bool isMaxProjZ = false)
     {
@@ -405,8 +405,8 @@ public class FusedDatasetSize(
         var sourceMetadata = sourceProvider.GetImageMetadata(sourcePosition);
 
         // Iterate over all timepoints
-        var imageSize = new Vector3D(double.MaxValue, double.MaxValue, double.MaxValue);
-        var tileSize = new Vector3I(int.MaxValue, int.MaxValue, int.MaxValue);
+        var boundarySize = new Vector3D(double.MaxValue, double.MaxValue, double.MaxValue);
+        var voxelImageSize = new Vector3I(int.MaxValue, int.MaxValue, int.MaxValue);
         for (var timePoint = 1; timePoint <= sourceProvider.DatasetSize.TimePointCount; timePoint++)
         {
             var tileBoundaries = GetTileBoundaries(sourceProvider, alignmentProvider, sourceMetadata,
@@ -423,22 +423,22 @@ public class FusedDatasetSize(
                 sourceMetadata.VoxelYSize, sourceMetadata.VoxelZSize);
 
             imageBoundary = rasterized.ImageBoundary;
-            var upsize = rasterized.ImageSize;
+            var rasterizedSize = rasterized.ImageSize;
 
             // Remove 1 voxel on each side to allow margin at edges
-            var zadd = upsize.Z > 2 ? 1 : 0;
-            imageBoundary = imageBoundary.CropBoundary(1, 1, zadd,
-                1, 1, zadd, sourceMetadata.VoxelXSize, sourceMetadata.VoxelYSize,
+            var zMargin = rasterizedSize.Z > 2 ? 1 : 0;
+            imageBoundary = imageBoundary.CropBoundary(1, 1, zMargin,
+                1, 1, zMargin, sourceMetadata.VoxelXSize, sourceMetadata.VoxelYSize,
                 sourceMetadata.VoxelZSize);
             // The voxel count is reduced to match the crop above, so both sizes describe the same
             // region.
-            upsize = upsize with { X = upsize.X - 2, Y = upsize.Y - 2, Z = upsize.Z - 2 * zadd};
+            rasterizedSize = rasterizedSize with { X = rasterizedSize.X - 2, Y = rasterizedSize.Y - 2, Z = rasterizedSize.Z - 2 * zMargin};
 
-            imageSize = imageSize.Min(imageBoundary.Size);
-            tileSize = tileSize.Min(upsize);
+            boundarySize = boundarySize.Min(imageBoundary.Size);
+            voxelImageSize = voxelImageSize.Min(rasterizedSize);
         }
 
-        return (imageSize, tileSize);
+        return (boundarySize, voxelImageSize);
     }
 
     #endregion

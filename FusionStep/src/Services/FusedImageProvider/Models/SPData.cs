@@ -1,7 +1,5 @@
 using System.Collections.Immutable;
 using SoftwareCommon.Models.Math;
-using ImmutableArray1 = System.Collections.Immutable.IImmutableList<SoftwareCommon.Models.Math.Vector2I>;
-using ImmutableArray2 = System.Collections.Immutable.IImmutableList<FusionStep.Services.FusedImageProvider.Models.TData>;
 
 namespace FusionStep.Services.FusedImageProvider.Models;
 
@@ -13,7 +11,7 @@ internal record SPData
 (
     Vector3I ImageSize,
     Vector2I TileCount,
-    ImmutableArray1 TileIds,
+    IImmutableList<Vector2I> TileIds,
     int PlaneCount,
-    ImmutableArray2 TimePointsData
+    IImmutableList<TData> TimePointsData
 );
