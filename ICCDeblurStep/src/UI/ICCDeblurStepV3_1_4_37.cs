@@ -438,8 +438,8 @@ namespace ICCDeblurStep.Services.ICCDeblurImageProvider
             Span<byte> downsampledImage = reflectPaddedImage;
             if (_downsamplingFactor > 1)
             {
-                int tempWidth = downsampledImageWidth;
-                int tempHeight = downsampledImageHeight;
+                int paddedWidth = downsampledImageWidth;
+                int paddedHeight = downsampledImageHeight;
                 
                 downsampledImageWidth /= _downsamplingFactor;
                 downsampledImageHeight /= _downsamplingFactor;
@@ -447,25 +447,25 @@ namespace ICCDeblurStep.Services.ICCDeblurImageProvider
                 if (!memoryManager.AllocateBuffer<byte>(downsampledImageWidth * downsampledImageHeight * _bytesPerPixel, out downsampledImage, out var downsampledImageBuffer, cancellationToken))
                     return TaskResult.Failure("Task was cancelled.");
 
-                ImageUtils.DownsampleLinear(reflectPaddedImage, downsampledImage, (tempWidth, tempHeight), _bytesPerPixel, _downsamplingFactor, downsampledImageWidth);
+                ImageUtils.DownsampleLinear(reflectPaddedImage, downsampledImage, (paddedWidth, paddedHeight), _bytesPerPixel, _downsamplingFactor, downsampledImageWidth);
             }
 
             // FFT
             int fftPaddedLength = MKLUtils.GetFFTImage2DSize(downsampledImageWidth, downsampledImageHeight);
-            if (!memoryManager.AllocateBuffer<float>(fftPaddedLength, out var greenFFT2, out var greenFFT2Buffer, cancellationToken) ||
+            if (!memoryManager.AllocateBuffer<float>(fftPaddedLength, out var referenceImage, out var referenceImageBuffer, cancellationToken) ||
                 !memoryManager.AllocateBuffer<float>(fftPaddedLength, out var currentEstimate, out var currentEstimateBuffer, cancellationToken))
                 return TaskResult.Failure("Task was cancelled.");
-            MKLUtils.Image2DToFFTFormat(downsampledImage, greenFFT2, downsampledImageWidth, downsampledImageHeight, _bytesPerPixel);
-            // The estimate starts equal to the reference. greenFFT2 then stays unchanged as the
+            MKLUtils.Image2DToFFTFormat(downsampledImage, referenceImage, downsampledImageWidth, downsampledImageHeight, _bytesPerPixel);
+            // The estimate starts equal to the reference. referenceImage then stays unchanged as the
             // reference for every iteration.
-            greenFFT2.CopyTo(currentEstimate);
+            referenceImage.CopyTo(currentEstimate);
             
             // Iterate
             for (int iteration = 0; iteration < Iterations; iteration++)
             {
                 // Both equations run on the same buffer in place. The second leaves
                 // currentEstimate back in the spatial domain, ready for the next first equation.
-                ApplyLegendAlgoFirstEq(currentEstimate, greenFFT2, halfQuadThreshold: HalfQuadThreshold);
+                ApplyLegendAlgoFirstEq(currentEstimate, referenceImage, halfQuadThreshold: HalfQuadThreshold);
                 // Any FFT error aborts the whole task, returning the message from MKLUtils.
                 string? errorMsg = ApplyLegendAlgoSecondEq(currentEstimate, greenFFT, downsampledImageWidth, downsampledImageHeight, threadCount);
                 if (errorMsg is not null)
@@ -486,8 +486,8 @@ namespace ICCDeblurStep.Services.ICCDeblurImageProvider
             int upsampledImageStart = _padLength;
             if (_downsamplingFactor > 1)
             {
-                int tempWidth = finalImageWidth;
-                int tempHeight = finalImageHeight;
+                int downsampledWidth = finalImageWidth;
+                int downsampledHeight = finalImageHeight;
                 
                 // MKL FFT return result needs cropping.
                 finalImageWidth = (finalImageWidth - 2) * _downsamplingFactor;
@@ -496,7 +496,7 @@ namespace ICCDeblurStep.Services.ICCDeblurImageProvider
                 if (!memoryManager.AllocateBuffer<float>(finalImageWidth * finalImageHeight, out var upsampledImage, out var upsampledImageBuffer, cancellationToken))
                     return TaskResult.Failure("Task was cancelled.");
 
-                ImageUtils.UpsampleLinear(deblurredDownsampledImage, upsampledImage, (tempWidth, tempHeight), _downsamplingFactor);
+                ImageUtils.UpsampleLinear(deblurredDownsampledImage, upsampledImage, (downsampledWidth, downsampledHeight), _downsamplingFactor);
                 deblurredDownsampledImage = upsampledImage;
                 // Upsampled data starts one factor's worth of pixels earlier, so the crop origin
                 // moves back by the factor. This keeps the cropped window aligned with the
@@ -512,18 +512,18 @@ namespace ICCDeblurStep.Services.ICCDeblurImageProvider
                 width: finalImageWidth, x1: upsampledImageStart, x2: _width + upsampledImageStart,
                 y1: upsampledImageStart, y2: _height + upsampledImageStart);
 
-            // Subtract image to deblur to obtain background image
-            if (!memoryManager.AllocateBuffer<float>(_height * _width, out var background, out var backgroundBuffer, cancellationToken))
+            // Subtract image to deblur to obtain result image
+            if (!memoryManager.AllocateBuffer<float>(_height * _width, out var resultImage, out var resultImageBuffer, cancellationToken))
                 return TaskResult.Failure("Task was cancelled.");
-            ImageUtils.ByteToFloat(imageToDeblur, background, _bytesPerPixel);
-            // After the subtraction, the buffer named background holds the source minus the
+            ImageUtils.ByteToFloat(imageToDeblur, resultImage, _bytesPerPixel);
+            // After the subtraction, resultImage holds the source minus the
             // estimate. Clamping then removes negatives before the byte conversion.
-            MKLUtils.Subtract(background, deblurredCroppedImage, background);
+            MKLUtils.Subtract(resultImage, deblurredCroppedImage, resultImage);
 
             // The clamp range is the largest unsigned value for the pixel width. Example: 2 bytes
             // gives 65535.
             float range = (float)(Math.Pow(2, _bytesPerPixel * 8) - 1);
-            ImageUtils.Clamp(background, 0, range);
+            ImageUtils.Clamp(resultImage, 0, range);
 
             int deblurredImageSize = _height * _width * _bytesPerPixel;
             // The result size is registered with the memory manager under this task's Id before
@@ -531,7 +531,7 @@ namespace ICCDeblurStep.Services.ICCDeblurImageProvider
             memoryManager.AllocateData(Id, deblurredImageSize, CacheBehavior.Data);
 
             var deblurredImage = new byte[deblurredImageSize];
-            ImageUtils.FloatToByte(background, deblurredImage, _bytesPerPixel);
+            ImageUtils.FloatToByte(resultImage, deblurredImage, _bytesPerPixel);
 
             return TaskResult.Success(deblurredImage);
         }
@@ -612,15 +612,15 @@ namespace ICCDeblurStep.Services.ICCDeblurImageProvider
 
         private static string? ApplyLegendAlgoSecondEq(Span<float> currentEstimate, ReadOnlySpan<float> greenFFT, int width, int height, int threadCount)
         {
-            var fft = MKLUtils.FFT2(currentEstimate, width, height, threadCount);
-            if (fft is not null)
-                return fft;
+            var fftError = MKLUtils.FFT2(currentEstimate, width, height, threadCount);
+            if (fftError is not null)
+                return fftError;
 
             MKLUtils.MultiplyComplex(currentEstimate, greenFFT, currentEstimate);
 
-            var ifft = MKLUtils.IFFT2(currentEstimate, width, height, threadCount);
-            if (ifft is not null)
-                return ifft;
+            var ifftError = MKLUtils.IFFT2(currentEstimate, width, height, threadCount);
+            if (ifftError is not null)
+                return ifftError;
             
             return null;
         }

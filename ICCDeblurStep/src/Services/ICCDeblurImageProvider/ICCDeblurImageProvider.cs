@@ -71,15 +71,15 @@ public class ICCDeblurImageProvider : IImageProvider
             return task;
 
         var settingsProfile = _settings.SettingsProfiles.FirstOrDefault(sp => sp.Name == datasetPosition.SettingsProfile);
-        var image = _source.GetImage(datasetPosition);
+        var sourceTask = _source.GetImage(datasetPosition);
         
         // Positions without a matching profile or channel entry return the source task directly
         // and are not cached.
         if (settingsProfile == null)
-            return image;
+            return sourceTask;
         // Channel must be set on the position; a null channel throws here.
         if (!settingsProfile.ChannelToObjectSize.TryGetValue(datasetPosition.Channel!.Value, out var objectSize))
-            return image;
+            return sourceTask;
         
         
         var metadata = _source.GetImageMetadata(datasetPosition);
@@ -98,7 +98,7 @@ public class ICCDeblurImageProvider : IImageProvider
                 _threadCount), imageSize, datasetPosition, contextMargin, metadata.ImageSize);
         }
 
-        var resultTask = new GetICCDeblurImageTask(image, metadata.ImageSize, metadata.VoxelXSize, objectSize,
+        var resultTask = new GetICCDeblurImageTask(sourceTask, metadata.ImageSize, metadata.VoxelXSize, objectSize,
             _settings.AutoDownsample, _threadCount);
         _cachedTasks[datasetPosition] = resultTask;
         return resultTask;
