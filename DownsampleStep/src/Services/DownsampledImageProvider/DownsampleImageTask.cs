@@ -54,19 +54,17 @@ internal partial class DownsampleImageTask : ITask
 
         if (!imageMetadata.HasContiguousTiles)
         {
-            var task = sourceProvider.GetImage(datasetPositionFirstPrerequisite);
-            Prerequisites = [task];
+            Prerequisites = [sourceProvider.GetImage(datasetPositionFirstPrerequisite)];
 
             // The whole source tile is shrunk; e.g. 1024 x 512 with XY factor 2 gives an end of
             // 512 x 256.
             var lastPos = new Vector2I(firstPrerequisiteMetadata.ImageSize.Width, firstPrerequisiteMetadata.ImageSize.Height) / _downsamplingFactors.XY;
 
             var indicesBuilder = ImmutableArray.CreateBuilder<int>();
-            // The loop variable walks planes, not time points; every plane's task index is
-            // recorded so the planes can be merged later.
-            for (int timePoint = datasetPositionFirstPrerequisite.Plane; timePoint <= lastZPos; timePoint++)
+            // Every plane's task index is recorded so the planes can be merged later.
+            for (int plane = datasetPositionFirstPrerequisite.Plane; plane <= lastZPos; plane++)
             {
-                var prerequisitePosition = datasetPositionFirstPrerequisite with { Plane = timePoint };
+                var prerequisitePosition = datasetPositionFirstPrerequisite with { Plane = plane };
                 indicesBuilder.Add(taskBuilder.Count);
                 taskBuilder.Add(sourceProvider.GetImage(prerequisitePosition));
                 prerequisitePositionsBuilder.Add(prerequisitePosition);
@@ -85,7 +83,7 @@ internal partial class DownsampleImageTask : ITask
             var lastId = firstPrerequisiteMetadata.ImageSize.Tiles.Min(datasetPositionFirstPrerequisite.TileId + _downsamplingFactors.XY - 1);
             var stdFinalSize = new Vector2I(firstPrerequisiteMetadata.ImageSize.StandardTileSize.Value, firstPrerequisiteMetadata.ImageSize.StandardTileSize.Value) / _downsamplingFactors.XY;
 
-            var planeInfoBuilder = ImmutableArray.CreateBuilder<(IImmutableList<int> prerequisiteIndices, Vector2I start, Vector2I end, int finalWidth)>();
+            var planeInfoBuilder = ImmutableArray.CreateBuilder<(IImmutableList<int> prerequisiteIndices, Vector2I start, Vector2I end, int sourceWidth)>();
             for (int tileY = datasetPositionFirstPrerequisite.TileId.Y; tileY <= lastId.Y; tileY++)
             {
                 for (int tileX = datasetPositionFirstPrerequisite.TileId.X; tileX <= lastId.X; tileX++)
@@ -97,20 +95,20 @@ internal partial class DownsampleImageTask : ITask
                     // Each source tile is placed at its offset in standard tile units; e.g.
                     // standard size 512, factor 2, second tile in X starts at x = 256.
                     var start = ((tileX, tileY) - datasetPositionFirstPrerequisite.TileId) * stdFinalSize;
-                    var image = sourceProvider.GetImageMetadata(prerequisitePosition).ImageSize;
+                    var sourceTileSize = sourceProvider.GetImageMetadata(prerequisitePosition).ImageSize;
                     // The end uses this tile's own size, so smaller edge tiles end short of a full
                     // standard tile.
-                    var end = (start + new Vector2I(image.Width, image.Height) / _downsamplingFactors.XY);
+                    var end = (start + new Vector2I(sourceTileSize.Width, sourceTileSize.Height) / _downsamplingFactors.XY);
 
                     var indicesBuilder = ImmutableArray.CreateBuilder<int>();
-                    for (int timePoint = datasetPositionFirstPrerequisite.Plane; timePoint <= lastZPos; timePoint++)
+                    for (int plane = datasetPositionFirstPrerequisite.Plane; plane <= lastZPos; plane++)
                     {
-                        prerequisitePosition = prerequisitePosition with { Plane = timePoint };
+                        prerequisitePosition = prerequisitePosition with { Plane = plane };
                         indicesBuilder.Add(taskBuilder.Count); ;
                         taskBuilder.Add(sourceProvider.GetImage(prerequisitePosition));
                         prerequisitePositionsBuilder.Add(prerequisitePosition);
                     }
-                    planeInfoBuilder.Add((indicesBuilder.ToImmutable(), start, end, image.Width));
+                    planeInfoBuilder.Add((indicesBuilder.ToImmutable(), start, end, sourceTileSize.Width));
                 }
             }
             _planesInfo = planeInfoBuilder.ToImmutable();
@@ -130,7 +128,7 @@ internal partial class DownsampleImageTask : ITask
     private readonly Vector3I _downsamplingFactors;
     private readonly Vector2I _imageSize;
     private readonly int _bytesPerPixel;
-    private readonly IImmutableList<(IImmutableList<int> prerequisiteIndices, Vector2I start, Vector2I end, int finalWidth)> _planesInfo;
+    private readonly IImmutableList<(IImmutableList<int> prerequisiteIndices, Vector2I start, Vector2I end, int sourceWidth)> _planesInfo;
     #endregion Fields
 
 
