@@ -246,10 +246,10 @@ public class ShadingCorrectionStepSettingsViewModel : ProcessingStepSettingsView
         {
             var profile = _imageInput.DatasetSize.SettingsProfiles.First();
             var position = _imageInput.DatasetSize.GetPositions(profile).First();
-            var ids = _imageInput.DatasetSize.GetTileIds(position, profile)[0];
+            var firstTileId = _imageInput.DatasetSize.GetTileIds(position, profile)[0];
 
             // Uses 1 as the first constructor argument when building the position to check.
-            var datasetPosition = new ImageIO.Models.DatasetPosition(1, profile, position, ids, 1, 1, null);
+            var datasetPosition = new ImageIO.Models.DatasetPosition(1, profile, position, firstTileId, 1, 1, null);
             var metadata = _imageInput.GetImageMetadata(datasetPosition);
             if (metadata?.ShadingCorrectionFactors == null)
             {

@@ -131,8 +131,7 @@ public class SettingsConverter_V3_0_0 : SoftwareCommon.Services.SettingsConverte
         using ManagementObjectCollection results = searcher.Get();
         foreach (ManagementBaseObject result in results)
         {
-            ulong totalRAM = (ulong)result["TotalPhysicalMemory"];
-            return totalRAM;
+            return (ulong)result["TotalPhysicalMemory"];
         }
 
         return 0;

@@ -152,8 +152,7 @@ public class ExperimentViewModel : BaseViewModel
             }
             else
             {
-                IImageProvider provider = _lastKnownDisplayedProviderHierarchy[i];
-                _imageViewer.SelectedDisplay!.Model.AppendAlternativeProvider(provider, identifier);
+                _imageViewer.SelectedDisplay!.Model.AppendAlternativeProvider(_lastKnownDisplayedProviderHierarchy[i], identifier);
             }
         }
 

@@ -172,8 +172,7 @@ public class ExperimentsViewModel : BaseViewModel
         experiments.Sort((e1, e2) => -Experiments.IndexOf(e1).CompareTo(Experiments.IndexOf(e2)));
         for (int i = 0; i < experiments.Count; i++)
         {
-            ExperimentViewModel experiment = experiments[i];
-            int index = Experiments.IndexOf(experiment);
+            int index = Experiments.IndexOf(experiments[i]);
             // An item may not pass the one moved just before it: with selected items at 3 and 4 in
             // a list of 5, item 4 stays at the end and item 3 may go no lower than 4 - 1 = 3, so
             // the block keeps its order.
@@ -202,8 +201,7 @@ public class ExperimentsViewModel : BaseViewModel
         experiments.Sort((e1, e2) => Experiments.IndexOf(e1).CompareTo(Experiments.IndexOf(e2)));
         for (int i = 0; i < experiments.Count; i++)
         {
-            ExperimentViewModel experiment = experiments[i];
-            int index = Experiments.IndexOf(experiment);
+            int index = Experiments.IndexOf(experiments[i]);
             // With selected items at 0 and 1, item 0 stays put and item 1 may go no higher than 0
             // + 1 = 1, so neither moves and their order holds.
             int minimumIndex = i > 0 ? Experiments.IndexOf(experiments[i - 1]) + 1 : 0;

@@ -130,7 +130,7 @@ public class GetRetiledImageTask : ITask
 
         for (int i = 0; i < prerequisitesResults.Count; i++)
         {
-            byte[] data = (byte[])((TaskResult)prerequisitesResults[i]).Data;
+            byte[] data = (byte[])prerequisitesResults[i].Data;
 
             (int srcStartX, int srcStartY,
                 int destStartX, int destStartY,

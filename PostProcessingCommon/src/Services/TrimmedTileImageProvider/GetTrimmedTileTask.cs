@@ -47,7 +47,7 @@ public class GetTrimmedTileTask : ITask
         MemoryManager memoryManager,
         CancellationToken cancellationToken)
     {
-        byte[] imageData = (byte[])((TaskResult)prerequisitesResults[0]).Data;
+        byte[] imageData = (byte[])prerequisitesResults[0].Data;
 
         int desiredTileSize = _imageSize.Width * _imageSize.Height * _imageSize.BytesPerPixel;
         // Reserves the output buffer with the memory manager before allocating it, using the

@@ -26,8 +26,7 @@ public class ShadingCorrectedImageProvider : IImageProvider
 		// images already requested.
 		_settings = (ShadingCorrectionStepSettings)settings.Clone();
 
-		object? optionalSourcePyramidData = _source.GetOptionalData("Pyramids");
-		if (optionalSourcePyramidData is IPyramidProvider sourcePyramid)
+		if (_source.GetOptionalData("Pyramids") is IPyramidProvider sourcePyramid)
 		{
 			_pyramidProvider = new MappedPyramidProvider(sourcePyramid, this, (levelProvider, level) =>
 			{

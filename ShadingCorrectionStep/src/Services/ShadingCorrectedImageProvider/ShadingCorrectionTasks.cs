@@ -34,13 +34,13 @@ public partial class ComputeShadingCorrectedImageTask : ITask
 
         // The weight image depends only on image size and factors, so its task id is shared by
         // every tile with the same size and factors.
-        var ComputeCorrectionWeightImageTask = new ComputeShadingCorrectionWeightImageTask((Vector2I)(_sourceImageMetadata.ImageSize.Width, _sourceImageMetadata.ImageSize.Height), correctionFactors);
+        var weightImageTask = new ComputeShadingCorrectionWeightImageTask((_sourceImageMetadata.ImageSize.Width, _sourceImageMetadata.ImageSize.Height), correctionFactors);
 
         // The id combines the source image id with the factors, so changing the factors yields a
         // distinct result.
         Id = new ComputeShadingCorrectedImageTaskId(getSourceImageTask.Id, correctionFactors);
 
-        Prerequisites = ImmutableList.Create<ITask>(ComputeCorrectionWeightImageTask, getSourceImageTask);
+        Prerequisites = ImmutableList.Create<ITask>(weightImageTask, getSourceImageTask);
     }
 
     public BaseUniqueId Id { get; }
