@@ -40,25 +40,7 @@ public class MaxProjXYProvider : IImageProvider
         }
 
         // When we have contiguous tiles, we need to find the first tile for the requested Z plane
-        var tileId = datasetPosition.TileId;
-        // With contiguous tiles, the projected axis's tile index counts Z chunks, not source
-        // tiles. The source is therefore always read at tile index 1 on that axis.
-        if (DatasetSize.HasContiguousTiles)
-        {
-            switch (_planeType)
-            {
-                case ImagePlaneType.XZ:
-                    tileId = tileId with { Y = 1 };
-                    break;
-
-                case ImagePlaneType.ZY:
-                    tileId = tileId with { X = 1 };
-                    break;
-
-                default:
-                    throw new InvalidOperationException($"Unsupported plane type: {_planeType}");
-            }
-        }
+        var tileId = GetSourceTileId(datasetPosition.TileId);
 
         var sharedMetadata = _sourceProvider.GetImageMetadata(datasetPosition with { TileId = tileId });
         if (sharedMetadata == null)
@@ -134,15 +116,29 @@ public class MaxProjXYProvider : IImageProvider
     public bool HasImage(DatasetPosition datasetPosition)
     {
         var numPlanes = _sourceProvider.DatasetSize.GetPlaneCount(datasetPosition.Position, datasetPosition.SettingsProfile);
-        var tileId = datasetPosition.TileId;
-        if (DatasetSize.HasContiguousTiles)
+        return _sourceProvider.HasImage(datasetPosition with { Plane = numPlanes, TileId = GetSourceTileId(datasetPosition.TileId) }); // Returns true if the last plane is available
+    }
+
+    /// <summary>
+    /// With contiguous tiles, the projected axis's tile index counts Z chunks, not source tiles.
+    /// The source is therefore always read at tile index 1 on that axis.
+    /// </summary>
+    private Vector2I GetSourceTileId(Vector2I tileId)
+    {
+        if (!DatasetSize.HasContiguousTiles)
+            return tileId;
+
+        switch (_planeType)
         {
-            // The projected axis's tile index counts Z chunks; the source is read at tile index 1 on that axis
-            tileId = _planeType == ImagePlaneType.XZ ? tileId with { Y = 1 }
-                : _planeType == ImagePlaneType.ZY ? tileId with { X = 1 }
-                : tileId;
+            case ImagePlaneType.XZ:
+                return tileId with { Y = 1 };
+
+            case ImagePlaneType.ZY:
+                return tileId with { X = 1 };
+
+            default:
+                throw new InvalidOperationException($"Unsupported plane type: {_planeType}");
         }
-        return _sourceProvider.HasImage(datasetPosition with { Plane = numPlanes, TileId = tileId }); // Returns true if the last plane is available
     }
 
     public object? GetOptionalData(string optionalKey)
