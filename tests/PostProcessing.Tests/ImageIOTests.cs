@@ -163,6 +163,17 @@ public sealed class ImageIOTests : ServicesTest
     }
 
     [Fact]
+    public void MaxProjection_OfADarkStackAfterABrightOne_GivesTheDarkStacksOwnMaxima()
+    {
+        var metadata = TestSupport.Metadata(8, 6, 3, channels: 1);
+        var p = At(1, "Pos1", (1, 1), 1, 0);
+        GetResult(new MaxProjXYProvider(TestSupport.Stack(metadata, (x, y, z) => 1000 + x + y + z), ImagePlaneType.XZ).GetImage(p));
+
+        var dark = new MaxProjXYProvider(TestSupport.Stack(metadata, (x, y, z) => x + y + z), ImagePlaneType.XZ);
+        Assert.Equal(from z in Enumerable.Range(1, 3) from x in Enumerable.Range(0, 8) select (ushort)(x + 5 + z), GetResult(dark.GetImage(p)));
+    }
+
+    [Fact]
     public void HistogramProvider_AndPyramid2D_OfContiguousTiles()
     {
         // Two 8x6 tiles of a 16x6 image; level 1 is one 8x3 tile drawn from both.

@@ -178,6 +178,8 @@ internal class GetMaxProjXYTask : ITask
                 return null;
             }
 
+            // A pooled buffer keeps its last contents; the planes are folded into it by max.
+            Array.Clear(_buffer!);
             memoryManager.ReserveData(
                 _bufferDataId!,
                 Id,
