@@ -174,6 +174,25 @@ public sealed class ImageIOTests : ServicesTest
     }
 
     [Fact]
+    public void OMETiffStack_MaxProjectionPyramidWrittenIntoTheInput_LevelCountReadBackUnderItsProfile()
+    {
+        Write(GetExperiment(), ImageFormat.OMETiffStack, CompressionMethod.None, "Pos1");
+
+        // As the processing writes the projections of the input beside it.
+        var maxZ = new Pyramid2DImageProviderWrapper(new MaxProjZProvider(Read()), ImmutableDictionary<(string, string), int>.Empty.Add((Profile, "Pos1"), 2));
+        using (var writer = ImageWriterUtils.GetWriter(ImageFormat.OMETiffStack)!)
+        {
+            Assert.Null(writer.Initialize(_dir, CompressionMethod.None));
+            Assert.Null(writer.Clear(Profile, "Pos1", ["Pyramids"], MaxProjectionUtils.MaxProjectionZKey));
+            Assert.Null(writer.InitializeWriting(maxZ, 1, Profile, "Pos1", [0, 1], ["Pyramids"], MaxProjectionUtils.MaxProjectionZKey));
+            RunTasks(writer.Tasks);
+        }
+
+        var reopened = (IImageProvider)Read().GetOptionalData(MaxProjectionUtils.MaxProjectionZKey)!;
+        Assert.Equal(2, ((IPyramidProvider)reopened.GetOptionalData("Pyramids")!).GetLevelCount(Profile, "Pos1"));
+    }
+
+    [Fact]
     public void HistogramProvider_AndPyramid2D_OfContiguousTiles()
     {
         // Two 8x6 tiles of a 16x6 image; level 1 is one 8x3 tile drawn from both.

@@ -114,7 +114,8 @@ public class OMETiffStackReader : IImageReader
 					var pyramidInfo = GetPyramidInfo(imageDirectory, optionalModifier);
 					if (pyramidInfo != null)
 					{
-						var (settingsProfile, position) = ImageWriterUtils.ParseImageName(Path.GetFileName(imageDirectory));
+						var (settingsProfile, position) = ImageWriterUtils.ParseImageName(Path.GetFileName(
+							optionalModifier == null ? imageDirectory : imageDirectory[..^ImageWriterUtils.OptionalDataFolderSuffix.Length]));
 
 						pyramidLevelsBuilder[(settingsProfile, position)] = pyramidInfo.Value.levelCount;
 
