@@ -221,6 +221,28 @@ public sealed class ProcessingControllerTests : ServicesTest
     }
 
     [Fact]
+    public void InputTimeRange_WrittenFromTimePoint1()
+    {
+        var experiment = CreateExperiment("Exp", timePoints: 4, tilesX: 1, width: 8, height: 8, planes: 1);
+        var settings = Register(experiment);
+        Show(experiment);
+        settings.Input.StartTimePoint = 2;
+
+        Run();
+
+        Assert.Equal(ProcessingControllerStatus.Ready, _controller.State.Status);
+        var result = Open(Path.Combine(_dir, "out", "Exp_processed"));
+        // The source's time point 2 (time delta 1) is the output's time point 1.
+        Assert.Equal([1.0, 2, 3], Enumerable.Range(1, result.DatasetSize.TimePointCount)
+            .Select(t => result.GetImageMetadata(new DatasetPosition(t, Profile, "Pos1", (1, 1), 1, 1, null))!.TimeDelta));
+
+        // An end as well: time points 2 to 3 give 2.
+        settings.Input.EndTimePoint = 3;
+        Run();
+        Assert.Equal(2, Open(Path.Combine(_dir, "out", "Exp_processed 2")).DatasetSize.TimePointCount);
+    }
+
+    [Fact]
     public void BatchProcessing_ProcessesTheMarkedExperimentsInTheirOrder()
     {
         var a = CreateExperiment("A", tilesX: 1, width: 8, height: 8, planes: 1);

@@ -101,6 +101,7 @@ public class FilteredImageProvider : IImageProvider
         
         metadata = metadata with
         {
+            TimePoint = datasetPosition.TimePoint,
             ChannelNames = channelNamesBuilder.ToImmutable(),
             ChannelColors = channelColorsBuilder.ToImmutable(),
             IsChannelAvailable = isChannelAvailableBuilder.ToImmutable(),

@@ -1533,7 +1533,7 @@ namespace ProcessingController.Services.ProcessingController
                 throw new ArgumentNullException(nameof(t), "Time point must not be specified for writing.");
             }
 
-            IImageProvider imageProviderForWriting = GetImageProviderForWriting(settingsProfile, position, _currentFilteredImageInput!, _currentProcessingSettings!, _imageWriter!);
+            IImageProvider imageProviderForWriting = GetImageProviderForWriting(settingsProfile, position, _currentImageInput!, _currentProcessingSettings!, _imageWriter!);
             // The writing range is split over the time points of the fully processed provider,
             // which can be fewer than the input's because of the time point filter. For example,
             // 12 over 3 time points gives 4 each.
