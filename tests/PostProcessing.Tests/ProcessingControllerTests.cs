@@ -221,12 +221,17 @@ public sealed class ProcessingControllerTests : ServicesTest
     }
 
     [Fact]
-    public void InputTimeRange_WrittenFromTimePoint1()
+    public void InputTimeRange_WrittenFromTimePoint1_EstimatedWithAllTimePointsOfTheMaxProjections()
     {
         var experiment = CreateExperiment("Exp", timePoints: 4, tilesX: 1, width: 8, height: 8, planes: 1);
         var settings = Register(experiment);
         Show(experiment);
+        var output = _controller.ProcessingSizeEstimation;
+        settings.InputMaxProjection.Enabled = true;
+        var maxProjections = _controller.ProcessingSizeEstimation - output;
         settings.Input.StartTimePoint = 2;
+        // The output holds 3 of the 4 time points; the max projections, written into the input, ignore the range.
+        Assert.Equal(output * 3 / 4 + maxProjections, _controller.ProcessingSizeEstimation);
 
         Run();
 

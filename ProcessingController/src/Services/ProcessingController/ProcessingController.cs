@@ -280,7 +280,7 @@ namespace ProcessingController.Services.ProcessingController
                                 {
                                     if (needOptionalDataWriting)
                                     {
-                                        for (int timePoint = 1; timePoint <= timePointCount; timePoint++)
+                                        for (int timePoint = 1; timePoint <= imageProvider.DatasetSize.TimePointCount; timePoint++)
                                         {
                                             ImageMetadata? imageInputMetadata = GetFirstTileMetadata(imageProvider, settingsProfile, position, timePoint);
                                             if (imageInputMetadata == null)
@@ -316,7 +316,7 @@ namespace ProcessingController.Services.ProcessingController
 
                                     if (needWriting)
                                     {
-                                        IImageProvider imageProviderForWriting = imageInput;
+                                        IImageProvider imageProviderForWriting = imageProvider;
                                         // The settings are cloned so that clearing the fusion
                                         // source alignment below only affects this estimate and
                                         // leaves the user's settings object untouched.
