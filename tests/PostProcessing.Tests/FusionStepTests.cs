@@ -95,6 +95,20 @@ public class FusionStepTests : ServicesTest
     }
 
     [Fact]
+    public void Fusion_OfZShiftedStack_InterpolatesThePlanesInZ()
+    {
+        // Tile 2 lies half a plane higher (stage Z 1, voxel Z 2), so the fused planes fall between source planes.
+        var settings = Settings(null);
+        settings.InterpolateZ = true;
+        var provider = new FusedImageProvider(settings, TwoTiles(15, 0, (-7.5, 0, 1)), 512);
+
+        var plane1 = TestSupport.Plane(provider.GetImage(TestSupport.Position(1)));
+        var plane2 = TestSupport.Plane(provider.GetImage(TestSupport.Position(2)));
+        // Plane 1 is interpolated like plane 2, so it lies one scene plane (1000) below it everywhere.
+        Assert.Equal(plane2.Select(v => v - 1000), plane1.Select(v => (int)v));
+    }
+
+    [Fact]
     public void Fusion_OfTwoViews_SwitchesViewAtTheViewSwitchPlane()
     {
         var source = new MemoryImageProvider([TestSupport.Metadata(6, 6, 5, 1, views: 2)],

@@ -50,7 +50,7 @@ public partial class ComputeFusedImageTask : ITask
             ? sourceProvider.GetImageMetadata(sourceBoundaries.Keys.First())
             : null;
         _sourceImageSize = sourceMetadata?.ImageSize;
-        var isThreeDimensional = tileShift.Z != 0;
+        var isThreeDimensional = _sourceImageSize?.Planes > 1;
         foreach (var datasetPosition in sourceBoundaries.Keys)
         {
             // Plane numbers start at 1. A source plane of 3.7 reads planes 3 and 4, and any value
