@@ -1,4 +1,5 @@
 using System.Collections.Immutable;
+using System.Globalization;
 using AlignmentStep.Models;
 using AlignmentStep.Models.Settings;
 using AlignmentStep.Services.AlignedImageProvider;
@@ -13,6 +14,7 @@ using ImageIO.Services.ImageProviders.ImageReaders;
 using SoftwareCommon.Models.Math;
 using SoftwareCommon.Models.Tasks;
 using Xunit;
+using static System.FormattableString;
 
 namespace PostProcessing.Tests;
 
@@ -177,11 +179,15 @@ public sealed class AlignmentStepTests : ServicesTest
 
         var directory = AlignmentResultsUtils.GetAlignmentDirectory(_dir, Profile, Position);
         Directory.CreateDirectory(directory);
-        Assert.Null(BigStitcherUtils.WriteBigStitcherTilePositions(result, "Alignment", 1, 2, (2, 1), 1, directory));
-        var p = view1[(2, 1)];
+        // Written on a machine whose decimal separator is a comma: the file's numbers are written with a dot.
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("de-DE");
+        try { Assert.Null(BigStitcherUtils.WriteBigStitcherTilePositions(result, "Alignment", 1, 2, (2, 1), 1, directory)); }
+        finally { CultureInfo.CurrentCulture = culture; }
+        var (p1, p2) = (view1[(1, 1)], view1[(2, 1)]);
         var lines = File.ReadAllLines(Path.Combine(directory, "bigStitcher_tilePos_Alignment_view1.txt"));
         Assert.Equal("dim=3", lines[0]);
-        Assert.Equal([$"0;0;({view1[(1, 1)].X}, {view1[(1, 1)].Y}, {view1[(1, 1)].Z})", $"1;0;({p.X}, {p.Y}, {p.Z})"], lines.Skip(1).Order());
+        Assert.Equal([Invariant($"0;0;({p1.X}, {p1.Y}, {p1.Z})"), Invariant($"1;0;({p2.X}, {p2.Y}, {p2.Z})")], lines.Skip(1).Order());
 
         // No shift reaches the minimum tile correlation: each tile stays at its stage position.
         settings.GlobalOptimization.MinTileCorrelation = 1.01;

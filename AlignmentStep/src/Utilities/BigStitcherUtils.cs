@@ -56,7 +56,7 @@ public static class BigStitcherUtils
                     {
                         int tileId = (tile.X - 1) + (tile.Y - 1) * tileCount.X + channelId * channelOffset;
                         // Time points are written zero-based, so time point 1 is written as 0.
-                        outputStream.WriteLine($"{tileId};{timePoint - 1};({position.X}, {position.Y}, {position.Z})");
+                        outputStream.WriteLine(FormattableString.Invariant($"{tileId};{timePoint - 1};({position.X}, {position.Y}, {position.Z})"));
                     }
                 }
             }
