@@ -22,8 +22,13 @@ public sealed class AlignmentStepTests : ServicesTest
 {
     private const string Profile = "SP";
     private const string Position = "Pos1";
-    private const int Width = 128, Height = 96, Planes = 16, Overlap = 64;
     private const double VoxelXY = 0.5, VoxelZ = 1;
+
+    /// <summary> The size of each tile and the overlap of neighbours in x, in voxels; a test may set others before writing. </summary>
+    private int Width { get; set; } = 128;
+    private int Height { get; set; } = 96;
+    private int Planes { get; set; } = 16;
+    private int Overlap { get; set; } = 64;
 
     /// <summary> Content offsets of the 2x1 two-view experiment: tile 2 against tile 1, view 2 against view 1. </summary>
     private static readonly Vector3I TileOffset = (4, -2, 1), ViewOffset = (2, -3, 1);
@@ -41,7 +46,7 @@ public sealed class AlignmentStepTests : ServicesTest
     }
 
     /// <summary> Where a tile starts in the world grid by its metadata: tiles overlap by Overlap voxels in x. </summary>
-    private static Vector3I Nominal(Vector2I tileId) => ((tileId.X - 1) * (Width - Overlap), 0, 0);
+    private Vector3I Nominal(Vector2I tileId) => ((tileId.X - 1) * (Width - Overlap), 0, 0);
 
     /// <summary>
     /// The stage shift that a content offset in voxels stands for: image x runs against the stage X, planes against Z.
@@ -59,7 +64,7 @@ public sealed class AlignmentStepTests : ServicesTest
     /// An experiment in memory (one time point, 16 bits, one channel); each tile and view shows the world from its
     /// nominal start moved by the given content offset.
     /// </summary>
-    private static MemoryImageProvider Source(Vector2I tiles, int views, Func<Vector2I, int, Vector3I> offset) => new(
+    private MemoryImageProvider Source(Vector2I tiles, int views, Func<Vector2I, int, Vector3I> offset) => new(
         from x in Enumerable.Range(1, tiles.X) select GetMetadata((x, 1), tiles, views),
         (p, m) =>
         {
@@ -67,7 +72,7 @@ public sealed class AlignmentStepTests : ServicesTest
             return TestSupport.Plane(m.ImageSize, (x, y) => World(start.X + x, start.Y + y, start.Z + p.Plane - 1));
         });
 
-    private static ImageMetadata GetMetadata(Vector2I tileId, Vector2I tiles, int views)
+    private ImageMetadata GetMetadata(Vector2I tileId, Vector2I tiles, int views)
     {
         var start = Nominal(tileId);
         return TestSupport.Metadata(Width, Height, Planes, 1, tileId, tiles, views) with
@@ -155,6 +160,17 @@ public sealed class AlignmentStepTests : ServicesTest
             // Averaged plane pairs one plane apart share half their noise, so the correlation drops with the factor.
             Assert.True(shift.Confidence > 0.7 / downsamplingFactorZ, $"Confidence {shift.Confidence}");
         }
+    }
+
+    [Fact]
+    public void PairwiseTileAlignment_OfAWideOverlapWithAnOddExcess_FindsTheTrueShift()
+    {
+        // 501 overlapping columns, one more than the alignment keeps: both tiles must keep the same 500, or x is a pixel off.
+        (Width, Height, Planes, Overlap) = (1100, 620, 4, 501);
+        var offset = new Vector3I(4, -2, 0);
+        var result = Align(Write((2, 1), 1, (tile, _) => tile.X == 2 ? offset : (0, 0, 0)), GetSettings(), out _);
+
+        AssertShift(ToStage(offset), result.GetPairwiseTileShift(1, 1, (1, 1), (2, 1))!.Value, VoxelXY / 4);
     }
 
     [Fact]

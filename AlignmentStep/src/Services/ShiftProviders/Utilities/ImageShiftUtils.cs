@@ -49,8 +49,8 @@ namespace AlignmentStep.Services.ShiftProviders.Utilities
             var remainderOverlapShiftX = overlapBoundaryOrNull.Value.Width - (overlapWidth * voxelXSize);
             var remainderOverlapShiftY = overlapBoundaryOrNull.Value.Height - (overlapHeight * voxelYSize);
 
-            var overlapMarginX = 0;
-            var overlapMarginY = 0;
+            var (overlapMarginX, overlapFarMarginX) = (0, 0);
+            var (overlapMarginY, overlapFarMarginY) = (0, 0);
 
             if (limitSmallestDimension)
             {
@@ -61,8 +61,9 @@ namespace AlignmentStep.Services.ShiftProviders.Utilities
                     if (overlapWidth > MaxOverlapThickness)
                     {
                         // The crop is centred inside the overlap. Example: 1200 pixels wide gives
-                        // a margin of 350 on each side, which leaves 500.
+                        // a margin of 350 on each side, which leaves 500; 1201 gives 351 on the far side.
                         overlapMarginX = (overlapWidth - MaxOverlapThickness) / 2;
+                        overlapFarMarginX = overlapWidth - MaxOverlapThickness - overlapMarginX;
                         overlapWidth = MaxOverlapThickness;
                     }
                 }
@@ -71,6 +72,7 @@ namespace AlignmentStep.Services.ShiftProviders.Utilities
                     if (overlapHeight > MaxOverlapThickness)
                     {
                         overlapMarginY = (overlapHeight - MaxOverlapThickness) / 2;
+                        overlapFarMarginY = overlapHeight - MaxOverlapThickness - overlapMarginY;
                         overlapHeight = MaxOverlapThickness;
                     }
                 }
@@ -91,13 +93,13 @@ namespace AlignmentStep.Services.ShiftProviders.Utilities
             if (image1XFrom > image2XFrom)
             {
                 remainderOverlapShiftX *= -1;
-                cropRegion1XFrom = imageMetadata1.ImageSize.Width - overlapWidth - overlapMarginX;
+                cropRegion1XFrom = imageMetadata1.ImageSize.Width - overlapWidth - overlapFarMarginX;
                 cropRegion2XFrom = overlapMarginX;
             }
             else
             {
                 cropRegion1XFrom = overlapMarginX;
-                cropRegion2XFrom = imageMetadata2.ImageSize.Width - overlapWidth - overlapMarginX;
+                cropRegion2XFrom = imageMetadata2.ImageSize.Width - overlapWidth - overlapFarMarginX;
             }
             var cropRegion1XTo = cropRegion1XFrom + overlapWidth;
             var cropRegion2XTo = cropRegion2XFrom + overlapWidth;
@@ -108,14 +110,14 @@ namespace AlignmentStep.Services.ShiftProviders.Utilities
             // is at its bottom rows, and the remainder keeps its sign only in that case.
             if (image1YFrom < image2YFrom)
             {
-                cropRegion1YFrom = (imageMetadata1.ImageSize.Height - overlapHeight - overlapMarginY);
+                cropRegion1YFrom = (imageMetadata1.ImageSize.Height - overlapHeight - overlapFarMarginY);
                 cropRegion2YFrom = overlapMarginY;
             }
             else
             {
                 remainderOverlapShiftY *= -1;
                 cropRegion1YFrom = overlapMarginY;
-                cropRegion2YFrom = (imageMetadata2.ImageSize.Height - overlapHeight - overlapMarginY);
+                cropRegion2YFrom = (imageMetadata2.ImageSize.Height - overlapHeight - overlapFarMarginY);
             }
             var cropRegion1YTo = cropRegion1YFrom + overlapHeight;
             var cropRegion2YTo = cropRegion2YFrom + overlapHeight;
