@@ -49,8 +49,10 @@ namespace AlignmentStep.Services.ShiftProviders.Utilities
             var remainderOverlapShiftX = overlapBoundaryOrNull.Value.Width - (overlapWidth * voxelXSize);
             var remainderOverlapShiftY = overlapBoundaryOrNull.Value.Height - (overlapHeight * voxelYSize);
 
-            var (overlapMarginX, overlapFarMarginX) = (0, 0);
-            var (overlapMarginY, overlapFarMarginY) = (0, 0);
+            var overlapMarginX = 0;
+            var overlapMarginY = 0;
+            var overlapFarMarginX = 0;
+            var overlapFarMarginY = 0;
 
             if (limitSmallestDimension)
             {
