@@ -1,4 +1,5 @@
 using System.Collections.Immutable;
+using System.Globalization;
 using AlignmentStep.Models;
 using AlignmentStep.Models.Settings;
 using AlignmentStep.Services.AlignedImageProvider;
@@ -13,6 +14,7 @@ using ImageIO.Services.ImageProviders.ImageReaders;
 using SoftwareCommon.Models.Math;
 using SoftwareCommon.Models.Tasks;
 using Xunit;
+using static System.FormattableString;
 
 namespace PostProcessing.Tests;
 
@@ -20,8 +22,13 @@ public sealed class AlignmentStepTests : ServicesTest
 {
     private const string Profile = "SP";
     private const string Position = "Pos1";
-    private const int Width = 128, Height = 96, Planes = 16, Overlap = 64;
     private const double VoxelXY = 0.5, VoxelZ = 1;
+
+    /// <summary> The size of each tile and the overlap of neighbours in x, in voxels; a test may set others before writing. </summary>
+    private int Width { get; set; } = 128;
+    private int Height { get; set; } = 96;
+    private int Planes { get; set; } = 16;
+    private int Overlap { get; set; } = 64;
 
     /// <summary> Content offsets of the 2x1 two-view experiment: tile 2 against tile 1, view 2 against view 1. </summary>
     private static readonly Vector3I TileOffset = (4, -2, 1), ViewOffset = (2, -3, 1);
@@ -39,7 +46,7 @@ public sealed class AlignmentStepTests : ServicesTest
     }
 
     /// <summary> Where a tile starts in the world grid by its metadata: tiles overlap by Overlap voxels in x. </summary>
-    private static Vector3I Nominal(Vector2I tileId) => ((tileId.X - 1) * (Width - Overlap), 0, 0);
+    private Vector3I Nominal(Vector2I tileId) => ((tileId.X - 1) * (Width - Overlap), 0, 0);
 
     /// <summary>
     /// The stage shift that a content offset in voxels stands for: image x runs against the stage X, planes against Z.
@@ -57,7 +64,7 @@ public sealed class AlignmentStepTests : ServicesTest
     /// An experiment in memory (one time point, 16 bits, one channel); each tile and view shows the world from its
     /// nominal start moved by the given content offset.
     /// </summary>
-    private static MemoryImageProvider Source(Vector2I tiles, int views, Func<Vector2I, int, Vector3I> offset) => new(
+    private MemoryImageProvider Source(Vector2I tiles, int views, Func<Vector2I, int, Vector3I> offset) => new(
         from x in Enumerable.Range(1, tiles.X) select GetMetadata((x, 1), tiles, views),
         (p, m) =>
         {
@@ -65,7 +72,7 @@ public sealed class AlignmentStepTests : ServicesTest
             return TestSupport.Plane(m.ImageSize, (x, y) => World(start.X + x, start.Y + y, start.Z + p.Plane - 1));
         });
 
-    private static ImageMetadata GetMetadata(Vector2I tileId, Vector2I tiles, int views)
+    private ImageMetadata GetMetadata(Vector2I tileId, Vector2I tiles, int views)
     {
         var start = Nominal(tileId);
         return TestSupport.Metadata(Width, Height, Planes, 1, tileId, tiles, views) with
@@ -156,6 +163,17 @@ public sealed class AlignmentStepTests : ServicesTest
     }
 
     [Fact]
+    public void PairwiseTileAlignment_OfAWideOverlapWithAnOddExcess_FindsTheTrueShift()
+    {
+        // 501 overlapping columns, one more than the alignment keeps: both tiles must keep the same 500, or x is a pixel off.
+        (Width, Height, Planes, Overlap) = (1100, 620, 4, 501);
+        var offset = new Vector3I(4, -2, 0);
+        var result = Align(Write((2, 1), 1, (tile, _) => tile.X == 2 ? offset : (0, 0, 0)), GetSettings(), out _);
+
+        AssertShift(ToStage(offset), result.GetPairwiseTileShift(1, 1, (1, 1), (2, 1))!.Value, VoxelXY / 4);
+    }
+
+    [Fact]
     public void GlobalOptimization_PlacesTilesAndViewsSkipsWeakShiftsAndWritesBigStitcherFile()
     {
         var reader = WriteTwoTilesTwoViews();
@@ -177,11 +195,15 @@ public sealed class AlignmentStepTests : ServicesTest
 
         var directory = AlignmentResultsUtils.GetAlignmentDirectory(_dir, Profile, Position);
         Directory.CreateDirectory(directory);
-        Assert.Null(BigStitcherUtils.WriteBigStitcherTilePositions(result, "Alignment", 1, 2, (2, 1), 1, directory));
-        var p = view1[(2, 1)];
+        // Written on a machine whose decimal separator is a comma: the file's numbers are written with a dot.
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("de-DE");
+        try { Assert.Null(BigStitcherUtils.WriteBigStitcherTilePositions(result, "Alignment", 1, 2, (2, 1), 1, directory)); }
+        finally { CultureInfo.CurrentCulture = culture; }
+        var (p1, p2) = (view1[(1, 1)], view1[(2, 1)]);
         var lines = File.ReadAllLines(Path.Combine(directory, "bigStitcher_tilePos_Alignment_view1.txt"));
         Assert.Equal("dim=3", lines[0]);
-        Assert.Equal([$"0;0;({view1[(1, 1)].X}, {view1[(1, 1)].Y}, {view1[(1, 1)].Z})", $"1;0;({p.X}, {p.Y}, {p.Z})"], lines.Skip(1).Order());
+        Assert.Equal([Invariant($"0;0;({p1.X}, {p1.Y}, {p1.Z})"), Invariant($"1;0;({p2.X}, {p2.Y}, {p2.Z})")], lines.Skip(1).Order());
 
         // No shift reaches the minimum tile correlation: each tile stays at its stage position.
         settings.GlobalOptimization.MinTileCorrelation = 1.01;
