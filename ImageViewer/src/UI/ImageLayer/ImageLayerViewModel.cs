@@ -412,17 +412,17 @@ public class ImageLayerViewModel : BaseViewModel
     _tileOverlap = (Vector2D)(0.0, 0.0);
     _hasHorizontalOverlap = false;
     _hasVerticalOverlap = false;
-    int levelCount = _pyramidProvider!.GetLevelCount(_targetPosition.SettingsProfile, _targetPosition.Position);
+    int levelCount = _pyramidProvider!.GetLevelCount(_currentMetadata!.SettingsProfile, _currentMetadata.Position);
 
     if (_currentDisplayMode == DisplayModes.SingleTile)
     {
       var size = (Vector2I)(_currentMetadata!.ImageSize.Width, _currentMetadata.ImageSize.Height);
-      Vector2I tilecount = _currentProvider!.DatasetSize.GetTileCount(_targetPosition.Position, _targetPosition.SettingsProfile);
+      Vector2I tilecount = _currentProvider!.DatasetSize.GetTileCount(_currentMetadata.Position, _currentMetadata.SettingsProfile);
       var tile = new ImageTileViewModel(_imageDisplay, Channels, tilecount,
-        _targetPosition.TileId, 0, (Vector2I)(1, 1), size, _currentDisplayMode, _services);
+        _currentMetadata.TileId, 0, (Vector2I)(1, 1), size, _currentDisplayMode, _services);
       tile.TileUpdated += TileOnTileUpdated;
       Tiles.Add(tile);
-      _tileMap.Add((0, _targetPosition.TileId), tile);
+      _tileMap.Add((0, _currentMetadata.TileId), tile);
     }
     else
     {
@@ -444,7 +444,7 @@ public class ImageLayerViewModel : BaseViewModel
       for (int level = 0; level < levelCount; level++)
       {
         Vector2I tilecount = _pyramidProvider.GetLevelProvider(level).DatasetSize.GetTileCount(
-          _targetPosition.Position, _targetPosition.SettingsProfile);
+          _currentMetadata.Position, _currentMetadata.SettingsProfile);
         var factors = _pyramidProvider.GetLevelFactor(level).XY;
         if (!_currentMetadata.HasContiguousTiles)
         {
