@@ -479,6 +479,7 @@ public class ImageLayerViewModel : BaseViewModel
             var tile = new ImageTileViewModel(
               _imageDisplay, Channels, tilecount, tileId, level, factors,
               tileSize, _currentDisplayMode, _services);
+            tile.TileUpdated += TileOnTileUpdated;
             Tiles.Add(tile);
             _tileMap.Add((level, tileId), tile);
           }
