@@ -390,22 +390,20 @@ public class AlignmentExtensionViewModel : BaseViewModel
     {
         // The suffix is stripped from every name first, so running this again on the same list, or
         // after the reference channel changes, never stacks a second " (reference)" on a name.
+        var selectedIndex = Channels.IndexOf(SelectedPreviewChannel!);
         var channels = Channels
             .Select(c => c.EndsWith(ReferenceChannelSuffix) ? c[..^ReferenceChannelSuffix.Length] : c).ToList();
         var referenceChannel = _alignmentResults?.GetResult(SelectedAlignmentName!)?.ReferenceChannel;
         // A reference index beyond the channel count is ignored, and all names are then left
         // unmarked.
         if (referenceChannel != null && referenceChannel < channels.Count)
-        {
-            var originalName = channels[referenceChannel.Value];
             channels[referenceChannel.Value] += ReferenceChannelSuffix;
-            // Renaming the channel would otherwise leave the selection pointing at a name that no
-            // longer exists in Channels. The selection follows the renamed entry.
-            if (SelectedPreviewChannel == originalName)
-                SelectedPreviewChannel = originalName + ReferenceChannelSuffix;
-        }
 
         Channels = channels.ToImmutableList();
+        // Relabelling would otherwise leave the selection pointing at a name that no longer exists
+        // in Channels. The selection follows its channel under the new label.
+        if (selectedIndex >= 0)
+            SelectedPreviewChannel = Channels[selectedIndex];
     }
 
     private void UpdateInPreviewTile()
