@@ -1,6 +1,7 @@
 using System.Collections.Immutable;
 using System.Globalization;
 using System.Runtime.InteropServices;
+using System.Text.Json;
 using BitMiracle.LibTiff.Classic;
 using ImageIO.Models;
 using ImageIO.Models.DatasetSize;
@@ -251,6 +252,23 @@ public sealed class ImageIOTests : ServicesTest
         using var tiff = Tiff.Open(path, "r");
         Assert.NotNull(tiff);
         Assert.Equal("Company, Tests, V1.2.3", tiff.GetField(TiffTag.SOFTWARE)[0].ToString());
+    }
+
+    [Fact]
+    public void BralelorTiff_ContiguousTiles_StartIsTheWholeImageBoundary_WhicheverTileIsWrittenFirst()
+    {
+        // Eight 1024x64 tiles in a row, centred at X 0, -512, ...; tile 1 waits until another tile has opened the archive.
+        var path = Path.Combine(_dir, "Pos1_SP", "Pos1_SP.bralelor.tif");
+        var source = new MemoryImageProvider(
+            from x in Enumerable.Range(1, 8) select TestSupport.Metadata(1024, 64, 2, 1, (x, 1), (8, 1), contiguous: true) with { Coordinates = (-512.0 * (x - 1), 0, 0) },
+            (p, m) => { if (p.TileId.X == 1) SpinWait.SpinUntil(() => File.Exists(path), 10000); return TestSupport.Plane(m.ImageSize, (x, y) => x + y); });
+        Write(source, _dir, ImageFormat.BralelorTiff, CompressionMethod.None, ["Pos1"], 1);
+
+        // The whole image starts at X 256 µm, Y -16 µm and Z 2 µm (two planes of 2 µm around 0), given in metres.
+        using var reader = new ArchiveReader(File.OpenRead(path), true);
+        var viewer = reader.GetRoot().Children.Single(i => i.ContentType == (ushort)PackageType.Viewer);
+        using var json = JsonDocument.Parse(File.ReadAllBytes(path).AsMemory((int)viewer.ContentOffset, (int)viewer.ContentBytes));
+        Assert.Equal([256e-6, -16e-6, 2e-6], json.RootElement.GetProperty("axes").EnumerateArray().Take(3).Select(i => Math.Round(i.GetDouble(), 12)));
     }
 
     [Fact]

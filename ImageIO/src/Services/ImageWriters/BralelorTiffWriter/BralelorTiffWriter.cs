@@ -361,7 +361,7 @@ public class BralelorTiffWriter : IImageWriter
         Extras = new[] { creationExtra },
     };
 
-    var imageBoundary = ImageGeometryUtils.ComputeImageBoundary(metadata);
+    var imageBoundary = ImageGeometryUtils.ComputeTotalImageBoundary(metadata);
     SoftwareCommon.Models.Math.Vector3D start = new(imageBoundary.XFrom, imageBoundary.YFrom, imageBoundary.ZFrom);
     // A missing Z voxel size becomes a zero step.
     SoftwareCommon.Models.Math.Vector3D step = new(metadata.VoxelXSize, metadata.VoxelYSize, metadata.VoxelZSize ?? 0);
