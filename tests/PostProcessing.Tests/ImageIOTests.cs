@@ -115,6 +115,20 @@ public sealed class ImageIOTests : ServicesTest
     }
 
     [Fact]
+    public void OMETiffStack_ContiguousTileRowsWithUnlikeVoxelSizes_ReopenAtTheirYPositions()
+    {
+        // Two rows of one 16x16 tile (TIFF tiles are multiples of 16) with voxels 0.5 x 2, as in a ZY projection: tile
+        // centres at Y 0 and 32. The second row is written last, so its tile finalizes the companion.
+        var source = new MemoryImageProvider(
+            from y in new[] { 1, 2 } select TestSupport.Metadata(16, 16, 1, 1, (1, y), (1, 2), contiguous: true) with { VoxelYSize = 2, Coordinates = (0, 32.0 * (y - 1), 0) },
+            (p, m) => { if (p.TileId.Y == 2) Thread.Sleep(300); return TestSupport.Plane(m.ImageSize, (x, y) => x + y); });
+        Write(source, _dir, ImageFormat.OMETiffStack, CompressionMethod.None, ["Pos1"], 1);
+
+        var reader = Read();
+        Assert.Equal([0.0, 32.0], new[] { 1, 2 }.Select(y => reader.GetImageMetadata(TestSupport.Position(tileId: (1, y)))!.Coordinates.Y));
+    }
+
+    [Fact]
     public void OMETiffStack_OptionalData_PyramidsHistogramsAndOffsetsWrittenBeside_PyramidsReadBack()
     {
         var source = GetExperiment();

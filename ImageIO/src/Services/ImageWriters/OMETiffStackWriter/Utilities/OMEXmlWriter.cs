@@ -380,10 +380,10 @@ internal class OMEXmlWriter
                 // For example, with StandardTileSize 2048 and VoxelXSize 0.5, tileSize is 1024 µm.
                 // For TileId.X=2, Width 2048 and TotalWidth 4096, positionX = Coordinates.X + 512
                 // + 1024 - 1024 = Coordinates.X + 512. Y uses the opposite sign, so later tile
-                // rows move to smaller Y. The Y step also uses VoxelXSize through tileSize.
+                // rows move to smaller Y, stepping by StandardTileSize * VoxelYSize.
                 double tileSize = metadata.ImageSize.StandardTileSize.Value * metadata.VoxelXSize;
                 double tileOffsetX = (metadata.Coordinates.X + (metadata.ImageSize.Width * metadata.VoxelXSize / 2)) + ((metadata.TileId.X - 1) * tileSize);
-                double tileOffsetY = (metadata.Coordinates.Y - (metadata.ImageSize.Height * metadata.VoxelYSize / 2)) - ((metadata.TileId.Y - 1) * tileSize);
+                double tileOffsetY = (metadata.Coordinates.Y - (metadata.ImageSize.Height * metadata.VoxelYSize / 2)) - ((metadata.TileId.Y - 1) * metadata.ImageSize.StandardTileSize.Value * metadata.VoxelYSize);
                 positionX = tileOffsetX - (metadata.ImageSize.TotalWidth * metadata.VoxelXSize / 2);
                 positionY = tileOffsetY + (metadata.ImageSize.TotalHeight * metadata.VoxelYSize / 2);
             }
