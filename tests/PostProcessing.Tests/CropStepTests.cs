@@ -43,6 +43,19 @@ public class CropStepTests
     }
 
     [Fact]
+    public void Crop_OfContiguousTiles_GivesEachTileItsOwnCentre()
+    {
+        var source = TestSupport.TwoContiguousTiles(Pixel);
+
+        // x 2..5 is centred on the image; the whole width leaves each tile where the source has it.
+        var middle = new CroppedImageProvider(source, Settings(new PositionCropSettings(4, 2, 1, 4, 4, 1)));
+        var whole = new CroppedImageProvider(source, Settings(new PositionCropSettings(4, 2, 1, 8, 4, 1)));
+
+        Assert.Equal(0, middle.GetImageMetadata(TestSupport.Position())!.Coordinates.X);
+        Assert.Equal([1.0, -1.0], new[] { 1, 2 }.Select(x => whole.GetImageMetadata(TestSupport.Position(tileId: (x, 1)))!.Coordinates.X));
+    }
+
+    [Fact]
     public void Crop_PositionWithoutCropSettings_PassesThrough()
     {
         var source = TestSupport.Stack(TestSupport.Metadata(10, 8, 6, 1), Pixel);

@@ -191,9 +191,12 @@ internal static class TestSupport
     public static MemoryImageProvider Stack(ImageMetadata metadata, Func<int, int, int, int> pixel) =>
         new([metadata], (p, m) => Plane(m.ImageSize, (x, y) => pixel(x, y, p.Plane)));
 
-    /// <summary> Two contiguous 4 x 4 tiles side by side, one plane and one channel, cut from scene(x, y, plane) of 8 x 4. </summary>
+    /// <summary>
+    /// Two contiguous 4 x 4 tiles side by side, one plane and one channel, cut from scene(x, y, plane) of 8 x 4: the image
+    /// runs from X 2 to -2, so the tiles are centred at X 1 and -1.
+    /// </summary>
     public static MemoryImageProvider TwoContiguousTiles(Func<int, int, int, int> scene) => new(
-        from tile in new[] { 1, 2 } select Metadata(4, 4, 1, 1, (tile, 1), (2, 1), contiguous: true),
+        from tile in new[] { 1, 2 } select Metadata(4, 4, 1, 1, (tile, 1), (2, 1), contiguous: true) with { Coordinates = (3.0 - 2 * tile, 0, 0) },
         (p, m) => Plane(m.ImageSize, (x, y) => scene(x + (p.TileId.X - 1) * 4, y, p.Plane)));
 
     /// <summary> A plane of the acquisition that <see cref="Metadata"/> describes, all channels. </summary>

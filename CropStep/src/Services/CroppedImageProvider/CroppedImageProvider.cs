@@ -176,13 +176,8 @@ namespace CropStep.Services.CroppedImageProvider
             //    OLD: Pos 0, Pixel Size: 10, Dim 10 -> Center: 100, Bounds -> 95 to 105
             //    Cropped Size 8 -> Center: 102, Bounds 98 to 106
 
-            // Get first valid tile id
-            var firstTileId = _source.DatasetSize.GetTileIds(datasetPosition.Position, datasetPosition.SettingsProfile).First();
-            // Coordinates and full-image size are taken from the first source tile. This assumes
-            // every tile of a position shares those values.
-            var datasetPositionFirstTile = datasetPosition with { TileId = firstTileId };
-            // Get metadata for first valid tile id
-            var metadata = _source.GetImageMetadata(datasetPositionFirstTile);
+            // Get metadata for the source tile of the same id, whose coordinates are its own centre
+            var metadata = _source.GetImageMetadata(datasetPosition);
             if (metadata is null)
             {
                 return null;
@@ -193,9 +188,6 @@ namespace CropStep.Services.CroppedImageProvider
             var cropXCenter = cropSettings.CenterX + cropSettings.Width % 2 / 2.0;
             var cropYCenter = cropSettings.CenterY + cropSettings.Height % 2 / 2.0;
 
-            // Calculate the coordinates of the Offset of the cropped area
-            var cropXOffset = (cropXCenter - metadata.ImageSize.TotalWidth / 2.0) * metadata.VoxelXSize;
-            var cropYOffset = (cropYCenter - metadata.ImageSize.TotalHeight / 2.0) * metadata.VoxelYSize;
             // The Z offset is measured in planes from the stack centre. StartPlane is 1-based,
             // hence the -1. A stack of 10 planes cropped to planes 3 to 6 (StartPlane 3,
             // PlaneCount 4) gives 3 + 2 - 1 - 5 = -1 plane.
@@ -203,10 +195,6 @@ namespace CropStep.Services.CroppedImageProvider
             // The sign follows the stack direction, so the offset points along the physical Z
             // axis.
             cropZOffset *= -metadata.ZStackDirection;
-
-            // Update the coordinates to be relative to the center of the cropped area
-            var coordinates = metadata.Coordinates
-                              + (Vector3D)(-cropXOffset, cropYOffset, cropZOffset);
 
             // 2. Update ImageSize to match cropped area
             ImageSize newImageSize;
@@ -247,6 +235,14 @@ namespace CropStep.Services.CroppedImageProvider
                     Tiles = DatasetSize.GetTileCount(datasetPosition.Position, datasetPosition.SettingsProfile)
                 };
             }
+
+            // Calculate the Offset of the cropped tile's centre from its source tile's centre: the
+            // crop start plus half the difference of their sizes
+            var cropXOffset = (cropXCenter + (newImageSize.Width - cropSettings.Width - metadata.ImageSize.Width) / 2.0) * metadata.VoxelXSize;
+            var cropYOffset = (cropYCenter + (newImageSize.Height - cropSettings.Height - metadata.ImageSize.Height) / 2.0) * metadata.VoxelYSize;
+            // Update the coordinates to be the center of the cropped tile
+            var coordinates = metadata.Coordinates
+                              + (Vector3D)(-cropXOffset, cropYOffset, cropZOffset);
 
             // Update the metadata with the new coordinates and image size
             // Update the software metadata with the new image size and coordinates
