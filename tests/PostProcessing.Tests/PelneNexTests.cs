@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Runtime.InteropServices;
 using BitMiracle.LibTiff.Classic;
 using Tiff = BitMiracle.LibTiff.Classic.Tiff;
@@ -51,10 +52,10 @@ public sealed class PelneNexTests : IDisposable
         from b in Enumerable.Range(0, (int)(s.Length * s.BlockCount))
         select (cx.GetSeriesId(c, l), (long)b);
 
-    /// <summary> Starts the archive, writes every block with its stats and flushes. </summary>
-    private static IWriterViewerContext WriteAll(IArchiveWriter writer)
+    /// <summary> Starts the archive with the extras given, writes every block with its stats and flushes. </summary>
+    private static IWriterViewerContext WriteAll(IArchiveWriter writer, string[]? extras = null)
     {
-        writer.StartArchive("archive", null);
+        writer.StartArchive("archive", extras);
         var cx = writer.AddViewer(GetViewer(), 0, 0);
         foreach (var (id, block) in GetBlocks(cx))
         {
@@ -110,6 +111,26 @@ public sealed class PelneNexTests : IDisposable
         using (var writer = new IncrementalArchiveWriter(File.Create(path), true) { VoxelsCompression = 1, StatsCompression = 1 })
             WriteAll(writer);
         AssertReadBack(path, Constants.ZSTD);
+    }
+
+    [Fact]
+    public void IncrementalArchiveWriter_HistoryUnderFinnishCulture_TimeInTheFileFormat()
+    {
+        var path = Path.Combine(_dir, "history.tif");
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("fi-FI");
+        try
+        {
+            using var writer = new IncrementalArchiveWriter(File.Create(path), true);
+            WriteAll(writer, [WriterTools.FormatCreationHistoryForExtras("tests", Guid.NewGuid())]);
+        }
+        finally { CultureInfo.CurrentCulture = culture; }
+
+        // Finnish writes 21.06.23, not 21:06:23; the file format has ':' and the Gregorian year.
+        using var reader = new ArchiveReader(File.OpenRead(path), true);
+        using var json = reader.ReadJson(reader.GetRoot());
+        var time = DateTime.ParseExact(json.GetObjectArray("history")[0].GetString("time"), "yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
+        Assert.InRange(DateTime.UtcNow - time, TimeSpan.Zero, TimeSpan.FromMinutes(1));
     }
 
     [Fact]

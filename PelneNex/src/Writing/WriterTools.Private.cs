@@ -315,7 +315,7 @@ public static string FormatCreationHistoryForExtras(string agent, Guid lineage, 
 	sb.Append($@", ""lineage"": ""{lineage}""");
 
 	var now = DateTime.UtcNow;
-	sb.Append($@", ""time"": ""{now:yyyy-MM-ddTHH:mm:ssZ}""");
+	sb.Append(FormattableString.Invariant($@", ""time"": ""{now:yyyy-MM-ddTHH:mm:ssZ}"""));
 	sb.Append($@", ""instant"": {now.Ticks}");
 
 	// Keeps only the capital letters of the zone id, so a zone id written in words shrinks to
