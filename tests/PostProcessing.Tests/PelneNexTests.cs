@@ -66,7 +66,10 @@ public sealed class PelneNexTests : IDisposable
         return cx;
     }
 
-    /// <summary> Reads the archive back and checks the viewer, every block and its stats, and that the written index is used. </summary>
+    /// <summary>
+    /// Reads the archive back and checks the viewer, every block and its stats, that the written index is used, and that
+    /// each series' JSON names its package parent (the viewer, or the pyramid group of a reduced level).
+    /// </summary>
     private static void AssertReadBack(string path, FourCC codec, Func<long, long, int>? version = null)
     {
         using var reader = new ArchiveReader(File.OpenRead(path), true);
@@ -98,6 +101,10 @@ public sealed class PelneNexTests : IDisposable
                 Assert.Equal(expected.Histogram, stats.Histogram);
             }
         }
+        IEnumerable<ReaderPackage> All(ReaderPackage package) => package.Children.SelectMany(All).Prepend(package);
+        foreach (var series in All(root).Where(i => i.ContentType == (ushort)PackageType.Series))
+            using (var json = reader.ReadJson(series))
+                Assert.Equal(series.Parent.Identifier, json.GetInteger(Keys.Parent));
     }
 
     #endregion

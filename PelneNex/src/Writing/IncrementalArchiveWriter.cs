@@ -638,7 +638,7 @@ public sealed class IncrementalArchiveWriter : IArchiveWriter, IWriterToolsCallb
 					var i2 = cx.Series[c][l];
 					len = s2.BlockCount * 8;
 					using (Package(PackageType.Series, i2.SeriesId, pyramidId))
-						WriterTools.WriteSeriesJson(BaseStream, s2, i2.SeriesId, cx.ViewerId, l, i2.GetTableBases(), len, compressVoxels, compressStats, i2.GetOrigins(), i2.GetIds(), i2.Index);
+						WriterTools.WriteSeriesJson(BaseStream, s2, i2.SeriesId, pyramidId, l, i2.GetTableBases(), len, compressVoxels, compressStats, i2.GetOrigins(), i2.GetIds(), i2.Index);
 				}
 			}
 		}
