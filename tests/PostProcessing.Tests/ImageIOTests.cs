@@ -1,6 +1,7 @@
 using System.Collections.Immutable;
 using System.Globalization;
 using System.Runtime.InteropServices;
+using System.Text.Json;
 using BitMiracle.LibTiff.Classic;
 using ImageIO.Models;
 using ImageIO.Models.DatasetSize;
@@ -111,6 +112,20 @@ public sealed class ImageIOTests : ServicesTest
             Assert.Equal(expected.ChannelColors, metadata.ChannelColors);
             Assert.Equal(GetPixels(p, expected.ImageSize), GetResult(reader.GetImage(p)));
         }
+    }
+
+    [Fact]
+    public void OMETiffStack_ContiguousTileRowsWithUnlikeVoxelSizes_ReopenAtTheirYPositions()
+    {
+        // Two rows of one 16x16 tile (TIFF tiles are multiples of 16) with voxels 0.5 x 2, as in a ZY projection: tile
+        // centres at Y 0 and 32. The second row is written last, so its tile finalizes the companion.
+        var source = new MemoryImageProvider(
+            from y in new[] { 1, 2 } select TestSupport.Metadata(16, 16, 1, 1, (1, y), (1, 2), contiguous: true) with { VoxelYSize = 2, Coordinates = (0, 32.0 * (y - 1), 0) },
+            (p, m) => { if (p.TileId.Y == 2) Thread.Sleep(300); return TestSupport.Plane(m.ImageSize, (x, y) => x + y); });
+        Write(source, _dir, ImageFormat.OMETiffStack, CompressionMethod.None, ["Pos1"], 1);
+
+        var reader = Read();
+        Assert.Equal([0.0, 32.0], new[] { 1, 2 }.Select(y => reader.GetImageMetadata(TestSupport.Position(tileId: (1, y)))!.Coordinates.Y));
     }
 
     [Fact]
@@ -281,6 +296,23 @@ public sealed class ImageIOTests : ServicesTest
         using var tiff = Tiff.Open(path, "r");
         Assert.NotNull(tiff);
         Assert.Equal("Company, Tests, V1.2.3", tiff.GetField(TiffTag.SOFTWARE)[0].ToString());
+    }
+
+    [Fact]
+    public void BralelorTiff_ContiguousTiles_StartIsTheWholeImageBoundary_WhicheverTileIsWrittenFirst()
+    {
+        // Eight 1024x64 tiles in a row, centred at X 0, -512, ...; tile 1 waits until another tile has opened the archive.
+        var path = Path.Combine(_dir, "Pos1_SP", "Pos1_SP.bralelor.tif");
+        var source = new MemoryImageProvider(
+            from x in Enumerable.Range(1, 8) select TestSupport.Metadata(1024, 64, 2, 1, (x, 1), (8, 1), contiguous: true) with { Coordinates = (-512.0 * (x - 1), 0, 0) },
+            (p, m) => { if (p.TileId.X == 1) SpinWait.SpinUntil(() => File.Exists(path), 10000); return TestSupport.Plane(m.ImageSize, (x, y) => x + y); });
+        Write(source, _dir, ImageFormat.BralelorTiff, CompressionMethod.None, ["Pos1"], 1);
+
+        // The whole image starts at X 256 µm, Y -16 µm and Z 2 µm (two planes of 2 µm around 0), given in metres.
+        using var reader = new ArchiveReader(File.OpenRead(path), true);
+        var viewer = reader.GetRoot().Children.Single(i => i.ContentType == (ushort)PackageType.Viewer);
+        using var json = JsonDocument.Parse(File.ReadAllBytes(path).AsMemory((int)viewer.ContentOffset, (int)viewer.ContentBytes));
+        Assert.Equal([256e-6, -16e-6, 2e-6], json.RootElement.GetProperty("axes").EnumerateArray().Take(3).Select(i => Math.Round(i.GetDouble(), 12)));
     }
 
     [Fact]
