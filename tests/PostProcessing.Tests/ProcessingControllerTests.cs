@@ -4,9 +4,11 @@ using System.Runtime.InteropServices;
 using System.Text.Json.Nodes;
 using AlignmentStep.Models.Settings;
 using AlignmentStep.Services.AlignedImageProvider;
+using CropStep.Models.Settings;
 using CropStep.Services.CroppedImageProvider;
 using DownsampleStep.Services.DownsampledImageProvider;
 using FusionStep.Services.FusedImageProvider;
+using ICCDeblurStep.Models.Settings;
 using ICCDeblurStep.Services.ICCDeblurImageProvider;
 using ImageIO.Models;
 using ImageIO.Models.DatasetSize;
@@ -14,10 +16,12 @@ using ImageIO.Services.ImageProviders;
 using ImageIO.Services.ImageProviders.ImageReaders;
 using ImageIO.Services.ImageProviders.PyramidProvider;
 using ImageIO.Services.ImageWriters;
+using ImageViewer.UI;
 using PostProcessingImageViewer.Models;
 using ProcessingController.Models.Settings;
 using ProcessingController.Services.ProcessingController.Models;
 using ProcessingController.Services.SettingsConverter;
+using ProcessingController.UI;
 using ProcessingController.UI.OutputStepSettings;
 using ShadingCorrectionStep.Services.ShadingCorrectedImageProvider;
 using SoftwareCommon.Models.Math;
@@ -437,6 +441,37 @@ public sealed class ProcessingControllerTests : ServicesTest
         Assert.True(viewModel.SaveCommand.CanExecute(null));
         viewModel.Save();
         Assert.Equal((false, CompressionMethod.Jetraw), (settings.Output.Enabled, settings.Output.Compression));
+    }
+
+    [Fact]
+    public void SettingsEditor_StepsSwitchedOffWithAnUnreadableText_SaveAndKeepTheStoredValues()
+    {
+        _permissions.SetPermission("Deblur", true);
+        var experiment = CreateExperiment("Exp");
+        var settings = Register(experiment, fusion: true);
+        settings.Fusion.SourceAlignment = null;
+        var crop = new PositionCropSettings(48, 32, 1, 64, 32, 4);
+        settings.Crop.Positions = ImmutableDictionary<(string, string), PositionCropSettings>.Empty.Add((Profile, "Pos1"), crop);
+        settings.ICCDeblur.SettingsProfiles = [new ICCDeblurSettingsProfile(Profile, ImmutableDictionary<int, double>.Empty.Add(0, 2.5))];
+        var editor = new ProcessingSettingsViewModel(experiment, settings, _controller, new ImageViewerViewModel(_viewer, _services), _services);
+        // The crop step is sized from the fused output at the update after the fusion step is loaded.
+        editor.Update();
+        editor.Update();
+
+        editor.FusionStep.BlendingDiameterXYEdit = "abc";
+        editor.CropStep.EnabledEdit = editor.ICCDeblurStep.EnabledEdit = true;
+        var position = editor.CropStep.SettingsProfiles.Single().Positions.Single();
+        position.EnabledEdit = true;
+        position.WidthEdit = "abc";
+        var channel = editor.ICCDeblurStep.SettingsProfiles.Single().Channels[0];
+        channel.EnabledEdit = true;
+        channel.ObjectSizeEdit = "abc";
+        Assert.False(editor.SaveCommand.CanExecute(null));
+        editor.FusionStep.EnabledEdit = editor.CropStep.EnabledEdit = editor.ICCDeblurStep.EnabledEdit = false;
+        Assert.True(editor.SaveCommand.CanExecute(null));
+        editor.Save();
+        Assert.Equal((10, crop, 2.5), (settings.Fusion.BlendingDiameterXY, settings.Crop.Positions[(Profile, "Pos1")],
+            settings.ICCDeblur.SettingsProfiles.Single().ChannelToObjectSize[0]));
     }
 
     [Fact]

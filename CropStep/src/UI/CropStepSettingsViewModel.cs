@@ -204,13 +204,19 @@ public class CropStepSettingsViewModel : ProcessingStepSettingsViewModel<CropSte
             {
                 if (p.EnabledEdit)
                 {
-                    positions[(SettingsProfile: settingsProfile.Name, Position: p.Name)] =
-                        new PositionCropSettings(CenterX: Number.ParseIntArithmetic(p.CenterXEdit),
-                            CenterY: Number.ParseIntArithmetic(p.CenterYEdit),
-                            StartPlane: Number.ParseIntArithmetic(p.StartPlaneEdit),
-                            Width: Number.ParseIntArithmetic(p.WidthEdit),
-                            Height: Number.ParseIntArithmetic(p.HeightEdit),
-                            PlaneCount: Number.ParseIntArithmetic(p.PlaneCountEdit));
+                    var key = (SettingsProfile: settingsProfile.Name, Position: p.Name);
+                    // A disabled step is not validated, so a text may not parse; the position's
+                    // stored entry, if any, is then kept.
+                    if (Number.TryParseIntArithmetic(p.CenterXEdit, out var centerX)
+                        && Number.TryParseIntArithmetic(p.CenterYEdit, out var centerY)
+                        && Number.TryParseIntArithmetic(p.StartPlaneEdit, out var startPlane)
+                        && Number.TryParseIntArithmetic(p.WidthEdit, out var width)
+                        && Number.TryParseIntArithmetic(p.HeightEdit, out var height)
+                        && Number.TryParseIntArithmetic(p.PlaneCountEdit, out var planeCount))
+                        positions[key] = new PositionCropSettings(CenterX: centerX, CenterY: centerY, StartPlane: startPlane,
+                            Width: width, Height: height, PlaneCount: planeCount);
+                    else if (Model.Positions.TryGetValue(key, out var stored))
+                        positions[key] = stored;
                 }
             }
         }

@@ -158,10 +158,12 @@ public class FusionStepSettingsViewModel : ProcessingStepSettingsViewModel<Fusio
         // name.
         Model.SourceAlignment =
             SourceAlignmentEdit == InitialPositionAlignmentName ? null : SourceAlignmentEdit;
-        // The validators below run only while the step is enabled, so parsing assumes the text
-        // already passed Number.ValidateArithmetic.
-        Model.BlendingDiameterXY = Number.ParseIntArithmetic(BlendingDiameterXYEdit!);
-        Model.BlendingDiameterZ = Number.ParseIntArithmetic(BlendingDiameterZEdit!);
+        // The validators below run only while the step is enabled, so a disabled step may hold a
+        // text that does not parse; the stored value is then kept.
+        if (Number.TryParseIntArithmetic(BlendingDiameterXYEdit, out var blendingDiameterXY))
+            Model.BlendingDiameterXY = blendingDiameterXY;
+        if (Number.TryParseIntArithmetic(BlendingDiameterZEdit, out var blendingDiameterZ))
+            Model.BlendingDiameterZ = blendingDiameterZ;
         Model.InterpolateXY = InterpolateXYEdit;
         Model.InterpolateZ = InterpolateZEdit;
         base.SaveToModel();

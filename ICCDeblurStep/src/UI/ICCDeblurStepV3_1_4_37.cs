@@ -284,10 +284,13 @@ namespace ICCDeblurStep.UI
                     if (channelViewModel.EnabledEdit == false)
                         continue;
 
-                    // Parsing assumes the text already passed validation, which is enforced only
-                    // for enabled channels.
-                    double objectSize = Number.ParseDoubleArithmetic(channelViewModel.ObjectSizeEdit);
-                    channelsBuilder.Add(channelViewModel.ChannelIndex, objectSize);
+                    // Validation is enforced only for enabled channels of an enabled step, so the
+                    // text may not parse; the channel's stored entry, if any, is then kept.
+                    if (Number.TryParseDoubleArithmetic(channelViewModel.ObjectSizeEdit, out double objectSize))
+                        channelsBuilder.Add(channelViewModel.ChannelIndex, objectSize);
+                    else if (Model.SettingsProfiles.FirstOrDefault(sp => sp.Name == settingsProfilesViewModel.Name)?.ChannelToObjectSize
+                                 .TryGetValue(channelViewModel.ChannelIndex, out double stored) == true)
+                        channelsBuilder.Add(channelViewModel.ChannelIndex, stored);
                 }
 
                 settingsProfilesBuilder.Add(new Models.Settings.ICCDeblurSettingsProfile(settingsProfilesViewModel.Name, channelsBuilder.ToImmutable()));
