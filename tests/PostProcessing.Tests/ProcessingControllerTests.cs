@@ -475,6 +475,18 @@ public sealed class ProcessingControllerTests : ServicesTest
     }
 
     [Fact]
+    public void SettingsEditor_AWholeNumberWrittenWithDecimals_DisablesApply()
+    {
+        var experiment = CreateExperiment("Exp");
+        var editor = new ProcessingSettingsViewModel(experiment, Register(experiment, alignment: true), _controller, new ImageViewerViewModel(_viewer, _services), _services);
+        editor.Update();
+        Assert.True(editor.SaveCommand.CanExecute(null));
+
+        editor.AlignmentStep.ViewAlignment.SharpnessMaxFeatureSizeEdit = "100.0";
+        Assert.False(editor.SaveCommand.CanExecute(null));
+    }
+
+    [Fact]
     public void WithoutDeblurLicence_OutputChainLeavesDeblurOut()
     {
         var experiment = CreateExperiment("Exp", tilesX: 1, width: 16, height: 8, planes: 2);
