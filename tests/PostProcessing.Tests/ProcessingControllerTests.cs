@@ -487,6 +487,21 @@ public sealed class ProcessingControllerTests : ServicesTest
     }
 
     [Fact]
+    public void SettingsEditor_SwitchingTheShadingFactorsSource_RevalidatesTheFactors()
+    {
+        var experiment = CreateExperiment("Exp");
+        var editor = new ProcessingSettingsViewModel(experiment, Register(experiment), _controller, new ImageViewerViewModel(_viewer, _services), _services);
+        editor.Update();
+        var shading = editor.ShadingCorrectionStep;
+        shading.EnabledEdit = true;
+
+        shading.FactorsSourceEdit = "Manual";
+        Assert.Equal(["Correction factors must be defined."], shading.GetErrors(nameof(shading.CorrectionFactorsView1Edit)).Cast<string>());
+        shading.FactorsSourceEdit = "Metadata";
+        Assert.Empty(shading.GetErrors(nameof(shading.CorrectionFactorsView1Edit)));
+    }
+
+    [Fact]
     public void WithoutDeblurLicence_OutputChainLeavesDeblurOut()
     {
         var experiment = CreateExperiment("Exp", tilesX: 1, width: 16, height: 8, planes: 2);

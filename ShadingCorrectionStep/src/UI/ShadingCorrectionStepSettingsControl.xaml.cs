@@ -73,7 +73,7 @@ public class ShadingCorrectionStepSettingsViewModel : ProcessingStepSettingsView
 
         // Switching source re-validates the pasted factors because they are only required in
         // manual mode.
-        RegisterProperty(nameof(FactorsFromMetadataEdit), null, [
+        RegisterProperty(nameof(FactorsSourceEdit), null, [
             nameof(CorrectionFactorsView1Edit),
             nameof(CorrectionFactorsView2Edit)
         ]);
