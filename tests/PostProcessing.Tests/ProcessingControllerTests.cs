@@ -1,4 +1,5 @@
 using System.Collections.Immutable;
+using System.Globalization;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text.Json.Nodes;
@@ -499,6 +500,29 @@ public sealed class ProcessingControllerTests : ServicesTest
         Assert.Equal(["Correction factors must be defined."], shading.GetErrors(nameof(shading.CorrectionFactorsView1Edit)).Cast<string>());
         shading.FactorsSourceEdit = "Metadata";
         Assert.Empty(shading.GetErrors(nameof(shading.CorrectionFactorsView1Edit)));
+    }
+
+    [Fact]
+    public void SettingsEditor_OnACommaDecimalCulture_ReadsNumbersAndExpressionsAsWritten()
+    {
+        var experiment = CreateExperiment("Exp");
+        var settings = Register(experiment, alignment: true, fusion: true);
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            var editor = new ProcessingSettingsViewModel(experiment, settings, _controller, new ImageViewerViewModel(_viewer, _services), _services);
+            editor.Update();
+            Assert.Equal("0,3", editor.AlignmentStep.GlobalOptimization.MinViewCorrelationEdit);
+            editor.FusionStep.BlendingDiameterXYEdit = "2,5*2";
+            Assert.True(editor.SaveCommand.CanExecute(null));
+            editor.Save();
+            Assert.Equal((0.3, 5), (settings.Alignment.GlobalOptimization.MinViewCorrelation, settings.Fusion.BlendingDiameterXY));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [Fact]
