@@ -476,7 +476,7 @@ public sealed class ProcessingControllerTests : ServicesTest
     {
         _permissions.SetPermission("Deblur", true);
         var experiment = CreateExperiment("Exp");
-        var settings = Register(experiment, fusion: true);
+        var settings = Register(experiment, alignment: true, fusion: true);
         settings.Fusion.SourceAlignment = null;
         var crop = new PositionCropSettings(48, 32, 1, 64, 32, 4);
         settings.Crop.Positions = ImmutableDictionary<(string, string), PositionCropSettings>.Empty.Add((Profile, "Pos1"), crop);
@@ -486,6 +486,7 @@ public sealed class ProcessingControllerTests : ServicesTest
         editor.Update();
         editor.Update();
 
+        editor.AlignmentStep.GlobalOptimization.MinViewCorrelationEdit = "abc";
         editor.FusionStep.BlendingDiameterXYEdit = "abc";
         editor.CropStep.EnabledEdit = editor.ICCDeblurStep.EnabledEdit = true;
         var position = editor.CropStep.SettingsProfiles.Single().Positions.Single();
@@ -495,11 +496,11 @@ public sealed class ProcessingControllerTests : ServicesTest
         channel.EnabledEdit = true;
         channel.ObjectSizeEdit = "abc";
         Assert.False(editor.SaveCommand.CanExecute(null));
-        editor.FusionStep.EnabledEdit = editor.CropStep.EnabledEdit = editor.ICCDeblurStep.EnabledEdit = false;
+        editor.AlignmentStep.EnabledEdit = editor.FusionStep.EnabledEdit = editor.CropStep.EnabledEdit = editor.ICCDeblurStep.EnabledEdit = false;
         Assert.True(editor.SaveCommand.CanExecute(null));
         editor.Save();
-        Assert.Equal((10, crop, 2.5), (settings.Fusion.BlendingDiameterXY, settings.Crop.Positions[(Profile, "Pos1")],
-            settings.ICCDeblur.SettingsProfiles.Single().ChannelToObjectSize[0]));
+        Assert.Equal((0.3, 10, crop, 2.5), (settings.Alignment.GlobalOptimization.MinViewCorrelation, settings.Fusion.BlendingDiameterXY,
+            settings.Crop.Positions[(Profile, "Pos1")], settings.ICCDeblur.SettingsProfiles.Single().ChannelToObjectSize[0]));
     }
 
     [Fact]

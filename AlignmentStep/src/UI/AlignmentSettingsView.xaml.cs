@@ -116,11 +116,13 @@ namespace AlignmentStep.UI
         protected override void SaveToModel()
         {
             // Relies on the validators having passed: a label not in DownsamplingLabels gives
-            // IndexOf -1 and the indexer throws, and a non-numeric size makes int.Parse throw.
+            // IndexOf -1 and the indexer throws. A disabled step is not validated, so a size that
+            // does not parse keeps the stored value.
             Model.DownsamplingFactorXY = DownsamplingValues[DownsamplingLabels.IndexOf(DownsamplingFactorXYEdit)];
             Model.DownsamplingFactorZ = DownsamplingValues[DownsamplingLabels.IndexOf(DownsamplingFactorZEdit)];
             Model.InterpolateCorrelation = InterpolateCorrelationEdit;
-            Model.SharpnessMaxFeatureSize = int.Parse(SharpnessMaxFeatureSizeEdit);
+            if (int.TryParse(SharpnessMaxFeatureSizeEdit, out var sharpnessMaxFeatureSize))
+                Model.SharpnessMaxFeatureSize = sharpnessMaxFeatureSize;
 
             base.SaveToModel();
         }

@@ -47,9 +47,11 @@ public class GlobalOptimizationSettingsViewModel : BaseEditionViewModel<GlobalOp
     
     protected override void SaveToModel()
     {
-        // This relies on validation having passed, since the text is parsed without any fallback.
-        Model.MinViewCorrelation = Number.ParseDouble(MinViewCorrelationEdit);
-        Model.MinTileCorrelation = Number.ParseDouble(MinTileCorrelationEdit);
+        // A disabled step is not validated, so a text may not parse; the stored value is then kept.
+        if (Number.TryParseDouble(MinViewCorrelationEdit, out var minViewCorrelation))
+            Model.MinViewCorrelation = minViewCorrelation;
+        if (Number.TryParseDouble(MinTileCorrelationEdit, out var minTileCorrelation))
+            Model.MinTileCorrelation = minTileCorrelation;
         
         base.SaveToModel();
     }
