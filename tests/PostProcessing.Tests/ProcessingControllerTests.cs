@@ -359,11 +359,14 @@ public sealed class ProcessingControllerTests : ServicesTest
     }
 
     [Fact]
-    public void CheckSettings_RefusesNoOutput_NoSettingsProfile_MissingSourceAlignment()
+    public void CheckSettings_RefusesAnUnregisteredExperiment_NoOutput_NoSettingsProfile_MissingSourceAlignment()
     {
         var experiment = CreateExperiment("Exp", tilesX: 1, width: 8, height: 8, planes: 1);
-        var settings = Register(experiment, output: false);
         Show(experiment);
+        Run(); // Not registered: the worker's exception becomes the run's error instead of ending the program.
+        Assert.Equal((ProcessingControllerStatus.Error, "The experiment is not registered."), (_controller.State.Status, _controller.State.ErrorMessage));
+
+        var settings = Register(experiment, output: false);
         Run();
         Assert.Equal("The selected steps do not produce any output.", _controller.State.ErrorMessage);
 

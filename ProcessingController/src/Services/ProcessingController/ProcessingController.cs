@@ -113,7 +113,16 @@ namespace ProcessingController.Services.ProcessingController
 
         private readonly List<string> _processingLog = [];
 
-        public IImmutableList<string> ProcessingLog => _processingLog.ToImmutableList();
+        public IImmutableList<string> ProcessingLog
+        {
+            get
+            {
+                lock (ObjectLock)
+                {
+                    return _processingLog.ToImmutableList();
+                }
+            }
+        }
 
         private int _processingLogVersion = -1;
         public int ProcessingLogVersion
@@ -769,6 +778,10 @@ namespace ProcessingController.Services.ProcessingController
                     experimentCounter++;
                     Progress = experimentCounter * experimentProgressRange;
                 }
+            }
+            catch (Exception exception)
+            {
+                error = exception.Message;
             }
             finally
             {
