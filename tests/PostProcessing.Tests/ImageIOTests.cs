@@ -348,6 +348,31 @@ public sealed class ImageIOTests : ServicesTest
     }
 
     [Fact]
+    public void TiffStackReader_ADamagedZstdPlane_GivesAnErrorAndItsBufferBack()
+    {
+        Write(GetExperiment(), ImageFormat.OMETiffStack, CompressionMethod.ZSTD_MEDIUM, "Pos1");
+        var file = Directory.GetFiles(_dir, "*.tif", SearchOption.AllDirectories).First();
+        long offset;
+        using (var tiff = Tiff.Open(file, "r"))
+            offset = tiff.GetField(TiffTag.STRIPOFFSETS)[0].TolongArray()[0];
+        using (var stream = File.OpenWrite(file))
+        {
+            stream.Position = offset;
+            stream.Write(new byte[4]); // No Zstandard frame starts here any more.
+        }
+
+        var memoryManager = new SoftwareCommon.Services.MemoryManager.MemoryManager(1L << 20);
+        var reader = new ImageIO.Services.ImageProviders.ImageReaders.Services.TiffStackReader();
+        long? usedSize = null;
+        for (var attempt = 0; attempt < 2; attempt++)
+        {
+            Assert.StartsWith("Error during Zstandard decompression", reader.ReadTiff(file, new byte[8 * 6 * 2], (1, 1), 1, false,
+                GetMetadata(1, "Pos1", (1, 1)).ImageSize, null, memoryManager));
+            Assert.Equal(usedSize ??= memoryManager.UsedSize, memoryManager.UsedSize); // The second read takes the buffer given back.
+        }
+    }
+
+    [Fact]
     public void Jetraw_NotInstalled_LibraryAndLicenceChecksSayNo()
     {
         Assert.False(Jetraw.CheckLicense());

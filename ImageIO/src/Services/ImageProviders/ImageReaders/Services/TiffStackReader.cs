@@ -58,6 +58,8 @@ public class TiffStackReader
             imageFileOffsets = _imageFileOffsets.GetValueOrDefault(filePath, ImmutableList<long>.Empty);
         }
 
+        BaseUniqueId imageId = null;
+        BaseUniqueId decodedBufferId = null;
         try
         {
             using var tiff = Tiff.Open(filePath, "r");
@@ -134,7 +136,6 @@ public class TiffStackReader
             var needsCropping = hasContiguousTiles && !(imageSize.Width == imageSize.StandardTileSize && imageSize.Height == imageSize.StandardTileSize);
 
             var holder = image;
-            BaseUniqueId imageId = null;
             if (needsCropping || isCompressed)
             {
                 if (memoryManager == null)
@@ -217,7 +218,6 @@ public class TiffStackReader
                 readByteCount = totalBytesRead;
             }
 
-            BaseUniqueId decodedBufferId = null;
             if (isJetrawCompressed)
             {
                 if (memoryManager == null)
@@ -299,8 +299,15 @@ public class TiffStackReader
                 }
             }
 
-            // Buffers are released only on this path; returns from error branches and exceptions
-            // skip these calls.
+            return null;
+        }
+        catch (Exception exception)
+        {
+            return $"Could not load data: {exception.Message}";
+        }
+        finally
+        {
+            // Buffers are released on every path, error returns and exceptions included.
             if (imageId != null)
             {
                 memoryManager.ReleaseBuffer(imageId);
@@ -310,12 +317,6 @@ public class TiffStackReader
             {
                 memoryManager.ReleaseBuffer(decodedBufferId);
             }
-
-            return null;
-        }
-        catch (Exception exception)
-        {
-            return $"Could not load data: {exception.Message}";
         }
     }
     
