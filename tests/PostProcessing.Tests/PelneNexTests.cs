@@ -267,5 +267,22 @@ public sealed class PelneNexTests : IDisposable
         Assert.Throws<FormatException>(() => json.GetIntegerArray("bad"));
     }
 
+    /// <summary> The file's bytes, handed out at most 7 at a time, as a pipe or network stream may. </summary>
+    private sealed class TrickleStream(byte[] bytes) : MemoryStream(bytes)
+    {
+        public override int Read(Span<byte> buffer) => base.Read(buffer[..Math.Min(buffer.Length, 7)]);
+    }
+
+    [Fact]
+    public void ReaderTools_AStreamThatHandsOutFewBytesPerRead_GivesTheWholeIndex()
+    {
+        var path = Path.Combine(_dir, "fixed.tif");
+        using (var writer = new FixedSizeArchiveWriter(File.Create(path), true))
+            WriteAll(writer);
+        using var file = File.OpenRead(path);
+        using var trickle = new TrickleStream(File.ReadAllBytes(path));
+        Assert.Equal(ReaderTools.GetArchiveIndex(file).index, ReaderTools.GetArchiveIndex(trickle).index);
+    }
+
     #endregion
 }

@@ -206,8 +206,7 @@ namespace PelneNex.Common
 		{
 			T structure = new();
 			var span = MemoryMarshal.CreateSpan(ref structure, 1);
-			// Read may return fewer bytes than requested, leaving the rest of the structure zero.
-			stream.Read(MemoryMarshal.AsBytes(span));
+			stream.ReadExactly(MemoryMarshal.AsBytes(span));
 			return structure;
 		}
 
