@@ -52,6 +52,12 @@ public class PostProcessingCommonTests
             Assert.Equal(fa[i], volume[i], 0.05f);
             if (i < plane.Length) Assert.Equal(fa[i], plane[i], 0.05f);
         }
+        // Back to pixels, which the transforms only miss by a little either way.
+        var pixels = new byte[a.Length];
+        MKLUtils.FFTFormatToImage3D(volume, pixels, w, h, d, bpp);
+        Assert.Equal(a, pixels);
+        MKLUtils.FFTFormatToImage2D(plane, pixels.AsSpan(0, w * h * bpp), w, h, bpp);
+        Assert.Equal(a, pixels);
 
         // Phase correlation as the view and tile alignment compute it.
         var norms = new float[fa.Length];

@@ -488,7 +488,7 @@ public static class MKLUtils
                         // pixel.
                         if (bytesPerPixel == 2)
                         {
-                            *(((ushort*)pimg) + pixelOffset) = (ushort)pfft[pixelOffsetFFT];
+                            *(((ushort*)pimg) + pixelOffset) = (ushort)Math.Clamp(MathF.Round(pfft[pixelOffsetFFT]), 0, ushort.MaxValue);
                         }
                         else
                         {
@@ -559,7 +559,7 @@ public static class MKLUtils
                             var pixelOffset = rowOffset + x;
                             if (bytesPerPixel == 2)
                             {
-                                *(((ushort*)pimg) + pixelOffset) = (ushort)pfft[pixelOffsetFFT];
+                                *(((ushort*)pimg) + pixelOffset) = (ushort)Math.Clamp(MathF.Round(pfft[pixelOffsetFFT]), 0, ushort.MaxValue);
                             }
                             else
                             {
