@@ -112,6 +112,10 @@ public sealed class ImageIOTests : ServicesTest
             Assert.Equal(expected.ChannelColors, metadata.ChannelColors);
             Assert.Equal(GetPixels(p, expected.ImageSize), GetResult(reader.GetImage(p)));
         }
+        // The companion holds an Image per tile; the IDs of their Pixels and Channels differ from each other.
+        var ids = System.Xml.Linq.XDocument.Load(Path.Combine(_dir, "Pos1_SP", "ome-tiff.companion.ome")).Descendants()
+            .Where(e => e.Name.LocalName is "Pixels" or "Channel").Select(e => e.Attribute("ID")!.Value).ToList();
+        Assert.Equal((6, 6), (ids.Count, ids.Distinct().Count()));
     }
 
     [Fact]

@@ -265,7 +265,7 @@ internal class OMEXmlWriter
                 // Add the pixels element
                 xPixels = new XElement(XmlNamespace + "Pixels");
                 xImage.Add(xPixels);
-                xPixels.Add(new XAttribute("ID", "Pixels:1"));
+                xPixels.Add(new XAttribute("ID", imageId.Replace("Image", "Pixels")));
                 xPixels.Add(new XAttribute("SizeT", metadata.ImageSize.TimePoints));
 
                 xPixels.Add(new XAttribute("SizeX", metadata.ImageSize.TotalWidth));
@@ -300,7 +300,7 @@ internal class OMEXmlWriter
                 {
                     int color = colors[i].ColorToValue();
                     XElement xChannel = new(XmlNamespace + "Channel",
-                        new XAttribute("ID", $"Channel:{i + 1}"),
+                        new XAttribute("ID", imageId.Replace("Image", "Channel") + $":{i + 1}"),
                         new XAttribute("Name", channels[i]),
                         new XAttribute("Color", color),
                         new XAttribute("SamplesPerPixel", 1));
