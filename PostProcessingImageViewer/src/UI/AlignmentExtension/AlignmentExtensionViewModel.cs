@@ -48,13 +48,15 @@ public class AlignmentExtensionViewModel : BaseViewModel
     {
         _imageViewer = imageViewer;
         _selectedDisplay = _imageViewer.SelectedDisplay;
+        if (_selectedDisplay != null)
+            _selectedDisplay.PropertyChanged += SelectedDisplayOnPropertyChanged;
 
         SelectViewsPreviewCommand = new ViewModelCommand(SelectViewsPreview);
         SelectPairwisePreviewCommand = new ViewModelCommand(SelectTileForPreview);
 
         _imageViewer.PropertyChanged += ImageViewerOnPropertyChanged;
 
-        UpdateAlignmentResults();
+        UpdateTargetImage();
     }
     #region View model properties
     public IImmutableList<string> AlignmentNames
